@@ -1,0 +1,14 @@
+using System;
+using Newtonsoft.Json;
+using System.Net.Http;
+using com.garmevan.console.common;
+using com.garmevan.console.common.Logging;
+
+namespace com.garmevan.REST {
+    public class SystemInfo {
+		/// <summary>
+		/// A list of capability names reported by the server.
+		/// </summary>
+		public String[] Capabilities { get; set; }
+	}
+}
