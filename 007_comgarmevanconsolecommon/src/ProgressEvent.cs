@@ -35,8 +35,8 @@ namespace com.garmevan.console.common
             string account, 
             long total, 
             long position, 
-            string guid,
-            string taskId)
+            string guid = null,
+            string taskId = null)
         {
             Status = status;
             this.message = message;
@@ -47,9 +47,8 @@ namespace com.garmevan.console.common
             this.guid = guid;
             this.taskId = taskId;
             // TaskFile is the text after the first colon of guid; for example "a1b2:job.tsk" gives
-            // "job.tsk". With no colon it stays null. guid must not be null or the constructor
-            // throws.
-            if (guid.IndexOf(':') >= 0)
+            // "job.tsk". With no colon, or no guid (the totals entry), it stays null.
+            if (guid != null && guid.IndexOf(':') >= 0)
                 this.taskFile = guid.Substring(guid.IndexOf(':') + 1);
         }
 

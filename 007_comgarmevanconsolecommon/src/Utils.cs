@@ -14,7 +14,6 @@ using Microsoft.Win32;
 
 using CookComputing.XmlRpc;
 
-using com.garmevan.utils;
 using System.Diagnostics;
 using System.Management;
 using System.Security.Policy;
@@ -56,6 +55,15 @@ namespace com.garmevan.console.common
 
         [DllImport("user32.dll")]
         private static extern bool EnableWindow(IntPtr hWnd, bool enable);
+
+        /// <summary>
+        /// Enables or disables input to a window while one of its dialogs is open; GTK's own
+        /// sensitivity does this on every platform.
+        /// </summary>
+        public static void EnableWindow(Gtk.Window window, bool enable)
+        {
+            window.Sensitive = enable;
+        }
         [DllImport("user32.dll")]
         private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
 

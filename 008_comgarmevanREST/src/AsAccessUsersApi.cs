@@ -1,7 +1,6 @@
 using com.garmevan.console.common;
 using com.garmevan.REST.Structs;
 using Newtonsoft.Json;
-using com.garmevan.console.common.Logging;
 
 namespace com.garmevan.REST
 {

@@ -2,7 +2,6 @@ using com.garmevan.console.common;
 using com.garmevan.REST.Structs;
 using System;
 using System.Net.Http;
-using com.garmevan.console.common.Logging;
 
 namespace com.garmevan.REST
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using com.garmevan.console.common;
-using com.garmevan.console.common.Logging;
 using Newtonsoft.Json;
 
 namespace com.garmevan.REST

@@ -1,5 +1,4 @@
 using com.garmevan.console.common;
-using com.garmevan.console.common.Logging;
 using System;
 using System.Net.Http;
 

@@ -3,7 +3,6 @@ using System.Net;
 using com.garmevan.console.common;
 using com.garmevan.REST.Structs;
 using System;
-using com.garmevan.console.common.Logging;
 
 namespace com.garmevan.REST
 {

@@ -3,7 +3,6 @@ using com.garmevan.console.common;
 using System;
 using com.garmevan.REST.Structs;
 using System.Net.Http;
-using com.garmevan.console.common.Logging;
 
 namespace com.garmevan.REST
 {

@@ -6,7 +6,6 @@ using ReportServerInterop;
 using System.Linq;
 using com.garmevan.REST.Structs;
 using System.Net.Http;
-using com.garmevan.console.common.Logging;
 
 namespace com.garmevan.REST
 {

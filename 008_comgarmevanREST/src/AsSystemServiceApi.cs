@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using xmlrpc;
+using com.garmevan.REST.Structs;
 
 namespace com.garmevan.REST
 {

@@ -136,8 +136,11 @@ namespace com.garmevan.REST
         /// Returns null when the call is cancelled or no HTTP request could be made. A 304 response
         /// is returned instead of thrown, and the caller must close any response it gets.
         /// </summary>
-        protected HttpWebResponse DoApiCallAndGetResponse(string restUri, IEnumerable<KeyValuePair<string, string>> headers = null, bool addAuthHeader = true, CancellationToken cancellationToken = default(CancellationToken), string connectionGroupName = null)
+        protected HttpWebResponse DoApiCallAndGetResponse(string restUri, IEnumerable<KeyValuePair<string, string>> headers = null, bool addAuthHeader = true, CancellationToken cancellationToken = default(CancellationToken), string connectionGroupName = null, string accountGuid = null, string requestId = null)
         {
+            // The account and request ids travel as headers, when given.
+            var ids = new[] { new KeyValuePair<string, string>("AccountGuid", accountGuid), new KeyValuePair<string, string>("RequestId", requestId) };
+            headers = (headers ?? Enumerable.Empty<KeyValuePair<string, string>>()).Concat(ids.Where(id => !string.IsNullOrEmpty(id.Value)));
             try
             {
                 var httpResponse = GetResponse(restUri, headers, addAuthHeader, connectionGroupName, cancellationToken);
@@ -530,7 +533,7 @@ namespace com.garmevan.REST
         /// negative inputLength means the stream's remaining length is used, or the copy reads
         /// until end of stream when that length is unknown. Returns output.
         /// </summary>
-        public static Stream CopyTo(Stream input, Stream output, long inputLength, Action<long> onProgress)
+        public static Stream CopyTo(Stream input, Stream output, long inputLength, Action<long> onProgress = null)
         {
             var msInput = input as MemoryStream;
             if (msInput != null)

@@ -1,5 +1,4 @@
 using com.garmevan.console.common;
-using com.garmevan.console.common.Logging;
 using com.garmevan.REST.Structs;
 using System.IO;
 using System.Net.Http;

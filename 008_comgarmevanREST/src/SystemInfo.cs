@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using System.Net.Http;
 using com.garmevan.console.common;
-using com.garmevan.console.common.Logging;
 
 namespace com.garmevan.REST {
     public class SystemInfo {

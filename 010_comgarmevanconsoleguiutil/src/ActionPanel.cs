@@ -80,12 +80,12 @@ namespace com.garmevan.console.guiutil
             };
 
             var baseDirectory = System.AppDomain.CurrentDomain.BaseDirectory;
-            var pathName = Path.Combine(baseDirectory, "images");
+            var pathName = System.IO.Path.Combine(baseDirectory, "images");
 
             var iconFactory = new IconFactory();
             foreach (var iconStock in ourIcons)
             {
-                var filename = Path.Combine(pathName, iconStock.Filename);
+                var filename = System.IO.Path.Combine(pathName, iconStock.Filename);
                 var photoPixels = new Pixbuf(File.ReadAllBytes(filename));
                 var iconSet = new IconSet(photoPixels);    
                 

@@ -83,7 +83,7 @@ namespace com.garmevan.console.guiutil
 
             if (!string.IsNullOrEmpty(banner))
             {
-                var filename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", "password.png");
+                var filename = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", "password.png");
                 // Loads the image scaled to 108 by 102; throws if the file is missing.
                 var pix = new Pixbuf(File.ReadAllBytes(filename), 108, 102);
                 var image = new Gtk.Image

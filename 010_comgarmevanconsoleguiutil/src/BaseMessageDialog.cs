@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Gtk;
 using com.garmevan.console.common;
+using Object = System.Object;
 
 namespace com.garmevan.console.guiutil
 {

@@ -1,6 +1,7 @@
 using System;
 using Gtk;
 using Gdk;
+using Char = System.Char;
 
 namespace com.garmevan.console.guiutil
 {

@@ -5,6 +5,7 @@ using com.garmevan.console.guiutil.WebBrowser;
 using Gtk;
 using NLog;
 using Window = Gtk.Window;
+using Action = System.Action;
 
 namespace com.garmevan.console.guiutil
 {

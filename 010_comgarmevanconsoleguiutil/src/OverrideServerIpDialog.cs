@@ -11,7 +11,7 @@ namespace com.garmevan.console.guiutil
 	public class OverrideServerIpDialog : ServerInfoDialog
 	{		
 		public OverrideServerIpDialog(Gtk.Window owner)
-			: base("Change StorageServer address on AccountServer", owner, NodeType.AccountServer)					
+			: base("Change StorageServer address on AccountServer", owner, NodeType.AccountServer, false, false, false)					
 		{
 			var warnLabel=new WrapLabel{Markup=ResMan.GetString("OverrideServerIpWarning")};
 			var c=new Gdk.Color(255, 0, 0);

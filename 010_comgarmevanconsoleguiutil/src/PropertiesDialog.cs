@@ -125,18 +125,18 @@ namespace com.garmevan.console.guiutil
         private string GetLocalHelpFile()
         {
             // help files are in the "help" folder along with the exe.
-            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help");
+            string file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help");
             // The help page name comes from ToString(), so it is the type name unless a subclass
             // overrides ToString.
-            file = Path.Combine(file, ToString() + ".html");
+            file = System.IO.Path.Combine(file, ToString() + ".html");
             return file;
         }
 
         private string GetUriHelpFile()
         {
             // help files are in the "help" folder along with the exe.
-            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help");
-            file = Path.Combine(file, ToString() + ".html");
+            string file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help");
+            file = System.IO.Path.Combine(file, ToString() + ".html");
             // Builds a file URI for the same help file that GetLocalHelpFile returns as a plain
             // path.
             var uriBuilder = new UriBuilder(new Uri(file));

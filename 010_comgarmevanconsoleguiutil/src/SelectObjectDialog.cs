@@ -62,7 +62,7 @@ namespace com.garmevan.console.guiutil
 
                 // HeaderImage is a file name inside the images folder beside the executable; a
                 // missing file throws here.
-                string imgPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", options.HeaderImage);
+                string imgPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", options.HeaderImage);
                 // The image bytes are loaded at a fixed 74x47 size.
                 var pixbufNative = new Pixbuf(File.ReadAllBytes(imgPath), 74, 47);
                 var pixbuf = new Gtk.Image

@@ -4,6 +4,7 @@ using System.IO;
 using Gtk;
 using com.garmevan.console.common;
 using System.Linq;
+using Object = System.Object;
 
 namespace com.garmevan.console.guiutil
 {

@@ -248,12 +248,12 @@ namespace com.garmevan.console.guiutil
             lblThreshold.Sensitive = false;
         }
 
-        public StoragePool GetStoragePool()
+        public REST.Structs.StoragePool GetStoragePool()
         {
             // ThresholdType is cast directly to the SpaceManagementType enum, so the values 0, 1
             // and 2 must line up with that enum. The threshold value is sent even when the mode is
             // not Threshold.
-            return new StoragePool()
+            return new REST.Structs.StoragePool()
             {
                 Id = PoolId,
                 Name = PoolName,

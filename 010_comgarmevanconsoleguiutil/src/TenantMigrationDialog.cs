@@ -23,7 +23,7 @@ namespace com.garmevan.console.guiutil
             hbox = new HBox(false, 20) {BorderWidth = 20};
             VBox.PackStart(hbox, true, true, 0);
 
-            var imagesdir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images/");
+            var imagesdir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images/");
 
             var imagepath = imagesdir + "password.png";
             var pixbuf = new Pixbuf(imagepath, 109, 102);

@@ -26,7 +26,7 @@ namespace com.garmevan.console.guiutil
             hbox = new HBox(false, 20) { BorderWidth = 20 };
             VBox.PackStart(hbox, true, true, 0);
 
-            var imagefile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", "connect_storage_platform.png");
+            var imagefile = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", "connect_storage_platform.png");
             // The image file is read from disk synchronously, so a missing file throws here while
             // the dialog is still being built.
             var pixbuf = new Pixbuf(File.ReadAllBytes(imagefile), 102, 102);

@@ -89,7 +89,7 @@ namespace com.garmevan.console.guiutil
 
         private Image LoadImage(ImageStock imageStock)
         {
-            var imageLoc = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", imageStock.Filename);
+            var imageLoc = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", imageStock.Filename);
             // The file is read whole from the images folder under the app base directory; a
             // missing file throws.
             var pixbuf = new Pixbuf(File.ReadAllBytes(imageLoc));

@@ -4,6 +4,7 @@ using GLib;
 using Gtk;
 using Cairo;
 using Task = System.Threading.Tasks.Task;
+using Timeout = GLib.Timeout;
 
 namespace com.garmevan.console.guiutil
 {

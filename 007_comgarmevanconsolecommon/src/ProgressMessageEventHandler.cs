@@ -1,0 +1,4 @@
+namespace com.garmevan.console.common
+{
+    public delegate void ProgressMessageEventHandler(object sender, ProgressEventArgs e);
+}
