@@ -142,11 +142,11 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
         {
             ImageStock.ShowDebugInfo, ImageStock.ServerConnected
         };
-        string imageFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images/");
+        string imageFolder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images/");
 
         foreach (ImageStock imageStock in imageStocks)
         {
-            string iconPath = Path.Combine(imageFolder, imageStock.Filename);
+            string iconPath = System.IO.Path.Combine(imageFolder, imageStock.Filename);
             Pixbuf previewPixbuf = new Pixbuf(System.IO.File.ReadAllBytes(iconPath));
             IconSet iconSet = new IconSet(previewPixbuf);
             this.iconFactory.Add(imageStock.Name, iconSet);
@@ -350,7 +350,7 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
     {
         try
         {
-            DirectoryInfo dir = new DirectoryInfo(Path.Combine(AppSettings.AppDataDir, "Logs"));
+            DirectoryInfo dir = new DirectoryInfo(System.IO.Path.Combine(AppSettings.AppDataDir, "Logs"));
             // The cutoff is 7 days before the local current time. Only SPConsoleLog*.log files
             // created before it are deleted.
             DateTime dtUTC = DateTime.Now - new TimeSpan(7, 0, 0, 0); //7 days
@@ -753,7 +753,7 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
     {
         if (plugin.HelpUrl != string.Empty)
         {
-            helpPath = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help"),
+            helpPath = System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help"),
                                         plugin.HelpUrl);
         }
     }
@@ -2683,7 +2683,7 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
             return null;
         }
 
-        string fullName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", iconFileName);
+        string fullName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", iconFileName);
 
         Pixbuf previewPixbuf = new Pixbuf(System.IO.File.ReadAllBytes(fullName));
         IconSet iconSet = new IconSet(previewPixbuf);

@@ -275,6 +275,7 @@ namespace com.garmevan.console.common
 		public static ImageStock SlaveServerAdd = new ImageStock ("console-slave-server-add", "slave_server_add.png");
 		public static ImageStock SlaveServer = new ImageStock ("console-slave-server", "server_slave.png");
 		public static ImageStock OtherServer = new ImageStock ("console-other-server", "server_other.png");
+		public static ImageStock TapeServer = new ImageStock ("console-tape-server", "tape_server.png");
 		/// <summary>
 		/// This image is used in the "account_toolstrip_model" and identifies the "AddClient" event.
 		/// </summary>

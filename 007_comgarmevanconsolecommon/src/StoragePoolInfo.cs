@@ -8,7 +8,7 @@ namespace com.garmevan.console.common {
         /// Type is the node type passed by the caller, so one class can stand for different pool
         /// node types.
         /// </summary>
-        public StoragePoolInfo(NodeType type, int poolId, string name, int spaceType, int? threshold, string owner, string upgradeTime)
+        public StoragePoolInfo(NodeType type, int poolId, string name, int spaceType, int? threshold, string owner = null, string upgradeTime = null)
             : base(type, name, string.Empty, string.Empty, null) {
             Type = type;
             PoolId = poolId;

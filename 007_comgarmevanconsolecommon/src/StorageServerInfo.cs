@@ -52,6 +52,11 @@ namespace com.garmevan.console.common {
         public string HsmExportFormat { get; set; }
         [XmlIgnore]
         public bool HsmEnabled { get; set; }
+        /// <summary>
+        /// "host:port" of the tape server that HSM exports to when HsmExportFormat is TapeServer.
+        /// </summary>
+        [XmlIgnore]
+        public string HsmTapeServer { get; set; }
         [XmlIgnore]
         public bool IsMirroring { get; set; }
         [XmlIgnore]
@@ -93,6 +98,7 @@ namespace com.garmevan.console.common {
         public const string HsmImportFolder = "HsmImportFolder";
         public const string HsmExportFolder = "HsmExportFolder";
         public const string HsmExportFormat = "HsmExportFormat";
+        public const string HsmTapeServer = "HsmTapeServer";
 
         /// <summary>
         /// Settings keys requested for a storage server; this list is separate from the constants
@@ -106,7 +112,7 @@ namespace com.garmevan.console.common {
                 "cert",
                 "Version", "Platform", "Processor",
                 "MirrorAllowAdminAccount", "MirrorAllowMirrorAccounts",
-                "HsmImportFolder", "HsmExportFolder", "HsmExportFormat", "HsmEnabled"
+                "HsmImportFolder", "HsmExportFolder", "HsmExportFormat", "HsmEnabled", "HsmTapeServer"
             };
 
         public static string[] Keys {

@@ -13,13 +13,13 @@ namespace com.garmevan.console.guiutil
 		protected System.EventHandler entryChanged;
 
 		protected Gtk.Label lblName, lblSpaceManagement;
-        List<StoragePool> pools;
+        List<REST.Structs.StoragePool> pools;
         StoragePoolInfo selectedPool;
         ComboBox combo;
         protected Gtk.Button saveBtn;
 
         public ChangeStoragePoolDialog(Gtk.Window owner, string[] buttonText, StoragePoolInfo selectedPool,
-            List<StoragePool> pools, string title = "Change Storage Pool", string warningMsg = "")
+            List<REST.Structs.StoragePool> pools, string title = "Change Storage Pool", string warningMsg = "")
             : base(title, owner)
         {
             this.pools = pools;

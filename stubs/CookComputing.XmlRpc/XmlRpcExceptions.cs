@@ -22,11 +22,11 @@ namespace CookComputing.XmlRpc
         }
     }
 
-    /// <summary>The server answered with a &lt;fault&gt;.</summary>
+    /// <summary>The server answered with a &lt;fault&gt;; the message is the server's fault text.</summary>
     public class XmlRpcFaultException : XmlRpcException
     {
         public XmlRpcFaultException(int faultCode, string faultString)
-            : base("Server returned a fault exception: [" + faultString + "]")
+            : base(faultString)
         {
             FaultCode = faultCode;
             FaultString = faultString;

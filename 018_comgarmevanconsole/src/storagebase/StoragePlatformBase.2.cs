@@ -19,7 +19,7 @@ using CookComputing.XmlRpc;
 using com.garmevan.REST;
 using com.garmevan.REST.Structs;
 using Action = Gtk.Action;
-using Global = com.garmevan.console.common.Global;
+using StoragePool = com.garmevan.REST.Structs.StoragePool;
 using System.Threading.Tasks;
 
 #endregion
@@ -586,7 +586,7 @@ namespace com.garmevan.console.storagebase
         private void OnNewFileServer(object sender, EventArgs args)
         {
             ServerInfoDialog dialog = new ServerInfoDialog("Add StorageServer", MainWindow, NodeType.FileServer,
-                                        false, false, false, true, true, true, true);
+                                        false, false, false, true, true, true, true, false);
             var response = (Gtk.ResponseType)dialog.Run();
             dialog.Destroy();
 

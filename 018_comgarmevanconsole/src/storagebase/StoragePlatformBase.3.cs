@@ -16,6 +16,7 @@ using com.garmevan.console.common;
 using com.garmevan.console.framework;
 using com.garmevan.console.guiutil;
 using com.garmevan.console.storageview;
+using StoragePool = com.garmevan.REST.Structs.StoragePool;
 
 
 namespace com.garmevan.console.storagebase

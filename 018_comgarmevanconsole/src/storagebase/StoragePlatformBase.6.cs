@@ -10,6 +10,7 @@ using com.garmevan.console.framework;
 using com.garmevan.console.guiutil;
 using com.garmevan.REST;
 using CookComputing.XmlRpc;
+using RegionInfo = com.garmevan.console.common.RegionInfo;
 
 namespace com.garmevan.console.storagebase {
 	public partial class StoragePlatformBase : ViewPlugin {
@@ -85,7 +86,7 @@ namespace com.garmevan.console.storagebase {
 					);
 				}
 				// The summary row is computed only after every server row has been added.
-				this.CalcSummaryRow (this.storageServerStore);
+				CalcSummaryRow (this.storageServerStore);
 				AttachFileServers (this.fileServerInfo, true);
 				this.HideUnknownFields ();
 			}
@@ -144,7 +145,7 @@ namespace com.garmevan.console.storagebase {
 					!String.IsNullOrWhiteSpace (mirrorServer) ? mirrorServer.Substring (mirrorServer.IndexOf ("@", System.StringComparison.Ordinal) + 1) : ""
 				);
 			}
-			this.CalcSummaryRow (this.storageServerStore);
+			CalcSummaryRow (this.storageServerStore);
 			// The tree is rebuilt from the cached server list, so regions and pools stay in step
 			// with the table.
 			if (rebuildTree) {
@@ -215,7 +216,7 @@ namespace com.garmevan.console.storagebase {
 						);
 					}
 				}
-				this.CalcMirrorSummaryRow (this.mirrorServerStore);
+				CalcMirrorSummaryRow (this.mirrorServerStore);
 			} catch (Exception ex) {
 				DialogUtils.ShowException (this.MainWindow, ex, false);
 			}

@@ -4,9 +4,7 @@ using Gtk;
 using GLib;
 
 using com.garmevan.console.common;
-using com.garmevan.console.storageview.logic;
 using com.garmevan.console.guiutil;
-using com.garmevan.utils;
 
 
 namespace com.garmevan.console.storageview
@@ -279,7 +277,7 @@ namespace com.garmevan.console.storageview
 
 		private void OnAddButtonClicked (object sender, EventArgs e)
 		{
-            MirrorFromDialog dialog = new MirrorFromDialog(Toplevel);
+            MirrorFromDialog dialog = new MirrorFromDialog(Toplevel as Window);
 			try {
 				ResponseType response = (ResponseType) dialog.Run();
 				if (response == ResponseType.Ok) {
@@ -322,7 +320,7 @@ namespace com.garmevan.console.storageview
 
             // Only the password is taken back from the dialog; the account name and the row text
             // stay as they were.
-            MirrorFromDialog dialog = new MirrorFromDialog(Toplevel, serverInf);
+            MirrorFromDialog dialog = new MirrorFromDialog(Toplevel as Window, serverInf);
 			try {
 				ResponseType response = (ResponseType) dialog.Run ();
 				if (response == ResponseType.Ok) {
@@ -353,7 +351,7 @@ namespace com.garmevan.console.storageview
 			}
 
 			// Ask for confirmation
-			ResponseType response = DialogUtils.ShowDialog (Toplevel, MessageType.Question, ButtonsType.YesNo,
+			ResponseType response = DialogUtils.ShowDialog (Toplevel as Window, MessageType.Question, ButtonsType.YesNo,
 			                                          string.Format ("Are you sure you wish to delete mirror account '{0}'?", serverInf.ServerName), false);
 			// Removing the row raises RowDeleted, which marks the list as changed; answering No
 			// leaves the list untouched.

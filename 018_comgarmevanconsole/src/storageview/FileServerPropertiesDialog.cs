@@ -10,9 +10,9 @@ using com.garmevan.console.common.Telemetry;
 namespace com.garmevan.console.storageview
 {
 	/// <summary>
-	/// The handler gets null for info.
+	/// The handler gets null for args.
 	/// </summary>
-	public delegate void AddMirrorServerEventHandler (object o, ServerInfo info);
+	public delegate void AddMirrorServerEventHandler (object o, System.EventArgs args);
 	
 	/// <summary>
 	/// A dialog for configuring/editing file server information.

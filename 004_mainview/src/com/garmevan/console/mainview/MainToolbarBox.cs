@@ -20,7 +20,7 @@ namespace com.garmevan.console.mainview {
         public MainToolbarBox() : base(null, null) { }
         public MainToolbarBox(UIManager uiManagerForPopup, EventHandler onOptionsChanged) : base(uiManagerForPopup, onOptionsChanged) {
             
-            Image logo = new Image(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images/pba5.png"));
+            Image logo = new Image(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images/pba5.png"));
             Toolbar brand = new Toolbar();
             brand.Add(logo);
             brand.Name = "Image";
@@ -38,7 +38,7 @@ namespace com.garmevan.console.mainview {
                 ShowArrow = false,
                 Name = "InstallUpdate",
             };
-            Image update_ico = new Image(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images/" + ImageStock.Update.Filename));
+            Image update_ico = new Image(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images/" + ImageStock.Update.Filename));
             updateAction = new ToolButton(update_ico, "Install Update");
             updateAction.Clicked += OnInstallUpdate;
             updateAction.SetTooltip(tooltips, "An update has been downloaded", "An update has been downloaded");

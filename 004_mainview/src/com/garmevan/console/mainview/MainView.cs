@@ -8,7 +8,6 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Timers;
-using com.garmevan.utility.Extensions;
 using xmlrpc;
 
 using com.garmevan.console.common;
@@ -368,10 +367,10 @@ namespace com.garmevan.console.mainview
                     var folderMenu = new FolderMenu(folder);
                     folderMenu.Menu.AppendLine("<menu action='" + Utils.HtmlEncode(folder) + "'>");
                     folderMenus.Add(folderMenu);
-                    _itemConnectActions.Add(
+                    _itemConnectActions.Add(new[] {
                         new ActionEntry(folder, ImageStock.ConnectionFolder.Name,
                             folder, "",
-                            "", Utils.FixSubMenuItemHandler));
+                            "", Utils.FixSubMenuItemHandler) });
                 }
 
                 foreach (var si in AccountServerManager.Instance.SortedList())
@@ -458,9 +457,9 @@ namespace com.garmevan.console.mainview
             {
                 displayName += " (" + asi.UserName?.Replace("_", "__") + ")";
             }
-            _itemConnectActions.Add(
+            _itemConnectActions.Add(new[] {
                 new ActionEntry(si.UniqueName, stockName, displayName,
-                    "", "", OnItemConnect));
+                    "", "", OnItemConnect) });
         }
 
         private void OnItemConnect(object sender, EventArgs e)

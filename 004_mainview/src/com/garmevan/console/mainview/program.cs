@@ -6,7 +6,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Timers;
-using com.garmevan.utility.Extensions;
 using Gtk;
 using Action = Gtk.Action;
 using Timer = System.Timers.Timer;
@@ -17,8 +16,6 @@ using com.garmevan.console.common;
 using com.garmevan.console.framework;
 using com.garmevan.console.guiutil;
 using com.garmevan.rpc;
-using ssl;
-using storageview;
 
 namespace com.garmevan.console.mainview
 {

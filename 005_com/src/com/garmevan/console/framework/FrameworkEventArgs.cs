@@ -13,23 +13,67 @@ namespace com.garmevan.console.framework
 
     /// <summary>
     /// Kinds of framework event; SetMainWindow carries a window and the server events carry a
-    /// ServerInfo.
+    /// ServerInfo. The plugins fire and listen for the same events under several names; those
+    /// names are aliases of the event they mean.
     /// </summary>
     public enum FrameworkEventId
     {
         LoadCompleted,
+        Initialized = LoadCompleted,
         SetMainWindow,
+        // a user has logged in to the active account server
         ServerConnect,
+        Connect = ServerConnect,
+        AccountServerConnected = ServerConnect,
+        UserLogIn = ServerConnect,
+        ServerConnectionEstablished = ServerConnect,
+        AccountServersAdded = ServerConnect,
+        WorkgroupSelected = ServerConnect,
+        // the console has disconnected from the active account server
         ServerDisconnect,
+        Disconnect = ServerDisconnect,
+        AccountServerDisconnected = ServerDisconnect,
+        UserLogOut = ServerDisconnect,
+        ServerConnectionClosed = ServerDisconnect,
+        WorkgroupDeselected = ServerDisconnect,
+        // the logged-in user's password has changed
         ServerPasswordChanged,
+        Login = ServerPasswordChanged,
+        UserNamePasswordChanged = ServerPasswordChanged,
+        UserName_PasswordChanged = ServerPasswordChanged,
+        ServerInfoChanged = ServerPasswordChanged,
+        // a server was picked in a view
         ServerSelect,
+        ServerSelected = ServerSelect,
+        ControlSelected = ServerSelect,
+        ServerSelectionChanged = ServerSelect,
         ServerRename,
+        ServerRenamed = ServerRename,
         ServerRemove,
+        ServerRemoved = ServerRemove,
+        FileServerRemoved = ServerRemove,
         ServerAdded,
+        // the logged-in user's password is about to change
         PrepareforPasswordChange,
+        Logout = PrepareforPasswordChange,
+        ServerPasswordChanging = PrepareforPasswordChange,
         ShowDiagnostics,
         LogViewsActive,
-        GoToAccount
+        GoToAccount,
+        LoadAccount = GoToAccount,
+        ShowSnapshotsMenu,
+        EnableDisableDiagnostics,
+        SelectGroup,
+        ServerChanged,
+        NameServerConfigurationChanged,
+        ServerConfigurationChanged = NameServerConfigurationChanged,
+        SettingsChanged,
+        RefreshBoundView,
+        QueryReport,
+        Refresh,
+        Exit,
+        AccountMoveCompleted,
+        SubscriptionLoggedOut
     }
     /// <summary>
     /// Summary description for FrameworkEventArgs.

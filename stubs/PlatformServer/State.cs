@@ -1,0 +1,72 @@
+// Stand-in for the storage platform's servers (not available): a plain replacement that answers the
+// calls the console's jobs make, from state kept in memory.
+namespace PlatformServer;
+
+/// <summary>
+/// Everything the server knows, in memory. Requests are answered one at a time under a lock on
+/// this object (see Dispatcher), so the collections here need no locking of their own.
+/// </summary>
+public class PlatformState
+{
+    public PlatformState(Seed seed, int port)
+    {
+        Seed = seed;
+        Port = port;
+        SessionTimeout = TimeSpan.FromSeconds(seed.SessionTimeoutSeconds);
+    }
+
+    /// <summary>Settings, users and groups; changed in place by the calls.</summary>
+    public Seed Seed { get; }
+    public int Port { get; }
+    public TimeSpan SessionTimeout { get; }
+
+    /// <summary>Login sessions started by service.SPLogin, by user name.</summary>
+    public Dictionary<string, LoginSession> LoginSessions { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Sessions made by POST /api/sessions (once-off, rolling), by id.</summary>
+    public Dictionary<string, HttpSessionRecord> HttpSessions { get; } = new();
+
+    /// <summary>Bearer tokens issued by /auth/token: token to user name.</summary>
+    public Dictionary<string, string> BearerTokens { get; } = new();
+
+    /// <summary>Remote client sessions (sys/server/session?type=remoteclient), by id.</summary>
+    public Dictionary<string, HttpSessionRecord> RemoteSessions { get; } = new();
+
+    /// <summary>Every answered call, oldest first.</summary>
+    public List<CallRecord> CallLog { get; } = new();
+
+    public string BaseUrl => "https://127.0.0.1:" + Port + "/";
+
+    public User FindUser(string name) =>
+        Seed.Users.FirstOrDefault(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase));
+
+    public BackupGroup FindGroup(string path) =>
+        Seed.Groups.FirstOrDefault(g => string.Equals(g.GroupPath, path, StringComparison.OrdinalIgnoreCase));
+
+    public static string NewId() => Guid.NewGuid().ToString("N");
+}
+
+/// <summary>A user's login session; it has expired when the last call is longer ago than the timeout.</summary>
+public class LoginSession
+{
+    public string Id { get; set; }
+    public string UserName { get; set; }
+    public DateTime LastCall { get; set; }
+}
+
+/// <summary>A session handed out over REST (HttpSessionType numbers as the console has them).</summary>
+public class HttpSessionRecord
+{
+    public const int OnceOff = 0;
+    public const int RemoteClient = 8;
+    public const int Rolling = 12;
+
+    public string Id { get; set; }
+    public int Type { get; set; }
+    public string UserName { get; set; }
+    public TimeSpan Ttl { get; set; }
+    public DateTime Expire { get; set; }
+}
+
+/// <summary>One answered call: the XML-RPC method or "VERB /path", the user, the time and the outcome.</summary>
+public record CallRecord(DateTime Time, string User, string Call, string Outcome);

@@ -1,0 +1,94 @@
+// Stand-in for the storage platform's servers (not available): a plain replacement that answers the
+// calls the console's jobs make, from state kept in memory.
+using CookComputing.XmlRpc;
+
+namespace PlatformServer;
+
+public delegate object XmlRpcHandler(XmlRpcCall call);
+
+/// <summary>One XML-RPC call as a handler sees it; the arguments are decoded untyped (XmlRpcStruct, string[], ...).</summary>
+public class XmlRpcCall
+{
+    public PlatformState State { get; init; }
+    public User User { get; init; }
+    public string Method { get; init; }
+    public object[] Args { get; init; }
+
+    /// <summary>Argument <paramref name="index"/> as T, or a fault when it is missing or of another type.</summary>
+    public T Arg<T>(int index)
+    {
+        if (index < Args.Length && Args[index] is T value)
+        {
+            return value;
+        }
+        throw new XmlRpcFault(XmlRpcMethods.BadParametersFault, "Bad parameters for " + Method);
+    }
+}
+
+/// <summary>Thrown by a handler to answer with an XML-RPC fault.</summary>
+public class XmlRpcFault : Exception
+{
+    public XmlRpcFault(int code, string message) : base(message)
+    {
+        Code = code;
+    }
+
+    public int Code { get; }
+}
+
+/// <summary>The XML-RPC methods by wire name. Each area adds its methods with Add.</summary>
+public class XmlRpcMethods
+{
+    public const string LoginMethod = "service.SPLogin";
+    public const int BadCredentialsFault = 1;
+    public const int NoSuchMethodFault = 2;
+    public const int BadParametersFault = 3;
+    public const string BadCredentialsMessage = "Unknown Username or Incorrect Password";
+
+    private readonly Dictionary<string, XmlRpcHandler> handlers = new();
+
+    public void Add(string method, XmlRpcHandler handler) => handlers.Add(method, handler);
+
+    public Reply Handle(PlatformState state, string authorization, Stream body, CallInfo info)
+    {
+        string method;
+        object[] args;
+        try
+        {
+            XmlRpcSerializer.DeserializeRequest(body, out method, out args);
+        }
+        catch (XmlRpcException e)
+        {
+            return Reply.Text(e.Message, 400);
+        }
+        info.Call = method;
+
+        AuthResult auth = Auth.Authenticate(state, authorization, method == LoginMethod, out User user, out string claimedName);
+        info.User = user?.UserName ?? claimedName;
+        if (auth == AuthResult.BadCredentials)
+        {
+            return Fault(BadCredentialsFault, BadCredentialsMessage);
+        }
+        if (auth == AuthResult.SessionExpired)
+        {
+            return Reply.SessionExpired();
+        }
+
+        if (!handlers.TryGetValue(method, out XmlRpcHandler handler))
+        {
+            return Fault(NoSuchMethodFault, "NoSuchMethod: " + method);
+        }
+        try
+        {
+            object result = handler(new XmlRpcCall { State = state, User = user, Method = method, Args = args });
+            return Reply.Xml(XmlRpcSerializer.SerializeResponse(result), "OK");
+        }
+        catch (XmlRpcFault fault)
+        {
+            return Fault(fault.Code, fault.Message);
+        }
+    }
+
+    private static Reply Fault(int code, string message) =>
+        Reply.Xml(XmlRpcSerializer.SerializeFault(code, message), "fault " + code);
+}
