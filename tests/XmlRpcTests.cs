@@ -34,6 +34,7 @@ namespace tests
                 var (status, body) = answer(context.Request, method, args);
                 context.Response.StatusCode = status;
                 byte[] bytes = Encoding.UTF8.GetBytes(body);
+                context.Response.KeepAlive = false;
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();

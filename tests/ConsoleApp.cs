@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Threading;
+
+namespace tests
+{
+    /// <summary>
+    /// The console started as `mono Console.exe` would start it: its Main runs on its own thread in
+    /// an application domain whose base folder is bin/, with its settings in a folder of the
+    /// test's own. A ConsoleDriver made inside that domain works its windows.
+    /// </summary>
+    public sealed class ConsoleApp
+    {
+        private static ConsoleApp instance;
+        public readonly string SettingsDir;
+        public readonly ConsoleDriver Driver;
+        private readonly AppDomain domain;
+        private readonly Thread main;
+
+        /// <summary>True once the console's Main has returned.</summary>
+        public bool Exited(int milliseconds) => main.Join(milliseconds);
+
+        public static ConsoleApp Instance
+        {
+            get
+            {
+                lock (typeof(ConsoleApp))
+                    return instance ?? (instance = new ConsoleApp());
+            }
+        }
+
+        private ConsoleApp()
+        {
+            SettingsDir = Program.TempFolder();
+            // settings that keep the first start from opening the "Add Storage Platform" dialog
+            File.WriteAllText(Path.Combine(SettingsDir, "settings.xml"),
+                "<?xml version=\"1.0\"?><AppSettings><reconnectOnStartUp>false</reconnectOnStartUp></AppSettings>");
+            var setup = new AppDomainSetup
+            {
+                ApplicationBase = Program.BinDir,
+                ConfigurationFile = Path.Combine(Program.BinDir, "Console.exe.config")
+            };
+            domain = AppDomain.CreateDomain("console", null, setup);
+            Driver = (ConsoleDriver)domain.CreateInstanceAndUnwrap(typeof(ConsoleDriver).Assembly.FullName, typeof(ConsoleDriver).FullName);
+            Driver.UseSettingsFolder(SettingsDir);
+            main = new Thread(() => domain.ExecuteAssembly(Path.Combine(Program.BinDir, "Console.exe"), new string[0])) { IsBackground = true };
+            main.Start();
+            Driver.WaitForMainWindow();
+        }
+    }
+}

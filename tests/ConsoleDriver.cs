@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using com.garmevan.console.common;
+using Gtk;
+
+namespace tests
+{
+    /// <summary>
+    /// Works the console's windows from inside its application domain, as a user would: it opens
+    /// menus, types into entries found by their labels and clicks buttons found by their text.
+    /// Every step runs on the GTK thread; the methods take and return plain values only.
+    /// </summary>
+    public class ConsoleDriver : MarshalByRefObject
+    {
+        public override object InitializeLifetimeService() => null;
+
+        public void UseSettingsFolder(string folder)
+        {
+            AppSettings.AppDataDir = folder;
+        }
+
+        // Work for the GTK thread is queued and picked up by a timer on that thread. The timers
+        // hold the GDK lock as the dispatch of a user's click does, so a step that opens a modal
+        // dialog (whose Run releases and takes that lock again) leaves the main loop working.
+        private readonly System.Collections.Concurrent.ConcurrentQueue<System.Action> work = new System.Collections.Concurrent.ConcurrentQueue<System.Action>();
+        private int pumping;
+
+        private void Queue(System.Action a)
+        {
+            if (Interlocked.Exchange(ref pumping, 1) == 0)
+                Gdk.Threads.AddTimeout(0, 50, Pump);
+            work.Enqueue(a);
+        }
+
+        private bool Pump()
+        {
+            // each item runs from its own one-shot timer, so an item that opens a modal dialog
+            // leaves this timer free to run the items that work that dialog
+            while (work.TryDequeue(out System.Action a))
+                Gdk.Threads.AddTimeout(0, 0, () => { a(); return false; });
+            return true;
+        }
+
+        public T OnGtk<T>(Func<T> f)
+        {
+            T result = default(T);
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Queue(() =>
+                {
+                    try { result = f(); }
+                    catch (Exception ex) { error = ex; }
+                    finally { done.Set(); }
+                });
+                if (!done.Wait(30000))
+                    throw new TimeoutException("The GTK thread did not answer");
+            }
+            if (error == null && postError != null)
+            {
+                error = postError;
+                postError = null;
+            }
+            if (error != null)
+                throw new Exception(error.ToString());
+            return result;
+        }
+
+        public void OnGtk(System.Action a) => OnGtk(() => { a(); return true; });
+
+        /// <summary>Runs a on the GTK thread without waiting for it, for steps that open a modal dialog.</summary>
+        public void Post(System.Action a) => Queue(() =>
+        {
+            try { a(); }
+            catch (Exception ex) { postError = ex; }
+        });
+
+        private Exception postError;
+
+        public void WaitFor(Func<bool> condition, string what, int milliseconds = 30000)
+        {
+            var end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!OnGtk(condition))
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("Waited in vain for " + what + "; open windows: " + string.Join(", ", Windows()));
+                Thread.Sleep(100);
+            }
+        }
+
+        public void WaitForMainWindow()
+        {
+            var end = DateTime.Now.AddSeconds(60);
+            while (true)
+            {
+                try
+                {
+                    if (OnGtk(() => MainWindow != null && MainWindow.Visible))
+                        return;
+                }
+                catch (Exception) when (DateTime.Now < end)
+                {
+                }
+                if (DateTime.Now > end)
+                    throw new TimeoutException("The main window did not come up");
+                Thread.Sleep(200);
+            }
+        }
+
+        public static Gtk.Window MainWindow => Gtk.Window.ListToplevels().FirstOrDefault(w => w.GetType().Name == "MyWindow");
+
+        /// <summary>Titles of the visible windows, the main window first.</summary>
+        public string[] Windows() => OnGtk(() => Gtk.Window.ListToplevels().Where(w => w.Visible && w.Title != null).Select(w => w.Title).ToArray());
+
+        public string MainTitle() => OnGtk(() => MainWindow.Title);
+
+        public string StatusText() => OnGtk(() => Descendants(MainWindow).OfType<Statusbar>().SelectMany(Descendants).OfType<Label>().Select(l => l.Text).FirstOrDefault());
+
+        public void WaitForWindow(string title) => WaitFor(() => Window(title) != null, "window '" + title + "'");
+
+        /// <summary>Activates a menu item that opens a dialog, and gives the title of the new dialog.</summary>
+        public string Open(params string[] menuPath)
+        {
+            var before = new HashSet<Gtk.Window>(OnGtk(() => Gtk.Window.ListToplevels().Where(w => w.Visible).ToList()));
+            Menu(menuPath);
+            string found = null;
+            WaitFor(() => (found = Gtk.Window.ListToplevels().Where(w => w.Visible && w.Title != null && !before.Contains(w)).Select(w => w.Title).FirstOrDefault()) != null, "a dialog from " + string.Join(" > ", menuPath));
+            return found;
+        }
+
+        public string Proxy(string url) => OnGtk(() => System.Net.WebRequest.DefaultWebProxy.GetProxy(new Uri(url)).ToString());
+
+        public void WaitForNoWindow(string title) => WaitFor(() => !Gtk.Window.ListToplevels().Any(w => w.Visible && w.Title == title && w != MainWindow), "window '" + title + "' to close");
+
+        /// <summary>The visible window with that title; a dialog before the main window.</summary>
+        private static Gtk.Window Window(string title) => Gtk.Window.ListToplevels().Where(w => w.Visible && w.Title == title).OrderBy(w => w == MainWindow).FirstOrDefault();
+
+        private static string Plain(string label) => label?.Replace("__", "\u0001").Replace("_", "").Replace("\u0001", "_");
+
+        private static IEnumerable<Widget> Descendants(Widget widget)
+        {
+            yield return widget;
+            if (widget is Container container)
+                foreach (Widget child in container.AllChildren.Cast<Widget>())
+                    foreach (Widget w in Descendants(child))
+                        yield return w;
+        }
+
+        private static string Text(Widget widget) =>
+            widget is Label label ? Plain(label.LabelProp) :
+            widget is Bin bin && bin.Child != null ? Text(bin.Child) :
+            widget is Container c ? string.Join("", c.Children.Select(Text)) : "";
+
+        // ---- menus -------------------------------------------------------------------------
+
+        private static MenuItem MenuItemAt(string[] path)
+        {
+            IEnumerable<Widget> items = Descendants(MainWindow).OfType<MenuBar>().First().Children;
+            MenuItem item = null;
+            foreach (string label in path)
+            {
+                item = items.OfType<MenuItem>().FirstOrDefault(i => Text(i) == label && (item != null || i.Visible))
+                       ?? throw new InvalidOperationException("No menu item '" + label + "' among: " + string.Join(", ", items.OfType<MenuItem>().Select(Text)));
+                items = (item.Submenu as Menu)?.Children ?? new Widget[0];
+            }
+            return item;
+        }
+
+        /// <summary>Labels of the visible items of a menu, e.g. ("Connections").</summary>
+        public string[] MenuItems(params string[] path) => OnGtk(() =>
+            ((Menu)MenuItemAt(path).Submenu).Children.Where(i => i.Visible && !(i is SeparatorMenuItem)).Select(Text).ToArray());
+
+        public bool MenuItemVisible(params string[] path) => OnGtk(() => MenuItemAt(path).Visible);
+
+        /// <summary>Activates a menu item; a dialog it opens stays open.</summary>
+        public void Menu(params string[] path) => Post(() => MenuItemAt(path).Activate());
+
+        // ---- dialogs -----------------------------------------------------------------------
+
+        /// <summary>Types text into the entry that the label names (its mnemonic widget).</summary>
+        public void Type(string window, string label, string text) => OnGtk(() =>
+        {
+            Widget target = Descendants(Window(window)).OfType<Label>().First(l => Plain(l.LabelProp) == label).MnemonicWidget;
+            Entry entry = target as Entry ?? (target as ComboBoxEntry)?.Entry ?? (Entry)Descendants(target).First(w => w is Entry);
+            entry.Text = text;
+        });
+
+        private static Button ButtonIn(string window, string label) =>
+            Descendants(Window(window)).OfType<Button>().FirstOrDefault(b => Text(b) == label)
+            ?? throw new InvalidOperationException("No button '" + label + "' in " + window);
+
+        public bool Sensitive(string window, string button) => OnGtk(() => ButtonIn(window, button).Sensitive);
+
+        /// <summary>Clicks a button (a check or radio button toggles); a dialog it opens stays open.</summary>
+        public void Click(string window, string button) => Post(() => ButtonIn(window, button).Click());
+
+        public bool Active(string window, string button) => OnGtk(() => ((ToggleButton)ButtonIn(window, button)).Active);
+
+        /// <summary>The texts of all labels of a window, joined by new lines.</summary>
+        public string Labels(string window) => OnGtk(() => string.Join("\n", Descendants(Window(window)).OfType<Label>().Where(l => l.Visible).Select(l => l.Text)));
+
+        /// <summary>Sends a window its close request (the title-bar close button).</summary>
+        public void Close(string window) => Post(() =>
+        {
+            var w = Window(window);
+            var e = Gdk.EventHelper.New(Gdk.EventType.Delete);
+            w.ProcessEvent(e);
+        });
+
+        /// <summary>Reads a public field or property path of a window, e.g. "connectionSettingsPage.edtHost.Text".</summary>
+        public string Member(string window, string path) => OnGtk(() => Convert.ToString(Walk(Window(window), path, null, false)));
+
+        /// <summary>Sets a public field or property path of a window's widgets, as the user's input would.</summary>
+        public void SetMember(string window, string path, object value) => OnGtk(() => Walk(Window(window), path, value, true));
+
+        private static object Walk(object target, string path, object value, bool set)
+        {
+            string[] names = path.Split('.');
+            for (int i = 0; i < names.Length; i++)
+            {
+                Type type = target.GetType();
+                var field = type.GetField(names[i], BindingFlags.Public | BindingFlags.Instance);
+                var property = field == null ? type.GetProperty(names[i], BindingFlags.Public | BindingFlags.Instance) : null;
+                if (field == null && property == null)
+                    throw new InvalidOperationException(type.Name + " has no public member " + names[i]);
+                if (set && i == names.Length - 1)
+                {
+                    Type memberType = field?.FieldType ?? property.PropertyType;
+                    object converted = memberType.IsEnum ? Enum.Parse(memberType, value.ToString()) : Convert.ChangeType(value, memberType);
+                    if (field != null) field.SetValue(target, converted); else property.SetValue(target, converted);
+                    return null;
+                }
+                target = field != null ? field.GetValue(target) : property.GetValue(target);
+            }
+            return target;
+        }
+
+        // ---- toolbars ----------------------------------------------------------------------
+
+        /// <summary>Right-clicks the main window's first toolbar, which opens its style menu.</summary>
+        public void ToolbarContextMenu() => Post(() =>
+            GLib.Signal.Emit(Descendants(MainWindow).OfType<Toolbar>().First(t => t.Visible), "popup_context_menu", 5, 5, 3));
+
+        /// <summary>Activates an item of the open pop-up menu, e.g. ("Style", "Icons Only").</summary>
+        public void PopupMenu(params string[] path) => Post(() =>
+        {
+            IEnumerable<Widget> items = Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().SelectMany(m => m.Children);
+            MenuItem item = null;
+            foreach (string label in path)
+            {
+                item = items.OfType<MenuItem>().First(i => Text(i) == label);
+                items = (item.Submenu as Menu)?.Children ?? new Widget[0];
+            }
+            item.Activate();
+        });
+
+        public string ToolbarStyles() => OnGtk(() => string.Join(",", Descendants(MainWindow).OfType<Toolbar>().Where(t => t.Visible).Select(t => t.ToolbarStyle + "/" + t.IconSize)));
+
+        public string Setting(string name) => OnGtk(() => Convert.ToString(typeof(AppSettings).GetField(name).GetValue(AppSettings.Instance)));
+    }
+}
