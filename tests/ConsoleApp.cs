@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using com.garmevan.console.common;
 
 namespace tests
 {
@@ -13,6 +14,8 @@ namespace tests
     {
         private static ConsoleApp instance;
         public readonly string SettingsDir;
+        public readonly PlatformServerProcess Server;
+        public readonly BrowserStandIn Browser;
         public readonly ConsoleDriver Driver;
         private readonly AppDomain domain;
         private readonly Thread main;
@@ -31,10 +34,18 @@ namespace tests
 
         private ConsoleApp()
         {
+            Server = new PlatformServerProcess();
             SettingsDir = Program.TempFolder();
-            // settings that keep the first start from opening the "Add Storage Platform" dialog
-            File.WriteAllText(Path.Combine(SettingsDir, "settings.xml"),
-                "<?xml version=\"1.0\"?><AppSettings><reconnectOnStartUp>false</reconnectOnStartUp></AppSettings>");
+            // the settings of an earlier run: the stand-in server is the default connection, to be
+            // reconnected on start
+            AppSettings.AppDataDir = SettingsDir;
+            SettingsTests.Restart();
+            var server = new AccountServerInfo(NodeType.AccountServer, "Stand-in", "127.0.0.1", Server.Port.ToString()) { UserName = "admin" };
+            AccountServerManager.Instance.Add(server);
+            AppSettings.Instance.reconnectOnStartUp = true;
+            AppSettings.Instance.defaultNameServer = server.UniqueName;
+            AppSettings.Instance.Save();
+            Browser = new BrowserStandIn();
             var setup = new AppDomainSetup
             {
                 ApplicationBase = Program.BinDir,

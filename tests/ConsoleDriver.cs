@@ -13,7 +13,7 @@ namespace tests
     /// menus, types into entries found by their labels and clicks buttons found by their text.
     /// Every step runs on the GTK thread; the methods take and return plain values only.
     /// </summary>
-    public class ConsoleDriver : MarshalByRefObject
+    public partial class ConsoleDriver : MarshalByRefObject
     {
         public override object InitializeLifetimeService() => null;
 
@@ -117,7 +117,12 @@ namespace tests
 
         public string MainTitle() => OnGtk(() => MainWindow.Title);
 
-        public string StatusText() => OnGtk(() => Descendants(MainWindow).OfType<Statusbar>().SelectMany(Descendants).OfType<Label>().Select(l => l.Text).FirstOrDefault());
+        public string StatusText() => OnGtk(StatusTextOnGtk);
+
+        public static string StatusTextOnGtk() => Descendants(MainWindow).OfType<Statusbar>().SelectMany(Descendants).OfType<Label>().Select(l => l.Text).FirstOrDefault();
+
+        /// <summary>Labels of the view buttons in the side box.</summary>
+        public string[] ViewButtons() => OnGtk(() => Descendants(MainWindow).Where(w => w.GetType().Name == "ViewButton" && w.Visible).Select(Text).ToArray());
 
         public void WaitForWindow(string title) => WaitFor(() => Window(title) != null, "window '" + title + "'");
 

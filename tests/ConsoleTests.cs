@@ -134,7 +134,12 @@ namespace tests
         public void ClosingTheWindowStopsThePluginsAndSavesTheSettings()
         {
             UI.Close(UI.MainTitle());
-            Assert.True(App.Exited(30000));
+            if (!App.Exited(30000))
+            {
+                System.Diagnostics.Process.Start("kill", "-QUIT " + System.Diagnostics.Process.GetCurrentProcess().Id).WaitForExit();
+                System.Threading.Thread.Sleep(2000);
+                Assert.Fail(string.Join(", ", UI.Windows()) + UI.Labels("Error"));
+            }
             SettingsTests.Restart();
             AppSettings.AppDataDir = App.SettingsDir;
             Assert.Equal(Gtk.ToolbarStyle.Text, AppSettings.Instance.toolbarStyle);

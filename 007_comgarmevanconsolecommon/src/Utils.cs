@@ -360,6 +360,9 @@ namespace com.garmevan.console.common
 
         public static void ClearWebBrowserCookies()
         {
+            // The WinINet cookie store exists only on Windows.
+            if (!OSInfo.IsWindows)
+                return;
             // The buffer holds a single 32-bit option value, which is why 4 bytes are used.
             IntPtr optionPtr = Marshal.AllocHGlobal(INTERNET_POINTER_MEMORY_SIZE);
             Marshal.WriteInt32(optionPtr, INTERNET_SUPPRESS_COOKIE_PERSIST);

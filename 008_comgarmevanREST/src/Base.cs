@@ -505,7 +505,7 @@ namespace com.garmevan.REST
 
         protected T Deserialize<T>(Stream stream, bool seekToStart = true)
         {
-            if (seekToStart)
+            if (seekToStart && stream.CanSeek)
                 stream.Position = 0;
 
             using (var jsonReader = new JsonTextReader(new StreamReader(stream)))

@@ -5,7 +5,7 @@ namespace PlatformServer;
 /// <summary>REST: searches over the backup groups and accounts (/api/backup, /api/odata).</summary>
 public static class BackupApi
 {
-    public static void Register(RestRoutes routes)
+    public static void Register(XmlRpcMethods methods, RestRoutes routes)
     {
         routes.Add("GET", "/api/backup/groups", GetGroups);
         routes.Add("GET", "/api/odata/Accounts", GetAccounts);

@@ -25,6 +25,17 @@ public class Dispatcher
         this.rest = rest;
     }
 
+    /// <summary>
+    /// The server a request is for: the one the account server passes it on to (header Host-SS
+    /// "ip:port", or Host-Client "guid@ip:port"), else the one whose port it came in on; null for
+    /// the account server.
+    /// </summary>
+    private ServerSeed TargetServer(HttpRequest request, int localPort)
+    {
+        string proxied = request.Headers["Host-SS"].FirstOrDefault() ?? request.Headers["Host-Client"].FirstOrDefault()?.Split('@').Last();
+        return proxied != null ? state.ServerAt(proxied) : state.ServerAt("127.0.0.1:" + localPort);
+    }
+
     public async Task HandleAsync(HttpContext context)
     {
         HttpRequest request = context.Request;
@@ -37,19 +48,23 @@ public class Dispatcher
         Reply reply;
         lock (state)
         {
+            ServerSeed server = TargetServer(request, context.Connection.LocalPort);
             if (RestRoutes.IsRestPath(path))
             {
-                reply = rest.Handle(state, request, body, info);
+                reply = rest.Handle(state, request, body, info, server);
             }
             else if (HttpMethods.IsPost(request.Method))
             {
-                reply = xmlRpc.Handle(state, request.Headers.Authorization, body, info);
+                reply = xmlRpc.Handle(state, request.Headers.Authorization, body, info, server);
             }
             else
             {
                 reply = Reply.NotFound();
             }
-            state.CallLog.Add(new CallRecord(DateTime.UtcNow, info.User, info.Call, reply.Outcome ?? reply.Status.ToString()));
+            var record = new CallRecord(DateTime.UtcNow, info.User, info.Call, reply.Outcome ?? reply.Status.ToString());
+            state.CallLog.Add(record);
+            // The call log also goes to the console output, one line a call.
+            Console.WriteLine("CALL {0} {1} {2}", record.User ?? "-", record.Call, record.Outcome);
         }
         await reply.WriteAsync(context);
     }

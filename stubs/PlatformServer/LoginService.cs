@@ -7,7 +7,7 @@ namespace PlatformServer;
 /// <summary>XML-RPC: the console's login (service.SPLogin) and password change.</summary>
 public static class LoginService
 {
-    public static void Register(XmlRpcMethods methods)
+    public static void Register(XmlRpcMethods methods, RestRoutes routes)
     {
         methods.Add(XmlRpcMethods.LoginMethod, SPLogin);
         methods.Add("service.ChangePassword", ChangePassword);

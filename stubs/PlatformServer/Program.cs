@@ -34,31 +34,57 @@ public static class Program
 
         var state = new PlatformState(seed, port);
         var xmlRpc = new XmlRpcMethods();
-        LoginService.Register(xmlRpc);
         var rest = new RestRoutes();
-        SessionsApi.Register(rest);
-        BackupApi.Register(rest);
-        SysServerApi.Register(rest);
+        // Every area is a static class with Register(XmlRpcMethods, RestRoutes) that adds its calls.
+        foreach (var register in typeof(Program).Assembly.GetTypes()
+                     .Select(t => t.GetMethod("Register", new[] { typeof(XmlRpcMethods), typeof(RestRoutes) }))
+                     .Where(m => m != null && m.IsStatic))
+        {
+            register.Invoke(null, new object[] { xmlRpc, rest });
+        }
         var dispatcher = new Dispatcher(state, xmlRpc, rest);
 
         WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = baseDir });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen =>
+        foreach (ServerSeed server in seed.Servers.Where(s => s.Port == 0))
         {
-            listen.Protocols = HttpProtocols.Http1;
-            listen.UseHttps(https =>
+            server.Port = FreePort();
+        }
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            foreach (int listenPort in seed.Servers.Select(s => s.Port).Prepend(port))
             {
-                https.ServerCertificate = certificate;
-                https.SslProtocols = SslProtocols.Tls12;
-            });
-        }));
+                kestrel.Listen(IPAddress.Loopback, listenPort, listen =>
+                {
+                    listen.Protocols = HttpProtocols.Http1;
+                    listen.UseHttps(https =>
+                    {
+                        https.ServerCertificate = certificate;
+                        https.SslProtocols = SslProtocols.Tls12;
+                    });
+                });
+            }
+        });
         WebApplication app = builder.Build();
         app.Run(dispatcher.HandleAsync);
 
         await app.StartAsync();
+        foreach (ServerSeed server in seed.Servers)
+        {
+            Console.WriteLine("{0} server {1} listening on https://{2}", server.Kind, server.Name, server.Address);
+        }
         Console.WriteLine("PlatformServer listening on https://127.0.0.1:" + port);
         await app.WaitForShutdownAsync();
         return 0;
+    }
+
+    private static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int free = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return free;
     }
 
     private static Dictionary<string, string> ParseOptions(string[] args)

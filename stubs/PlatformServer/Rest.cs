@@ -12,6 +12,12 @@ public class RestCall
     public IQueryCollection Query { get; init; }
     public string Body { get; init; }
 
+    /// <summary>The server the call is for; null for the account server.</summary>
+    public ServerSeed Server { get; init; }
+
+    /// <summary>The request's headers.</summary>
+    public IHeaderDictionary Headers { get; init; }
+
     /// <summary>A query parameter, or null when it is absent.</summary>
     public string Param(string name) => Query.TryGetValue(name, out var value) ? value.ToString() : null;
 }
@@ -30,11 +36,15 @@ public class RestRoutes
         Prefixes.Any(prefix => (path + "/").StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
 
     public void Add(string verb, string path, RestHandler handler, bool anonymous = false) =>
-        routes.Add(Key(verb, path), (handler, anonymous));
+        routes.Add(Key(null, verb, path), (handler, anonymous));
 
-    public Reply Handle(PlatformState state, HttpRequest request, Stream body, CallInfo info)
+    /// <summary>A path of the servers of one kind ("Storage", "Mirror", "Agent").</summary>
+    public void Add(string kind, string verb, string path, RestHandler handler, bool anonymous = false) =>
+        routes.Add(Key(kind, verb, path), (handler, anonymous));
+
+    public Reply Handle(PlatformState state, HttpRequest request, Stream body, CallInfo info, ServerSeed server = null)
     {
-        if (!routes.TryGetValue(Key(request.Method, request.Path.Value), out var route))
+        if (!routes.TryGetValue(Key(server?.Kind, request.Method, request.Path.Value), out var route))
         {
             return Reply.NotFound();
         }
@@ -53,8 +63,8 @@ public class RestRoutes
             }
         }
         string text = new StreamReader(body).ReadToEnd();
-        return route.Handler(new RestCall { State = state, User = user, Query = request.Query, Body = text });
+        return route.Handler(new RestCall { State = state, User = user, Query = request.Query, Body = text, Server = server, Headers = request.Headers });
     }
 
-    private static string Key(string verb, string path) => verb.ToUpperInvariant() + " " + path.TrimEnd('/');
+    private static string Key(string kind, string verb, string path) => (kind ?? "Account") + " " + verb.ToUpperInvariant() + " " + path.TrimEnd('/');
 }

@@ -9,7 +9,7 @@ public static class SessionsApi
 {
     private static readonly TimeSpan OnceOffTtl = TimeSpan.FromMinutes(5);
 
-    public static void Register(RestRoutes routes)
+    public static void Register(XmlRpcMethods methods, RestRoutes routes)
     {
         routes.Add("GET", "/auth/login", GetLoginRoutes, anonymous: true);
         routes.Add("GET", "/auth/token", GetToken, anonymous: true);

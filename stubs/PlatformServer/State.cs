@@ -37,6 +37,13 @@ public class PlatformState
 
     public string BaseUrl => "https://127.0.0.1:" + Port + "/";
 
+    /// <summary>The server a call is for: null for the account server itself.</summary>
+    public ServerSeed ServerAt(string address) =>
+        Seed.Servers.FirstOrDefault(s => string.Equals(s.Address, address, StringComparison.OrdinalIgnoreCase));
+
+    public ServerSeed ServerNamed(string name) =>
+        Seed.Servers.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
+
     public User FindUser(string name) =>
         Seed.Users.FirstOrDefault(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase));
 
@@ -44,6 +51,21 @@ public class PlatformState
         Seed.Groups.FirstOrDefault(g => string.Equals(g.GroupPath, path, StringComparison.OrdinalIgnoreCase));
 
     public static string NewId() => Guid.NewGuid().ToString("N");
+
+    private readonly Dictionary<Type, object> areas = new();
+
+    /// <summary>
+    /// The state of one area (storage, reports, ...), made on first use from its seed section:
+    /// areas keep their own state in their own classes.
+    /// </summary>
+    public T Area<T>(Func<Seed, T> create) where T : class
+    {
+        if (!areas.TryGetValue(typeof(T), out object area))
+        {
+            areas[typeof(T)] = area = create(Seed);
+        }
+        return (T)area;
+    }
 }
 
 /// <summary>A user's login session; it has expired when the last call is longer ago than the timeout.</summary>

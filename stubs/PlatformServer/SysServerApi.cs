@@ -7,7 +7,7 @@ public static class SysServerApi
 {
     private static readonly TimeSpan RemoteSessionTtl = TimeSpan.FromMinutes(10);
 
-    public static void Register(RestRoutes routes)
+    public static void Register(XmlRpcMethods methods, RestRoutes routes)
     {
         routes.Add("GET", "/sys/server/session", CreateRemoteSession);
         routes.Add("GET", "/sys/server/touchsession", TouchRemoteSession);

@@ -14,6 +14,9 @@ public class XmlRpcCall
     public string Method { get; init; }
     public object[] Args { get; init; }
 
+    /// <summary>The server the call is for; null for the account server.</summary>
+    public ServerSeed Server { get; init; }
+
     /// <summary>Argument <paramref name="index"/> as T, or a fault when it is missing or of another type.</summary>
     public T Arg<T>(int index)
     {
@@ -47,9 +50,15 @@ public class XmlRpcMethods
 
     private readonly Dictionary<string, XmlRpcHandler> handlers = new();
 
-    public void Add(string method, XmlRpcHandler handler) => handlers.Add(method, handler);
+    /// <summary>A method of the account server.</summary>
+    public void Add(string method, XmlRpcHandler handler) => handlers.Add(Key(null, method), handler);
 
-    public Reply Handle(PlatformState state, string authorization, Stream body, CallInfo info)
+    /// <summary>A method of the servers of one kind ("Storage", "Mirror", "Agent").</summary>
+    public void Add(string kind, string method, XmlRpcHandler handler) => handlers.Add(Key(kind, method), handler);
+
+    private static string Key(string kind, string method) => (kind ?? "Account") + " " + method;
+
+    public Reply Handle(PlatformState state, string authorization, Stream body, CallInfo info, ServerSeed server = null)
     {
         string method;
         object[] args;
@@ -74,13 +83,13 @@ public class XmlRpcMethods
             return Reply.SessionExpired();
         }
 
-        if (!handlers.TryGetValue(method, out XmlRpcHandler handler))
+        if (!handlers.TryGetValue(Key(server?.Kind, method), out XmlRpcHandler handler))
         {
             return Fault(NoSuchMethodFault, "NoSuchMethod: " + method);
         }
         try
         {
-            object result = handler(new XmlRpcCall { State = state, User = user, Method = method, Args = args });
+            object result = handler(new XmlRpcCall { State = state, User = user, Method = method, Args = args, Server = server });
             return Reply.Xml(XmlRpcSerializer.SerializeResponse(result), "OK");
         }
         catch (XmlRpcFault fault)

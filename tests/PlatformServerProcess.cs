@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace tests
+{
+    /// <summary>
+    /// The stand-in platform server (stubs/PlatformServer) started for the tests on a free loopback
+    /// port, with its certificate trusted by Mono for this user (cert-sync, as the README's start does).
+    /// </summary>
+    public sealed class PlatformServerProcess : IDisposable
+    {
+        public static readonly string ServerDir = Path.GetFullPath(Path.Combine(Program.BinDir, "..", "stubs", "PlatformServer", "bin"));
+        public readonly int Port;
+        private readonly Process process;
+        private readonly ManualResetEventSlim listening = new ManualResetEventSlim();
+
+        /// <param name="sessionTimeoutSeconds">when given, a copy of the seed with this session timeout is used</param>
+        public PlatformServerProcess(int? sessionTimeoutSeconds = null)
+        {
+            Port = FreePort();
+            string seed = Path.Combine(ServerDir, "seed.json");
+            if (sessionTimeoutSeconds != null)
+            {
+                string text = File.ReadAllText(seed).Replace("\"SessionTimeoutSeconds\": 1800", "\"SessionTimeoutSeconds\": " + sessionTimeoutSeconds);
+                seed = Path.Combine(Program.TempFolder(), "seed.json");
+                File.WriteAllText(seed, text);
+            }
+            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(ServerDir, "PlatformServer.dll")}\" --port {Port} --seed \"{seed}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            process = Process.Start(start);
+            process.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data == null)
+                    return;
+                if (e.Data.StartsWith("PlatformServer listening"))
+                    listening.Set();
+                else if (e.Data.StartsWith("CALL "))
+                    lock (calls) calls.Add(e.Data.Substring(5));
+            };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            if (!listening.Wait(60000))
+                throw new TimeoutException("The stand-in platform server did not start");
+            Process.Start(new ProcessStartInfo("cert-sync", $"--quiet --user \"{Path.Combine(ServerDir, "platform-cert.pem")}\"") { UseShellExecute = false }).WaitForExit();
+        }
+
+        public string Address => "127.0.0.1:" + Port;
+
+        private readonly System.Collections.Generic.List<string> calls = new System.Collections.Generic.List<string>();
+
+        /// <summary>The calls the server has answered so far, as "user call outcome".</summary>
+        public string[] Calls { get { lock (calls) return calls.ToArray(); } }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+                process.Kill();
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+    }
+}
