@@ -28,13 +28,20 @@ namespace tests
             get
             {
                 lock (typeof(ConsoleApp))
-                    return instance ?? (instance = new ConsoleApp());
+                    return instance ?? (instance = new ConsoleApp(null));
             }
         }
 
-        private ConsoleApp()
+        /// <summary>Starts the console (once a process) against a server whose sessions expire after the given time.</summary>
+        public static ConsoleApp Start(int? sessionTimeoutSeconds)
         {
-            Server = new PlatformServerProcess();
+            lock (typeof(ConsoleApp))
+                return instance = new ConsoleApp(sessionTimeoutSeconds);
+        }
+
+        private ConsoleApp(int? sessionTimeoutSeconds)
+        {
+            Server = new PlatformServerProcess(sessionTimeoutSeconds);
             SettingsDir = Program.TempFolder();
             // the settings of an earlier run: the stand-in server is the default connection, to be
             // reconnected on start

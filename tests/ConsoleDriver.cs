@@ -243,6 +243,84 @@ namespace tests
             return target;
         }
 
+        /// <summary>
+        /// Types text into the n-th entry of a window (for entries no label names), key by key as
+        /// far as the window sees it: the text, then a key release (of Return when asked).
+        /// </summary>
+        public void TypeKeys(string window, int entry, string text, bool pressReturn = false) => OnGtk(() =>
+        {
+            Entry target = Descendants(Window(window)).OfType<Entry>().Where(e => e.Visible).ElementAt(entry);
+            target.Text = text;
+            target.GrabFocus();
+            var key = new Gdk.EventKey(Gdk.EventHelper.New(Gdk.EventType.KeyRelease).Handle);
+            var raw = (GdkEventKeyRaw)System.Runtime.InteropServices.Marshal.PtrToStructure(key.Handle, typeof(GdkEventKeyRaw));
+            raw.window = target.GdkWindow.Handle;
+            raw.keyval = pressReturn ? (uint)Gdk.Key.Return : (uint)Gdk.Key.a;
+            System.Runtime.InteropServices.Marshal.StructureToPtr(raw, key.Handle, false);
+            target.ProcessEvent(key);
+        });
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        private struct GdkEventKeyRaw
+        {
+            public Gdk.EventType type;
+            public IntPtr window;
+            public sbyte send_event;
+            public uint time;
+            public uint state;
+            public uint keyval;
+            public int length;
+            public IntPtr str;
+            public ushort hardware_keycode;
+            public byte group;
+            public uint is_modifier;
+        }
+
+        /// <summary>Presses a button (its "pressed" signal), for buttons that act on press.</summary>
+        public void Press(string window, string button) => Post(() => ButtonIn(window, button).Press());
+
+        /// <summary>The texts of the first column of a window's first list.</summary>
+        public string[] Rows(string window) => OnGtk(() => RowsOnGtk(window));
+
+        public static string[] RowsOnGtk(string window)
+        {
+            TreeModel model = Descendants(Window(window)).OfType<TreeView>().First().Model;
+            var rows = new List<string>();
+            model.Foreach((m, path, iter) => { rows.Add(Convert.ToString(m.GetValue(iter, 0))); return false; });
+            return rows.ToArray();
+        }
+
+        public string EntryText(string window, int entry) => OnGtk(() => Descendants(Window(window)).OfType<Entry>().Where(e => e.Visible).ElementAt(entry).Text);
+
+        /// <summary>Waits for a new dialog while the given one closes or stays, and gives its title.</summary>
+        public string WaitForNewWindowAfter(string window)
+        {
+            string found = null;
+            WaitFor(() => (found = Gtk.Window.ListToplevels().Where(w => w.Visible && w.Modal && w.Title != null && w.Title != window && w != MainWindow).Select(w => w.Title).LastOrDefault()) != null, "a dialog after " + window);
+            return found;
+        }
+
+        /// <summary>Runs the console's background session toucher once, as its timer does every five minutes.</summary>
+        public void TouchSession()
+        {
+            object task = MainWindow.GetType().GetField("_backgroundClassicUserSessionToucher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(MainWindow);
+            var action = (System.Action)task.GetType().GetField("_action", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(task);
+            action();
+        }
+
+        /// <summary>Selects the row of a window's first list whose first column is text.</summary>
+        public void SelectRow(string window, string text) => OnGtk(() =>
+        {
+            TreeView view = Descendants(Window(window)).OfType<TreeView>().First();
+            view.Model.Foreach((m, path, iter) =>
+            {
+                if (Convert.ToString(m.GetValue(iter, 0)) != text)
+                    return false;
+                view.Selection.SelectIter(iter);
+                return true;
+            });
+        });
+
         // ---- toolbars ----------------------------------------------------------------------
 
         /// <summary>Right-clicks the main window's first toolbar, which opens its style menu.</summary>

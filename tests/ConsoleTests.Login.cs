@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -6,6 +7,8 @@ namespace tests
     /// <summary>Login to the stand-in platform server and the connected session.</summary>
     public partial class ConsoleTests
     {
+        private const string Connected = "Connected to: Stand-in - Logged on as: admin";
+
         [Fact, Order(0)]
         public void OnStartTheDefaultPlatformIsReconnectedOnceThePasswordIsGiven()
         {
@@ -13,12 +16,162 @@ namespace tests
             UI.WaitForWindow(login);
             UI.Type(login, "Password:", "admin");
             UI.Click(login, "Connect");
-            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Stand-in - Logged on as: admin", "the connected status");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
 
             Assert.EndsWith("[Stand-in]", UI.MainTitle());
             Assert.Contains(App.Server.Calls, c => c.StartsWith("admin service.SPLogin"));
             Assert.Contains("Storage Management", UI.ViewButtons());
             Assert.Equal(new[] { "Disconnect" }, UI.MenuItems("Connections", "Stand-in"));
+        }
+
+        [Fact, Order(10)]
+        public void LoginDisconnectFromTheMenuAndTheToolbarAndConnectAgain()
+        {
+            UI.Menu("Connections", "Stand-in", "Disconnect");
+            UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            Assert.DoesNotContain("[", UI.MainTitle());
+            Assert.Empty(UI.ViewButtons());
+            Assert.Equal(new[] { "Connect", "Remove", "Edit" }, UI.MenuItems("Connections", "Stand-in"));
+
+            // the password typed at the start is kept, so connecting again asks for nothing
+            UI.Menu("Connections", "Stand-in", "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            Assert.Contains("Storage Management", UI.ViewButtons());
+
+            UI.Click(UI.MainTitle(), "Disconnect");
+            UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            UI.Menu("Connections", "Stand-in", "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+        }
+
+        [Fact, Order(11)]
+        public void LoginWithAWrongPasswordIsRefusedWithTheServersMessage()
+        {
+            const string add = "Add Storage Platform";
+            UI.Menu("Connections", "Add Storage Platform...");
+            UI.WaitForWindow(add);
+            UI.Type(add, "Platform Address*:", App.Server.Address);
+            UI.Type(add, "Platform Name:", "Typo");
+            UI.Type(add, "Username*:", "admin");
+            UI.Click(add, "Save & Connect");
+            string login = UI.WaitForNewWindowAfter(add);
+            UI.Type(login, "Password:", "wrong");
+            UI.Click(login, "Connect");
+            UI.WaitForWindow("Error");
+            Assert.Contains("Unknown Username or Incorrect Password", UI.Labels("Error"));
+            UI.Click("Error", "OK");
+            UI.WaitForNoWindow("Error");
+
+            // the console stays usable: the saved platform connects as before
+            Assert.True(string.IsNullOrEmpty(UI.StatusText()));
+            UI.Menu("Connections", "Stand-in", "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            string confirm = UI.Open("Connections", "Typo", "Remove");
+            UI.Click(confirm, "Yes");
+            UI.WaitForNoWindow(confirm);
+        }
+
+        [Fact, Order(12)]
+        public void LoginChangePasswordIsRefusedForAdminAndWorksForOtherUsers()
+        {
+            string warning = UI.Open("Tools", "Change Password");
+            Assert.Contains("admin account password can only be changed on the AccountServer node", UI.Labels(warning));
+            UI.Click(warning, "OK");
+            UI.WaitForNoWindow(warning);
+
+            const string add = "Add Storage Platform";
+            UI.Menu("Connections", "Add Storage Platform...");
+            UI.WaitForWindow(add);
+            UI.Type(add, "Platform Address*:", App.Server.Address);
+            UI.Type(add, "Platform Name:", "Operations");
+            UI.Type(add, "Username*:", "operator");
+            UI.Click(add, "Save & Connect");
+            string login = UI.WaitForNewWindowAfter(add);
+            UI.Type(login, "Password:", "operator");
+            UI.Click(login, "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Operations - Logged on as: operator", "the operator's login");
+
+            string current = UI.Open("Tools", "Change Password");
+            UI.Type(current, "Current Password", "operator");
+            UI.Click(current, "Connect");
+            UI.WaitForWindow("New password");
+            UI.TypeKeys("New password", 0, "s3cret");
+            UI.TypeKeys("New password", 1, "s3cret");
+            UI.Click("New password", "OK");
+            string done = UI.WaitForNewWindowAfter("New password");
+            Assert.Contains("Your password has been changed successfully.", UI.Labels(done));
+            UI.Click(done, "OK");
+            UI.WaitForNoWindow(done);
+
+            // the new password is the one the next login uses and the server accepts
+            UI.Menu("Connections", "Operations", "Disconnect");
+            UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            int before = App.Server.Calls.Length;
+            UI.Menu("Connections", "Operations", "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Operations - Logged on as: operator", "the operator's login");
+            Assert.Contains("operator service.SPLogin OK", App.Server.Calls.Skip(before));
+
+            UI.Menu("Connections", "Stand-in", "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            string confirm = UI.Open("Connections", "Operations", "Remove");
+            UI.Click(confirm, "Yes");
+            UI.WaitForNoWindow(confirm);
+        }
+
+        [Fact, Order(13)]
+        public void LoginGoToAccountPicksAnAccountFoundOnTheServer()
+        {
+            string dialog = UI.Open("Tools", "Go to Account...");
+            UI.Press(dialog, "...");
+            UI.WaitForWindow("Search");
+            UI.Click("Search", "Accounts");
+            UI.TypeKeys("Search", 0, "bluebird");
+            UI.Press("Search", "Search");
+            UI.WaitFor(() => ConsoleDriver.RowsOnGtk("Search").Length == 2, "the accounts found");
+            Assert.Equal(new[] { "Customers\\Bluebird\\bluebird-sql", "Customers\\Bluebird\\bluebird-web" }, UI.Rows("Search"));
+            UI.SelectRow("Search", "Customers\\Bluebird\\bluebird-web");
+            UI.Click("Search", "OK");
+            UI.WaitForNoWindow("Search");
+            Assert.Equal("Customers\\Bluebird\\bluebird-web", UI.EntryText(dialog, 0));
+            UI.Click(dialog, "OK");
+            UI.WaitForNoWindow(dialog);
+            Assert.Contains(App.Server.Calls, c => c.StartsWith("admin GET /api/odata/Accounts"));
+        }
+
+        [Fact, Order(14)]
+        public void LoginSessionIsKeptAliveInTheBackground()
+        {
+            int before = App.Server.Calls.Length;
+            UI.TouchSession();
+            Assert.Contains("admin PATCH /api/sessions 200", App.Server.Calls.Skip(before));
+        }
+
+        [Fact, Order(15)]
+        public void LoginHelpLinksOpenTheUpdateReportAndSwaggerInTheBrowser()
+        {
+            UI.Menu("Help", "Manage Platform Updates");
+            UI.WaitFor(() => App.Browser.Opened.Length >= 1, "the browser");
+            Assert.Matches(@"^https://127\.0\.0\.1:\d+/reports/SPVersionReport\?Session=\w+$", App.Browser.Opened.Last());
+            Assert.Contains(App.Server.Calls, c => c.StartsWith("admin POST /api/sessions 201"));
+
+            UI.Menu("Help", "Open API Swagger Interface");
+            UI.WaitFor(() => App.Browser.Opened.Length >= 2, "the browser");
+            Assert.Equal("https://" + App.Server.Address + "/api/swagger/index", App.Browser.Opened.Last());
+        }
+    
+        /// <summary>
+        /// In a console of its own (tests.exe run as a program, see SessionExpiryHost): once the
+        /// session has expired, the next message about it ends the console with exit code 1.
+        /// </summary>
+        [Fact, Order(16)]
+        public void LoginSessionExpiryEndsTheConsole()
+        {
+            using (var host = new Program(Program.TempFolder(), Path.Combine(Program.BinDir, "tests.exe"), new string[0]))
+            {
+                Assert.True(host.Exited(120000), host.Output);
+                Assert.Equal(1, host.ExitCode);
+                Assert.Contains("Session expired", host.Output);
+            }
         }
     }
 }

@@ -1,0 +1,33 @@
+using System;
+using System.Threading;
+
+namespace tests
+{
+    /// <summary>
+    /// When tests.exe is run as a program: starts the console against a stand-in server whose
+    /// sessions expire after a few seconds, logs in, lets the session expire and refreshes the
+    /// storage view. The console is expected to end the process itself (exit code 1).
+    /// </summary>
+    public static class SessionExpiryHost
+    {
+        public static int Main(string[] args)
+        {
+            ConsoleApp app = ConsoleApp.Start(sessionTimeoutSeconds: 4);
+            var tests = new ConsoleTests();
+            tests.OnStartTheDefaultPlatformIsReconnectedOnceThePasswordIsGiven();
+            Thread.Sleep(6000);
+            ConsoleDriver ui = app.Driver;
+            string dialog = ui.Open("Tools", "Go to Account...");
+            ui.Press(dialog, "...");
+            ui.WaitForWindow("Search");
+            ui.TypeKeys("Search", 0, "bluebird");
+            ui.Press("Search", "Search");
+            string expired = ui.WaitForNewWindowAfter("Search");
+            Console.WriteLine(ui.Labels(expired));
+            ui.Click(expired, "OK");
+            // the console ends the process; still running after this is a failure
+            Thread.Sleep(30000);
+            return 0;
+        }
+    }
+}
