@@ -24,7 +24,7 @@ namespace Garmevan.ClientDeployment
 		/// <summary>
 		/// A negative inputLength means unknown. Returns output so calls can be chained.
 		/// </summary>
-		public static Stream CopyTo(Stream input, Stream output, long inputLength, Action<long> onProgress = null)
+		public static Stream CopyTo(this Stream input, Stream output, long inputLength, Action<long> onProgress = null)
 		{
 			#region Initial conidition checks and checking of input and output to see if an optimized copy can be used
 			MemoryStream memoryInput = input as MemoryStream;
@@ -176,7 +176,7 @@ namespace Garmevan.ClientDeployment
 
 		#region Text
 
-		public static String ContentsAsString(Stream input)
+		public static String ContentsAsString(this Stream input)
 		{
 			return ContentsAsString(input, Encoding.UTF8);
 		}
@@ -206,7 +206,7 @@ namespace Garmevan.ClientDeployment
 
 		#region Collections
 
-		public static Dictionary<string, string> ToNameValueList(string input)
+		public static Dictionary<string, string> ToNameValueList(this string input)
 		{
 			// Keys ignore case, so "A=1" and "a=2" make Add throw on the duplicate.
 			Dictionary<string, string> list = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

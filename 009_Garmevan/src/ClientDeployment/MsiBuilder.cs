@@ -195,7 +195,7 @@ namespace Garmevan.ClientDeployment
             }
 
             // The brand step repeats this copy, so a brand icon overrides the client's.
-            if (File.Exists(Path.Combine(outputFolder, @"Deploy\Icon.ico"))) File.Copy(Path.Combine(outputFolder, @"Deploy\Icon.ico"), Path.Combine(outputFolder, @"Icon.ico"), true);
+            if (File.Exists(Path.Combine(outputFolder, "Deploy", "Icon.ico"))) File.Copy(Path.Combine(outputFolder, "Deploy", "Icon.ico"), Path.Combine(outputFolder, @"Icon.ico"), true);
             return true;
         }
 
@@ -932,7 +932,7 @@ namespace Garmevan.ClientDeployment
             var flag = false;
             SetProgressMessage("Setting up build environment...");
             Directory.CreateDirectory(TempFolder);
-            var workingFolder = Path.Combine(TempFolder, "deploy");
+            var workingFolder = Path.Combine(TempFolder, "Deploy");
             var isLegacyJre = false;
             try
             {
@@ -1072,7 +1072,7 @@ namespace Garmevan.ClientDeployment
             var flag = false;
             SetProgressMessage("Setting up build environment...");
             Directory.CreateDirectory(TempFolder);
-            var workingFolder = Path.Combine(TempFolder, "deploy");
+            var workingFolder = Path.Combine(TempFolder, "Deploy");
             try
             {
                 var clientUpdateZip = GetLatestClientUpdatePath();
@@ -1160,7 +1160,7 @@ namespace Garmevan.ClientDeployment
                 SetProgressMessage("Generating install script...");
                 if (!string.IsNullOrEmpty(CustomWiXFile))
                     File.Copy(CustomWiXFile, Path.Combine(TempFolder, "InstallClient.wxs"), true);
-                // A template shipped inside the client package under "deploy" overrides both the
+                // A template shipped inside the client package under "Deploy" overrides both the
                 // input-folder template and any custom WiX file copied just above.
                 var str = Path.Combine(workingFolder, "InstallClient.wxs");
                 if (File.Exists(str))
@@ -1253,7 +1253,7 @@ namespace Garmevan.ClientDeployment
             var stringList = new List<string>();
             if (!Directory.Exists(clientUpdatesFolder))
                 return null;
-            var searchPattern = edition == "ESE" ? "client" : "java*";
+            var searchPattern = edition == "ESE" ? "client" : "Java*";
             var str1 = edition == "ESE" ? string.Empty : brand;
             var stringList1 = new List<string>(Directory.GetDirectories(clientUpdatesFolder, searchPattern));
             stringList1.Sort();

@@ -13,6 +13,8 @@ namespace Garmevan.ClientDeployment
 		DL = 0,
 		SE = 1,
 		ESE = 2,
+		// The workstation client is the ESE edition, built by BuildGen3.
+		WorkstationEdition = ESE,
 	}
 
 	public enum Platform { x64, x86 };
