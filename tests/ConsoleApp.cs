@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using com.garmevan.console.common;
 
 namespace tests
 {
@@ -43,15 +42,6 @@ namespace tests
         {
             Server = new PlatformServerProcess(sessionTimeoutSeconds);
             SettingsDir = Program.TempFolder();
-            // the settings of an earlier run: the stand-in server is the default connection, to be
-            // reconnected on start
-            AppSettings.AppDataDir = SettingsDir;
-            SettingsTests.Restart();
-            var server = new AccountServerInfo(NodeType.AccountServer, "Stand-in", "127.0.0.1", Server.Port.ToString()) { UserName = "admin" };
-            AccountServerManager.Instance.Add(server);
-            AppSettings.Instance.reconnectOnStartUp = true;
-            AppSettings.Instance.defaultNameServer = server.UniqueName;
-            AppSettings.Instance.Save();
             Browser = new BrowserStandIn();
             var setup = new AppDomainSetup
             {
@@ -60,7 +50,9 @@ namespace tests
             };
             domain = AppDomain.CreateDomain("console", null, setup);
             Driver = (ConsoleDriver)domain.CreateInstanceAndUnwrap(typeof(ConsoleDriver).Assembly.FullName, typeof(ConsoleDriver).FullName);
-            Driver.UseSettingsFolder(SettingsDir);
+            // the settings of an earlier run: the stand-in server is the default connection, to be
+            // reconnected on start
+            Driver.PrepareSettings(SettingsDir, Server.Port);
             main = new Thread(() => domain.ExecuteAssembly(Path.Combine(Program.BinDir, "Console.exe"), new string[0])) { IsBackground = true };
             main.Start();
             Driver.WaitForMainWindow();

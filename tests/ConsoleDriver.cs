@@ -17,9 +17,21 @@ namespace tests
     {
         public override object InitializeLifetimeService() => null;
 
-        public void UseSettingsFolder(string folder)
+        /// <summary>
+        /// Writes the settings of an earlier run into the folder: the stand-in server as the
+        /// default connection "Stand-in" (user admin), reconnected on start. GLib's types are
+        /// registered here first: GTK# registers them once a process, so the console's domain
+        /// must be the first to do it.
+        /// </summary>
+        public void PrepareSettings(string folder, int port)
         {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GLib.GType).TypeHandle);
             AppSettings.AppDataDir = folder;
+            var server = new AccountServerInfo(NodeType.AccountServer, "Stand-in", "127.0.0.1", port.ToString()) { UserName = "admin" };
+            AccountServerManager.Instance.Add(server);
+            AppSettings.Instance.reconnectOnStartUp = true;
+            AppSettings.Instance.defaultNameServer = server.UniqueName;
+            AppSettings.Instance.Save();
         }
 
         // Work for the GTK thread is queued and picked up by a timer on that thread. The timers

@@ -18,6 +18,8 @@ namespace tests
         [Fact]
         public void ServersLayoutAndOptionsSurviveARestart()
         {
+            // GTK# registers GLib's types once a process; the started console must do it first
+            ConsoleApp.Instance.ToString();
             AppSettings.AppDataDir = Program.TempFolder();
             Restart();
             AccountServerManager.Instance.Add(new AccountServerInfo(NodeType.AccountServer, "Lab", "127.0.0.1", "4443") { UserName = "Admin", Folder = "Labs" });

@@ -122,6 +122,23 @@ namespace com.garmevan.console.guiutil
 			tooltips.SetTip(iconifyButton, "Hide", "Hide this panel");
 		}
 
+        /// <summary>
+        /// Shows the page at the address (a local file URI) as plain text in the content area.
+        /// </summary>
+        public void LoadUrl(string url)
+        {
+            var view = new TextView { Editable = false, WrapMode = WrapMode.Word };
+            view.Buffer.Text = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(new Uri(url).LocalPath), "<[^>]+>", string.Empty).Trim();
+            var scroller = new ScrolledWindow();
+            scroller.SetPolicy(PolicyType.Automatic, PolicyType.Automatic);
+            scroller.Add(view);
+            if (contentView != null)
+                content.Remove(contentView);
+            contentView = scroller;
+            content.PackStart(scroller, true, true, 0u);
+            content.ShowAll();
+        }
+
         private void BuildContentPanel()
 		{
 			content = new HBox(false, 0);

@@ -2,7 +2,7 @@ using Gtk;
 using System;
 using System.Runtime.CompilerServices;
 using com.garmevan.console.guiutil;
-using com.garmevan.console.ReportServerInterop;
+using ReportServerInterop;
 
 namespace com.garmevan.console.reportsview
 { 

@@ -11,8 +11,8 @@ namespace com.garmevan.console.reportsview {
 			var scheduleTable = new Table(rows: 1u, columns: 1u, homogeneous: true) { BorderWidth = 5, WidthRequest = 300 };
 			var messageLbl = new Label(_("Mirror_Shedule_Message")) { Xalign = 0.5f, Yalign = 0.5f };
 			scheduleTable.Attach(messageLbl,
-				leftAttach: 0, rightAttach: 1,
-				topAttach: 0, bottomAttach: 1);
+				left_attach: 0, right_attach: 1,
+				top_attach: 0, bottom_attach: 1);
 			return scheduleTable;
 		}
 

@@ -2,9 +2,10 @@ using System;
 using System.Collections;
 using System.ComponentModel;
 using Gtk;
+using Container = Gtk.Container;
 using com.garmevan.console.common;
 using com.garmevan.console.guiutil;
-using com.garmevan.console.ReportServerInterop;
+using ReportServerInterop;
 
 namespace com.garmevan.console.reportsview
 {

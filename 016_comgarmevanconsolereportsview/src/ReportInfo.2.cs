@@ -1,5 +1,6 @@
 using System;
 using ReportServerInterop;
+using com.garmevan.console.guiutil;
 
 namespace com.garmevan.console.reportsview
 {

@@ -244,9 +244,8 @@ namespace com.garmevan.console.reportsview {
 					break;
 				case StdReportFrequency.DAILY:
 					builder.Append("SendDay").Append('=').Append(DAILY);
-					// Tests Name, not Key, so the ":1" suffix is only added when the display name
-					// equals that key.
-					if (info.Name.Equals("SmtpMirrorDoneReport")) {
+					// The mirror report's daily send carries the ":1" suffix.
+					if (info.Key.Equals("SmtpMirrorDoneReport")) {
 						builder.Append(":1");
 					}
 					break;

@@ -18,6 +18,8 @@ namespace com.garmevan.console.reportsview
         private static readonly string stepName = ResMan.GetString("ReportParamsStepName");
         private const string step = "ReportParametersPage";        
         private ReportRequestParamsPanel panel;
+        private ReportTemplate panelTemplate;
+        private Alignment alignment;
         private ArrayList categories;
 
         public ReportParametersPage(Wizard wizard, ArrayList categories)
@@ -39,10 +41,11 @@ namespace com.garmevan.console.reportsview
             if (null != template)
             {
                 panel = new ReportRequestParamsPanel(template.Params);
+                panelTemplate = template;
             }
 
             Frame categoryFrame = new Frame(" " + stepName + " ") { BorderWidth = 3 };
-            Alignment alignment = new Alignment(0, 0, 1, 0);
+            alignment = new Alignment(0, 0, 1, 0);
             alignment.Add(panel);
             
             categoryFrame.Add(alignment);            
@@ -51,6 +54,16 @@ namespace com.garmevan.console.reportsview
 
         public override void UpdateComponent()
         {
+            // A template picked after the panel was built gets a panel of its own parameters.
+            var template = WizardSettings["TEMPLATE"] as ReportTemplate;
+            if (template != null && template != panelTemplate)
+            {
+                if (alignment.Child != null)
+                    alignment.Remove(alignment.Child);
+                panel = new ReportRequestParamsPanel(template.Params);
+                panelTemplate = template;
+                alignment.Add(panel);
+            }
             ReportParams rparams = WizardSettings["PARAMS"] as ReportParams;
             if (null != rparams && ((ArrayList)rparams).Count > 0)
             {

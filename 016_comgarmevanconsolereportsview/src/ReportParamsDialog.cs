@@ -19,7 +19,7 @@ namespace com.garmevan.console.reportsview {
 
 			string parameterPrompt = ResMan.GetString("ReportParametersPrompt");
 
-			// The panel owns the inputs; GetValueFor reads from it after the dialog closes.
+			// The panel owns the inputs; GetValueFor reads from it while the dialog is alive.
 			panel = new ReportRequestParamsPanel(parameterPrompt, reportParams);
 			VBox.PackStart(panel);
 			VBox.ShowAll();

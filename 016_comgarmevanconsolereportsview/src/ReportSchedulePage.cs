@@ -3,6 +3,7 @@ namespace com.garmevan.console.reportsview
    using System;
    using System.Globalization;
    using System.ComponentModel;
+   using Container = Gtk.Container;
 
    using Gtk;
 
@@ -484,7 +485,7 @@ namespace com.garmevan.console.reportsview
 
          // Start Date
          Alignment startGrp = new Alignment(0, 0, 0, 0);
-         HBox startDateBox = new HBox(false, segmentPadding);
+         HBox startDateBox = new HBox(false, (int)segmentPadding);
          Label startLbl = new Label(guiutil.ResMan.GetString("ScheduleStartDateLabel"));
          startLbl.SetAlignment(0, 0.5f);
          startDateBox.PackStart(startLbl);
@@ -512,7 +513,7 @@ namespace com.garmevan.console.reportsview
 
          // end after number of occurrences
          Alignment endAfterOccurGrp = new Alignment(0, 0, 0, 0);
-         HBox endOccurBox = new HBox(false, segmentPadding);
+         HBox endOccurBox = new HBox(false, (int)segmentPadding);
          // At most four characters, so the largest count that can be typed is 9999.
          endAfterNumTxt = new Entry(4);
          endAfterNumTxt.WidthRequest = 50;
@@ -525,7 +526,7 @@ namespace com.garmevan.console.reportsview
 
          // end date
          Alignment endOnDateGrp = new Alignment(0, 0, 0, 0);
-         HBox endOnDateBox = new HBox(false, segmentPadding);
+         HBox endOnDateBox = new HBox(false, (int)segmentPadding);
          endDateTxt = new Entry(10);
          endDateTxt.WidthRequest = 80;
          endOnDateBox.PackStart(endDateTxt);

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using CookComputing.XmlRpc;
 
-using org.garmevan.rdp.wizserver;
 
 namespace com.garmevan.console.reportsview
 {

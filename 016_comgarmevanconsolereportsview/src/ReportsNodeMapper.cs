@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using CookComputing.XmlRpc;
 
-using org.garmevan.rdp.wizserver;
 
 namespace com.garmevan.console.reportsview
 {
@@ -103,13 +102,12 @@ namespace com.garmevan.console.reportsview
                     }
                     else if (key.Equals(ReportsNodeKeys.LoginType))
                     {
-                        // Only "LOGIN" sets Authenticate; any other type leaves it unchanged
-                        // rather than clearing it. Security is never read, so UseSSL is not set
-                        // from the server.
-                        if (value.Equals("LOGIN"))
-                        {
-                            node.Authenticate = true;
-                        }
+                        // "LOGIN" sets Authenticate; any other type clears it.
+                        node.Authenticate = value.Equals("LOGIN");
+                    }
+                    else if (key.Equals(ReportsNodeKeys.Security))
+                    {
+                        node.UseSSL = value.Equals("TLS");
                     }
             }
 		}

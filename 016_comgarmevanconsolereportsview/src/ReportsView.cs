@@ -700,6 +700,8 @@ namespace com.garmevan.console.reportsview
                                 XmlRpcStruct headers = FetchReportHeaders();
                                 ReportsNodeMapper.MapToInfo(headers, node);
                                 XmlRpcStruct details = FetchReportDetails(AccountServerKeys.ReportKeys);
+                                // Infos left by an earlier fetch that failed part way are dropped first.
+                                node.ReportInfoCollection.Clear();
                                 foreach (string key in AccountServerKeys.ReportKeys)
                                 {
                                     // New ReportInfo objects are built from the fetched names and
@@ -1051,18 +1053,17 @@ namespace com.garmevan.console.reportsview
                         // running the scheduled request.
                         if ((int)r != (int)ResponseType.Ok)
                             return;
+                        // The entered values are read before the dialog is destroyed.
+                        foreach (ReportParam pm in request.Params)
+                        {
+                            // Each parameter becomes an escaped "alias=value&" pair; for example, A=1
+                            // and B="x y" give "A=1&B=x%20y&", and the trailing '&' is kept.
+                            sb.Append(pm.Alias + "=" + Uri.EscapeDataString(d.GetValueFor(pm.Alias.ToUpperInvariant())) + "&");
+                        }
                     }
                     finally
                     {
                         d.Destroy();
-                    }
-                    // The dialog has already been destroyed, but its entered values are still read
-                    // through GetValueFor.
-                    foreach (ReportParam pm in request.Params)
-                    {
-                        // Each parameter becomes an escaped "alias=value&" pair; for example, A=1
-                        // and B="x y" give "A=1&B=x%20y&", and the trailing '&' is kept.
-                        sb.Append(pm.Alias + "=" + Uri.EscapeDataString(d.GetValueFor(pm.Alias.ToUpperInvariant())) + "&");
                     }
                 }
             }
@@ -1091,14 +1092,14 @@ namespace com.garmevan.console.reportsview
                         // another way still runs the report.
                         if ((int)r == (int)ResponseType.Cancel)
                             return;
+                        foreach (ReportParam pm in template.Params)
+                        {
+                            sb.Append(pm.Alias + "=" + Uri.EscapeDataString(d.GetValueFor(pm.Alias.ToUpperInvariant())) + "&");
+                        }
                     }
                     finally
                     {
                         d.Destroy();
-                    }
-                    foreach (ReportParam pm in template.Params)
-                    {
-                        sb.Append(pm.Alias + "=" + Uri.EscapeDataString(d.GetValueFor(pm.Alias.ToUpperInvariant())) + "&");
                     }
                 }
             }
@@ -1769,12 +1770,16 @@ namespace com.garmevan.console.reportsview
             {
                 try
                 {
-                    wizard.Request = req;
+                    // The wizard edits a copy, so a failed save (Request null) leaves the row as it was.
+                    wizard.Request = ReportRequest.ParseFromXml(req.ToXml());
                     wizard.StartAtPage(0);
                     int r = wizard.RunDialog();
-                    if (r == (int)ResponseType.Ok)
+                    if (r == (int)ResponseType.Ok && wizard.Request != null)
                     {
-                        entReportSchedulesList.UpdateReportRequest(iter, req);
+                        // The row's iter is one of the sorted model over the filter; the list updates its store.
+                        TreeModelSort sorted = (TreeModelSort)model;
+                        TreeIter storeIter = ((TreeModelFilter)sorted.Model).ConvertIterToChildIter(sorted.ConvertIterToChildIter(iter));
+                        entReportSchedulesList.UpdateReportRequest(storeIter, wizard.Request);
                     }
                 }
                 finally

@@ -14,8 +14,8 @@ namespace com.garmevan.console.reportsview {
 				Yalign = 0.5f
 			};
 			scheduleTable.Attach(messageLbl,
-				leftAttach: 0, rightAttach: 1,
-				topAttach: 0, bottomAttach: 1);
+				left_attach: 0, right_attach: 1,
+				top_attach: 0, bottom_attach: 1);
 			return scheduleTable;
 		}
 

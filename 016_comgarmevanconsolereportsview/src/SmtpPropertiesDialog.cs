@@ -178,9 +178,9 @@ namespace com.garmevan.console.reportsview
 
         private string GetLocalHelpFile()
         {
-            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help");
+            var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help");
 
-            path = Path.Combine(path, "com.garmevan.console.reportsview.GeneralPropertiesDialog.html");
+            path = System.IO.Path.Combine(path, "com.garmevan.console.reportsview.GeneralPropertiesDialog.html");
 
             return path;
         }
@@ -190,8 +190,8 @@ namespace com.garmevan.console.reportsview
         /// </summary>
         private string GetUriHelpFile()
         {
-            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help");
-            path = Path.Combine(path, "com.garmevan.console.reportsview.GeneralPropertiesDialog.html");
+            var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "help");
+            path = System.IO.Path.Combine(path, "com.garmevan.console.reportsview.GeneralPropertiesDialog.html");
 
             var builder = new UriBuilder(new Uri(path));
 
