@@ -126,7 +126,7 @@ namespace com.garmevan.console.common
 							nsfsCommonInterface.KeepAlive = true;
 					}
 
-					string json = string.Format (dtoFilter, Filter, firstCall.ToString().ToLower(), _visibleActivities[(int)ProgressStatus.Backup].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.Restore].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.Monthend].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.Mirror].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.AccountMove].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.SanityCheck].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.DV].ToString().ToLower());
+					string json = string.Format (dtoFilter, System.Web.HttpUtility.JavaScriptStringEncode(Filter), firstCall.ToString().ToLower(), _visibleActivities[(int)ProgressStatus.Backup].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.Restore].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.Monthend].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.Mirror].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.AccountMove].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.SanityCheck].ToString().ToLower(), _visibleActivities[(int)ProgressStatus.DV].ToString().ToLower());
 					Array list = nsfsCommonInterface.getUsersRealtime(json);
 					// firstCall is sent as true only on the first request after start and after
 					// each error.

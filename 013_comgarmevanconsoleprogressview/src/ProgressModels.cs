@@ -1,5 +1,5 @@
 using com.garmevan.console.guiutil;
-using com.garmevan.common;
+using com.garmevan.console.common;
 using System;
 using NLog;
 
@@ -17,6 +17,10 @@ namespace com.garmevan.console.progressview
         Status,
         Color
     }
+    /// <summary>
+    /// Columns of the progress store, in the order CreateMainPanel declares them and
+    /// OnProgressMessageEvent appends the values.
+    /// </summary>
     public enum ProgressColumns
     {
         ServerType,
@@ -24,12 +28,12 @@ namespace com.garmevan.console.progressview
         FileServer,
         Group,
         Account,
-        ProgressValue,
+        Progress,
         Description,
-        TaskId,
-        ServerInfo,
-        Guid,
+        Status,
+        Server,
+        Uuid,
         TaskFile,
-        TaskGuid
+        TaskId
     }
 }

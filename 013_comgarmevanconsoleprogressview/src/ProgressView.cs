@@ -12,6 +12,7 @@ using glib = GLib;
 using gtk = Gtk;
 
 using Action = System.Action;
+using Window = Gtk.Window;
 
 using com.garmevan.rpc;
 using NLog;
@@ -1117,6 +1118,7 @@ namespace com.garmevan.console.progressview
 							    this.progressStore.SetValue(iter, (int)ProgressColumns.Progress, evt.Percentage);
                                 this.progressStore.SetValue(iter, (int)ProgressColumns.Description, evt.Message);
                                 this.progressStore.SetValue(iter, (int)ProgressColumns.Uuid, evt.Guid);
+								this.progressStore.SetValue(iter, (int)ProgressColumns.TaskFile, evt.TaskFile);
 								this.progressStore.SetValue(iter, (int)ProgressColumns.TaskId, evt.TaskId);
 								// Removing the matched event stops the append loop further down
 								// from adding it a second time as a new row. Only the first match
@@ -1291,6 +1293,11 @@ namespace com.garmevan.console.progressview
 		        {
                     AccountServerInfo activeServer = AccountServerManager.Instance.ActiveServer;
 
+                    // The previous connection no longer follows the region box, so filling the
+                    // box below cannot restart it.
+                    if (piConnection != null)
+                        cmbRegions.Changed -= piConnection.OnRegionChanged;
+
                     Toolbar toolBar = getToolbar();
                     // The region item is removed before anything else so that a later add does not
                     // leave two copies. A server without regions, or with a single region, ends up
@@ -1363,7 +1370,7 @@ namespace com.garmevan.console.progressview
                     piConnection.OnProgressMessage += OnProgressMessageEvent;
 
                     // A new connection is created on each start, and its handler is attached to
-                    // Changed again. Nothing shown here detaches the previous one.
+                    // Changed; the previous one's was detached above.
                     cmbRegions.Changed += piConnection.OnRegionChanged;
 
                     if (chosenRegion != null)
