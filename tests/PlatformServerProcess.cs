@@ -35,7 +35,12 @@ namespace tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            // the server watches no files; without polling each one would take inotify instances
+            start.EnvironmentVariables["DOTNET_USE_POLLING_FILE_WATCHER"] = "1";
             process = Process.Start(start);
+            // the server ends with the tests, also when a run stops before the console exits
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Dispose();
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => Dispose();
             process.OutputDataReceived += (s, e) =>
             {
                 if (e.Data == null)
@@ -61,8 +66,14 @@ namespace tests
 
         public void Dispose()
         {
-            if (!process.HasExited)
-                process.Kill();
+            try
+            {
+                if (!process.HasExited)
+                    process.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         public static int FreePort()

@@ -2324,13 +2324,12 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
     }
 
     /// <summary>
-    /// Looks for the Snapshots item by widget name. The method does nothing if the Tools menu or
+    /// Looks for the Snapshots item of the main toolbar by widget name. The method does nothing if
     /// that item is not there.
     /// </summary>
     private void ShowSnapshotsMenuIfUserHasRights()
     {
-        MenuItem toolsMenu = _menuBar.Children.FirstOrDefault(m => m.Name == "ToolsMenu") as MenuItem;
-        Widget snapshotsItem = (toolsMenu?.Submenu as Menu)?.Children.FirstOrDefault(c => c.Name == "Snapshots");
+        Widget snapshotsItem = ((IToolBar)pluginContext.getPlugin("MainView")).getToolbar().Children.FirstOrDefault(c => c.Name == "Snapshots");
 
         if (snapshotsItem == null)
         {

@@ -358,6 +358,15 @@ namespace com.garmevan.console.common
             gtk_window_set_transient_for(window, parent);
         }
 
+        /// <summary>
+        /// The Windows handle (HWND) of a window; the window is realized first so it has one.
+        /// </summary>
+        public static IntPtr GetNativeWindowHandle(Gtk.Window window)
+        {
+            window.Realize();
+            return gdk_win32_drawable_get_handle(window.GdkWindow.Handle);
+        }
+
         public static void ClearWebBrowserCookies()
         {
             // The WinINet cookie store exists only on Windows.
@@ -955,8 +964,12 @@ namespace com.garmevan.console.common
             {
                 url = "https://" + url;
             }
-            // Starting a URL hands it to the shell, which opens the default handler for it.
-            System.Diagnostics.Process.Start(url);
+            // Starting a URL hands it to the shell, which opens the default handler for it. Mono's
+            // shell start never reaches xdg-open, so there the URL is given to xdg-open itself.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                System.Diagnostics.Process.Start("xdg-open", "\"" + url + "\"");
+            else
+                System.Diagnostics.Process.Start(url);
         }
 
         /// <summary>

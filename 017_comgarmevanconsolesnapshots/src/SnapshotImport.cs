@@ -59,7 +59,7 @@ namespace com.garmevan.console.snapshots
 		public bool HasError => !string.IsNullOrWhiteSpace(Error);
 		public List<FileInfo> Files { get; internal set; }
 
-		internal REST.Values BackupsDone { get; set; }
+		internal REST.Structs.Values BackupsDone { get; set; }
 		/// <summary>
 		/// Read by the batch loop to skip imports already in progress, so access is locked.
 		/// </summary>

@@ -151,7 +151,7 @@ namespace com.garmevan.console.snapshots
 			return string.Join("\n", lines);
 		}
 
-		[return: NotNull]
+		[NotNull]
 		public string ReadHttpHeaderLine([NotNull] Stream stream)
 		{
 			byte[] buffer = new byte[_64K];

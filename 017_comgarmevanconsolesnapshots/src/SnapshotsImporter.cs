@@ -176,6 +176,7 @@ namespace com.garmevan.console.snapshots
 						{
 							import.ImportTaskId = InitiateImport(location, sessionKey, account);
 						}
+						WaitForImportToComplete(location, sessionKey, import);
 						import.IsComplete = true;
 					}
 					catch (AggregateException x)
@@ -382,7 +383,7 @@ namespace com.garmevan.console.snapshots
 			}
 		}
 
-		internal REST.BackupInfo GetBackupsAlreadyDone(string account)
+		internal REST.Structs.BackupInfo GetBackupsAlreadyDone(string account)
 		{
 			var espLastBackupData = new REST.AsODataAccountsApi(AccountServerManager.Instance.ActiveServer).GetLastBackupData(account);
 			OnStatusUpdate(string.Empty, false);
@@ -420,7 +421,7 @@ namespace com.garmevan.console.snapshots
 			return total;
 		}
 
-		private static HttpSession GetSession(string account, long snapshotSize, string snapshotDate)
+		private static REST.Structs.HttpSession GetSession(string account, long snapshotSize, string snapshotDate)
 		{
 			return new REST.AsSystemServiceApi(AccountServerManager.Instance.ActiveServer, "sys/server").GetSnapshotSession(account, snapshotSize, snapshotDate);
 		}

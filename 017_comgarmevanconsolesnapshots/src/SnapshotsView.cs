@@ -588,9 +588,11 @@ namespace com.garmevan.console.snapshots
                                                                                                    ResponseType.Accept
                                                                                                });
 
-            // Filenames must be read before Destroy, while the dialog still exists.
+            // The name must be read before Destroy, while the dialog still exists. The chooser
+            // picks one folder (no multiple selection), and GTK#'s Filenames frees its list's names
+            // twice, so the one Filename is taken.
             response = fcd.Run();
-            selectedFiles = fcd.Filenames;
+            selectedFiles = new[] { fcd.Filename };
             fcd.Destroy();
             if (response == (int)ResponseType.Accept)
             {
@@ -601,8 +603,8 @@ namespace com.garmevan.console.snapshots
         
         private Task ProcessFiles(string[] fileNames)
         {
-            // Scanning runs on a worker thread, so the fields and stores set here are also touched
-            // off the GTK thread. On-screen labels are refreshed later by UpdateImportProcess.
+            // Scanning runs on a worker thread; the stores and the queue are changed on the GTK
+            // thread. On-screen labels are refreshed later by UpdateImportProcess.
             return Task.Run(() =>
                                 {
                                     _snapshotsInfo = string.Empty;
@@ -611,7 +613,7 @@ namespace com.garmevan.console.snapshots
                                     // results are kept.
                                     if (!ImportRunning && Importer.IsSnapshotBatchComplete)
                                     {
-                                        ClearImportResults();
+                                        OnGtkThread(ClearImportResults);
                                     }
                                     var snapshots = ParseFoldersForSnapshots(fileNames);
                                     var message = _totals.Total > 0 || Importer.NoServerConnection
@@ -621,18 +623,21 @@ namespace com.garmevan.console.snapshots
                                     // Skips snapshots that are already queued under the same key,
                                     // and skips those with no files. New items are numbered in
                                     // sequence from the Queued counter.
-                                    snapshots.Where(i => !_snapshots.Any(kv => kv.Key.Equals(i.Key)) && i.Files.Any()).ForEach(i =>
-                                                              {
-                                                                  i.Id = (++_totals.Queued).ToString();
-                                                                  i.CompleteAction = ImportComplete;
-                                                                  AddSnapshotToFoldersTree(i);
-                                                                  // Any newly queued snapshot marks the batch as not
-                                                                  // complete, which changes the folder label text in
-                                                                  // UpdateSnapshotCount.
-                                                                  Importer.IsSnapshotBatchComplete = false;
-                                                              });
-                                    UpdateButtonText();
-                                    UpdateSnapshotCount();
+                                    OnGtkThread(() =>
+                                    {
+                                        snapshots.Where(i => !_snapshots.Any(kv => kv.Key.Equals(i.Key)) && i.Files.Any()).ForEach(i =>
+                                                                  {
+                                                                      i.Id = (++_totals.Queued).ToString();
+                                                                      i.CompleteAction = ImportComplete;
+                                                                      AddSnapshotToFoldersTree(i);
+                                                                      // Any newly queued snapshot marks the batch as not
+                                                                      // complete, which changes the folder label text in
+                                                                      // UpdateSnapshotCount.
+                                                                      Importer.IsSnapshotBatchComplete = false;
+                                                                  });
+                                        UpdateButtonText();
+                                        UpdateSnapshotCount();
+                                    });
                                 });
         }
 
@@ -704,7 +709,7 @@ namespace com.garmevan.console.snapshots
             SnapshotsImporter.Pause(_importOperation);
             // The same button toggles between pause and resume, so the flag flips on each call.
             _importPaused = !_importPaused;
-            _status = new StatusUpdate(Bold(_importPaused? Properties.Resources.Paused: string.Empty));
+            _status = new StatusUpdate(Bold(_importPaused? Properties.Resources.Paused: string.Empty), true);
         }
 
         private FileUploadOperationState _importOperation;
@@ -722,11 +727,46 @@ namespace com.garmevan.console.snapshots
         private void ImportComplete(SnapshotImport i)
         {
             // Reindexing is skipped here so that the remaining rows keep their numbers while the
-            // upload moves on.
-            RemoveFromFoldersTree(i, false);
-            UpdateSnapshotCount();
-            AddResultToTreeStore(i);
-            CheckIfAllUploadsAreComplete();
+            // upload moves on. The importer calls this from its own thread.
+            OnGtkThread(() =>
+            {
+                RemoveFromFoldersTree(i, false);
+                UpdateSnapshotCount();
+                AddResultToTreeStore(i);
+                CheckIfAllUploadsAreComplete();
+            });
+        }
+
+        /// <summary>
+        /// Runs a change of the lists or the queue, asked for by a worker thread (the scan, the
+        /// importer), on the GTK thread, which draws and refreshes them, and waits for it.
+        /// </summary>
+        private static void OnGtkThread(Action change)
+        {
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Gtk.Application.Invoke((sender, e) =>
+                {
+                    try
+                    {
+                        change();
+                    }
+                    catch (Exception x)
+                    {
+                        error = x;
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                });
+                done.Wait();
+            }
+            if (error != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            }
         }
 
         /// <summary>
@@ -893,7 +933,7 @@ namespace com.garmevan.console.snapshots
             {
                 // HideRemove looks the row up again when called, because the row's position may
                 // have changed since it was added.
-                i.HideRemove = () => _snapshotFolderStore.SetValue(GetSnapshotFromFolderStore(i),3,false);
+                i.HideRemove = () => OnGtkThread(() => _snapshotFolderStore.SetValue(GetSnapshotFromFolderStore(i),3,false));
                 _snapshots.Add(i.Key, i);
                 // The folder name is read as a UTC time and shown in local time in column 4.
                 // Column 5 keeps the raw name, because it is part of the key.
@@ -1015,7 +1055,7 @@ namespace com.garmevan.console.snapshots
                             import = snap;
                         } else
                         {
-                            AddResultToTreeStore(snap);
+                            OnGtkThread(() => AddResultToTreeStore(snap));
                         }
                     }
                 } else
@@ -1043,7 +1083,7 @@ namespace com.garmevan.console.snapshots
             };
             // An image that fails to load is skipped silently, so its name has no entry in
             // _images.
-            var imagesPath = AppDomain.CurrentDomain.BaseDirectory + @"images\";
+            var imagesPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images");
             _images = new Dictionary<string, Pixbuf>();
             foreach (var imageType in imagesConst)
             {

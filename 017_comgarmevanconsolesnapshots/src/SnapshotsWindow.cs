@@ -20,8 +20,10 @@ namespace com.garmevan.console.snapshots
 		{
 			ParentWindow = parent.GdkWindow;
 			TypeHint = WindowTypeHint.Normal;
-			// Registers the native window handle so it accepts files dropped from the shell.
-			DragAcceptFiles(com.garmevan.console.common.Utils.GetNativeWindowHandle(this), true);
+			// Registers the native window handle so it accepts files dropped from the shell; Shell32
+			// exists only on Windows.
+			if (com.garmevan.console.common.OSInfo.IsWindows)
+				DragAcceptFiles(com.garmevan.console.common.Utils.GetNativeWindowHandle(this), true);
 			State = StateType.Active;
 			BorderWidth = 1;
 			HasFrame = false;

@@ -23,7 +23,7 @@ public static class BackupApi
     {
         var rows = call.State.Seed.Groups.SelectMany(g => g.Accounts.Select(a =>
             OData.Row(("Guid", a.Guid), ("AccountName", a.AccountName), ("BackupGroup", g.GroupPath))));
-        return Query(() => new { value = OData.Apply(rows, call) });
+        return Query(() => new { value = SnapshotsApi.ExpandBackups(OData.Apply(rows, call), call) });
     }
 
     private static Reply Query(Func<object> answer)

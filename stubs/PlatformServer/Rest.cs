@@ -12,6 +12,9 @@ public class RestCall
     public IQueryCollection Query { get; init; }
     public string Body { get; init; }
 
+    /// <summary>The request body as sent (for binary uploads).</summary>
+    public byte[] BodyBytes { get; init; }
+
     /// <summary>The server the call is for; null for the account server.</summary>
     public ServerSeed Server { get; init; }
 
@@ -62,8 +65,9 @@ public class RestRoutes
                 return Reply.SessionExpired();
             }
         }
-        string text = new StreamReader(body).ReadToEnd();
-        return route.Handler(new RestCall { State = state, User = user, Query = request.Query, Body = text, Server = server, Headers = request.Headers });
+        byte[] bytes = ((MemoryStream)body).ToArray();
+        string text = System.Text.Encoding.UTF8.GetString(bytes);
+        return route.Handler(new RestCall { State = state, User = user, Query = request.Query, Body = text, BodyBytes = bytes, Server = server, Headers = request.Headers });
     }
 
     private static string Key(string kind, string verb, string path) => (kind ?? "Account") + " " + verb.ToUpperInvariant() + " " + path.TrimEnd('/');

@@ -160,6 +160,7 @@ namespace com.garmevan.console.mainview
                 ImageStock.AppDisconnect,
                 ImageStock.ConnectionFolder,
                 ImageStock.NameServer,
+                ImageStock.UploadSnapshotsAction,
             };
 
             var prefix = getImageDir();
@@ -192,7 +193,11 @@ namespace com.garmevan.console.mainview
             {
                 new ActionEntry("Disconnect", ImageStock.AppDisconnect.Name,
                     "Disconnect", "",
-                    "Disconnect", OnDisconnect)
+                    "Disconnect", OnDisconnect),
+                // the toolbar's Snapshots item, shown while connected to users with the right
+                new ActionEntry("Snapshots", ImageStock.UploadSnapshotsAction.Name,
+                    "Snapshots", "",
+                    "Upload previously exported snapshots", (sender, e) => mainWindow.OnImportSnapshots(sender, e))
             };
 
             _connectActions = new ActionGroup("connect");
@@ -294,6 +299,7 @@ namespace com.garmevan.console.mainview
                 {
                     _disconnectActions.Sensitive = true;
                     _disconnectActions.Visible = true;
+                    m_context.FireFrameworkEvent(new FrameworkEventArgs(FrameworkEventId.ShowSnapshotsMenu));
                 }
                     break;
 

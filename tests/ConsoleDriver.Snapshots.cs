@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using com.garmevan.console.framework;
+using Gtk;
+
+namespace tests
+{
+    /// <summary>Steps on the snapshots window (upload of exported snapshots) and the main toolbar's Snapshots item.</summary>
+    public partial class ConsoleDriver
+    {
+        public const string SnapshotsWindow = "Upload Multiple Snapshots";
+
+        /// <summary>The main toolbar's item of that action (the MainView plugin's toolbar).</summary>
+        private static ToolItem MainToolItem(string action) =>
+            Descendants(((IToolBar)ViewPlugin.AllViewPlugins.First().getContext().getPlugin("MainView")).getToolbar())
+                .OfType<ToolItem>().First(t => t.Name == action);
+
+        public bool MainToolItemVisible(string action) => OnGtk(() => MainToolItem(action).Visible);
+
+        /// <summary>Clicks the main toolbar's item of that action; a window it opens stays open.</summary>
+        public void ClickMainToolItem(string action) => Post(() => ((Button)((Bin)MainToolItem(action)).Child).Click());
+
+        /// <summary>The snapshots window's folder list (a plain TreeView, first) and results list (an A5TreeView, second).</summary>
+        private static TreeView[] SnapshotLists() => Descendants(Window(SnapshotsWindow)).OfType<TreeView>().OrderBy(t => t.GetType() != typeof(TreeView)).ToArray();
+
+        /// <summary>The queued snapshots as shown: "number|account (guid)|percent|removable|date".</summary>
+        public string[] SnapshotQueue() => OnGtk(() =>
+        {
+            var rows = new List<string>();
+            SnapshotLists()[0].Model.Foreach((m, path, iter) =>
+            {
+                rows.Add(string.Join("|", new[] { 0, 1, 2, 3, 4 }.Select(c => Convert.ToString(m.GetValue(iter, c)))));
+                return false;
+            });
+            return rows.ToArray();
+        });
+
+        /// <summary>The results as shown: "number|account|guid|result" for a snapshot, "  message" for an error below it.</summary>
+        public string[] SnapshotResults() => OnGtk(() =>
+        {
+            var rows = new List<string>();
+            SnapshotLists()[1].Model.Foreach((m, path, iter) =>
+            {
+                object result = m.GetValue(iter, 0);
+                Func<string, string> member = name => Convert.ToString(result.GetType().GetProperty(name).GetValue(result));
+                rows.Add(path.Depth > 1
+                    ? "  " + member("GroupAccountName")
+                    : string.Join("|", member("Id"), member("GroupAccountName"), member("AccountGuid"), member("Result")));
+                return false;
+            });
+            return rows.ToArray();
+        });
+
+        /// <summary>
+        /// Browse: picks the folder in the folder chooser the window opens (its current folder, with
+        /// nothing selected in it) and opens it.
+        /// </summary>
+        public void ChooseSnapshotFolder(string folder)
+        {
+            Click(SnapshotsWindow, "Browse");
+            WaitFor(() => Window("Select Snapshot Folder") is FileChooserDialog, "the folder chooser");
+            OnGtk(() => ((FileChooserDialog)Window("Select Snapshot Folder")).SetCurrentFolder(folder));
+            WaitFor(() => ((FileChooserDialog)Window("Select Snapshot Folder")).CurrentFolder == folder, "the chooser to show " + folder);
+            OnGtk(() => ((FileChooserDialog)Window("Select Snapshot Folder")).Respond(ResponseType.Accept));
+            WaitForNoWindow("Select Snapshot Folder");
+        }
+
+        /// <summary>Clicks the start button twice at once, as a quick user would: the import starts and is paused at once.</summary>
+        public void StartAndPauseImport() => OnGtk(() =>
+        {
+            Button start = ButtonIn(SnapshotsWindow, "Start Import");
+            start.Click();
+            start.Click();
+        });
+
+        private readonly List<string> progressSeen = new List<string>();
+
+        /// <summary>From now on, records every progress shown in the folder list ("number:percent").</summary>
+        public void WatchSnapshotProgress() => OnGtk(() =>
+        {
+            lock (progressSeen)
+                progressSeen.Clear();
+            var store = (TreeStore)SnapshotLists()[0].Model;
+            store.RowChanged += (o, args) =>
+            {
+                lock (progressSeen)
+                    progressSeen.Add(store.GetValue(args.Iter, 0) + ":" + store.GetValue(args.Iter, 2));
+            };
+        });
+
+        public string[] SnapshotProgressSeen()
+        {
+            lock (progressSeen)
+                return progressSeen.ToArray();
+        }
+
+        /// <summary>Clicks the remove icon of a queued snapshot (its row number from 0).</summary>
+        public void RemoveQueuedSnapshot(int row) => OnGtk(() =>
+        {
+            TreeView list = SnapshotLists()[0];
+            TreeViewColumn column = list.Columns.First(c => c.CellRenderers.Any(r => r is CellRendererPixbuf));
+            Gdk.Rectangle cell = list.GetCellArea(new TreePath(row.ToString()), column);
+            var press = new Gdk.EventButton(Gdk.EventHelper.New(Gdk.EventType.ButtonPress).Handle);
+            var raw = (SnapshotsButtonEvent)Marshal.PtrToStructure(press.Handle, typeof(SnapshotsButtonEvent));
+            raw.window = list.BinWindow.Handle;
+            raw.x = cell.X + cell.Width / 2.0;
+            raw.y = cell.Y + cell.Height / 2.0;
+            raw.button = 1;
+            Marshal.StructureToPtr(raw, press.Handle, false);
+            list.ProcessEvent(press);
+        });
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct SnapshotsButtonEvent
+        {
+            public Gdk.EventType type;
+            public IntPtr window;
+            public sbyte send_event;
+            public uint time;
+            public double x;
+            public double y;
+            public IntPtr axes;
+            public uint state;
+            public uint button;
+            public IntPtr device;
+            public double x_root;
+            public double y_root;
+        }
+    }
+}
