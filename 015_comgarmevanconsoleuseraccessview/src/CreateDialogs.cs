@@ -37,9 +37,9 @@ namespace com.garmevan.console.useraccessview
 		public CreateGroupDialog(string title, Window owner)
 			:base(title, owner)
 		{
-			// Ok stays disabled until a group name is typed; OnEntryChanged turns it on or off
+			// Create stays disabled until a group name is typed; OnEntryChanged turns it on or off
 			// after that.
-			SetResponseSensitive(ResponseType.Ok, false);
+			SetResponseSensitive(ResponseType.Apply, false);
 
 			// root container
 			Table tbl = new Table(2, 2, false);
@@ -202,11 +202,11 @@ namespace com.garmevan.console.useraccessview
 			// validate the group name
 			if (entGroupName.Text != String.Empty)
 			{
-				SetResponseSensitive(ResponseType.Ok, true);
+				SetResponseSensitive(ResponseType.Apply, true);
 			}
 			else
 			{
-				SetResponseSensitive(ResponseType.Ok, false);
+				SetResponseSensitive(ResponseType.Apply, false);
 			}
 		}
 
@@ -313,7 +313,7 @@ namespace com.garmevan.console.useraccessview
 			// example, without the email row the description lands in row 2 instead of row 3.
 			uint i = 0;
 			uint j = 1;
-			SetResponseSensitive(ResponseType.Ok, false);
+			SetResponseSensitive(ResponseType.Apply, false);
 
 			// root container
 			Table tbl = new Table(8, 2, false);
@@ -483,7 +483,7 @@ namespace com.garmevan.console.useraccessview
 
 			entPassword = new Entry();
 			entPassword.Changed += OnEntryChanged;
-			// Both handlers run on every keystroke. OnEntryChanged gates the Ok button, and
+			// Both handlers run on every keystroke. OnEntryChanged gates the Create button, and
 			// OnPasswordEntryChanged sets the message text.
 			entPassword.Changed += OnPasswordEntryChanged;
 			entPassword.Visibility = false;
@@ -873,7 +873,7 @@ namespace com.garmevan.console.useraccessview
 
 			// validate the username and password
 			string[] chkBrands = this.GetBrands();
-			// Ok requires all of the following: user name, password, email (unless the
+			// Create requires all of the following: user name, password, email (unless the
 			// backwards-compatible method is used), matching confirmation, complexity, and either
 			// the default brand or at least one checked brand. An admin additionally needs a
 			// collection group.
@@ -902,7 +902,7 @@ namespace com.garmevan.console.useraccessview
 			}
 
 			// Actually set the state of the button based on the result above
-			this.SetResponseSensitive(ResponseType.Ok, !shouldDeactivatePersistentDefaultTenant);
+			this.SetResponseSensitive(ResponseType.Apply, !shouldDeactivatePersistentDefaultTenant);
 		}
 	}
 }

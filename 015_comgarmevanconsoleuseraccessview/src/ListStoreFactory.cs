@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using com.garmevan.console.common;
-using com.garmevan.REST.AsAccessTenantsApi;
+using static com.garmevan.REST.AsAccessTenantsApi;
 using Gtk;
 
 namespace com.garmevan.console.useraccessview;

@@ -1632,7 +1632,13 @@ namespace com.garmevan.console.useraccessview
 				typeof(int),
 				typeof(bool),
 				typeof(string),
-				typeof(string)
+				typeof(string),
+				typeof(bool),
+				typeof(int),
+				typeof(string),
+				typeof(bool),
+				typeof(bool),
+				typeof(DateTime?)
 		);
 
 			createClassicUsersGui();

@@ -40,6 +40,7 @@ public static class LoginService
             ["serverReports"] = seed.ServerReports.ToArray(),
             ["isImsEnabled"] = false,
             ["odataPageSize"] = seed.OdataPageSize,
+            ["defaultPageSize"] = seed.OdataPageSize, // the most rows a paged list (GetUserAccessFiltered) answers
             ["notifyFromAddress"] = seed.NotifyFromAddress
         };
         // Only group admins get these members: the console shows a menu when groupAdmin is present at all.
