@@ -98,7 +98,8 @@ namespace tests
             while (!OnGtk(condition))
             {
                 if (DateTime.Now > end)
-                    throw new TimeoutException("Waited in vain for " + what + "; open windows: " + string.Join(", ", Windows()));
+                    throw new TimeoutException("Waited in vain for " + what + "; open windows: " + string.Join(", ", Windows())
+                        + (Windows().Contains("Error") ? " (" + Labels("Error") + ")" : ""));
                 Thread.Sleep(100);
             }
         }
@@ -304,11 +305,11 @@ namespace tests
 
         public string EntryText(string window, int entry) => OnGtk(() => Descendants(Window(window)).OfType<Entry>().Where(e => e.Visible).ElementAt(entry).Text);
 
-        /// <summary>Waits for a new dialog while the given one closes or stays, and gives its title.</summary>
-        public string WaitForNewWindowAfter(string window)
+        /// <summary>Waits for a new dialog while the given ones close or stay, and gives its title.</summary>
+        public string WaitForNewWindowAfter(params string[] windows)
         {
             string found = null;
-            WaitFor(() => (found = Gtk.Window.ListToplevels().Where(w => w.Visible && w.Modal && w.Title != null && w.Title != window && w != MainWindow).Select(w => w.Title).LastOrDefault()) != null, "a dialog after " + window);
+            WaitFor(() => (found = Gtk.Window.ListToplevels().Where(w => w.Visible && w.Modal && w.Title != null && !windows.Contains(w.Title) && w != MainWindow).Select(w => w.Title).LastOrDefault()) != null, "a dialog after " + string.Join(", ", windows));
             return found;
         }
 

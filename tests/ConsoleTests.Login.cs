@@ -143,19 +143,19 @@ namespace tests
         {
             int before = App.Server.Calls.Length;
             UI.TouchSession();
-            Assert.Contains("admin PATCH /api/sessions 200", App.Server.Calls.Skip(before));
+            Eventually(() => App.Server.Calls.Skip(before).Contains("admin PATCH /api/sessions 200"), "the session's PATCH");
         }
 
         [Fact, Order(15)]
         public void LoginHelpLinksOpenTheUpdateReportAndSwaggerInTheBrowser()
         {
             UI.Menu("Help", "Manage Platform Updates");
-            UI.WaitFor(() => App.Browser.Opened.Length >= 1, "the browser");
+            Eventually(() => App.Browser.Opened.Length >= 1, "the browser");
             Assert.Matches(@"^https://127\.0\.0\.1:\d+/reports/SPVersionReport\?Session=\w+$", App.Browser.Opened.Last());
             Assert.Contains(App.Server.Calls, c => c.StartsWith("admin POST /api/sessions 201"));
 
             UI.Menu("Help", "Open API Swagger Interface");
-            UI.WaitFor(() => App.Browser.Opened.Length >= 2, "the browser");
+            Eventually(() => App.Browser.Opened.Length >= 2, "the browser");
             Assert.Equal("https://" + App.Server.Address + "/api/swagger/index", App.Browser.Opened.Last());
         }
     

@@ -17,6 +17,18 @@ namespace tests
 
         private static T Setting<T>(string name) => (T)System.Enum.Parse(typeof(T), UI.Setting(name));
 
+        /// <summary>Waits in the test's own domain (UI.WaitFor's condition runs in the console's).</summary>
+        private static void Eventually(System.Func<bool> condition, string what)
+        {
+            var end = System.DateTime.Now.AddSeconds(30);
+            while (!condition())
+            {
+                if (System.DateTime.Now > end)
+                    throw new System.TimeoutException("Waited in vain for " + what);
+                System.Threading.Thread.Sleep(100);
+            }
+        }
+
         [Fact, Order(1)]
         public void TheMainWindowComesUpWithItsMenusAndToolbar()
         {

@@ -15,14 +15,18 @@ namespace tests
             ConsoleApp app = ConsoleApp.Start(sessionTimeoutSeconds: 4);
             var tests = new ConsoleTests();
             tests.OnStartTheDefaultPlatformIsReconnectedOnceThePasswordIsGiven();
-            Thread.Sleep(6000);
             ConsoleDriver ui = app.Driver;
+            // the docked Diagnostics view polls the server while shown, which keeps the session alive
+            ui.Diagnostics();
+            for (int i = 0; i < 100 && ui.DiagnosticsActive(); i++)
+                Thread.Sleep(100);
+            Thread.Sleep(6000);
             string dialog = ui.Open("Tools", "Go to Account...");
             ui.Press(dialog, "...");
             ui.WaitForWindow("Search");
             ui.TypeKeys("Search", 0, "bluebird");
             ui.Press("Search", "Search");
-            string expired = ui.WaitForNewWindowAfter("Search");
+            string expired = ui.WaitForNewWindowAfter("Search", dialog);
             Console.WriteLine(ui.Labels(expired));
             ui.Click(expired, "OK");
             // the console ends the process; still running after this is a failure

@@ -448,10 +448,10 @@ namespace com.garmevan.console.common
         public static ImageStock FolderUserInclFilterExcl = new ImageStock("agents-folder-user-incl-filter-excl", "folder_user_incl_filter_excl.png");
 
 		/// <summary>
-		/// Built at startup from the application base directory with a Windows path separator.
-		/// Unlike the other entries, the filename here is not a bare file name.
+		/// Built at startup from the application base directory. Unlike the other entries, the
+		/// filename here is not a bare file name.
 		/// </summary>
-		public static ImageStock ClearSearchFilter = new ImageStock ("clear_search_filter", AppDomain.CurrentDomain.BaseDirectory + "images\\clear_filter.png");
+		public static ImageStock ClearSearchFilter = new ImageStock ("clear_search_filter", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", "clear_filter.png"));
 
 		public static ImageStock RestartService = new ImageStock("restart_service", "restart.png");
 

@@ -40,6 +40,10 @@ namespace com.garmevan.console.common {
             // Returned unchanged when nothing installed is found or the registry cannot be read,
             // so any real version compares higher.
             Version lastVersion = new Version("0.1");
+            // Mono has no .NET Framework registry keys: the framework is the one the program runs as.
+            if (Type.GetType("Mono.Runtime") != null)
+                return new System.Runtime.Versioning.FrameworkName(((System.Runtime.Versioning.TargetFrameworkAttribute)Attribute.GetCustomAttribute(
+                    System.Reflection.Assembly.GetEntryAssembly(), typeof(System.Runtime.Versioning.TargetFrameworkAttribute))).FrameworkName).Version;
             try {
                 // The 32-bit registry view is read on purpose, so results are the same in 32-bit
                 // and 64-bit processes.

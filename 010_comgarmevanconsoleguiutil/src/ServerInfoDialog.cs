@@ -365,8 +365,8 @@ namespace com.garmevan.console.guiutil
 				altRow++;
 			}
 
-			// password
-			if (type == NodeType.StorageCentral)
+			// password (also where the credentials to use are picked)
+			if (type == NodeType.StorageCentral || useSPAuthentication != null)
 			{
 				// password
 				lblPassword = new Label("_Password:");

@@ -12,19 +12,20 @@ public static class Certificates
     /// <summary>Also writes the public certificate as PEM, for Mono's "cert-sync --user".</summary>
     public static X509Certificate2 LoadOrCreate(string pfxPath, string pemPath)
     {
-        byte[] pfx;
-        if (File.Exists(pfxPath))
+        if (!File.Exists(pfxPath))
         {
-            pfx = File.ReadAllBytes(pfxPath);
-        }
-        else
-        {
+            // servers started at the same time share the first certificate made: each moves its own
+            // into place only where none is yet
             using X509Certificate2 created = CreateSelfSigned();
-            pfx = created.Export(X509ContentType.Pfx);
-            File.WriteAllBytes(pfxPath, pfx);
+            string made = pfxPath + "." + Environment.ProcessId;
+            File.WriteAllBytes(made, created.Export(X509ContentType.Pfx));
+            try { File.Move(made, pfxPath); }
+            catch (IOException) { File.Delete(made); }
         }
-        X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12(pfx, null);
-        File.WriteAllText(pemPath, certificate.ExportCertificatePem() + "\n");
+        X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12(File.ReadAllBytes(pfxPath), null);
+        string pem = pemPath + "." + Environment.ProcessId;
+        File.WriteAllText(pem, certificate.ExportCertificatePem() + "\n");
+        File.Move(pem, pemPath, true);
         return certificate;
     }
 

@@ -6,7 +6,6 @@ using Gtk;
 using Gdk;
 using com.garmevan.console.framework;
 using com.garmevan.console.common;
-using com.garmevan.console.common.serverproxies;
 using com.garmevan.console.guiutil;
 using com.garmevan.console.reportsview;
 using com.garmevan.console.accountsview.Enums;

@@ -250,7 +250,7 @@ namespace com.garmevan.console.accountsview {
 						{
 							{ "name", objName },
 							{ "role", rolename },
-							{ "permtype", permtype },
+							{ "permType", permtype },
 							{ "delete", false}
 						};
 						changedGroups.Add(objState);
@@ -271,7 +271,7 @@ namespace com.garmevan.console.accountsview {
 							{
 								{ "name", permissionStruct["name"] },
 								{ "role", permissionStruct["role"] },
-								{ "permtype", (int)permissionStruct["permType"] },
+								{ "permType", (int)permissionStruct["permType"] },
 								{ "delete", true}
 							};
 
@@ -352,7 +352,7 @@ namespace com.garmevan.console.accountsview {
 											{
 												var plugInCount = (int) currentPluginStore.GetValue(iter, (int) LicencesGroupColumns.Used);
 												var addPlugins = nrLics - plugInCount;
-												this.addPlugins(groupPath, licenceId, addPlugins);
+												AccountsView.addPlugins(groupPath, licenceId, addPlugins);
 											}
 										}
 									}
@@ -414,10 +414,10 @@ namespace com.garmevan.console.accountsview {
 						// removing all of its licences (int.MaxValue). Nothing is sent when the
 						// state is unchanged.
 						if (checkbox.Active && !((int)item["total"] > 0)) {
-                            this.addPlugins(groupPath, licence.Id, 1);
+                            AccountsView.addPlugins(groupPath, licence.Id, 1);
 						}
 						else if (!checkbox.Active && (int)item["total"] > 0) {
-							this.removePlugins(groupPath, licence.Id, int.MaxValue);
+							AccountsView.removePlugins(groupPath, licence.Id, int.MaxValue);
 						}
 					}
 				}

@@ -42,13 +42,13 @@ namespace com.garmevan.console.accountsview
                     return;
             }
             CellRendererText cellRendererText = c as CellRendererText;
-            bool flag1 = this.IsTotalsRow(m, i);
+            bool flag1 = IsTotalsRow(m, i);
             if (flag1)
             {
                 c.CellBackground = "#7F7F7F";
                 if ((object)cellRendererText != null)
                 {
-                    cellRendererText.ForegroundGdk = this.white;
+                    cellRendererText.ForegroundGdk = white;
                     if ((object)sender == (object)this._groupSpecificTreeAccNameCol)
                         cellRendererText.Text = string.Format("Total: {0}", (object)(m.IterNChildren() - 1));
                     else if ((object)sender == (object)this._groupSpecificTreeActiveCol)
@@ -178,7 +178,7 @@ namespace com.garmevan.console.accountsview
                 OnTreeCellOnLastSearchDateDraw(cellRendererText, m, i);
             if (!flag1 || (object)cellRendererText == null)
                 return;
-            cellRendererText.ForegroundGdk = this.white;
+            cellRendererText.ForegroundGdk = white;
         }
 
         internal static string TrimStatusMessage(string text)
@@ -282,7 +282,7 @@ namespace com.garmevan.console.accountsview
                     if (this._leftTree.Selection.GetSelected(out model, out iter1))
                     {
                         int[] numArray = (int[])this._groupSpecificTree.Model.GetValue(iter, 9);
-                        TreeIter treeIter = this._leftTreeStore.AppendValues(iter1, (object)this.GetUserAccountStockName(numArray), (object)this.currUsername, (object)4, (object)true, (object)3, (object)this.currAgentSettings["group"]);
+                        TreeIter treeIter = this._leftTreeStore.AppendValues(iter1, (object)GetUserAccountStockName(numArray), (object)this.currUsername, (object)4, (object)true, (object)3, (object)this.currAgentSettings["group"]);
                         this._leftTree.ExpandRow(this._leftTreeStore.GetPath(iter1), true);
                         this._leftTree.Selection.SelectIter(treeIter);
                     }
@@ -313,7 +313,7 @@ namespace com.garmevan.console.accountsview
 
         private void CallEndpointOnClients(string endPoint, string task, System.Version minVersion = null)
         {
-            var selectedTreeIterArray = Utils.GetSelectedItersAndModel((TreeView)this._groupSpecificTree, out _);
+            var selectedTreeIterArray = Utils.GetSelectedItersAndModel((TreeView)this._groupSpecificTree, out TreeModel model);
             if (selectedTreeIterArray == null || selectedTreeIterArray.Length == 0)
             {
                 return;

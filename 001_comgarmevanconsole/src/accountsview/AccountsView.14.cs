@@ -9,11 +9,9 @@ using CookComputing.XmlRpc;             // Xml-RPC
 using Gtk;
 using Gdk;
 
-using com.garmevan.console.dorlelio5rpc;
 using com.garmevan.console.framework;
 using com.garmevan.console.common;
 using com.garmevan.console.guiutil;
-using reportsview;
 
 namespace com.garmevan.console.accountsview
 {
@@ -589,7 +587,7 @@ namespace com.garmevan.console.accountsview
 			}
 		}
 
-		private struct Licence
+		internal struct Licence
 		{
 			public int Id { get; }
 

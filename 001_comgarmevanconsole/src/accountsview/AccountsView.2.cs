@@ -1,4 +1,3 @@
-using com.garmevan.console.accountsview.GroupSpecific;
 using GLib;
 using Gtk;
 using NLog;
@@ -8,9 +7,7 @@ using com.garmevan.console.framework;
 using com.garmevan.console.backupagentsview;
 using com.garmevan.console.guiutil;
 using com.garmevan.rpc;
-using com.garmevan.reportsview;
-using com.garmevan.console.common.Interfaces;
-using System.Drawing.Printing;
+using com.garmevan.console.reportsview;
 
 namespace com.garmevan.console.accountsview
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using Gdk;
 using CookComputing.XmlRpc;
 using com.garmevan.console.common;
-using com.garmevan.console.common.Backup;
 using com.garmevan.console.guiutil;
 using com.garmevan.console.framework;
 using com.garmevan.console.backupagentsview;

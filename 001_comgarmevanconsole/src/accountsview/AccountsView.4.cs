@@ -4,13 +4,11 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Gdk;
 using Gtk;
-using garmevan.rpc.xmlrpc;
 using com.garmevan.console.backupagentsview;
 using com.garmevan.console.common;
 using com.garmevan.console.framework;
 using com.garmevan.console.guiutil;
 using NLog;
-using REST.Accounts;
 using Window = Gtk.Window;
 
 namespace com.garmevan.console.accountsview
@@ -44,7 +42,7 @@ namespace com.garmevan.console.accountsview
             _groupSpecificTree.HeadersClickable = true;
 
             //rubber banding available since gtk+ 2.10
-            gtk_tree_view_set_rubber_banding(this._groupSpecificTree.Handle, true);
+            _groupSpecificTree.RubberBanding = true;
            
 
             _groupSpecificTree.RowActivated += OnChangeLimit;
@@ -371,7 +369,7 @@ namespace com.garmevan.console.accountsview
             _usersTabLabel.Text2.ModifyFg(Gtk.StateType.Normal, new Gdk.Color(255,0,0));
             _noteBookGroupSpecific.AppendPage(scrolledGroupWindow, _usersTabLabel);
 
-            _certificateDisplay = new CertificateDisplay(displayStatus: true);
+            _certificateDisplay = new CertificateDisplay(true);
 
             #region "Licence tab"
 

@@ -9,7 +9,6 @@ using com.garmevan.console.reportsview;
 using com.garmevan.console.common;
 using com.garmevan.console.backupagentsview;
 using com.garmevan.console.guiutil;
-using com.garmevan.console.rest;
 using com.garmevan.console.framework;
 using static com.garmevan.console.accountsview.AccountsView;
 using System.Text.RegularExpressions;

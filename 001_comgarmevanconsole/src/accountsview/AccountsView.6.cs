@@ -11,6 +11,7 @@ using com.garmevan.console.common;
 using com.garmevan.console.framework;
 using com.garmevan.console.guiutil;
 using com.garmevan.REST;
+using com.garmevan.REST.Structs;
 using CookComputing.XmlRpc;
 using global::framework;
 using Gtk;
@@ -83,6 +84,7 @@ namespace com.garmevan.console.accountsview
             groupsLevelSingleSelectionActionGroup =
                 new ActionGroup("groupsLevelSingleSelectionActions");
             groupsLevelSingleSelectionActionGroup.Add(groupsLevelSingleSelectionActionEntries);
+            groupsLevelSingleSelectionActionGroup.Add(CreateGroupTypeActionEntries());
             // Starts hidden. Visibility is switched on only once a single group is selected.
             groupsLevelSingleSelectionActionGroup.Visible = false;
 
@@ -421,7 +423,7 @@ namespace com.garmevan.console.accountsview
         {
             if (!args.Action.Name.ToLowerInvariant().Contains("menu"))
             {
-                Telemetry.TelemetryHelper.RecordAction(args.Action.Label ?? "EmptyAction", args.Action.Name, args.Action.ActionGroup?.Name ?? "No ActionGroup");
+                common.Telemetry.TelemetryHelper.RecordAction(args.Action.Label ?? "EmptyAction", args.Action.Name, args.Action.ActionGroup?.Name ?? "No ActionGroup");
             }
         }
 

@@ -4,30 +4,24 @@ using System.Collections.Generic;
 using System.IO;
 using Gtk;
 using CookComputing.XmlRpc;
-using System.DirectoryServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using com.garmevan.console.common;
 using com.garmevan.console.framework;
 using System.Text.RegularExpressions;
-using com.garmevan.console.accountsview.backupaccount;
 using System.Diagnostics;
 using System.Reflection;
 using System.Globalization;
-using com.garmevan.console.reportview;
+using com.garmevan.console.reportsview;
 using com.garmevan.console.accountsview.Enums;
 using com.garmevan.console.guiutil;
 using com.garmevan.console.accountsview.Moves;
 using System.Data;
 using com.garmevan.ssl;
-using com.garmevan.console.accountsview.bu5.Models;
 using System.Linq;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
-using com.garmevan.console.accountsview.Services;
-using com.garmevan.console.accountsview.Helpers;
-using com.garmevan.console.accountsview.Enums.accountsview.Enums;
 
 namespace com.garmevan.console.accountsview
 {
@@ -396,7 +390,7 @@ namespace com.garmevan.console.accountsview
 								var objectType = (int)u["permType"];
 								// Inherited entries go to the inherit box, and all others go to
 								// the user/group box.
-								if (objectType == (int) UserGroupAccessVBox.ObjectType.Inherit)
+								if (objectType == (int) UserGroupAccessVBox.ObjectType.inherited)
 									dialog.permissionsPage.inheritAccessVBox.AddOrEditObjectWithRole((string)u["name"], common_role, (UserGroupAccessVBox.ObjectType) objectType, true);
 								else
 									dialog.permissionsPage.userGroupAccessVBox.AddOrEditObjectWithRole((string)u["name"], common_role, (UserGroupAccessVBox.ObjectType) objectType, true);
@@ -442,7 +436,7 @@ namespace com.garmevan.console.accountsview
 									var entry = new XmlRpcStruct();
 									entry["name"] = name;
 									entry["role"] = role;
-									entry["permtype"] = perm;
+									entry["permType"] = perm;
 									entry["delete"] = false;
 									newPermissions.Add(entry);
 								}
@@ -468,7 +462,7 @@ namespace com.garmevan.console.accountsview
 									XmlRpcStruct entry = new XmlRpcStruct();
 									entry["name"] = u["name"];
 									entry["role"] = u["role"];
-									entry["permtype"] = (int)u["permType"];
+									entry["permType"] = (int)u["permType"];
 									entry["delete"] = true; //flag for deletion
 
 									// The same triple can appear in several groups, so this list
@@ -630,8 +624,8 @@ namespace com.garmevan.console.accountsview
 				var isRemovingGroup = SelectedLevel == Level.Groups;
 				// A collection counts as non-empty if it holds groups, and a group counts as
 				// non-empty if it holds accounts.
-				if (SelectedLevel == Level.AdminGroups && _groupSummaryTree.Model.GetIterFirst(out _) ||
-				    SelectedLevel == Level.Groups && _groupSpecificTree.Model.GetIterFirst(out _))
+				if (SelectedLevel == Level.AdminGroups && _groupSummaryTree.Model.GetIterFirst(out TreeIter firstGroup) ||
+				    SelectedLevel == Level.Groups && _groupSpecificTree.Model.GetIterFirst(out TreeIter firstAccount))
 				{
 					DialogUtils.ShowWarningDialog(MainWindow,
 						$"This {(isRemovingGroup ? "group" : "collection")} is not empty. Please delete all {(isRemovingGroup ? "Accounts" : "Groups")} within the {(isRemovingGroup ? "Group" : "Collection")} first.");

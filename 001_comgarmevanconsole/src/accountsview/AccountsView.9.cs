@@ -156,7 +156,7 @@ namespace com.garmevan.console.accountsview
                     bool processItem = true;
                     if (_groupSpecificTree.Selection.IterIsSelected(iter))
                     {
-                        string userName = (string)_groupSpecificTree.Model.GetValue(iter, (int)GroupSpecificDefaultCols.UserName);
+                        string userName = (string)_groupSpecificTree.Model.GetValue(iter, (int)GroupSpecificTreeCol.UserName);
                         // Rows the server rejected are matched by user name, ignoring case, and
                         // left unchanged in the tree; every other selected row is updated locally.
                         if (failedUpgrades != null)
@@ -200,7 +200,7 @@ namespace com.garmevan.console.accountsview
                     {
                         // All selected rows are updated locally whether or not the server call
                         // succeeded for each one.
-                        updateUserDetails((string)_groupSpecificTree.Model.GetValue(iter, (int)GroupSpecificDefaultCols.UserName), 2, false);
+                        updateUserDetails((string)_groupSpecificTree.Model.GetValue(iter, (int)GroupSpecificTreeCol.UserName), 2, false);
                     }
                 } while (_groupSpecificTree.Model.IterNext(ref iter));
             }
@@ -227,7 +227,7 @@ namespace com.garmevan.console.accountsview
             else
             {
                 activeTreeView = _groupSpecificTree;
-                // When on-disk columns must stay hidden, the Policies visibility is saved first
+                // When on-disk columns must stay hidden, the saved OnDisk visibility is kept first
                 // and the two on-disk titles are blanked. This keeps those columns out of the
                 // dialog's choices, which the code implies the dialog lists only by title.
                 if (_groupSpecificTreeOnDiskCol != null && !AccountServerManager.ActiveUserIsStorageAdmin && !FeatureFlags.Instance.ShowOnDisk) // Hide odd columns
@@ -242,7 +242,7 @@ namespace com.garmevan.console.accountsview
                             }
 
                             GroupSpecificDefaultCols x = (GroupSpecificDefaultCols)Enum.Parse(typeof(GroupSpecificDefaultCols), settings.ColName);
-                            if (x == GroupSpecificDefaultCols.Policies)
+                            if (x == GroupSpecificDefaultCols.OnDisk)
                             {
                                 v = settings.Visible;
                                 break;
@@ -275,7 +275,7 @@ namespace com.garmevan.console.accountsview
                 }
                 dialog.Destroy();
             }
-            // Settings are saved before the hidden columns and Policies visibility are restored
+            // Settings are saved before the hidden columns and OnDisk visibility are restored
             // below, so the saved settings are then patched back in memory.
             saveTreeColumns();
 
@@ -300,9 +300,9 @@ namespace com.garmevan.console.accountsview
                         }
 
                         GroupSpecificDefaultCols x = (GroupSpecificDefaultCols)Enum.Parse(typeof(GroupSpecificDefaultCols), settings.ColName);
-                        if (x == GroupSpecificDefaultCols.Policies)
+                        if (x == GroupSpecificDefaultCols.OnDisk)
                         {
-                            // Restores the Policies visibility captured before the dialog,
+                            // Restores the OnDisk visibility captured before the dialog,
                             // overriding any change made to it in the dialog.
                             settings.Visible = v;
                             break;
@@ -392,10 +392,10 @@ namespace com.garmevan.console.accountsview
                     ResponseType response = DialogUtils.ShowDialog(MainWindow, MessageType.Info, ButtonsType.YesNo, msg, false, false);
                     if (response == ResponseType.Yes)
                     {
-                        ProcessStartInfo startInfo = new ProcessStartInfo("explorer");
-                        // explorer's /select switch opens the folder with the exported file
-                        // highlighted.
-                        startInfo.Arguments = $"/select,\"{fcd.Filename}\"";
+                        // The folder of the exported file is opened with the desktop's file
+                        // manager.
+                        ProcessStartInfo startInfo = new ProcessStartInfo("xdg-open") { UseShellExecute = false };
+                        startInfo.Arguments = $"\"{Path.GetDirectoryName(fcd.Filename)}\"";
                         Process.Start(startInfo);
                     }
                 }
@@ -418,8 +418,8 @@ namespace com.garmevan.console.accountsview
                     Level l = (Level)itarModel.GetValue(iter, (int)LeftTreeColumns.Level);
                     switch (l)
                     {
-                        case Level.Server:
-                        case Level.SuperGroup:
+                        case Level.Root:
+                        case Level.AdminGroups:
                             // Page 1 of each notebook is the licence list; any other page exports
                             // the groups or accounts.
                             if (_noteBookGroupSummary.Page == 1) this.exportTreeViewToCSV(_licencesTree, "licence.csv");
@@ -451,7 +451,7 @@ namespace com.garmevan.console.accountsview
             TreeIter[] selectedRows = Utils.GetSelectedItersAndModel(_groupSpecificTree, out treeModel);
             // Only a single selected row is acted on; a multi-row selection is ignored.
             if (selectedRows == null || selectedRows.Length > 1) return;
-            string uName = (string)treeModel.GetValue(selectedRows[0], (int)GroupSpecificDefaultCols.UserName);
+            string uName = (string)treeModel.GetValue(selectedRows[0], (int)GroupSpecificTreeCol.UserName);
             ChangePasswordDialog cpd = new ChangePasswordDialog(MainWindow, $"Change password for user {uName}", "password");
             ResponseType response = (ResponseType)cpd.Run();
             if (response == ResponseType.Ok)
@@ -479,7 +479,7 @@ namespace com.garmevan.console.accountsview
             TreeModel treeModel;
             TreeIter[] selectedRows = Utils.GetSelectedItersAndModel(_groupSpecificTree, out treeModel);
             if (selectedRows == null || selectedRows.Length > 1) return;
-            string uName = (string)treeModel.GetValue(selectedRows[0], (int)GroupSpecificDefaultCols.UserName);
+            string uName = (string)treeModel.GetValue(selectedRows[0], (int)GroupSpecificTreeCol.UserName);
             RenameAccountDialog rad = new RenameAccountDialog("Rename Backup Account", MainWindow);
             rad.AccountName = uName;
             ResponseType response = (ResponseType)rad.Run();
@@ -495,8 +495,8 @@ namespace com.garmevan.console.accountsview
                         getSelectedGroupPath(out selectedGroup);
                         // The rename is sent by user id, and the tree's name cell changes only
                         // after the server call succeeds.
-                        renameAccount((string)treeModel.GetValue(selectedRows[0], (int)GroupSpecificDefaultCols.UserId), rad.AccountName);
-                        treeModel.SetValue(selectedRows[0], (int)GroupSpecificDefaultCols.UserName, rad.AccountName);
+                        renameAccount((string)treeModel.GetValue(selectedRows[0], (int)GroupSpecificTreeCol.UserId), rad.AccountName);
+                        treeModel.SetValue(selectedRows[0], (int)GroupSpecificTreeCol.UserName, rad.AccountName);
                     }
                     catch (Exception ex)
                     {
@@ -554,7 +554,7 @@ namespace com.garmevan.console.accountsview
                         path = path.Substring(0, path.Length - groupName.Length) + rgd.GroupName;
                         // The group row keeps its display name in the UserName column index, so
                         // that index is written here rather than a group-specific one.
-                        _currentGroupsStore.SetValue(currentGroupsStoretIter, (int)GroupSpecificDefaultCols.UserName, rgd.GroupName);
+                        _currentGroupsStore.SetValue(currentGroupsStoretIter, (int)GroupSpecificTreeCol.UserName, rgd.GroupName);
                         _currentGroupsStore.SetValue(currentGroupsStoretIter, (int)GroupSpecificCols.Path, path);
                         leftTreeModel.SetValue(leftTreeIter, (int)LeftTreeColumns.Name, rgd.GroupName);
                         leftTreeModel.SetValue(leftTreeIter, (int)LeftTreeColumns.Path, path);
@@ -582,8 +582,8 @@ namespace com.garmevan.console.accountsview
             SortedList<string, string> usersList = new SortedList<string, string>();
             foreach (TreeIter iter in selectedRows)
             {
-                string uName = (string)treeModel.GetValue(iter, (int)GroupSpecificDefaultCols.UserName);
-                string uServer = (string)treeModel.GetValue(iter, (int)GroupSpecificDefaultCols.Server);
+                string uName = (string)treeModel.GetValue(iter, (int)GroupSpecificTreeCol.UserName);
+                string uServer = (string)treeModel.GetValue(iter, (int)GroupSpecificTreeCol.Server);
                 // SortedList.Add throws on a duplicate user name, so the selection must not hold
                 // the same account twice.
                 usersList.Add(uName, uServer);

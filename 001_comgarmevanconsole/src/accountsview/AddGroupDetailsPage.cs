@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using com.garmevan.console.common;
 using com.garmevan.console.guiutil;
-using com.garmevan.controls;
 using com.garmevan.REST;
 using com.garmevan.REST.Structs;
 using com.garmevan.rpc;

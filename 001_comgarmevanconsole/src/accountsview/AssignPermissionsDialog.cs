@@ -1,6 +1,5 @@
 using System;
 using Gtk;
-using com.garmevan.utils;
 using com.garmevan.console.common;
 using com.garmevan.console.guiutil;
 

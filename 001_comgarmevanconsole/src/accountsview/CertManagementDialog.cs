@@ -45,7 +45,7 @@ namespace com.garmevan.console.accountsview
 
             // The folder name joins the group name and the active server's IP with no separator,
             // and ends with a separator so file names can be appended directly.
-            _certDir = Path.Combine(AppSettings.AppDataDir, "Certificates") + Path.DirectorySeparatorChar + _groupName + AccountServerManager.Instance.ActiveServer.Ip + Path.DirectorySeparatorChar;
+            _certDir = System.IO.Path.Combine(AppSettings.AppDataDir, "Certificates") + System.IO.Path.DirectorySeparatorChar + _groupName + AccountServerManager.Instance.ActiveServer.Ip + System.IO.Path.DirectorySeparatorChar;
 
             VButtonBox buttonBox = new VButtonBox { Spacing = 5 };
 
@@ -90,7 +90,7 @@ namespace com.garmevan.console.accountsview
             AccountServerInfo serverInfo = AccountServerManager.Instance.ActiveServer;
 
             AsSystemServiceApi systemServiceApi = new AsSystemServiceApi(serverInfo, null);
-            string csrFile = Path.Combine(_certDir, _searchRequestFile);
+            string csrFile = System.IO.Path.Combine(_certDir, _searchRequestFile);
             try
                 {
                 // The CSR is saved before the passphrase prompt, so it is kept on disk even when
@@ -111,9 +111,9 @@ namespace com.garmevan.console.accountsview
                         return;
                         }
 
-                    string sourceKeyFile = Path.Combine(_certDir, _keyFile);
-                    string sourceCertFile = Path.Combine(_certDir, _signedCert);
-                    string outputCert = Path.Combine(_certDir, _searchCertFile);
+                    string sourceKeyFile = System.IO.Path.Combine(_certDir, _keyFile);
+                    string sourceCertFile = System.IO.Path.Combine(_certDir, _signedCert);
+                    string outputCert = System.IO.Path.Combine(_certDir, _searchCertFile);
                     //Create a search certificate
                     Subject subject = new Subject(_groupName, null, null, null, "Renvinex", "Search Certificate", "support@vendor.example");
                     OpenSSLCerts.SignCertRequest(AppDomain.CurrentDomain.BaseDirectory, AppSettings.AppDataDir, sourceKeyFile, sourceCertFile, csrFile, passphrase, outputCert, subject);
@@ -359,7 +359,7 @@ namespace com.garmevan.console.accountsview
                 proc.StartInfo.WorkingDirectory = _certDir;
                 // Trailing separator removed and the path quoted so explorer opens the folder even
                 // when the path has spaces.
-                proc.StartInfo.Arguments = "\"" + _certDir.TrimEnd(Path.DirectorySeparatorChar) + "\"";
+                proc.StartInfo.Arguments = "\"" + _certDir.TrimEnd(System.IO.Path.DirectorySeparatorChar) + "\"";
                 using (proc)
                     {
                     proc.Start();

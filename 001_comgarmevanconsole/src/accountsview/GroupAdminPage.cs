@@ -295,7 +295,7 @@ namespace com.garmevan.console.accountsview
 			try
 			{
 				// A lone "-" is allowed so a negative number can be typed one character at a time.
-				bool num = int.TryParse(mirrorPriority.Text, out _);
+				bool num = int.TryParse(mirrorPriority.Text, out int priority);
 				if (num || mirrorPriority.Text.Equals("-")) return;
 				mirrorPriority.Text = mirrorPriority.Text.Remove(args.Position - 1, 1);
 				mirrorPriority.Position = mirrorPriority.Position - 1;

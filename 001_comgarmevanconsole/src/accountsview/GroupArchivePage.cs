@@ -143,9 +143,9 @@ namespace com.garmevan.console.accountsview
 			graph1.Markup = "<b>Typical roll-up scenario:</b>";
 			vb.PackStart(graph1, false, false, 0);
 
-			string ImageDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images");
+			string ImageDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images");
 			PixbufAnimation animation;
-			animation = new PixbufAnimation(Path.Combine(ImageDir, ImageStock.RollupAnimation.Filename));
+			animation = new PixbufAnimation(System.IO.Path.Combine(ImageDir, ImageStock.RollupAnimation.Filename));
 			Gtk.Image image = new Gtk.Image(animation);
 			HBox xunits = new HBox();
 			xunits.PackStart(image, false, false, 0);
@@ -153,13 +153,13 @@ namespace com.garmevan.console.accountsview
 			vb.PackStart(xunits, false, true, 0);
 
 			xunits = new HBox(false, 5);
-			Pixbuf pixbuf = new Pixbuf(File.ReadAllBytes(Path.Combine(ImageDir, ImageStock.RollupBlue.Filename)));
+			Pixbuf pixbuf = new Pixbuf(File.ReadAllBytes(System.IO.Path.Combine(ImageDir, ImageStock.RollupBlue.Filename)));
 			xunits.PackStart(new Gtk.Image(pixbuf), false, false, 0);
 			xunits.PackStart(new Label("Backup"), false, true, 0);
 			vb.PackStart(xunits, false, false, 0);
 
 			xunits = new HBox(false, 5);
-			pixbuf = new Pixbuf(File.ReadAllBytes(Path.Combine(ImageDir, ImageStock.RollupRed.Filename)));
+			pixbuf = new Pixbuf(File.ReadAllBytes(System.IO.Path.Combine(ImageDir, ImageStock.RollupRed.Filename)));
 			xunits.PackStart(new Gtk.Image(pixbuf), false, false, 0);
 			xunits.PackStart(new Label("Roll-up"), false, true, 0);
 			vb.PackStart(xunits, false, false, 0);

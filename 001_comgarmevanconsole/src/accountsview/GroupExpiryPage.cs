@@ -203,7 +203,6 @@ namespace com.garmevan.console.accountsview
         /// <param name="e"> EventArgs for this event </param>
         void OnRbRegisteredToggled(object sender, EventArgs e)
         {
-            _ = e;
             // The sender is always rbRegistered. Its Active state (true for registered, false for
             // evaluation) drives every sensitivity rule.
             SetGuiSensitivity(((RadioButton) sender).Active);
@@ -216,8 +215,6 @@ namespace com.garmevan.console.accountsview
         /// <param name="e">EventArgs for this event </param>
         void OnRbEvaluationToggled(object sender, EventArgs e)
         {
-            _ = sender;
-            _ = e;
             SetGuiSensitivity(rbRegistered.Active);
         }
 
@@ -228,7 +225,6 @@ namespace com.garmevan.console.accountsview
         /// <param name="e"> EventArgs for this event </param>
         void OnChkClientBannerToggled(object sender, EventArgs e)
         {
-            _ = e;
             // This mirrors the rule in SetGuiSensitivity: the banner row is usable only when the
             // banner is enabled and the group is not an evaluation group.
             _clientBannerHBox.Sensitive = ((CheckButton) sender).Active && !rbEvaluation.Active;
@@ -252,7 +248,6 @@ namespace com.garmevan.console.accountsview
         /// <param name="e"> EventArgs for this event </param>
         void btnTestURL_Clicked(object sender, EventArgs e)
         {
-            _ = e;
             string browserLocation = string.Empty;
             // Both Test URL buttons share this handler. The sender decides which entry's text is
             // tested.

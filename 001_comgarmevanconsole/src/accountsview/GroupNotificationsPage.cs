@@ -133,8 +133,6 @@ namespace com.garmevan.console.accountsview
         /// <param name="e">EventArgs for this event</param>
         void OverlimitNotificationTypeChanged(object sender, System.EventArgs e)
         {
-            _ = sender;
-            _ = e;
             // The three entries are shared across all notification types. Each case relabels them
             // and enables only the ones it uses, so the meaning of entOne, entTwo and entThree
             // depends on the selected type. For example, entOne holds a person for Telephone or

@@ -165,8 +165,7 @@ namespace com.garmevan.console.accountsview
 
             // The page keys are passed explicitly and don't follow physical notebook positions.
             // When Licences or Features is missing, later pages shift position while keeping their
-            // keys. NotebookOnSwitchPage looks up by the notebook's page number, so in that case
-            // it finds the wrong page or nothing.
+            // keys; NotebookOnSwitchPage and SwitchTab therefore go by the page, not its position.
             AppendNotebookPage(adminPage, new Label(_("Admin")), 0);
             AppendNotebookPage(notificationsPage, new Label(_("Notification")), 1);
             AppendNotebookPage(groupExpiryPage, new Label(_("Expiry")), 2);
@@ -469,7 +468,7 @@ namespace com.garmevan.console.accountsview
         // retention.
         if (Count(details, "Desktop and Laptop") > 0 || Count(details, "Server Edition") > 0)
         {
-            DialogUtils.ShowErrorDialog(Toplevel, "This Group contains an SE/DL account.");
+            DialogUtils.ShowErrorDialog((Gtk.Window)Toplevel, "This Group contains an SE/DL account.");
         }
         else
         {
@@ -509,11 +508,24 @@ namespace com.garmevan.console.accountsview
         tabNums[4].Visible = false;
     }
 
+    /// <summary>
+    /// Shows the page recorded under this key (a GroupDialoguePages value). The key is not the
+    /// page's position: without the optional Licences or Features page the later pages sit
+    /// earlier. A key with no page leaves the current page as it is.
+    /// </summary>
+    public new void SwitchTab(int key)
+    {
+        if (tabNums.TryGetValue(key, out PropertiesPage page))
+            notebook.CurrentPage = notebook.PageNum(page);
+    }
+
     private void NotebookOnSwitchPage(object o, SwitchPageArgs args)
     {
-        PropertiesPage notebookPage;
-        // Page numbers with no recorded key, such as gaps from optional pages, are ignored.
-        if (!tabNums.TryGetValue((int) args.PageNum, out notebookPage))
+        // The page is found by its widget, not by taking its position as its key (the keys are
+        // fixed while positions shift when optional pages are absent).
+        Widget shown = notebook.GetNthPage((int) args.PageNum);
+        PropertiesPage notebookPage = tabNums.Values.FirstOrDefault(page => page == shown);
+        if (notebookPage == null)
             return;
 
         // Permissions are added each time the tab is entered, using AddOrEdit, so entering again
@@ -529,9 +541,9 @@ namespace com.garmevan.console.accountsview
                  int type = (int)permStruct["permType"];
                  switch ((UserGroupAccessVBox.ObjectType)type)
                  {
-                    // User permissions go in the inherited-access box. Every other object type
-                    // goes in the user and group access box.
-                    case UserGroupAccessVBox.ObjectType.User:
+                    // Inherited permissions go in the inherited-access box. Every other object
+                    // type goes in the user and group access box.
+                    case UserGroupAccessVBox.ObjectType.inherited:
                        permissionsPage.inheritAccessVBox.AddOrEditObjectWithRole((string)permStruct["name"], (string)permStruct["role"], (UserGroupAccessVBox.ObjectType)type, true);
                        break;
 
@@ -571,7 +583,7 @@ namespace com.garmevan.console.accountsview
     /// </summary>
     private static TreeStore CloneStore(TreeModel model)
     {
-      GType[] types = new GType[model.NColumns];
+      GLib.GType[] types = new GLib.GType[model.NColumns];
       for (int i = 0; i < model.NColumns; i++)
       {
         types[i] = model.GetColumnType(i);
@@ -833,7 +845,7 @@ namespace com.garmevan.console.accountsview
             var settings = GetRetentionSettingsDifferences(retentionSettingsToSave);
             if (settings.Count > 0)
             {
-                var response = UiUtilities.ShowGroupDifferences(settings, Toplevel,
+                var response = global::accountsview.UiUtilities.ShowGroupDifferences(settings, (Gtk.Window)Toplevel,
                      "The following retention settings have been changed:\n",
                      "\nWould you like to apply these new settings?", "Group Setting", "Current Settings", "New Settings", "Apply", "Cancel");
 
@@ -855,14 +867,14 @@ namespace com.garmevan.console.accountsview
             {
                 notebook.CurrentPage = 0;
                 adminPage.entOverspill.GrabFocus();
-                DialogUtils.ShowErrorDialog(Toplevel, string.Format("Invalid overspill value", adminPage.maxOverspill));
+                DialogUtils.ShowErrorDialog((Gtk.Window)Toplevel, string.Format("Invalid overspill value", adminPage.maxOverspill));
                 return false;
             }
             if (maxOver > adminPage.maxOverspill)
             {
                 notebook.CurrentPage = 0;
                 adminPage.entOverspill.GrabFocus();
-                DialogUtils.ShowErrorDialog(Toplevel, string.Format("The parent Collection restricts overspill to {0}% or less. Please adjust.", adminPage.maxOverspill));
+                DialogUtils.ShowErrorDialog((Gtk.Window)Toplevel, string.Format("The parent Collection restricts overspill to {0}% or less. Please adjust.", adminPage.maxOverspill));
                 return false;
             }
 
@@ -873,7 +885,7 @@ namespace com.garmevan.console.accountsview
             {
                 notebook.CurrentPage = 0;
                 adminPage.entMaxTotal.GrabFocus();
-                DialogUtils.ShowErrorDialog(Toplevel, string.Format(_("Group_Limit_Exceeds"), (newVal - adminPage.maxFreeSpace)));
+                DialogUtils.ShowErrorDialog((Gtk.Window)Toplevel, string.Format(_("Group_Limit_Exceeds"), (newVal - adminPage.maxFreeSpace)));
                 return false;
             }
             // A non-zero spin value means an amount was typed but never applied with Add or
@@ -882,7 +894,7 @@ namespace com.garmevan.console.accountsview
             {
                 if (val > 0)
                 {
-                    ResponseType r = DialogUtils.ConfirmDialog(Toplevel, _("Lics_warning"));
+                    ResponseType r = DialogUtils.ConfirmDialog((Gtk.Window)Toplevel, _("Lics_warning"));
                     if (r != ResponseType.Yes)
                     {
                         return false;
@@ -894,7 +906,7 @@ namespace com.garmevan.console.accountsview
             {
                 notebook.CurrentPage = 0;
                 adminPage.entAccSize.GrabFocus();
-                DialogUtils.ShowWarningDialog(Toplevel, "The default account size is not valid.");
+                DialogUtils.ShowWarningDialog((Gtk.Window)Toplevel, "The default account size is not valid.");
                 return false;
             }
 
@@ -904,7 +916,7 @@ namespace com.garmevan.console.accountsview
             {
                 notebook.CurrentPage = 0;
                 adminPage.entAccSize.GrabFocus();
-                DialogUtils.ShowWarningDialog(Toplevel, _("Account_Limit_Exceeds"));
+                DialogUtils.ShowWarningDialog((Gtk.Window)Toplevel, _("Account_Limit_Exceeds"));
                 return false;
             }
 
@@ -920,7 +932,7 @@ namespace com.garmevan.console.accountsview
                 {
                     if (groupArchivePage.Visible)
                     {
-                        DialogUtils.ShowWarningDialog(Toplevel, "Unable to save retention settings while roll-up page is visible. Please contact you administrator.");
+                        DialogUtils.ShowWarningDialog((Gtk.Window)Toplevel, "Unable to save retention settings while roll-up page is visible. Please contact you administrator.");
                         return false;
                     }
                     // Retention settings are written before SaveGroupProperties. If that later
@@ -948,7 +960,7 @@ namespace com.garmevan.console.accountsview
                 }
                 else
                 {
-                    DialogUtils.ShowException(this.Toplevel, ex, false);
+                    DialogUtils.ShowException((Gtk.Window)this.Toplevel, ex, false);
                 }
 
                 return false;
@@ -1176,7 +1188,7 @@ namespace com.garmevan.console.accountsview
 
             adminPage.lblValidationMessage.Show();
 
-            DialogUtils.ShowDialog(Toplevel, MessageType.Error, ButtonsType.Ok, message, false, false);
+            DialogUtils.ShowDialog((Gtk.Window)Toplevel, MessageType.Error, ButtonsType.Ok, message, false, false);
         }
 
         /// <summary>

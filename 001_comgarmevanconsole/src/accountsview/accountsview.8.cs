@@ -4,23 +4,17 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Glade;
-using com.garmevan.utils.controls;
 using com.garmevan.console.framework;
 using com.garmevan.console.common;
-using com.garmevan.console.common.Properties;
 using Gtk;
 using com.garmevan.console.guiutil;
 using com.garmevan.console.reportsview;
-using com.garmevan.utils.@string;
 using com.garmevan.rpc;
 using System.IO;
-using com.garmevan.console.common.tree;
-using com.garmevan.console.common.tools;
 using com.garmevan.console.backupagentsview;
 using com.garmevan.REST;
 using com.garmevan.console.common.Telemetry;
 using NLog;
-using com.garmevan.utils;
 using CookComputing.XmlRpc;
 
 namespace com.garmevan.console.accountsview
@@ -875,7 +869,7 @@ namespace com.garmevan.console.accountsview
 
         private bool BritevikPreventsMove(string oldGroup, string newGroup)
         {
-            if (CheckMovingToGroupWithoutBritevik(oldGroup, newGroup))
+            if (CheckMovingToGroupWithoutCapita(oldGroup, newGroup))
             {
                 TreeModel model;
                 TreeIter[] iters = Utils.GetSelectedItersAndModel(_groupSpecificTree, out model);
@@ -883,7 +877,7 @@ namespace com.garmevan.console.accountsview
                 foreach (TreeIter iter in iters)
                 {
                     var plugins = (int[])model.GetValue(iter, 9);
-                    if (plugins.Any(p => PluginDefinitions.IsBritevik(p)))
+                    if (plugins.Any(p => PluginDefinitions.IsCapita(p)))
                     {
                         hasAccountsWithPlugins = true;
                         break;

@@ -2,6 +2,7 @@ using Gtk;
 using com.garmevan.console.common;
 using System;
 using System.Security.Cryptography;
+using Enums = com.garmevan.console.accountsview.Enums;
 
 namespace com.garmevan.console.guiutil
 {

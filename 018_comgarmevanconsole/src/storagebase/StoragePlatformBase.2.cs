@@ -161,7 +161,7 @@ namespace com.garmevan.console.storagebase
 
             try
             {
-                if (Environment.OSVersion.Version.Major <= 5)
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major <= 5)
                 {
                     DialogUtils.ShowErrorDialog(MainWindow, appName + " is not supported on this version of Windows.");
                     return;
@@ -260,7 +260,8 @@ namespace com.garmevan.console.storagebase
             }
             StoragePoolDialog dialog = new StoragePoolDialog("Add Storage Pool", MainWindow, poolno);
             var response = (Gtk.ResponseType)dialog.Run();
-            dialog.Destroy();
+            // The dialog's entries are read below; a destroyed entry has no text any more.
+            dialog.Hide();
 
             if (response == ResponseType.Ok)
             {
@@ -273,6 +274,7 @@ namespace com.garmevan.console.storagebase
                         if (name.Equals(dialog.PoolName))
                         {
                             DialogUtils.ShowErrorDialog(MainWindow, "Storage Pool already exists with that name");
+                            dialog.Destroy();
                             return;
                         }
                     } while (store.IterNext(ref iter));
@@ -297,6 +299,7 @@ namespace com.garmevan.console.storagebase
                 catch (Exception ex)
                 {
                     DialogUtils.ShowException(MainWindow, ex, "Unable to add Storage Pool");
+                    dialog.Destroy();
                     return;
                 }
 
@@ -312,6 +315,7 @@ namespace com.garmevan.console.storagebase
 
                 m_context.FireFrameworkEvent(new FrameworkEventArgs(FrameworkEventId.SettingsChanged));
             }
+            dialog.Destroy();
         }
 
         private void OnConfigureStoragePool(object sender, EventArgs args)
@@ -333,7 +337,8 @@ namespace com.garmevan.console.storagebase
             }
 
             var response = (Gtk.ResponseType)dialog.Run();
-            dialog.Destroy();
+            // The dialog's entries are read below; a destroyed entry has no text any more.
+            dialog.Hide();
 
             if (response == ResponseType.Ok)
             {
@@ -348,6 +353,7 @@ namespace com.garmevan.console.storagebase
                         if (name.Equals(dialog.PoolName) && modified != null && modified.PoolId != old.PoolId)
                         {
                             DialogUtils.ShowErrorDialog(MainWindow, "Storage Pool already exists with that name");
+                            dialog.Destroy();
                             return;
                         }
                     } while (store.IterNext(ref child));
@@ -361,6 +367,7 @@ namespace com.garmevan.console.storagebase
 				catch (Exception ex)
 				{
 					DialogUtils.ShowException(MainWindow, ex, "Unable to update Storage Pool");
+					dialog.Destroy();
 					return;
 				}
 
@@ -374,6 +381,7 @@ namespace com.garmevan.console.storagebase
 
                 m_context.FireFrameworkEvent(new FrameworkEventArgs(FrameworkEventId.SettingsChanged));
             }
+            dialog.Destroy();
         }
 
         void updateGroupDetails(string groupName, XmlRpcStruct settings)
@@ -414,8 +422,8 @@ namespace com.garmevan.console.storagebase
                                 pools.Sort((x, y) => NaturalStringComparer.Compare(x.Name, y.Name));
 								ChangeStoragePoolDialog dialog = new ChangeStoragePoolDialog(MainWindow, new[] { "OK", "Cancel" }, info, GetNonEmptyPools(pools), "Location for new accounts");
 								var poolResponse = (Gtk.ResponseType)dialog.Run();
-								dialog.Destroy();
                                 int poolId = dialog.SelectedPoolId;
+								dialog.Destroy();
                                 if (poolResponse == ResponseType.Ok && poolId > -1)
                                 {
                                     foreach (BackupGroup group in poolGroups)
@@ -491,9 +499,8 @@ namespace com.garmevan.console.storagebase
 
                         ChangeStoragePoolDialog dialog = new ChangeStoragePoolDialog(MainWindow, new[] { "Change", "Cancel" }, info2, sps.ToList(), "Change Storage Pool", message);
                         var response = (Gtk.ResponseType)dialog.Run();
-                        dialog.Destroy();
-
                         int poolId = dialog.SelectedPoolId;
+                        dialog.Destroy();
 
                         if (response == ResponseType.Ok && poolId > -1)
                         {
@@ -529,15 +536,18 @@ namespace com.garmevan.console.storagebase
 							    store.Remove(ref iter);
 
 							    //...and add a new one
-							    // Loop through the stor serv tree items (which are children of the storage pools)
-							    // to figure out to which pool we should add this StorageServer
-							    if (store.IterChildren(out TreeIter innerIter, rootIter))
+							    // Look through the tree for the pool node to add this StorageServer to: a pool
+							    // sits at the top, under a region or under a pool group
+							    TreeIter innerIter = TreeIter.Zero;
+							    store.Foreach((m, p, i) =>
 							    {
-								    do
-								    {
-									    StoragePoolInfo pool = store.GetValue(innerIter, 2) as StoragePoolInfo;
-									    if (pool != null && pool.PoolId == poolId)
-                                        {
+								    StoragePoolInfo pool = m.GetValue(i, 2) as StoragePoolInfo;
+								    if (pool != null && pool.PoolId == poolId)
+									    innerIter = i;
+								    return !innerIter.Equals(TreeIter.Zero);
+							    });
+							    if (!innerIter.Equals(TreeIter.Zero))
+							    {
                                             string displayName = Utils.GetServerDisplayName(info);
 										    info.InfoFetched = false;
 
@@ -549,9 +559,6 @@ namespace com.garmevan.console.storagebase
 											    sideTree.ExpandToPath(path);
 
 										    lastValidNode = path;
-										    break;
-									    }
-								    } while (store.IterNext(ref innerIter));
 							    }
 
                                 //update storage pool count for new target pool
@@ -588,7 +595,8 @@ namespace com.garmevan.console.storagebase
             ServerInfoDialog dialog = new ServerInfoDialog("Add StorageServer", MainWindow, NodeType.FileServer,
                                         false, false, false, true, true, true, true, false);
             var response = (Gtk.ResponseType)dialog.Run();
-            dialog.Destroy();
+            // The dialog's entries are read below; a destroyed entry has no text any more.
+            dialog.Hide();
 
             if (response == ResponseType.Ok)
             {                
@@ -599,6 +607,7 @@ namespace com.garmevan.console.storagebase
                     if (address.Equals(target))
                     {
                         DialogUtils.ShowErrorDialog(MainWindow, "A StorageServer with the same Ip address and port already exists.");
+                        dialog.Destroy();
                         return;
                     }
                 }
@@ -612,12 +621,14 @@ namespace com.garmevan.console.storagebase
                     if (!res.Equals("OK"))
                     {
                         DialogUtils.ShowErrorDialog(MainWindow, "Unable to add StorageServer: " + res);
+                        dialog.Destroy();
                         return;
                     }
                 }
                 catch (Exception ex)
                 {
                     DialogUtils.ShowException(MainWindow, ex, "Unable to add StorageServer");
+                    dialog.Destroy();
                     return;
                 }
 
@@ -651,6 +662,7 @@ namespace com.garmevan.console.storagebase
                 m_context.FireFrameworkEvent(
                     new FrameworkEventArgs(FrameworkEventId.SettingsChanged));
             }
+            dialog.Destroy();
         }
 
         private void OnMonitorServer(object sender, EventArgs args)

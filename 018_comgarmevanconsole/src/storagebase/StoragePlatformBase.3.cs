@@ -28,7 +28,8 @@ namespace com.garmevan.console.storagebase
 			ServerInfoDialog dlg = new ServerInfoDialog("Add MirrorServer", sender as FileServerPropertiesDialog ?? (Gtk.Window)MainWindow, NodeType.MirrorServer, true, false, false, false, true, true, true, false);
 			dlg.UseSPCredentials = true;
 			ResponseType ret = (ResponseType)dlg.Run();
-			dlg.Destroy();
+			// The dialog's entries are read below; a destroyed entry has no text any more.
+			dlg.Hide();
 			if (ret == ResponseType.Ok)
 			{
 				try
@@ -104,6 +105,7 @@ namespace com.garmevan.console.storagebase
 				catch (System.Exception ex)
 				{
 					DialogUtils.ShowException(MainWindow, ex, "Unable to add MirrorServer");
+					dlg.Destroy();
 					return;
 				}
 
@@ -115,13 +117,15 @@ namespace com.garmevan.console.storagebase
 							new FriendlyName("admin", dlg.Ip, dlg.Port, dlg.DisplayName.Trim()));
 				}
 			}
+			dlg.Destroy();
 		}
 
 		private void OnNewSlaveAccountServer(object sender, System.EventArgs args)
 		{
 			ServerInfoDialog dlg = new ServerInfoDialog("Add Slave AccountServer", (Gtk.Window)MainWindow, NodeType.AccountServerSlave, false, false, false, true, true, true, true, false);
 			ResponseType ret = (ResponseType)dlg.Run();
-			dlg.Destroy();
+			// The dialog's entries are read below; a destroyed entry has no text any more.
+			dlg.Hide();
 			if (ret == ResponseType.Ok)
 			{
 				string ipPort = dlg.Ip + ":" + dlg.Port;
@@ -137,6 +141,7 @@ namespace com.garmevan.console.storagebase
 						if (((string)store.GetValue(iter, 1)).Equals(ipPort))
 						{
 							DialogUtils.ShowErrorDialog(MainWindow, "Slave AccountServer already exists for that address.");
+							dlg.Destroy();
 							return;
 						}
 					} while (store.IterNext(ref iter));
@@ -153,6 +158,7 @@ namespace com.garmevan.console.storagebase
 				catch (System.Exception ex)
 				{
 					DialogUtils.ShowException(MainWindow, ex, "Unable to add Slave AccountServer");
+					dlg.Destroy();
 					return;
 				}
 
@@ -173,8 +179,7 @@ namespace com.garmevan.console.storagebase
 					ssi.UserName = _accountServerInfo.UserName;
 					ssi.Password = _accountServerInfo.Password;
 					string serverName = Utils.GetServerDisplayName(ssi);
-					// The node goes under the first entry of asNodes; this throws if asNodes is
-					// empty.
+					// The node goes under the first entry of asNodes, the AccountServers node.
 					store.AppendValues(asNodes.First().Value,
 									ImageStock.SlaveServer.Name,
 									serverName,
@@ -182,6 +187,7 @@ namespace com.garmevan.console.storagebase
 					AccountServerManager.Instance.ActiveServer.SlaveServers.Add(ssi);
 				}
 			}
+			dlg.Destroy();
 		}
 
 		private void OnActivationInformation(object o, System.EventArgs args)
@@ -656,7 +662,7 @@ namespace com.garmevan.console.storagebase
 					ResponseType result = (ResponseType)DialogUtils.ShowDialog(MainWindow, "Delete StorageServer", MessageType.Question,
 															new string[] { "Delete", "Cancel" },
 															"Do you want to delete " + displayString + "?");
-					if (result == ResponseType.Cancel)
+					if (result != ResponseType.Ok)
 					{
 						return;
 					}
@@ -708,11 +714,11 @@ namespace com.garmevan.console.storagebase
 																			new string[] { "OK", "Cancel" },
 																			pool, nonEmptyPools, "Delete StorageServer", msg2);
 								var response2 = (ResponseType)cspDlg.Run();
-								cspDlg.Destroy();
-								// SelectedPoolId is read after Destroy; this relies on the dialog
-								// keeping the value once its widgets are gone. A value of -1 or
-								// below means no pool was picked, which is handled as a cancel.
+								// SelectedPoolId is read before Destroy, while the combo box still
+								// has its choice. A value of -1 or below means no pool was picked,
+								// which is handled as a cancel.
 								int newPoolId = cspDlg.SelectedPoolId;
+								cspDlg.Destroy();
 								if (response2 == ResponseType.Ok && newPoolId > -1)
 								{
 									// update their config and then continue

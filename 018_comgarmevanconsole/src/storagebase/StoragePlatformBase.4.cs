@@ -390,6 +390,7 @@ namespace com.garmevan.console.storagebase
                         actionGroup.GetAction("StorageDummyAction").Label = "_MirrorServer";
                         actionGroup.GetAction("AdvancedSS").Visible =
                             !activeSearver.IsReadOnly && currentInfo.IsMirrorUser != true;
+                        actionGroup.GetAction("AdvancedAS").Visible = !activeSearver.IsReadOnly;
                         actionGroup.GetAction("Advanced4").Visible = currentInfo.IsMirrorUser != true;
                         break;
                     case NodeType.SlaveMaster:

@@ -568,6 +568,7 @@ namespace com.garmevan.console.storagebase
             // always show discovered account servers to ourselves
 
             var accountServersNode = store.AppendValues(rootIter, new object[] { ImageStock.AccountServers.Name, "AccountServers", currentInfo });
+            this.asNodes[0] = accountServersNode;
             AccountServerInfo acctInfo = new AccountServerInfo(NodeType.AccountServer, null, currentInfo.Ip, currentInfo.Port)
             {
                 UserName = _accountServerInfo.UserName,

@@ -284,6 +284,7 @@ namespace com.garmevan.console.storageview
             };
             storageServerView.AppendColumn(col_3);
             storageServerView.RowActivated += new RowActivatedHandler(OnStorageServerActivated);
+            storageServerView.ButtonReleaseEvent += OnStorageTreeButtonRelease;
             ssScrolledWindow = new ScrolledWindow()
             {
                 ShadowType = ShadowType.In
@@ -311,6 +312,7 @@ namespace com.garmevan.console.storageview
                 }
 
                 string server = (string)model.GetValue(iter, 2);
+                TreePath found = null;
                 if (store != null)
                 {
                     store.Foreach(delegate (TreeModel m, TreePath p, TreeIter i)
@@ -323,6 +325,7 @@ namespace com.garmevan.console.storageview
                             TreePath path = m.GetPath(i);
                             sideTree.ExpandToPath(path);
                             sideTree.Selection.SelectIter(i);
+                            found = path;
                             // Returning true stops the walk, so only the first matching node is
                             // selected.
                             return true;
@@ -330,6 +333,12 @@ namespace com.garmevan.console.storageview
                         return false;
                     }
                     );
+                }
+                // The selected node is loaded and shown as a click on it would, once the walk is
+                // over (loading may add child rows).
+                if (found != null)
+                {
+                    ExpandTreeRow(found);
                 }
             }
             catch (Exception)

@@ -73,7 +73,7 @@ namespace com.garmevan.console.storageview
             upage.PackStart(platformUpdatesBox, false, false, 0);
             // Toggle flips the check box from its saved value, so the box starts in the opposite
             // state to PlatformUpdateEnabled.
-            enablePlatformUpdates.Toggle();
+            platformUpdatesBox.Sensitive = enablePlatformUpdates.Active;
 
             VBox dpage = new VBox(false, 5);
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CookComputing.XmlRpc;
 using Gtk;
+using Action = System.Action;
 using com.garmevan.console.accountsview.Model;
 using com.garmevan.console.guiutil;
 

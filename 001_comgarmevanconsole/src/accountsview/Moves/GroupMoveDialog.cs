@@ -1,5 +1,6 @@
 using System;
 using Gtk;
+using Object = System.Object;
 using com.garmevan.console.guiutil;
 using com.garmevan.console.common;
 
