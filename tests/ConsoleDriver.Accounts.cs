@@ -42,6 +42,18 @@ namespace tests
         /// </summary>
         public void AccountsSelectNode(params string[] names) => Post(() => SelectNode(names));
 
+        /// <summary>Sends each dialog still open (a failed test's) its close request, the last opened first.</summary>
+        public void AccountsCloseDialogs()
+        {
+            string open;
+            for (int i = 0; i < 5 && (open = OnGtk(() => Gtk.Window.ListToplevels().Where(w => w.Visible && w.Modal && w.Title != null && w != MainWindow)
+                       .Select(w => w.Title).LastOrDefault())) != null; i++)
+            {
+                Close(open);
+                WaitForNoWindow(open);
+            }
+        }
+
         /// <summary>As AccountsSelectNode, and returns once it is done (no dialog may open on the way).</summary>
         public void AccountsSelectNodeNow(params string[] names) => OnGtk(() => SelectNode(names));
 
@@ -119,6 +131,12 @@ namespace tests
 
         /// <summary>The groups summary's rows: the values of these store columns joined by '|' (the totals row has no name).</summary>
         public string[] AccountsSummaryRows(params int[] columns) => OnGtk(() => StoreRows(AccountsTree("_groupSummaryTree").Model, columns));
+
+        /// <summary>A column's value (as text) of the account list's row of this account, or null without one.</summary>
+        public string AccountsRow(string account, int column) => OnGtk(() => AccountsRowOnGtk(account, column));
+
+        public static string AccountsRowOnGtk(string account, int column) =>
+            StoreRows(AccountsTree("_groupSpecificTree").Model, 0, column).Where(r => r.StartsWith(account + "|")).Select(r => r.Substring(account.Length + 1)).FirstOrDefault();
 
         /// <summary>The account list's rows: the values of these store columns joined by '|'.</summary>
         public string[] AccountsRows(params int[] columns) => OnGtk(() => StoreRows(AccountsTree("_groupSpecificTree").Model, columns));
@@ -324,29 +342,7 @@ namespace tests
         public void AccountsPress(string window, string path) => Post(() =>
         {
             var widget = (Widget)Walk(Window(window), path, null, false);
-            var press = new Gdk.EventButton(Gdk.EventHelper.New(Gdk.EventType.ButtonPress).Handle);
-            var raw = (GdkEventButtonRaw)System.Runtime.InteropServices.Marshal.PtrToStructure(press.Handle, typeof(GdkEventButtonRaw));
-            raw.window = widget.GdkWindow.Handle;
-            raw.button = 1;
-            System.Runtime.InteropServices.Marshal.StructureToPtr(raw, press.Handle, false);
-            widget.ProcessEvent(press);
+            widget.ProcessEvent(MouseButton(Gdk.EventType.ButtonPress, widget.GdkWindow, 1));
         });
-
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
-        private struct GdkEventButtonRaw
-        {
-            public Gdk.EventType type;
-            public IntPtr window;
-            public sbyte send_event;
-            public uint time;
-            public double x;
-            public double y;
-            public IntPtr axes;
-            public uint state;
-            public uint button;
-            public IntPtr device;
-            public double x_root;
-            public double y_root;
-        }
     }
 }

@@ -120,12 +120,7 @@ namespace tests
         {
             ProgressSelect(account);
             TreeView view = ProgressList();
-            var evnt = Gdk.EventHelper.New(Gdk.EventType.ButtonRelease);
-            var raw = (ProgressButtonRaw)System.Runtime.InteropServices.Marshal.PtrToStructure(evnt.Handle, typeof(ProgressButtonRaw));
-            raw.window = view.BinWindow.Handle;
-            raw.button = 3;
-            System.Runtime.InteropServices.Marshal.StructureToPtr(raw, evnt.Handle, false);
-            view.ProcessEvent(evnt);
+            view.ProcessEvent(MouseButton(Gdk.EventType.ButtonRelease, view.BinWindow, 3));
         });
 
         /// <summary>Labels of the visible items of the open pop-up menu.</summary>
@@ -256,22 +251,5 @@ namespace tests
                 view.Buffer.SelectRange(start, end);
             GLib.Signal.Emit(view, "popup-menu");
         });
-
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
-        private struct ProgressButtonRaw
-        {
-            public Gdk.EventType type;
-            public IntPtr window;
-            public sbyte send_event;
-            public uint time;
-            public double x;
-            public double y;
-            public IntPtr axes;
-            public uint state;
-            public uint button;
-            public IntPtr device;
-            public double x_root;
-            public double y_root;
-        }
     }
 }

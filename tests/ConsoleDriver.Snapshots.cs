@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using com.garmevan.console.framework;
 using Gtk;
 
@@ -102,31 +101,7 @@ namespace tests
             TreeView list = SnapshotLists()[0];
             TreeViewColumn column = list.Columns.First(c => c.CellRenderers.Any(r => r is CellRendererPixbuf));
             Gdk.Rectangle cell = list.GetCellArea(new TreePath(row.ToString()), column);
-            var press = new Gdk.EventButton(Gdk.EventHelper.New(Gdk.EventType.ButtonPress).Handle);
-            var raw = (SnapshotsButtonEvent)Marshal.PtrToStructure(press.Handle, typeof(SnapshotsButtonEvent));
-            raw.window = list.BinWindow.Handle;
-            raw.x = cell.X + cell.Width / 2.0;
-            raw.y = cell.Y + cell.Height / 2.0;
-            raw.button = 1;
-            Marshal.StructureToPtr(raw, press.Handle, false);
-            list.ProcessEvent(press);
+            list.ProcessEvent(MouseButton(Gdk.EventType.ButtonPress, list.BinWindow, 1, cell.X + cell.Width / 2.0, cell.Y + cell.Height / 2.0));
         });
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct SnapshotsButtonEvent
-        {
-            public Gdk.EventType type;
-            public IntPtr window;
-            public sbyte send_event;
-            public uint time;
-            public double x;
-            public double y;
-            public IntPtr axes;
-            public uint state;
-            public uint button;
-            public IntPtr device;
-            public double x_root;
-            public double y_root;
-        }
     }
 }

@@ -289,6 +289,37 @@ namespace tests
             public uint is_modifier;
         }
 
+        /// <summary>A mouse button event on a GDK window, at a point of it.</summary>
+        private static Gdk.EventButton MouseButton(Gdk.EventType type, Gdk.Window window, uint button, double x = 0, double y = 0)
+        {
+            var evnt = Gdk.EventHelper.New(type);
+            var raw = (GdkEventButtonRaw)System.Runtime.InteropServices.Marshal.PtrToStructure(evnt.Handle, typeof(GdkEventButtonRaw));
+            raw.window = window.Handle;
+            raw.x = x;
+            raw.y = y;
+            raw.button = button;
+            raw.time = Gtk.Global.CurrentEventTime;
+            System.Runtime.InteropServices.Marshal.StructureToPtr(raw, evnt.Handle, false);
+            return new Gdk.EventButton(evnt.Handle);
+        }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        private struct GdkEventButtonRaw
+        {
+            public Gdk.EventType type;
+            public IntPtr window;
+            public sbyte send_event;
+            public uint time;
+            public double x;
+            public double y;
+            public IntPtr axes;
+            public uint state;
+            public uint button;
+            public IntPtr device;
+            public double x_root;
+            public double y_root;
+        }
+
         /// <summary>Presses a button (its "pressed" signal), for buttons that act on press.</summary>
         public void Press(string window, string button) => Post(() => ButtonIn(window, button).Press());
 

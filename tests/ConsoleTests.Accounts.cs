@@ -39,8 +39,15 @@ namespace tests
             }
         }
 
-        /// <summary>Selects a node of the left tree by its names from the root, as a click on each on the way does.</summary>
-        private static void AccountsOpen(params string[] names) => UI.AccountsSelectNodeNow(names);
+        /// <summary>
+        /// Selects a node of the left tree by its names from the root, as a click on each on the way does;
+        /// a dialog an earlier test left open on failing is closed first.
+        /// </summary>
+        private static void AccountsOpen(params string[] names)
+        {
+            UI.AccountsCloseDialogs();
+            UI.AccountsSelectNodeNow(names);
+        }
 
         /// <summary>Another user of the platform, working beside the console.</summary>
         private static NSServiceXmlRPC AccountsOtherConsole() => new NSServiceXmlRPC("https://127.0.0.1:" + App.Server.Port, "admin", "admin");
@@ -56,8 +63,8 @@ namespace tests
             AccountsWaitFor(() => ConsoleDriver.AccountsNodesOnGtk().Length > 1, "the left tree's groups");
             Assert.Equal(new[] { "Storage Platform", "  Customers" }, UI.AccountsNodes().Take(2).ToArray());
             Assert.True(UI.AccountsSummaryShowing());
-            // one collection and the totals row (its limit summed: automatic counts as 0)
-            Assert.Equal(new[] { "Customers|0", "|0" }, UI.AccountsSummaryRows(0, 1));
+            // a collection, a group and the totals row (limits summed: automatic counts as 0)
+            Assert.Equal(new[] { "Customers|0", "Workshop|50", "|50" }, UI.AccountsSummaryRows(0, 1));
             Assert.Contains(App.Server.Calls, c => c.StartsWith("admin service.GetGroupsInfo OK"));
         }
 
@@ -104,7 +111,7 @@ namespace tests
             UI.AccountsPage(false, 1);
             AccountsWaitFor(() => ConsoleDriver.AccountsLicenceRowsOnGtk().Length > 0, "the platform's licences");
             // total, assigned (what the top-level collection holds)
-            Assert.Contains("0|Desktop and Laptop|1000|700", UI.AccountsLicenceRows());
+            Assert.Contains("0|Desktop and Laptop|1000|703", UI.AccountsLicenceRows());
             Assert.Contains("75|InstantData|5|3", UI.AccountsLicenceRows());
 
             AccountsOpen("Storage Platform", "Customers", "Bluebird");

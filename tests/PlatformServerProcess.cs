@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -47,6 +48,8 @@ namespace tests
                     return;
                 if (e.Data.StartsWith("PlatformServer listening"))
                     listening.Set();
+                else if (e.Data.Contains(" listening on https://"))
+                    lock (servers) servers.Add(e.Data.Split(' ')); // "<Kind> server <Name> listening on https://<address>"
                 else if (e.Data.StartsWith("CALL "))
                     lock (calls) calls.Add(e.Data.Substring(5));
             };
@@ -60,6 +63,13 @@ namespace tests
         public string Address => "127.0.0.1:" + Port;
 
         private readonly System.Collections.Generic.List<string> calls = new System.Collections.Generic.List<string>();
+        private readonly System.Collections.Generic.List<string[]> servers = new System.Collections.Generic.List<string[]>();
+
+        /// <summary>The addresses ("127.0.0.1:port") a server of the seed's "Servers" answers at, in the seed's order.</summary>
+        public string[] ServerAddresses(string name)
+        {
+            lock (servers) return servers.Where(s => s.Length == 6 && s[2] == name).Select(s => s[5].Substring("https://".Length)).ToArray();
+        }
 
         /// <summary>The calls the server has answered so far, as "user call outcome".</summary>
         public string[] Calls { get { lock (calls) return calls.ToArray(); } }

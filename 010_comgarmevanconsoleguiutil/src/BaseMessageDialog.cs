@@ -136,6 +136,18 @@ namespace com.garmevan.console.guiutil
             SetDefaultSize(350, 120);
         }
 
+        /// <summary>
+        /// Adds buttons after construction, for a dialog made with ButtonsType.None: pairs of a
+        /// label or stock id and its ResponseType, in the order they appear.
+        /// </summary>
+        public void AddButtons(params object[] data)
+        {
+            for (int i = 0; i + 1 < data.Length; i += 2)
+            {
+                AddButton((string)data[i], (ResponseType)data[i + 1]);
+            }
+        }
+
         private static Object[] GetButtonData(Gtk.ButtonsType bt)
         {
             List<Object> buttons = new List<Object>(4);

@@ -14,7 +14,7 @@ namespace PlatformServer;
 /// A call on a group needs the user to be an admin, or a group admin of a collection the group is
 /// in; any other user needs the method among their rights.
 /// </summary>
-public static class GroupsApi
+public static partial class GroupsApi
 {
     public const int NoSuchGroupFault = 10;
     public const int AccessDeniedFault = 11;
@@ -52,6 +52,7 @@ public static class GroupsApi
         methods.Add("service.GetBackupGroupsPermissions", GetBackupGroupsPermissions);
         methods.Add("service.ModifyPermissionsForBackupGroups", ModifyPermissionsForBackupGroups);
         methods.Add("service.RetrieveFiles", RetrieveFiles);
+        RegisterAccounts(methods);
 
         routes.Add("GET", "/api/timezone", call => Reply.Json(new
         {
@@ -227,11 +228,11 @@ public static class GroupsApi
             .Where(a => string.IsNullOrEmpty(filter) || a.AccountName.Contains(filter, StringComparison.OrdinalIgnoreCase))
             .OrderBy(a => a.AccountName, StringComparer.OrdinalIgnoreCase)
             .Skip((page - 1) * size).Take(size)
-            .Select(a => AccountStruct(a, groups.Account(group, a), extraFields))
+            .Select(a => AccountStruct(a, groups.Account(group, a), extraFields, AgentsApi.LastIp(call.State, a.Guid)))
             .ToArray();
     }
 
-    private static XmlRpcStruct AccountStruct(Account account, GroupAccountRecord detail, bool extraFields)
+    private static XmlRpcStruct AccountStruct(Account account, GroupAccountRecord detail, bool extraFields, string lastIp)
     {
         string Bytes(long value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
         var result = new XmlRpcStruct
@@ -243,9 +244,9 @@ public static class GroupsApi
             ["paying"] = detail.Paying,
             ["licences"] = detail.Licences,
             ["overlimit"] = Bytes(Math.Max(0, detail.DataProtected - detail.Limit * 1048576L)),
-            ["fsIP"] = detail.FsIP,
-            ["fsIpOverride"] = false,
-            ["lastIP"] = "",
+            ["fsIP"] = detail.FsIpOverride ?? detail.FsIP,
+            ["fsIpOverride"] = detail.FsIpOverride != null,
+            ["lastIP"] = lastIp,
             ["createDate"] = detail.Created,
             ["hasStorage"] = true,
             ["lastBackupStatus"] = 1,

@@ -279,6 +279,12 @@ public class GroupAccountRecord
     public bool Paying { get; set; }
     public int[] Licences { get; set; }
     public string FsIP { get; set; }
+
+    /// <summary>The storage server address the account uses for now instead of FsIP ("ip:port"), or null.</summary>
+    public string FsIpOverride { get; set; }
+
+    /// <summary>A password an admin has set for the account, or null.</summary>
+    public string Password { get; set; }
     public DateTime Created { get; set; }
     public DateTime LastBackup { get; set; }
     public long DataSelected { get; set; }

@@ -43,6 +43,11 @@ public static class LoginService
             ["defaultPageSize"] = seed.OdataPageSize, // the most rows a paged list (GetUserAccessFiltered) answers
             ["notifyFromAddress"] = seed.NotifyFromAddress
         };
+        // The search portal, where the platform has one (the group certificate and search jobs use it).
+        if (GroupCertificatesApi.SearchPortalUrl(call.State) is string searchPortalUrl)
+        {
+            result["searchPortalUrl"] = searchPortalUrl;
+        }
         // Only group admins get these members: the console shows a menu when groupAdmin is present at all.
         if (user.IsGroupAdmin)
         {

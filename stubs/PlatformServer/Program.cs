@@ -46,6 +46,7 @@ public static class Program
 
         WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = baseDir });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        AgentsApi.AddServers(seed);
         foreach (ServerSeed server in seed.Servers.Where(s => s.Port == 0))
         {
             server.Port = FreePort();

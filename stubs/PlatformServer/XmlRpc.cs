@@ -17,6 +17,9 @@ public class XmlRpcCall
     /// <summary>The server the call is for; null for the account server.</summary>
     public ServerSeed Server { get; init; }
 
+    /// <summary>The Authorization header, for methods that check their callers themselves (AddOwnAuth).</summary>
+    public string Authorization { get; init; }
+
     /// <summary>Argument <paramref name="index"/> as T, or a fault when it is missing or of another type.</summary>
     public T Arg<T>(int index)
     {
@@ -39,6 +42,11 @@ public class XmlRpcFault : Exception
     public int Code { get; }
 }
 
+/// <summary>Thrown by a method that checks its callers itself, to answer HTTP 401.</summary>
+public class XmlRpcUnauthorized : Exception
+{
+}
+
 /// <summary>The XML-RPC methods by wire name. Each area adds its methods with Add.</summary>
 public class XmlRpcMethods
 {
@@ -49,12 +57,23 @@ public class XmlRpcMethods
     public const string BadCredentialsMessage = "Unknown Username or Incorrect Password";
 
     private readonly Dictionary<string, XmlRpcHandler> handlers = new();
+    private readonly HashSet<string> ownAuth = new();
 
     /// <summary>A method of the account server.</summary>
     public void Add(string method, XmlRpcHandler handler) => handlers.Add(Key(null, method), handler);
 
     /// <summary>A method of the servers of one kind ("Storage", "Mirror", "Agent").</summary>
     public void Add(string kind, string method, XmlRpcHandler handler) => handlers.Add(Key(kind, method), handler);
+
+    /// <summary>
+    /// A method of the servers of one kind whose callers are not console users (a backup agent's
+    /// login, an account's file-server password): the handler checks the Authorization itself.
+    /// </summary>
+    public void AddOwnAuth(string kind, string method, XmlRpcHandler handler)
+    {
+        Add(kind, method, handler);
+        ownAuth.Add(Key(kind, method));
+    }
 
     private static string Key(string kind, string method) => (kind ?? "Account") + " " + method;
 
@@ -72,6 +91,23 @@ public class XmlRpcMethods
         }
         info.Call = method;
 
+        if (ownAuth.Contains(Key(server?.Kind, method)))
+        {
+            info.User = AgentsApi.Basic(authorization).User;
+            try
+            {
+                object result = handlers[Key(server?.Kind, method)](new XmlRpcCall { State = state, Method = method, Args = args, Server = server, Authorization = authorization });
+                return Reply.Xml(XmlRpcSerializer.SerializeResponse(result), "OK");
+            }
+            catch (XmlRpcUnauthorized)
+            {
+                return Reply.Text("Unauthorized", 401, "Unauthorized");
+            }
+            catch (XmlRpcFault fault)
+            {
+                return Fault(fault.Code, fault.Message);
+            }
+        }
         AuthResult auth = Auth.Authenticate(state, authorization, method == LoginMethod, out User user, out string claimedName);
         info.User = user?.UserName ?? claimedName;
         if (auth == AuthResult.BadCredentials)

@@ -459,7 +459,8 @@ namespace com.garmevan.console.accountsview
             var accountGuid = (string) _currentGroupsStore.GetValue(accountIterInModel, (int) GroupTreeColumn.guid);
             var oemId = (string) _currentGroupsStore.GetValue(accountIterInModel, (int) GroupTreeColumn.oemId);
             string certFolder, passPhrase;
-            if (!ValidateGroupCert(accountGuid, oemId, accountIterInModel, out certFolder, out passPhrase))
+            // The certificate's folder is named by the group's path (column 17), as where the certificate dialog made it.
+            if (!ValidateGroupCert((string) _currentGroupsStore.GetValue(accountIterInModel, 17), accountGuid, accountIterInModel, out certFolder, out passPhrase))
             {
                 DialogUtils.ShowWarningDialog(MainWindow, "The Group Certificate is not valid");
                 return;

@@ -220,7 +220,8 @@ namespace com.garmevan.console.accountsview
 		{
 			try {
 				// Opens the signed certificate with the shell's default handler for its file type.
-				var proc = new Process {StartInfo = {FileName = _certDir + _signedCert, Verb = "open"}};
+				// Through xdg-open, as a shell start does not open a file here.
+				var proc = new Process {StartInfo = {FileName = "xdg-open", Arguments = "\"" + _certDir + _signedCert + "\"", UseShellExecute = false}};
 			    proc.Start();
 			    proc.Close();
 			    }
@@ -355,9 +356,11 @@ namespace com.garmevan.console.accountsview
                 DialogUtils.ShowInfoDialog (this, "A certificate file has been created and stored in: " + _certDir + ".\n\nPlease contact your service provider and share the <b>groupcert.csr</b> file.\nEnsure that you back up the groupcert.key file.\n\nFor more information, please see the 'How-to-request-a-Group-Certificate' page on the Renvinex support site.", true);
 					
                 var proc = new Process();
-                proc.StartInfo.FileName = "explorer.exe";
+                // The desktop's file manager opens the folder (explorer is Windows only).
+                proc.StartInfo.FileName = "xdg-open";
+                proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.WorkingDirectory = _certDir;
-                // Trailing separator removed and the path quoted so explorer opens the folder even
+                // Trailing separator removed and the path quoted so the folder opens even
                 // when the path has spaces.
                 proc.StartInfo.Arguments = "\"" + _certDir.TrimEnd(System.IO.Path.DirectorySeparatorChar) + "\"";
                 using (proc)

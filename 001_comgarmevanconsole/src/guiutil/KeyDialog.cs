@@ -76,8 +76,10 @@ namespace com.garmevan.console.guiutil
                         // path is quoted so spaces survive.
                         var startInfo = new ProcessStartInfo
                         {
-                            FileName = "explorer",
-                            Arguments = "/select,\"" + fileChooser.Filename + "\""
+                            // The desktop's file manager opens the folder (explorer is Windows only).
+                            FileName = "xdg-open",
+                            Arguments = "\"" + System.IO.Path.GetDirectoryName(fileChooser.Filename) + "\"",
+                            UseShellExecute = false
                         };
 
                         Process.Start(startInfo);

@@ -3,7 +3,6 @@ using Gtk;
 
 using com.garmevan.console.guiutil;
 using com.garmevan.console.backupagentsview;
-using garmevan.rpc.generic;
 
 namespace backupagentsview
 {

@@ -4,7 +4,6 @@ using System;
 
 using com.garmevan.console.guiutil;
 using com.garmevan.console.backupagentsview;
-using garmevan.rpc.generic;
 
 
 namespace backupagentsview

@@ -76,6 +76,14 @@ namespace backupagentsview
 			// Otherwise settings.Props stays as it was.
 			if (changed)
 			{
+				// A shown key that the list no longer holds (removed, or missing from a loaded
+				// file) is dropped from the settings too.
+				SettingsFilter filter = SettingsFilter.GetInstance();
+				var listed = new System.Collections.Generic.List<string>();
+				store.Foreach((model, path, row) => { listed.Add(model.GetValue(row, 0) as String); return false; });
+				foreach (string key in new System.Collections.ArrayList(settings.Props.Keys))
+					if (!listed.Contains(key) && !filter.SettingsList.Contains(key) && !filter.CheckStartsWith(key))
+						settings.Props.Remove(key);
 				TreeIter iter;
 				if (store.GetIterFirst(out iter))
 				{
@@ -356,7 +364,7 @@ namespace backupagentsview
 								ResponseType r2 =
 									DialogUtils.ConfirmDialog(Toplevel as Window,
 									                          "This folder already contains a file named '" +
-									                          Path.GetFileName(fileDialog.Filename) +
+									                          System.IO.Path.GetFileName(fileDialog.Filename) +
 									                          "'. Would you like to replace the file?");
 								if (r2 == ResponseType.No)
 								{
@@ -421,7 +429,7 @@ namespace backupagentsview
 		{
 			String server = FriendlyNames.FindFriendlyName(AccountServerManager.Instance.ActiveServer.UniqueName);
 			String fname = server;
-			Char[] invalidChars = Path.GetInvalidFileNameChars();
+			Char[] invalidChars = System.IO.Path.GetInvalidFileNameChars();
 			foreach (char c in invalidChars)
 			{
 				fname = fname.Replace(c, ' ');

@@ -59,7 +59,7 @@ namespace backupagentsview {
 	            // Keys are copied to an array first because removing entries while enumerating the
 	            // live key collection would invalidate the enumeration.
 	            settings.Props.Keys.CopyTo(keys, 0);
-	            foreach (Object keyObject in keys) {
+	            foreach (object keyObject in keys) {
 	                string key = keyObject as string;
 	                if (key != null && key.StartsWith(MANDATORY_FILE_PREFIX)) {
 						settings.Props.Remove(key);
@@ -69,7 +69,7 @@ namespace backupagentsview {
 				// Numbering restarts at 1 on every save, so after removals the keys stay dense,
 				// e.g. three files become mandatory.file.1, .2 and .3.
 				int counter = 0;
-				foreach (Object[] item in store) {
+				foreach (object[] item in store) {
 					counter++;
 					// Add cannot hit a duplicate key, since every key with the prefix was removed
 					// above.

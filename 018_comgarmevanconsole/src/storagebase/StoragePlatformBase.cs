@@ -381,7 +381,8 @@ namespace com.garmevan.console.storagebase
                 // Passes the new credentials to ServerManager so later calls use them.
                 ServerManager.Instance.UpdateUserPassword (anArgs.Server.UserName, anArgs.Server.Password);
             }
-            else if (anArgs.Id == FrameworkEventId.ServerRenamed)
+            // RefreshBoundView (fired here after a rename or a new address) shows the node's new label.
+            else if (anArgs.Id == FrameworkEventId.ServerRenamed || anArgs.Id == FrameworkEventId.RefreshBoundView)
             {
                 RenameServerNode (anArgs.Server);
             }

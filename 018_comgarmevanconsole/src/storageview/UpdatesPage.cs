@@ -71,8 +71,8 @@ namespace com.garmevan.console.storageview
             upage.PackStart(spUpdateLabel, false, false, 0);
             upage.PackStart(enablePlatformUpdates, false, false, 0);
             upage.PackStart(platformUpdatesBox, false, false, 0);
-            // Toggle flips the check box from its saved value, so the box starts in the opposite
-            // state to PlatformUpdateEnabled.
+            // The box starts in the state of the saved PlatformUpdateEnabled (a Toggle here would
+            // flip the saved value, and OK would then save the opposite).
             platformUpdatesBox.Sensitive = enablePlatformUpdates.Active;
 
             VBox dpage = new VBox(false, 5);

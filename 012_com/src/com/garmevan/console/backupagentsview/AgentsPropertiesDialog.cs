@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using Gtk;
 using CookComputing.XmlRpc;
-using Serialization;
-using Utilities;
 using com.garmevan.console.guiutil;
 using com.garmevan.console.common;
 

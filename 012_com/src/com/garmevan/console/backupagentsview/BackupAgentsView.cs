@@ -142,7 +142,7 @@ namespace com.garmevan.console.backupagentsview
 
       checkedCaller = new CheckedCaller(new FailureHandler(this.OnRpcFailure));
       agentCache = new Hashtable();
-      this.m_context = aContext;
+      base.start(aContext);
       if (Name.Equals("BackupAgentsView")) {
         udpPort = 4568;
       }
@@ -543,6 +543,10 @@ namespace com.garmevan.console.backupagentsview
 			  catch (Exception ex) {
 			    this.agentCache.Remove(hashCode);
 			    OnRpcFailure(ex);
+			    // A cancel in the credentials dialog ends the attempt instead of asking again.
+			    if (ex is InitCancgarroViaception) {
+			      return;
+			    }
 			    continue;
 			  }
 			  break;
@@ -613,7 +617,7 @@ namespace com.garmevan.console.backupagentsview
       UpdateButtonVisibilities();
     }
     
-    private void DoBuildTree (params Object[] userdata) {
+    private void DoBuildTree (params object[] userdata) {
       Gtk.TreeIter selectedIter;
       TreeModel selectorModel;
 			
@@ -657,7 +661,7 @@ namespace com.garmevan.console.backupagentsview
           dt = dt.AddMilliseconds(reqTime);
           using (BaseMessageDialog md = new BaseMessageDialog(topLevelWindow, MessageType.Question, ButtonsType.None,
                                                              "Do you want to resume the failed backup from {0}?", dt.ToString())) {
-            md.AddButtons(new Object[] {
+            md.AddButtons(new object[] {
               Stock.Yes, ResponseType.Yes,
               Stock.No, ResponseType.No,
               Stock.Cancel, ResponseType.Cancel
@@ -687,7 +691,7 @@ namespace com.garmevan.console.backupagentsview
         if (backupSelectionEmpty) {
           using (BaseMessageDialog md = new BaseMessageDialog(topLevelWindow, MessageType.Question, ButtonsType.None,
                                                              "The backup selection seems to be empty, are you sure you want to perform a backup with no files selected?")) {
-            md.AddButtons(new Object[] {
+            md.AddButtons(new object[] {
               Stock.Yes, ResponseType.Yes,
               Stock.No, ResponseType.No
             });
@@ -745,7 +749,7 @@ namespace com.garmevan.console.backupagentsview
       System.Threading.Thread.Sleep(500);
     }
     
-    private void DoCancelBackup (params Object[] parameters) {
+    private void DoCancelBackup (params object[] parameters) {
 			BackupSelectionRpc agentRpc = agentModel.getAgentRpc();
       agentRpc.stopBackup();
     }
@@ -758,7 +762,7 @@ namespace com.garmevan.console.backupagentsview
 			checkedCaller.Call(new CheckedCall(this.DoCancelBackup));
     }
     
-    private void DoOnOptions (params Object[] param) {
+    private void DoOnOptions (params object[] param) {
       BackupSelectionRpc agentRpc = agentModel.getAgentRpc();
       XmlRpcStruct map = agentRpc.getAllSettings();
       Hashtable usersettings = map["usersettings"] as Hashtable;
@@ -884,8 +888,10 @@ namespace com.garmevan.console.backupagentsview
     private void FetchAgentState()
     {
       int state;
-      // Throws outside the try if no agent has been chosen yet (agentModel is null). That
-      // exception ends the state thread.
+      // No agent is open yet: there is nothing to ask.
+      if (agentModel == null) {
+        return;
+      }
       var agentRpc = agentModel.getAgentRpc();
       try
       {
@@ -1050,7 +1056,7 @@ namespace com.garmevan.console.backupagentsview
         // in again and sets justReconnected; Refresh clears it.
         if(xre.FaultString.IndexOf("SessionExpiredException")>-1){
           BaseMessageDialog md = new BaseMessageDialog(topLevelWindow, MessageType.Error, ButtonsType.None, "Your session on the remote agent has expired.");
-          md.AddButtons(new Object[] {"Reconnect", ResponseType.Accept, "Close", ResponseType.Ok});
+          md.AddButtons(new object[] {"Reconnect", ResponseType.Accept, "Close", ResponseType.Ok});
           md.UpdatePlugins = false;
           try {
             ResponseType resp = (ResponseType)md.Run();

@@ -1677,7 +1677,7 @@ namespace com.garmevan.console.backupagentsview
 				// valid.
 				for (int i = ChildCount - 1; i >= 0; --i)
 				{
-					RemoveChild(this[i]);
+					RemoveChild((TreeNode)this[i]);
 				}
 				// Resetting this flag makes the next expansion fetch the children from the agent
 				// again.

@@ -1,6 +1,5 @@
 using System;
 using Gtk;
-using garmevan.rpc;
 using com.garmevan.console.guiutil;
 using NLog;
 
@@ -8,5 +7,5 @@ namespace com.garmevan.console.backupagentsview {
 	/// <summary>
 	/// Callback run for each tree node, given the node and caller data.
 	/// </summary>
-	public delegate bool TreeIterFunc(TreeIter iter, Object userData);
+	public delegate bool TreeIterFunc(TreeIter iter, object userData);
 }

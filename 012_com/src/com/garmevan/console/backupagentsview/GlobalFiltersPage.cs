@@ -89,9 +89,9 @@ namespace com.garmevan.console.backupagentsview
                 this.exclSettings.Clear();
                 if (this.exclusionsFolderCb.Active)
                 {
-                    // Only "\r\n" separates entries, so a "\n"-only line break keeps both lines as
-                    // one entry. Blank lines are skipped, and duplicates are added twice.
-                    var folders = this.exclusionsFolderEntry.Buffer.Text.Trim().Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    // Each line is one entry; a GTK text buffer breaks lines with "\n" alone. Blank
+                    // lines are skipped, and duplicates are added twice.
+                    var folders = this.exclusionsFolderEntry.Buffer.Text.Trim().Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var folder in folders)
                     {
                         this.exclSettings.Add("folder=" + folder);
@@ -105,7 +105,7 @@ namespace com.garmevan.console.backupagentsview
                         // Line breaks become "*", which cannot appear in a valid name after the
                         // check above. For example "Data\r\nPhotos" is stored as "Data*Photos",
                         // and buildPanel splits on '*' to restore it.
-                        this.settings.setString("backup.exclusion.folders.spec", temp.Replace("\r\n", "*"));
+                        this.settings.setString("backup.exclusion.folders.spec", temp.Replace("\r\n", "*").Replace("\n", "*"));
                     }
                 }
             }

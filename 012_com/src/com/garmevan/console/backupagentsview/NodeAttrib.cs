@@ -1,5 +1,4 @@
 using Gtk;
-using garmevan.rpc;
 using com.garmevan.console.guiutil;
 
 namespace com.garmevan.console.backupagentsview {

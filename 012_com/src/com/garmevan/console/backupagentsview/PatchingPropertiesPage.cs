@@ -1,7 +1,6 @@
 using System;
 using CookComputing.XmlRpc;
 using Gtk;
-using com.garmevan.console.dorlelio5rpc;
 using com.garmevan.console.guiutil;
 
 namespace com.garmevan.console.backupagentsview
