@@ -15,14 +15,13 @@ namespace tests
     public sealed class PlatformServerProcess : IDisposable
     {
         public static readonly string ServerDir = Path.GetFullPath(Path.Combine(Program.BinDir, "..", "stubs", "PlatformServer", "bin"));
-        public readonly int Port;
-        private readonly Process process;
+        public int Port { get; private set; }
+        private Process process;
         private readonly ManualResetEventSlim listening = new ManualResetEventSlim();
 
         /// <param name="sessionTimeoutSeconds">when given, a copy of the seed with this session timeout is used</param>
         public PlatformServerProcess(int? sessionTimeoutSeconds = null)
         {
-            Port = FreePort();
             string seed = Path.Combine(ServerDir, "seed.json");
             if (sessionTimeoutSeconds != null)
             {
@@ -30,6 +29,21 @@ namespace tests
                 seed = Path.Combine(Program.TempFolder(), "seed.json");
                 File.WriteAllText(seed, text);
             }
+            // a free port may be taken by another server starting at the same time: then it ends and
+            // is started again on another
+            for (int attempt = 1; !Start(seed); attempt++)
+                if (attempt == 3)
+                    throw new TimeoutException("The stand-in platform server did not start");
+            Process.Start(new ProcessStartInfo("cert-sync", $"--quiet --user \"{Path.Combine(ServerDir, "platform-cert.pem")}\"") { UseShellExecute = false }).WaitForExit();
+            // the server ends with the tests, also when a run stops before the console exits
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Dispose();
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => Dispose();
+        }
+
+        private bool Start(string seed)
+        {
+            Port = FreePort();
+            lock (servers) servers.Clear();
             var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(ServerDir, "PlatformServer.dll")}\" --port {Port} --seed \"{seed}\"")
             {
                 UseShellExecute = false,
@@ -39,9 +53,6 @@ namespace tests
             // the server watches no files; without polling each one would take inotify instances
             start.EnvironmentVariables["DOTNET_USE_POLLING_FILE_WATCHER"] = "1";
             process = Process.Start(start);
-            // the server ends with the tests, also when a run stops before the console exits
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Dispose();
-            AppDomain.CurrentDomain.DomainUnload += (s, e) => Dispose();
             process.OutputDataReceived += (s, e) =>
             {
                 if (e.Data == null)
@@ -55,9 +66,11 @@ namespace tests
             };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            if (!listening.Wait(60000))
-                throw new TimeoutException("The stand-in platform server did not start");
-            Process.Start(new ProcessStartInfo("cert-sync", $"--quiet --user \"{Path.Combine(ServerDir, "platform-cert.pem")}\"") { UseShellExecute = false }).WaitForExit();
+            for (int waited = 0; waited < 60000 && !process.HasExited; waited += 200)
+                if (listening.Wait(200))
+                    return true;
+            Dispose();
+            return false;
         }
 
         public string Address => "127.0.0.1:" + Port;
