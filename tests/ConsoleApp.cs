@@ -22,6 +22,16 @@ namespace tests
         /// <summary>True once the console's Main has returned.</summary>
         public bool Exited(int milliseconds) => main.Join(milliseconds);
 
+        /// <summary>True while a started console has not ended.</summary>
+        public static bool Running
+        {
+            get
+            {
+                lock (typeof(ConsoleApp))
+                    return instance != null && !instance.Exited(0);
+            }
+        }
+
         public static ConsoleApp Instance
         {
             get

@@ -190,7 +190,13 @@ namespace tests
             AccountsField<UIManager>("_uim").ActionGroups.Select(g => g.GetAction(name)).First(a => a != null);
 
         /// <summary>Activates one of the view's actions, as its toolbar button or menu item does; a dialog it opens stays open.</summary>
-        public void AccountsDo(string action) => Post(() => AccountsAction(action).Activate());
+        public void AccountsDo(string action)
+        {
+            // an action is made sensitive again only once the view has taken in the last change
+            for (int waited = 0; waited < 15000 && !OnGtk(() => AccountsAction(action).IsSensitive); waited += 100)
+                System.Threading.Thread.Sleep(100);
+            Post(() => AccountsAction(action).Activate());
+        }
 
         /// <summary>Whether an action is offered (visible, in a visible group) and sensitive.</summary>
         public bool AccountsCan(string action) => OnGtk(() => AccountsAction(action).IsVisible && AccountsAction(action).IsSensitive);

@@ -181,14 +181,26 @@ namespace tests
             StorageField<TreeView>("storageServerView").Columns.Where(c => c.Visible).Select(c => c.Title.Trim()).ToArray());
 
         /// <summary>Labels of the open pop-up menu's visible items.</summary>
-        public string[] StoragePopupItems() => OnGtk(() => StorageOpenPopup().Children.Where(i => i.Visible && !(i is SeparatorMenuItem)).Select(Text).ToArray());
+        public string[] StoragePopupItems()
+        {
+            StorageWaitForPopup();
+            return OnGtk(() => StorageOpenPopup().Children.Where(i => i.Visible && !(i is SeparatorMenuItem)).Select(Text).ToArray());
+        }
 
         /// <summary>Whether an item of the open pop-up menu (or of one of its submenus) can be picked.</summary>
-        public bool StoragePopupItemSensitive(params string[] path) => OnGtk(() => StoragePopupItem(path).Sensitive);
+        public bool StoragePopupItemSensitive(params string[] path)
+        {
+            StorageWaitForPopup();
+            return OnGtk(() => StoragePopupItem(path).Sensitive);
+        }
 
         private static Menu StorageOpenPopup() =>
             Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().LastOrDefault()
             ?? throw new InvalidOperationException("No pop-up menu is open");
+
+        /// <summary>A right click's menu pops up once the GTK thread has taken in the click.</summary>
+        private void StorageWaitForPopup() =>
+            WaitFor(() => Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().Any(), "a pop-up menu");
 
         private static MenuItem StoragePopupItem(string[] path)
         {
@@ -204,22 +216,32 @@ namespace tests
         }
 
         /// <summary>Picks an item of the open pop-up menu as a click does: the menu closes, then the item acts.</summary>
-        public void StoragePickPopup(params string[] path) => Post(() =>
+        public void StoragePickPopup(params string[] path)
+        {
+            StorageWaitForPopup();
+            Post(() => StoragePick(path));
+        }
+
+        private static void StoragePick(string[] path)
         {
             Menu menu = StorageOpenPopup();
             MenuItem item = StoragePopupItem(path);
             menu.Deactivate();
             item.Activate();
             GLib.Signal.Emit(menu, "selection-done");
-        });
+        }
 
         /// <summary>Closes the open pop-up menu without picking anything.</summary>
-        public void StorageClosePopup() => OnGtk(() =>
+        public void StorageClosePopup()
         {
-            Menu menu = StorageOpenPopup();
-            menu.Deactivate();
-            GLib.Signal.Emit(menu, "selection-done");
-        });
+            StorageWaitForPopup();
+            OnGtk(() =>
+            {
+                Menu menu = StorageOpenPopup();
+                menu.Deactivate();
+                GLib.Signal.Emit(menu, "selection-done");
+            });
+        }
 
         /// <summary>
         /// The item of the main menu at a path of labels; where two items have the same label (the

@@ -104,6 +104,29 @@ namespace tests
             }
         }
 
+        /// <summary>Closes the open modal dialogs, the innermost first, with their texts for the report.</summary>
+        public string[] CloseModalDialogs()
+        {
+            var closed = new List<string>();
+            for (int round = 0; round < 5; round++)
+            {
+                string[] open = OnGtk(() => Gtk.Window.ListToplevels().OfType<Dialog>().Where(d => d.Visible && d.Modal).Reverse().Select(d =>
+                {
+                    string text = d.Title + " (" + string.Join(" ", Descendants(d).OfType<Label>().Select(l => l.Text)) + ")";
+                    if (round == 0)
+                        d.Respond(ResponseType.DeleteEvent);
+                    else
+                        d.Destroy(); // one that is not run as a dialog, or that a response did not close
+                    return text;
+                }).ToArray());
+                if (open.Length == 0)
+                    break;
+                closed.AddRange(open);
+                Thread.Sleep(500);
+            }
+            return closed.ToArray();
+        }
+
         public void WaitForMainWindow()
         {
             var end = DateTime.Now.AddSeconds(60);
@@ -372,7 +395,13 @@ namespace tests
             GLib.Signal.Emit(Descendants(MainWindow).OfType<Toolbar>().First(t => t.Visible), "popup_context_menu", 5, 5, 3));
 
         /// <summary>Activates an item of the open pop-up menu, e.g. ("Style", "Icons Only").</summary>
-        public void PopupMenu(params string[] path) => Post(() =>
+        public void PopupMenu(params string[] path)
+        {
+            WaitFor(() => Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().Any(), "a pop-up menu");
+            Post(() => PopupMenuItem(path).Activate());
+        }
+
+        private static MenuItem PopupMenuItem(string[] path)
         {
             IEnumerable<Widget> items = Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().SelectMany(m => m.Children);
             MenuItem item = null;
@@ -381,8 +410,8 @@ namespace tests
                 item = items.OfType<MenuItem>().First(i => Text(i) == label);
                 items = (item.Submenu as Menu)?.Children ?? new Widget[0];
             }
-            item.Activate();
-        });
+            return item;
+        }
 
         public string ToolbarStyles() => OnGtk(() => string.Join(",", Descendants(MainWindow).OfType<Toolbar>().Where(t => t.Visible).Select(t => t.ToolbarStyle + "/" + t.IconSize)));
 

@@ -10,10 +10,23 @@ namespace tests
     /// and comes last. Each part of the class covers one area.
     /// </summary>
     [TestCaseOrderer("tests.ByOrder", "tests")]
-    public partial class ConsoleTests
+    public partial class ConsoleTests : System.IDisposable
     {
         private static ConsoleApp App => ConsoleApp.Instance;
         private static ConsoleDriver UI => ConsoleApp.Instance.Driver;
+
+        /// <summary>
+        /// A modal dialog left open holds every later test, so one that a test leaves (when a step
+        /// fails midway) is closed and the test fails for it.
+        /// </summary>
+        public void Dispose()
+        {
+            if (!ConsoleApp.Running)
+                return;
+            string[] left = UI.CloseModalDialogs();
+            if (left.Length > 0)
+                throw new System.InvalidOperationException("The test left open: " + string.Join(", ", left));
+        }
 
         private static T Setting<T>(string name) => (T)System.Enum.Parse(typeof(T), UI.Setting(name));
 

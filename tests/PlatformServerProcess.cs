@@ -34,7 +34,10 @@ namespace tests
             for (int attempt = 1; !Start(seed); attempt++)
                 if (attempt == 3)
                     throw new TimeoutException("The stand-in platform server did not start");
-            Process.Start(new ProcessStartInfo("cert-sync", $"--quiet --user \"{Path.Combine(ServerDir, "platform-cert.pem")}\"") { UseShellExecute = false }).WaitForExit();
+            // where Mono trusts an earlier certificate of the same name, cert-sync's first run only
+            // takes that one out, and its second puts this one in
+            for (int run = 0; run < 2; run++)
+                Process.Start(new ProcessStartInfo("cert-sync", $"--quiet --user \"{Path.Combine(ServerDir, "platform-cert.pem")}\"") { UseShellExecute = false }).WaitForExit();
             // the server ends with the tests, also when a run stops before the console exits
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Dispose();
             AppDomain.CurrentDomain.DomainUnload += (s, e) => Dispose();
