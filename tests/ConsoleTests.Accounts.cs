@@ -62,7 +62,9 @@ namespace tests
             UI.AccountsShowView();
             AccountsWaitFor(() => ConsoleDriver.AccountsNodesOnGtk().Length > 1, "the left tree's groups");
             Assert.Equal(new[] { "Storage Platform", "  Customers" }, UI.AccountsNodes().Take(2).ToArray());
-            Assert.True(UI.AccountsSummaryShowing());
+            // the platform's node (Go to Account may have opened a group before)
+            AccountsOpen("Storage Platform");
+            AccountsWaitFor(ConsoleDriver.AccountsSummaryShowingOnGtk, "the groups summary");
             // a collection, a group and the totals row (limits summed: automatic counts as 0)
             Assert.Equal(new[] { "Customers|0", "Workshop|50", "|50" }, UI.AccountsSummaryRows(0, 1));
             Assert.Contains(App.Server.Calls, c => c.StartsWith("admin service.GetGroupsInfo OK"));

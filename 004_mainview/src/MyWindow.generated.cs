@@ -826,11 +826,13 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
         GoToAccountDialog dialog = new GoToAccountDialog("Go To Account", this);
 
         ResponseType rt = (ResponseType)dialog.Run();
+        // Read before Destroy, which empties the dialog's entry.
+        string accountName = dialog.AccountName;
         dialog.Destroy();
 
-        if (rt == ResponseType.Ok && !string.IsNullOrWhiteSpace(dialog.AccountName))
+        if (rt == ResponseType.Ok && !string.IsNullOrWhiteSpace(accountName))
         {
-            FrameworkEventArgs eventArgs = new FrameworkEventArgs(new ServerInfo { Title = dialog.AccountName }, FrameworkEventId.GoToAccount);
+            FrameworkEventArgs eventArgs = new FrameworkEventArgs(new ServerInfo { Title = accountName }, FrameworkEventId.GoToAccount);
             pluginContext.FireFrameworkEvent(eventArgs);
         }
     }

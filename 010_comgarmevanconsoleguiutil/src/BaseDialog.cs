@@ -60,7 +60,8 @@ namespace com.garmevan.console.guiutil
                 if (updatePlugins)
                 {
                     // Polls every 500 ms while open; the timer stops once OnTimeout returns false.
-                    GLib.Timeout.Add(500u, OnTimeout);
+                    // It holds the GDK lock, as GTK calls and nested event loops in OnTimeout need.
+                    Gdk.Threads.AddTimeout(0, 500u, OnTimeout);
                 }
                 int result = base.Run();
                 pageViewTelemetry.Properties.Add(new KeyValuePair<string, string>("Response", ((ResponseType)result).ToString()));

@@ -119,7 +119,7 @@ public static class AgentsApi
         Selection("selection.setFileListSelection", (call, agent) =>
         {
             string folder = Path(call, agent, 1);
-            var files = call.Arg<Array>(3).Cast<object>().Select(n => AgentState.Normal(folder) + n).ToList();
+            var files = call.Arg<Array>(3).Cast<object>().Select(n => AgentState.Normal(folder).TrimEnd('\\') + "\\" + n).ToList();
             files.ForEach(f => agent.Mark(f, call.Arg<string>(2)));
             return files.Where(agent.Files.ContainsKey).Select(f => File(agent, f)).ToArray();
         });

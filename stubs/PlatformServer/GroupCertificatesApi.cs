@@ -50,8 +50,8 @@ public static class GroupCertificatesApi
         methods.Add("group.DeleteCertificate", DeleteCertificate);
         methods.Add("group.GetUsersKeys", GetUsersKeys);
         routes.Add("GET", "/api/system/search.csr", GetSearchCsr);
-        routes.Add("PUT", "/api/sessions/keys", PutSessionKeys);
-        routes.Add("POST", "/api/webapps/search", OpenSearchPortal);
+        routes.Add("PUT", "/api/sessions/keys", PutSessionKeys, anonymous: true);
+        routes.Add("POST", "/api/webapps/search", OpenSearchPortal, anonymous: true);
     }
 
     public static GroupCertificatesState Certificates(PlatformState state) =>
@@ -206,12 +206,12 @@ public static class GroupCertificatesApi
         return new Reply { ContentType = "application/pkcs10", Body = Encoding.ASCII.GetBytes(request.CreateSigningRequestPem()) };
     }
 
-    /// <summary>The caller's rolling session named in the header, or null.</summary>
+    /// <summary>The rolling session named in the header (the caller's, where the call is signed in), or null.</summary>
     private static HttpSessionRecord RollingSession(RestCall call)
     {
         string id = call.Headers["Session"].FirstOrDefault() ?? "";
         return call.State.HttpSessions.TryGetValue(id, out HttpSessionRecord session) && session.Type == HttpSessionRecord.Rolling
-               && session.UserName == call.User.UserName && session.Expire > DateTime.UtcNow ? session : null;
+               && (call.User == null || session.UserName == call.User.UserName) && session.Expire > DateTime.UtcNow ? session : null;
     }
 
     /// <summary>Body {"accountGuid": "key", ...}: every key must be the account's own.</summary>

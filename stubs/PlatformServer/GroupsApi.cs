@@ -130,7 +130,7 @@ public static partial class GroupsApi
         string parent = Authorized(call, call.Arg<string>(0), true);
         GroupsState groups = Groups(call);
         return groups.Children(parent).Where(g => Visible(call.User, g)).OrderBy(g => g.GroupPath, StringComparer.OrdinalIgnoreCase)
-            .Select(g => GroupInfo(groups, g)).ToArray();
+            .Select(g => GroupCertificatesApi.WithCertificate(call.State, GroupInfo(groups, g))).ToArray();
     }
 
     private static XmlRpcStruct GroupInfo(GroupsState groups, BackupGroup group)
@@ -626,10 +626,11 @@ public static partial class GroupsApi
         var changes = call.Arg<Array>(1).Cast<XmlRpcStruct>().ToList();
         foreach (XmlRpcStruct change in changes)
         {
+            // a delete of an inherited permission (2) finds nothing on the group itself
             if (change["name"] is not string name || name == "" || change["role"] is not string role || role == ""
-                || change["permType"] is not int type || type < 0 || type > 1 || change["delete"] is not bool)
+                || change["delete"] is not bool delete || change["permType"] is not int type || type < 0 || type > (delete ? 2 : 1))
             {
-                throw new XmlRpcFault(InvalidValueFault, "A permission needs a name, a role, a permType (0 or 1) and delete");
+                throw new XmlRpcFault(InvalidValueFault, "A permission needs a name, a role, a permType (0 or 1, 2 to delete) and delete");
             }
         }
         foreach (BackupGroup group in targets)

@@ -51,6 +51,9 @@ public class GroupDetailSeed
     /// <summary>Licences each of the group's accounts uses (e.g. 0 desktop, 1 server edition).</summary>
     public List<int> AccountLicences { get; set; } = new();
 
+    /// <summary>Accounts (by name) that use other licences than AccountLicences, e.g. 3 for an enterprise server client.</summary>
+    public Dictionary<string, List<int>> AccountLicencesOf { get; set; } = new();
+
     /// <summary>Root, Marketplace, Reseller, Company or BaseProduct; empty for none.</summary>
     public string Level { get; set; }
 

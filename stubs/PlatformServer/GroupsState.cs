@@ -57,6 +57,7 @@ public class GroupsState
             }
             record.Permissions.AddRange(detail.Permissions.Select(p => new GroupPermission(p.Name, p.Role, p.PermType)));
             record.AccountLicences = detail.AccountLicences.ToArray();
+            record.AccountLicencesOf = detail.AccountLicencesOf.ToDictionary(a => a.Key, a => a.Value.ToArray(), StringComparer.OrdinalIgnoreCase);
             record.Level = detail.Level;
             record.CompanyName = detail.CompanyName;
             record.Retention = detail.Retention?.GetRawText();
@@ -217,7 +218,8 @@ public class GroupsState
     {
         if (!accounts.TryGetValue(account.Guid, out GroupAccountRecord record))
         {
-            accounts[account.Guid] = record = new GroupAccountRecord(account, Record(group).AccountLicences,
+            int[] licences = Record(group).AccountLicencesOf.GetValueOrDefault(account.AccountName) ?? Record(group).AccountLicences;
+            accounts[account.Guid] = record = new GroupAccountRecord(account, licences,
                 seed.Servers.Where(s => s.Kind == "Storage").Select(s => s.Address).ToList());
         }
         return record;
@@ -243,6 +245,7 @@ public class GroupRecord
     public Dictionary<int, int> Licences { get; } = new();
     public List<GroupPermission> Permissions { get; } = new();
     public int[] AccountLicences { get; set; } = { 0 };
+    public Dictionary<string, int[]> AccountLicencesOf { get; set; } = new();
     public string Level { get; set; }
     public int? ProductId { get; set; }
     public string CompanyName { get; set; }

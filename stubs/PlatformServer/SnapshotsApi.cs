@@ -49,6 +49,10 @@ public static class SnapshotsApi
     /// <summary>POST ?type=uploadsnapshot&amp;account=&amp;filesize=&amp;snapshotDate=: a session on the storage server.</summary>
     private static Reply CreateSession(RestCall call)
     {
+        if (string.Equals(call.Param("type"), "RemoteTunnel", StringComparison.OrdinalIgnoreCase))
+        {
+            return SysServerApi.CreateTunnelSession(call);
+        }
         if (!string.Equals(call.Param("type"), "uploadsnapshot", StringComparison.OrdinalIgnoreCase))
         {
             return Reply.Json("Unsupported session type: " + call.Param("type"), 400);

@@ -61,7 +61,9 @@ namespace com.garmevan.console.accountsview
 		{
 			base.start(aContext);
 			_pluginContext = aContext;
+			aContext.FrameworkListener += OnAccountsFrameworkEvent;
 			_BackupAgentsView = new BackupAgentsView();
+			_BackupAgentsView.start(aContext);
 			_backupAgentsViewPanel = _BackupAgentsView.createBackupPanelView();
 			CreateUIWidgets();
 		}

@@ -358,8 +358,9 @@ namespace com.garmevan.console.accountsview
                 var proc = new Process();
                 // The desktop's file manager opens the folder (explorer is Windows only).
                 proc.StartInfo.FileName = "xdg-open";
+                // No working folder: Mono turns the backslash of a group path in it into a
+                // separator, and the start then fails.
                 proc.StartInfo.UseShellExecute = false;
-                proc.StartInfo.WorkingDirectory = _certDir;
                 // Trailing separator removed and the path quoted so the folder opens even
                 // when the path has spaces.
                 proc.StartInfo.Arguments = "\"" + _certDir.TrimEnd(System.IO.Path.DirectorySeparatorChar) + "\"";

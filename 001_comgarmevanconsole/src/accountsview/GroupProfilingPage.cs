@@ -605,7 +605,12 @@ namespace com.garmevan.console.accountsview {
 					}
 					this.entryName.Changed += new EventHandler(this.entry_Changed);
 					this.entrySpec.Changed += new EventHandler(this.entry_Changed);
+					// The entries are read while they still exist: RunModal destroys the dialog.
+					this.BeforeDestroy += delegate { try { data = readData(); } catch(Exception ex) { invalid = ex; } };
 				}
+
+				private Filter data;
+				private Exception invalid;
 
 				private void entry_Changed(object sender, EventArgs e) {
 					UpdateControls();
@@ -625,9 +630,13 @@ namespace com.garmevan.console.accountsview {
 				}
 
 				public Filter getData() {
-					this.validate();
-					Filter data = new Filter(this.entryName.Text, this.entrySpec.Text);
+					if(invalid != null) throw invalid;
 					return data;
+				}
+
+				private Filter readData() {
+					this.validate();
+					return new Filter(this.entryName.Text, this.entrySpec.Text);
 				}
 			}
 			#endregion
@@ -689,7 +698,12 @@ namespace com.garmevan.console.accountsview {
 
 					this.entryPath.Changed += delegate { UpdateOKBtnSensitivity(); };
 					this.comboFilter.Changed += delegate { this.UpdateOKBtnSensitivity(); };
+					// The widgets are read while they still exist: RunModal destroys the dialog.
+					this.BeforeDestroy += delegate { try { data = readData(); } catch(Exception ex) { invalid = ex; } };
 				}
+
+				private Inclusion data;
+				private Exception invalid;
 
 				private void UpdateFilterSensitivity() {
 					this.comboFilter.Sensitive = this.rbFilteredFolder.Active;
@@ -719,6 +733,11 @@ namespace com.garmevan.console.accountsview {
 				}
 
 				public Inclusion getData() {
+					if(invalid != null) throw invalid;
+					return data;
+				}
+
+				private Inclusion readData() {
 					this.Validate();
 					Inclusion inc = new Inclusion() {
 						path = this.entryPath.Text,

@@ -142,8 +142,10 @@ namespace com.garmevan.console.backupagentsview
 
       checkedCaller = new CheckedCaller(new FailureHandler(this.OnRpcFailure));
       agentCache = new Hashtable();
-      base.start(aContext);
+      this.m_context = aContext;
+      // Started by another view (the accounts view's agent tabs) it is no view of its own.
       if (Name.Equals("BackupAgentsView")) {
+        base.start(aContext);
         udpPort = 4568;
       }
       CreateUIWidgets();
@@ -154,7 +156,9 @@ namespace com.garmevan.console.backupagentsview
       // Listens for agent replies on udpPort. That is 4568 only when the plugin is named
       // "BackupAgentsView"; otherwise it stays 0 and the OS picks a port. listenThread is created
       // but not started here.
-      listenSocket = new UdpClient(udpPort);
+      // A port another program holds leaves the replies unheard, not the view unstarted.
+      try { listenSocket = new UdpClient(udpPort); }
+      catch (SocketException) { listenSocket = new UdpClient(0); }
       listenThread = new Thread(new System.Threading.ThreadStart(this.UdpListener));
       
       // Background thread, so it never keeps the process alive on exit.

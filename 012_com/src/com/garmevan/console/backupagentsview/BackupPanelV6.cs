@@ -49,7 +49,8 @@ namespace com.garmevan.console.backupagentsview
 			A5HPaned hpaned = new A5HPaned();
 
 			_dirNodeStore = new NodeStore(typeof (DirNode));
-			_backupTree = new NodeView(_dirNodeStore);
+			// The store is set again: under Mono the constructor leaves the native view without a model.
+			_backupTree = new NodeView(_dirNodeStore) {NodeStore = _dirNodeStore};
 			_backupTree.Selection.Changed += OnBackupTreeSelectionChanged;
 			_backupTree.RowExpanded += OnBackupTreeExpanded;
 			_backupTree.ButtonReleaseEvent += OnTreeButtonPress;
@@ -70,7 +71,7 @@ namespace com.garmevan.console.backupagentsview
 			hpaned.Pack1(sw, false, true);
 
 			_backupFileStore = new NodeStore(typeof(TableNode));
-			_backupFilesTree = new NodeView(_backupFileStore) {RulesHint = true};
+			_backupFilesTree = new NodeView(_backupFileStore) {RulesHint = true, NodeStore = _backupFileStore};
 
 			_backupFilesTree.ButtonPressEvent += OnFileTableClick;
 			_backupFilesTree.RowActivated += OnFileTableRowActivated;

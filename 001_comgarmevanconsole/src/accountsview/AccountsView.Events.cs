@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Gtk;
+using com.garmevan.console.common;
+using com.garmevan.console.framework;
+
+namespace com.garmevan.console.accountsview
+{
+	/// <summary>
+	/// The framework events this view acts on: a new account server fills the report submenus of
+	/// the group and account pop-ups; SelectGroup (from the search) and GoToAccount (from the main
+	/// window) open the group or account named by the event's path.
+	/// </summary>
+	public partial class AccountsView
+	{
+		private void OnAccountsFrameworkEvent(object aSrc, FrameworkEventArgs anArgs)
+		{
+			if (anArgs.Id == FrameworkEventId.AccountServersAdded && AccountServerManager.Instance.ActiveServer != null)
+			{
+				AccountServerInfo current = AccountServerManager.Instance.ActiveServer;
+				FillReportMenu("/GroupPopup/GroupReports", current.GroupReports);
+				FillReportMenu("/GroupAdmin/GroupReports", current.GroupReports);
+				FillReportMenu("/UsersPopup/AccountReportsSubMenu", current.AccountReports);
+			}
+			else if ((anArgs.Id == FrameworkEventId.SelectGroup || anArgs.Id == FrameworkEventId.GoToAccount) && anArgs.Server?.Title != null)
+			{
+				// Fired on the GTK thread (a menu, a dialog or a list of the console), so the
+				// selection is made at once.
+				SelectPath(anArgs.Server.Title);
+			}
+		}
+
+		/// <summary>As the storage view's report menu: one item a report, named by its key, running it.</summary>
+		private void FillReportMenu(string path, Dictionary<string, string> reports)
+		{
+			MenuItem menuItem = (MenuItem)_uim?.GetWidget(path);
+			if (menuItem == null)
+				return;
+			menuItem.Visible = reports.Count > 0;
+			Menu reportMenu = new Menu();
+			foreach (KeyValuePair<string, string> report in reports)
+			{
+				ImageMenuItem item = new ImageMenuItem(Regex.Replace(report.Key, @"([a-z](?=[A-Z])|[A-Z](?=[A-Z][a-z]))", "$1 "));
+				item.Name = report.Key;
+				item.Activated += OnReport;
+				reportMenu.Append(item);
+			}
+			reportMenu.ShowAll();
+			menuItem.Submenu = reportMenu;
+		}
+
+		/// <summary>
+		/// Selects the left tree's nodes down a path ("group\group"), as clicks on each would; a last
+		/// name that is no group is an account of the group reached, selected in its list.
+		/// </summary>
+		private void SelectPath(string path)
+		{
+			if (_leftTreeStore == null || !_leftTreeStore.GetIterFirst(out TreeIter iter))
+				return;
+			_leftTree.SetCursor(_leftTreeStore.GetPath(iter), _leftTree.Columns[0], false);
+			foreach (string name in path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				bool found = false;
+				if (_leftTreeStore.IterChildren(out TreeIter child, iter))
+				{
+					do
+					{
+						found = (string)_leftTreeStore.GetValue(child, 1) == name;
+					} while (!found && _leftTreeStore.IterNext(ref child));
+				}
+				if (!found)
+				{
+					SelectAccount(name);
+					return;
+				}
+				iter = child;
+				TreePath nodePath = _leftTreeStore.GetPath(iter);
+				_leftTree.ExpandToPath(nodePath);
+				_leftTree.SetCursor(nodePath, _leftTree.Columns[0], false);
+			}
+		}
+
+		private void SelectAccount(string name)
+		{
+			TreeModel model = _groupSpecificTree.Model;
+			if (model == null || !model.GetIterFirst(out TreeIter row))
+				return;
+			do
+			{
+				if ((string)model.GetValue(row, 0) == name)
+				{
+					_groupSpecificTree.GrabFocus();
+					_groupSpecificTree.Selection.UnselectAll();
+					_groupSpecificTree.Selection.SelectIter(row);
+					_groupSpecificTree.ScrollToCell(model.GetPath(row), null, false, 0, 0);
+					return;
+				}
+			} while (model.IterNext(ref row));
+		}
+	}
+}
