@@ -45,21 +45,26 @@ namespace tests
 
         private static string StorageRowText(TreeModel model, TreeIter iter) => Convert.ToString(model.GetValue(iter, 1));
 
+        /// <summary>The texts of a row and its parents, the root's first.</summary>
+        private static List<string> StorageRowTexts(TreeModel model, TreeIter iter)
+        {
+            var texts = new List<string>();
+            for (TreeIter i = iter; ; )
+            {
+                texts.Insert(0, StorageRowText(model, i));
+                if (!model.IterParent(out TreeIter parent, i))
+                    return texts;
+                i = parent;
+            }
+        }
+
         private static TreePath StorageRowPath(string[] names)
         {
             TreeModel model = StorageSideTree.Model;
             TreePath found = null;
             model.Foreach((m, path, iter) =>
             {
-                var texts = new List<string>();
-                for (TreeIter i = iter; ; )
-                {
-                    texts.Insert(0, StorageRowText(m, i));
-                    if (!m.IterParent(out TreeIter parent, i))
-                        break;
-                    i = parent;
-                }
-                if (!texts.SequenceEqual(names))
+                if (!StorageRowTexts(m, iter).SequenceEqual(names))
                     return false;
                 found = path.Copy();
                 return true;
@@ -75,15 +80,7 @@ namespace tests
             var rows = new List<string>();
             StorageSideTree.Model.Foreach((m, path, iter) =>
             {
-                var texts = new List<string>();
-                for (TreeIter i = iter; ; )
-                {
-                    texts.Insert(0, StorageRowText(m, i));
-                    if (!m.IterParent(out TreeIter parent, i))
-                        break;
-                    i = parent;
-                }
-                rows.Add(string.Join(" > ", texts));
+                rows.Add(string.Join(" > ", StorageRowTexts(m, iter)));
                 return false;
             });
             return rows.ToArray();
@@ -183,14 +180,14 @@ namespace tests
         /// <summary>Labels of the open pop-up menu's visible items.</summary>
         public string[] StoragePopupItems()
         {
-            StorageWaitForPopup();
+            WaitForPopup();
             return OnGtk(() => StorageOpenPopup().Children.Where(i => i.Visible && !(i is SeparatorMenuItem)).Select(Text).ToArray());
         }
 
         /// <summary>Whether an item of the open pop-up menu (or of one of its submenus) can be picked.</summary>
         public bool StoragePopupItemSensitive(params string[] path)
         {
-            StorageWaitForPopup();
+            WaitForPopup();
             return OnGtk(() => StoragePopupItem(path).Sensitive);
         }
 
@@ -198,9 +195,6 @@ namespace tests
             Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().LastOrDefault()
             ?? throw new InvalidOperationException("No pop-up menu is open");
 
-        /// <summary>A right click's menu pops up once the GTK thread has taken in the click.</summary>
-        private void StorageWaitForPopup() =>
-            WaitFor(() => Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().Any(), "a pop-up menu");
 
         private static MenuItem StoragePopupItem(string[] path)
         {
@@ -218,7 +212,7 @@ namespace tests
         /// <summary>Picks an item of the open pop-up menu as a click does: the menu closes, then the item acts.</summary>
         public void StoragePickPopup(params string[] path)
         {
-            StorageWaitForPopup();
+            WaitForPopup();
             Post(() => StoragePick(path));
         }
 
@@ -234,7 +228,7 @@ namespace tests
         /// <summary>Closes the open pop-up menu without picking anything.</summary>
         public void StorageClosePopup()
         {
-            StorageWaitForPopup();
+            WaitForPopup();
             OnGtk(() =>
             {
                 Menu menu = StorageOpenPopup();

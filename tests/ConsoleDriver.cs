@@ -397,9 +397,13 @@ namespace tests
         /// <summary>Activates an item of the open pop-up menu, e.g. ("Style", "Icons Only").</summary>
         public void PopupMenu(params string[] path)
         {
-            WaitFor(() => Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().Any(), "a pop-up menu");
+            WaitForPopup();
             Post(() => PopupMenuItem(path).Activate());
         }
+
+        /// <summary>A right click's menu pops up once the GTK thread has taken in the click.</summary>
+        private void WaitForPopup() =>
+            WaitFor(() => Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().Any(), "a pop-up menu");
 
         private static MenuItem PopupMenuItem(string[] path)
         {

@@ -27,17 +27,9 @@ namespace tests
         }
 
         /// <summary>Polls a condition that is checked here (it may read the console through UI) until it holds.</summary>
-        private static void AccountsEventually(System.Func<bool> condition, string what)
-        {
-            var end = System.DateTime.Now.AddSeconds(15);
-            while (!condition())
-            {
-                if (System.DateTime.Now > end)
-                    throw new System.TimeoutException("Waited in vain for " + what + "; open windows: " + string.Join(", ", UI.Windows())
-                                                      + "; last calls: " + string.Join(" | ", App.Server.Calls.Reverse().Take(8)));
-                System.Threading.Thread.Sleep(100);
-            }
-        }
+        private static void AccountsEventually(System.Func<bool> condition, string what) =>
+            Eventually(condition, what, () => "; open windows: " + string.Join(", ", UI.Windows())
+                                              + "; last calls: " + string.Join(" | ", App.Server.Calls.Reverse().Take(8)), 15000);
 
         /// <summary>
         /// Selects a node of the left tree by its names from the root, as a click on each on the way does;

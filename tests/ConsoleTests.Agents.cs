@@ -64,20 +64,13 @@ namespace tests
         }
 
         /// <summary>Eventually, telling on failure the windows open and the text of an error shown.</summary>
-        private static void AgentsEventually(System.Func<bool> condition, string what)
-        {
-            try
-            {
-                Eventually(condition, what);
-            }
-            catch (System.TimeoutException)
+        private static void AgentsEventually(System.Func<bool> condition, string what) =>
+            Eventually(condition, what, () =>
             {
                 string[] windows = UI.Windows();
-                throw new System.TimeoutException("Waited in vain for " + what + "; windows: " + string.Join(", ", windows)
-                                                  + (windows.Contains("Error") ? ": " + UI.Labels("Error") : "")
-                                                  + "; last calls: " + string.Join(" | ", App.Server.Calls.Reverse().Take(6)));
-            }
-        }
+                return "; windows: " + string.Join(", ", windows) + (windows.Contains("Error") ? ": " + UI.Labels("Error") : "")
+                       + "; last calls: " + string.Join(" | ", App.Server.Calls.Reverse().Take(6));
+            });
 
         private const string AgentsSelection = "backupPanel", AgentsFolders = "_backupTree", AgentsFiles = "_backupFilesTree";
 

@@ -14,16 +14,8 @@ namespace tests
         private const string MoveRow = "Account Move|bluebird-web|30|Moving to ss1";
 
         /// <summary>Waits for a condition on the console's state, checked from this domain.</summary>
-        private static void ProgressUntil(System.Func<bool> condition, string what)
-        {
-            var end = System.DateTime.Now.AddSeconds(30);
-            while (!condition())
-            {
-                if (System.DateTime.Now > end)
-                    throw new System.TimeoutException("Waited in vain for " + what + "; rows: " + string.Join(", ", UI.ProgressRows()) + "; tabs: " + string.Join(", ", UI.DebugTabs()));
-                Thread.Sleep(100);
-            }
-        }
+        private static void ProgressUntil(System.Func<bool> condition, string what) =>
+            Eventually(condition, what, () => "; rows: " + string.Join(", ", UI.ProgressRows()) + "; tabs: " + string.Join(", ", UI.DebugTabs()));
 
         /// <summary>Chooses an item of the pop-up menu once the menu shows it.</summary>
         private static void ProgressChoose(string item)

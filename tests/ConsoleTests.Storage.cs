@@ -46,17 +46,9 @@ namespace tests
         /// <summary>The calls answered since the mark, the diagnostics view's polls left out.</summary>
         private static string[] StorageCallsSince(int mark) => App.Server.Calls.Skip(mark).Where(c => !c.Contains("service.GetDebug")).ToArray();
 
-        private static void StorageEventually(Func<bool> condition, string what, int milliseconds = 30000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-            while (!condition())
-            {
-                if (DateTime.Now > end)
-                    throw new TimeoutException("Waited in vain for " + what + "; open windows: " + string.Join(", ", UI.Windows())
-                                               + string.Concat(UI.Windows().Skip(1).Select(w => "\n" + w + ": " + UI.Labels(w))));
-                Thread.Sleep(100);
-            }
-        }
+        private static void StorageEventually(Func<bool> condition, string what, int milliseconds = 30000) =>
+            Eventually(condition, what, () => "; open windows: " + string.Join(", ", UI.Windows())
+                                              + string.Concat(UI.Windows().Skip(1).Select(w => "\n" + w + ": " + UI.Labels(w))), milliseconds);
 
         /// <summary>Waits until a call has been answered since the mark, and gives it.</summary>
         private static string StorageAnswered(int mark, string call) =>

@@ -30,14 +30,17 @@ namespace tests
 
         private static T Setting<T>(string name) => (T)System.Enum.Parse(typeof(T), UI.Setting(name));
 
-        /// <summary>Waits in the test's own domain (UI.WaitFor's condition runs in the console's).</summary>
-        private static void Eventually(System.Func<bool> condition, string what)
+        /// <summary>
+        /// Waits in the test's own domain (UI.WaitFor's condition runs in the console's); a timeout
+        /// also tells what detail gives.
+        /// </summary>
+        private static void Eventually(System.Func<bool> condition, string what, System.Func<string> detail = null, int milliseconds = 30000)
         {
-            var end = System.DateTime.Now.AddSeconds(30);
+            var end = System.DateTime.Now.AddMilliseconds(milliseconds);
             while (!condition())
             {
                 if (System.DateTime.Now > end)
-                    throw new System.TimeoutException("Waited in vain for " + what);
+                    throw new System.TimeoutException("Waited in vain for " + what + detail?.Invoke());
                 System.Threading.Thread.Sleep(100);
             }
         }

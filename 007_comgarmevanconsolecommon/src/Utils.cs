@@ -1018,6 +1018,27 @@ namespace com.garmevan.console.common
         /// <summary>
         /// Process Pendings Task for 2 second
         /// </summary>
+        /// <summary>
+        /// Fills a Reports submenu with one item per report, hiding it when there is none. A key
+        /// like "DailyBackupSummary" is labelled "Daily Backup Summary" (a space at each lower-to-upper
+        /// boundary and before the last capital of an acronym starting a new word); the raw key is
+        /// kept in the item's Name, so the handler identifies the report without parsing the label.
+        /// </summary>
+        public static void FillReportMenu(MenuItem menuItem, Dictionary<string, string> reports, EventHandler onReport)
+        {
+            menuItem.Visible = reports.Count > 0;
+            Menu reportMenu = new Menu();
+            foreach (KeyValuePair<string, string> report in reports)
+            {
+                ImageMenuItem item = new ImageMenuItem(System.Text.RegularExpressions.Regex.Replace(report.Key, @"([a-z](?=[A-Z])|[A-Z](?=[A-Z][a-z]))", "$1 "));
+                item.Name = report.Key;
+                item.Activated += onReport;
+                reportMenu.Append(item);
+            }
+            reportMenu.ShowAll();
+            menuItem.Submenu = reportMenu;
+        }
+
         public static void ProccesPendingsEvents()
         {
             Stopwatch sw = Stopwatch.StartNew();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using Gtk;
 using com.garmevan.console.common;
 using com.garmevan.console.framework;
@@ -35,19 +34,8 @@ namespace com.garmevan.console.accountsview
 		private void FillReportMenu(string path, Dictionary<string, string> reports)
 		{
 			MenuItem menuItem = (MenuItem)_uim?.GetWidget(path);
-			if (menuItem == null)
-				return;
-			menuItem.Visible = reports.Count > 0;
-			Menu reportMenu = new Menu();
-			foreach (KeyValuePair<string, string> report in reports)
-			{
-				ImageMenuItem item = new ImageMenuItem(Regex.Replace(report.Key, @"([a-z](?=[A-Z])|[A-Z](?=[A-Z][a-z]))", "$1 "));
-				item.Name = report.Key;
-				item.Activated += OnReport;
-				reportMenu.Append(item);
-			}
-			reportMenu.ShowAll();
-			menuItem.Submenu = reportMenu;
+			if (menuItem != null)
+				Utils.FillReportMenu(menuItem, reports, OnReport);
 		}
 
 		/// <summary>

@@ -335,21 +335,7 @@ namespace com.garmevan.console.storagebase
                         // reports. Its children are rebuilt from scratch on every
                         // AccountServersAdded event, so reports from a previously active server
                         // never linger.
-                        menuItem.Visible = current.ServerReports.Count > 0;
-                        Menu reportMenu = new Menu ();
-                        foreach (KeyValuePair<string,string> report in current.ServerReports) {
-                            // Inserts a space at each lower-to-upper case boundary and before the
-                            // last capital of an acronym that starts a new word, so a report key
-                            // like "DailyBackupSummary" becomes the label "Daily Backup Summary".
-                            // The raw key is kept in item.Name so OnReport can identify the report
-                            // without parsing the label.
-                            ImageMenuItem item = new ImageMenuItem (Regex.Replace (report.Key, @"([a-z](?=[A-Z])|[A-Z](?=[A-Z][a-z]))", "$1 "));
-                            item.Name = report.Key;
-                            item.Activated += OnReport;
-                            reportMenu.Append (item);
-                        }
-                        reportMenu.ShowAll ();
-                        menuItem.Submenu = reportMenu;
+                        Utils.FillReportMenu(menuItem, current.ServerReports, OnReport);
                     }
                 }
                 
