@@ -35,14 +35,28 @@ namespace tests
         [Fact, Order(601)]
         public void AgentsAnAccountsAgentOpensWithItsSummaryDrivesAndBackups()
         {
-            // as the program joins them: the account list's "Connect to Backup Client..." on one account
+            AgentsConnectTo("bluebird-web", AgentsAddress);
+            AgentsEventually(() => AgentsCalls("selection.getFilesystemRoots") == 1, "the drives");
+            // the tabs are shown once all of them are filled
+            AgentsEventually(() => UI.AgentsTabLabels().Contains("Customers\\Bluebird"), "the summary");
+            string summary = UI.AgentsTabLabels();
+            Assert.Contains("Linux", summary);
+            Assert.Equal(1, AgentsCalls("backupclient.getDates"));
+        }
+
+        /// <summary>
+        /// Opens an account's agent of Bluebird as the program joins them: the account list's
+        /// "Connect to Backup Client..." on the account, the agent's port typed in.
+        /// </summary>
+        private static void AgentsConnectTo(string account, string address)
+        {
             UI.AccountsShowView();
             AgentsEventually(() => UI.AccountsNodes().Contains("  Customers"), "the collections");
             UI.AccountsSelectNodeNow("Storage Platform", "Customers");
             AgentsEventually(() => UI.AccountsNodes().Contains("    Bluebird"), "the groups of Customers");
             UI.AccountsSelectNodeNow("Storage Platform", "Customers", "Bluebird");
-            AgentsEventually(() => UI.AccountsRows(0).Contains("bluebird-web"), "the accounts of Bluebird");
-            UI.AccountsSelectAccounts("bluebird-web");
+            AgentsEventually(() => UI.AccountsRows(0).Contains(account), "the accounts of Bluebird");
+            UI.AccountsSelectAccounts(account);
             UI.AccountsDo("ConnectToSE");
             string first = UI.WaitForNewWindowAfter();
             if (first != AgentsConnect)
@@ -52,15 +66,9 @@ namespace tests
                 UI.Click(first, "Yes");
                 UI.WaitForWindow(AgentsConnect);
             }
-            UI.Type(AgentsConnect, "Port:", AgentsAddress.Split(':')[1]);
+            UI.Type(AgentsConnect, "Port:", address.Split(':')[1]);
             UI.Click(AgentsConnect, "OK");
             UI.WaitForNoWindow(AgentsConnect);
-            AgentsEventually(() => AgentsCalls("selection.getFilesystemRoots") == 1, "the drives");
-            // the tabs are shown once all of them are filled
-            AgentsEventually(() => UI.AgentsTabLabels().Contains("Customers\\Bluebird"), "the summary");
-            string summary = UI.AgentsTabLabels();
-            Assert.Contains("Linux", summary);
-            Assert.Equal(1, AgentsCalls("backupclient.getDates"));
         }
 
         /// <summary>Eventually, telling on failure the windows open and the text of an error shown.</summary>
@@ -276,6 +284,25 @@ namespace tests
             UI.AccountsDo("AccountsRefresh");
             AgentsEventually(() => AgentsCalls("selection.getFilesystemRoots") > roots, "the drives again");
             Assert.True(AgentsCalls("service.getAppDescriptor") > summaries);
+        }
+
+        [Fact, Order(616)]
+        public void AgentsAnExpiredAgentSessionIsReconnected()
+        {
+            // the stand-in's agent of bluebird-sql ends a session unused for five seconds
+            int roots = AgentsCalls("selection.getFilesystemRoots");
+            AgentsConnectTo("bluebird-sql", App.Server.ServerAddresses("agent-bluebird-sql").Single());
+            AgentsEventually(() => AgentsCalls("selection.getFilesystemRoots") > roots, "the drives");
+            System.Threading.Thread.Sleep(6000);
+            int logins = AgentsCalls("service.login");
+            UI.AccountsDo("AccountsRefresh");
+            string expired = UI.WaitForNewWindowAfter();
+            Assert.Contains("session on the remote agent has expired", UI.Labels(expired));
+            UI.Click(expired, "Reconnect");
+            AgentsEventually(() => AgentsCalls("service.login") > logins, "the new login");
+            roots = AgentsCalls("selection.getFilesystemRoots");
+            UI.AccountsDo("AccountsRefresh");
+            AgentsEventually(() => AgentsCalls("selection.getFilesystemRoots") > roots, "the drives on the new session");
         }
     }
 }

@@ -16,7 +16,8 @@ public class AgentsSeed
 /// the console's platform credentials are taken too. Key is the file-server password of the
 /// account. Files is the agent's folder tree: full path ('\' between levels) to size in KB.
 /// Settings are its user settings, SystemSettings its system settings, Excluded the excluded
-/// list, Backups the backups already on the storage server: date to the paths backed up.
+/// list, Backups the backups already on the storage server: date to the paths backed up. A
+/// session not used for longer than SessionTimeoutSeconds has expired.
 /// </summary>
 public class AgentSeed
 {
@@ -32,6 +33,7 @@ public class AgentSeed
     public string Build { get; set; } = "1";
     public string Os { get; set; } = "Linux";
     public int StepMilliseconds { get; set; } = 400;
+    public int SessionTimeoutSeconds { get; set; } = 1800;
     public Dictionary<string, int> Files { get; set; } = new();
     public List<string> Included { get; set; } = new();
     public Dictionary<string, string> Filters { get; set; } = new();

@@ -56,7 +56,7 @@ public class AgentState
 {
     public const int Idle = 0, BackingUp = 1, Restoring = 2;
 
-    private readonly HashSet<int> sessions = new();
+    private readonly Dictionary<int, DateTime> sessions = new();
     private int lastSession;
     private readonly Dictionary<string, string> marks = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, HashSet<string>> applied = new(StringComparer.OrdinalIgnoreCase);
@@ -89,11 +89,21 @@ public class AgentState
 
     public int Login()
     {
-        sessions.Add(++lastSession);
+        sessions[++lastSession] = DateTime.UtcNow;
         return lastSession;
     }
 
-    public bool HasSession(int id) => sessions.Contains(id);
+    /// <summary>True, and the session's time starts again, when the session is known and was used within the timeout.</summary>
+    public bool HasSession(int id)
+    {
+        if (!sessions.TryGetValue(id, out DateTime lastUse) || DateTime.UtcNow - lastUse > TimeSpan.FromSeconds(Seed.SessionTimeoutSeconds))
+        {
+            sessions.Remove(id);
+            return false;
+        }
+        sessions[id] = DateTime.UtcNow;
+        return true;
+    }
 
     // ---- tree ----
 
