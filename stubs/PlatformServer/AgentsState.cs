@@ -56,7 +56,7 @@ public class AgentState
 {
     public const int Idle = 0, BackingUp = 1, Restoring = 2;
 
-    private readonly Dictionary<int, DateTime> sessions = new();
+    private readonly Dictionary<int, LoginSession> sessions = new();
     private int lastSession;
     private readonly Dictionary<string, string> marks = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, HashSet<string>> applied = new(StringComparer.OrdinalIgnoreCase);
@@ -89,20 +89,19 @@ public class AgentState
 
     public int Login()
     {
-        sessions[++lastSession] = DateTime.UtcNow;
+        sessions[++lastSession] = new LoginSession { Id = lastSession.ToString(), LastCall = DateTime.UtcNow };
         return lastSession;
     }
 
     /// <summary>True, and the session's time starts again, when the session is known and was used within the timeout.</summary>
     public bool HasSession(int id)
     {
-        if (!sessions.TryGetValue(id, out DateTime lastUse) || DateTime.UtcNow - lastUse > TimeSpan.FromSeconds(Seed.SessionTimeoutSeconds))
+        if (sessions.TryGetValue(id, out LoginSession session) && session.Use(TimeSpan.FromSeconds(Seed.SessionTimeoutSeconds)))
         {
-            sessions.Remove(id);
-            return false;
+            return true;
         }
-        sessions[id] = DateTime.UtcNow;
-        return true;
+        sessions.Remove(id);
+        return false;
     }
 
     // ---- tree ----

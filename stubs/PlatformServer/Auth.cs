@@ -32,21 +32,13 @@ public static class Auth
         {
             return AuthResult.BadCredentials;
         }
-        DateTime now = DateTime.UtcNow;
         if (isLogin)
         {
-            state.LoginSessions[user.UserName] = new LoginSession { Id = PlatformState.NewId(), UserName = user.UserName, LastCall = now };
+            state.LoginSessions[user.UserName] = new LoginSession { Id = PlatformState.NewId(), UserName = user.UserName, LastCall = DateTime.UtcNow };
             return AuthResult.Ok;
         }
-        if (state.LoginSessions.TryGetValue(user.UserName, out LoginSession session))
-        {
-            if (now - session.LastCall > state.SessionTimeout)
-            {
-                return AuthResult.SessionExpired;
-            }
-            session.LastCall = now;
-        }
-        return AuthResult.Ok;
+        return state.LoginSessions.TryGetValue(user.UserName, out LoginSession session) && !session.Use(state.SessionTimeout)
+            ? AuthResult.SessionExpired : AuthResult.Ok;
     }
 
     private static User Identify(PlatformState state, string authorization, out string claimedName)

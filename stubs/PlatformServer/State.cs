@@ -68,12 +68,24 @@ public class PlatformState
     }
 }
 
-/// <summary>A user's login session; it has expired when the last call is longer ago than the timeout.</summary>
+/// <summary>A user's login session, or an agent's session; it has expired when the last call is longer ago than the timeout.</summary>
 public class LoginSession
 {
     public string Id { get; set; }
     public string UserName { get; set; }
     public DateTime LastCall { get; set; }
+
+    /// <summary>False when the session has expired; else true, and the call counts as its last.</summary>
+    public bool Use(TimeSpan timeout)
+    {
+        DateTime now = DateTime.UtcNow;
+        if (now - LastCall > timeout)
+        {
+            return false;
+        }
+        LastCall = now;
+        return true;
+    }
 }
 
 /// <summary>A session handed out over REST (HttpSessionType numbers as the console has them).</summary>
