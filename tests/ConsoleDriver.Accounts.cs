@@ -20,7 +20,7 @@ namespace tests
 
         /// <summary>Clicks the side button of the accounts view.</summary>
         public void AccountsShowView() => Post(() =>
-            Descendants(MainWindow).OfType<ToggleButton>().First(b => b.GetType().Name == "ViewButton" && Text(b) == "Account Management").Click());
+            Reachable(Descendants(MainWindow).OfType<ToggleButton>().First(b => b.GetType().Name == "ViewButton" && Text(b) == "Account Management")).Click());
 
         /// <summary>The left tree's nodes as their names, indented by two spaces a level.</summary>
         public string[] AccountsNodes() => OnGtk(AccountsNodesOnGtk);
@@ -195,7 +195,7 @@ namespace tests
             // an action is made sensitive again only once the view has taken in the last change
             for (int waited = 0; waited < 15000 && !OnGtk(() => AccountsAction(action).IsSensitive); waited += 100)
                 System.Threading.Thread.Sleep(100);
-            Post(() => AccountsAction(action).Activate());
+            Post(() => Reachable(AccountsAction(action)).Activate());
         }
 
         /// <summary>Whether an action is offered (visible, in a visible group) and sensitive.</summary>

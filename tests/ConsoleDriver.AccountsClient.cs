@@ -13,7 +13,7 @@ namespace tests
         {
             var button = Descendants(MainWindow).OfType<ToggleButton>().FirstOrDefault(b => b.GetType().Name == "ViewButton" && Text(b) == "Account Management");
             if (button != null && !button.Active)
-                button.Click();
+                Reachable(button).Click();
         });
 
         /// <summary>How many nodes the left tree has (none before the view is first shown).</summary>

@@ -68,7 +68,7 @@ namespace tests
 
         /// <summary>Clicks the button of a window with this label inside the widget at a path; a dialog it opens stays open.</summary>
         public void AccountsPagesClick(string window, string path, string label) => Post(() =>
-            Descendants((Widget)AccountsPagesAt(window, path)).OfType<Button>().First(b => Text(b) == label).Click());
+            Reachable(Descendants((Widget)AccountsPagesAt(window, path)).OfType<Button>().First(b => Text(b) == label)).Click());
 
         /// <summary>Sets the value of a window's n-th visible spin button.</summary>
         public void AccountsPagesSpin(string window, int spin, double value) => OnGtk(() =>

@@ -52,7 +52,7 @@ namespace tests
         });
 
         /// <summary>Activates an action of the view's action groups (Backup, Configure, Restore, ...).</summary>
-        public void AgentsAction(string name) => Post(() => AgentsView().getActionGroups().Select(g => g.GetAction(name)).First(a => a != null).Activate());
+        public void AgentsAction(string name) => Post(() => Reachable(AgentsView().getActionGroups().Select(g => g.GetAction(name)).First(a => a != null)).Activate());
 
         /// <summary>Types text into the text view with that index among a window's visible text views.</summary>
         public void AgentsTypeText(string window, int index, string text) => OnGtk(() => Descendants(Window(window)).OfType<TextView>().Where(t => t.Visible).ElementAt(index).Buffer.Text = text);
@@ -181,7 +181,7 @@ namespace tests
             WaitFor(() => Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().Any(), "a pop-up menu");
             Post(() =>
             {
-                MenuItem item = PopupMenuItem(path);
+                MenuItem item = Reachable(PopupMenuItem(path));
                 item.Realize();
                 Gdk.EventButton click = MouseButton(Gdk.EventType.ButtonPress, item.GdkWindow, 1);
                 foreach (Menu menu in Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().ToList())

@@ -26,7 +26,7 @@ namespace tests
             Descendants(MainWindow).OfType<ToggleButton>().Where(w => w.GetType().Name == "ViewButton" && w.Visible);
 
         /// <summary>Clicks the view button with that label.</summary>
-        public void ProgressShowView(string label) => Post(() => ProgressViewButtons().First(b => Text(b) == label).Click());
+        public void ProgressShowView(string label) => Post(() => Reachable(ProgressViewButtons().First(b => Text(b) == label)).Click());
 
         /// <summary>The label of the view button that is pressed.</summary>
         public string ProgressCurrentView() => OnGtk(() => ProgressViewButtons().Where(b => b.Active).Select(Text).FirstOrDefault());
@@ -79,7 +79,7 @@ namespace tests
 
         /// <summary>Clicks the progress view's toolbar item of that action (a toggle toggles; a dialog it opens stays open).</summary>
         public void ProgressTool(string action) => Post(() =>
-            ((Button)((Bin)((UIManager)ProgressPluginField("ProgressView", "uim")).GetWidget("/ProgressToolbar/" + action)).Child).Click());
+            Reachable((Button)((Bin)((UIManager)ProgressPluginField("ProgressView", "uim")).GetWidget("/ProgressToolbar/" + action)).Child).Click());
 
         /// <summary>Types into the search box of the progress view's toolbar.</summary>
         public void ProgressSearch(string text) => OnGtk(() =>
@@ -195,7 +195,7 @@ namespace tests
         public bool DiagnosticsActive() => OnGtk(() => DiagnosticsButton().Active);
 
         /// <summary>Clicks the Diagnostics toggle of the docked views' toolbar.</summary>
-        public void Diagnostics() => Post(() => ((Button)DiagnosticsButton().Child).Click());
+        public void Diagnostics() => Post(() => Reachable((Button)DiagnosticsButton().Child).Click());
 
         private static Notebook DebugNotebook() => (Notebook)ProgressPluginField("DebugView", "notebook");
 

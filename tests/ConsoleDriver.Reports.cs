@@ -23,7 +23,7 @@ namespace tests
         public void ShowReportsView() => Post(() =>
         {
             if (!ReportsViewButton().Active)
-                ReportsViewButton().Click();
+                Reachable(ReportsViewButton()).Click();
         });
 
         /// <summary>True while the Reports view button is pressed (for WaitFor).</summary>

@@ -19,7 +19,7 @@ namespace tests
         public bool MainToolItemVisible(string action) => OnGtk(() => MainToolItem(action).Visible);
 
         /// <summary>Clicks the main toolbar's item of that action; a window it opens stays open.</summary>
-        public void ClickMainToolItem(string action) => Post(() => ((Button)((Bin)MainToolItem(action)).Child).Click());
+        public void ClickMainToolItem(string action) => Post(() => Reachable((Button)((Bin)MainToolItem(action)).Child).Click());
 
         /// <summary>The snapshots window's folder list (a plain TreeView, first) and results list (an A5TreeView, second).</summary>
         private static TreeView[] SnapshotLists() => Descendants(Window(SnapshotsWindow)).OfType<TreeView>().OrderBy(t => t.GetType() != typeof(TreeView)).ToArray();
@@ -69,7 +69,7 @@ namespace tests
         /// <summary>Clicks the start button twice at once, as a quick user would: the import starts and is paused at once.</summary>
         public void StartAndPauseImport() => OnGtk(() =>
         {
-            Button start = ButtonIn(SnapshotsWindow, "Start Import");
+            Button start = Reachable(ButtonIn(SnapshotsWindow, "Start Import"));
             start.Click();
             start.Click();
         });

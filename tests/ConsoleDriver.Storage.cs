@@ -40,7 +40,7 @@ namespace tests
         {
             var button = Descendants(MainWindow).OfType<ToggleButton>().First(b => b.GetType().Name == "ViewButton" && Text(b) == "Storage Management");
             if (!button.Active)
-                button.Click();
+                Reachable(button).Click();
         });
 
         private static string StorageRowText(TreeModel model, TreeIter iter) => Convert.ToString(model.GetValue(iter, 1));
@@ -219,7 +219,7 @@ namespace tests
         private static void StoragePick(string[] path)
         {
             Menu menu = StorageOpenPopup();
-            MenuItem item = StoragePopupItem(path);
+            MenuItem item = Reachable(StoragePopupItem(path));
             menu.Deactivate();
             item.Activate();
             GLib.Signal.Emit(menu, "selection-done");
@@ -265,7 +265,7 @@ namespace tests
         {
             if (!StorageMenuSensitive(path))
                 throw new InvalidOperationException("The menu item " + string.Join(" > ", path) + " is hidden or disabled");
-            Post(() => StorageMainMenuItem(path).Activate());
+            Post(() => Reachable(StorageMainMenuItem(path)).Activate());
         }
 
         /// <summary>The label of the storage view's menu, which names the kind of the selected node.</summary>

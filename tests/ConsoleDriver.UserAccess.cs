@@ -27,7 +27,7 @@ namespace tests
         public void UserAccessShowView(string label) => Post(() =>
         {
             if (UserAccessCurrentViewOnGtk() != label)
-                UserAccessViewButtonsOnGtk().First(b => Text(b) == label).Click();
+                Reachable(UserAccessViewButtonsOnGtk().First(b => Text(b) == label)).Click();
         });
 
         private static ViewPlugin UserAccessPlugin() =>
@@ -184,7 +184,7 @@ namespace tests
         public void UserAccessMenu(string menu, string item)
         {
             WaitFor(() => UserAccessMenuItem(menu, item) != null, "the menu item " + menu + " > " + item);
-            Post(() => UserAccessMenuItem(menu, item).Activate());
+            Post(() => Reachable(UserAccessMenuItem(menu, item)).Activate());
         }
 
         private static MenuItem UserAccessMenuItem(string menu, string item)

@@ -190,6 +190,33 @@ namespace tests
                         yield return w;
         }
 
+        /// <summary>
+        /// The widget, once a user can reach it: it and every parent shown and sensitive, up to a
+        /// shown window or pop-up menu (a menu under an item opens from that item).
+        /// </summary>
+        private static T Reachable<T>(T widget) where T : Widget
+        {
+            for (Widget w = widget; w != null; w = w is Menu menu && menu.AttachWidget != null ? menu.AttachWidget : w.Parent)
+            {
+                if (!(w is Menu { AttachWidget: not null }) && (!w.Visible || !w.Sensitive))
+                    throw new InvalidOperationException("A user cannot reach " + (Text(widget) is { Length: > 0 } t ? "'" + t + "'" : widget.GetType().Name)
+                        + ": " + (w == widget ? "it" : "its parent " + w.GetType().Name) + " is " + (w.Visible ? "insensitive" : "hidden"));
+            }
+            return widget;
+        }
+
+        /// <summary>The action, once one of its toolbar buttons or menu items can be reached.</summary>
+        private static Gtk.Action Reachable(Gtk.Action action)
+        {
+            Exception error = null;
+            foreach (Widget proxy in action.Proxies)
+            {
+                try { Reachable(proxy); return action; }
+                catch (InvalidOperationException ex) { error = ex; }
+            }
+            throw error ?? new InvalidOperationException("The action " + action.Name + " has no button or menu item");
+        }
+
         private static string Text(Widget widget) =>
             widget is Label label ? Plain(label.LabelProp) :
             widget is Bin bin && bin.Child != null ? Text(bin.Child) :
@@ -217,7 +244,7 @@ namespace tests
         public bool MenuItemVisible(params string[] path) => OnGtk(() => MenuItemAt(path).Visible);
 
         /// <summary>Activates a menu item; a dialog it opens stays open.</summary>
-        public void Menu(params string[] path) => Post(() => MenuItemAt(path).Activate());
+        public void Menu(params string[] path) => Post(() => Reachable(MenuItemAt(path)).Activate());
 
         // ---- dialogs -----------------------------------------------------------------------
 
@@ -236,7 +263,7 @@ namespace tests
         public bool Sensitive(string window, string button) => OnGtk(() => ButtonIn(window, button).Sensitive);
 
         /// <summary>Clicks a button (a check or radio button toggles); a dialog it opens stays open.</summary>
-        public void Click(string window, string button) => Post(() => ButtonIn(window, button).Click());
+        public void Click(string window, string button) => Post(() => Reachable(ButtonIn(window, button)).Click());
 
         public bool Active(string window, string button) => OnGtk(() => ((ToggleButton)ButtonIn(window, button)).Active);
 
@@ -344,7 +371,7 @@ namespace tests
         }
 
         /// <summary>Presses a button (its "pressed" signal), for buttons that act on press.</summary>
-        public void Press(string window, string button) => Post(() => ButtonIn(window, button).Press());
+        public void Press(string window, string button) => Post(() => Reachable(ButtonIn(window, button)).Press());
 
         /// <summary>The texts of the first column of a window's first list.</summary>
         public string[] Rows(string window) => OnGtk(() => RowsOnGtk(window));
@@ -398,7 +425,7 @@ namespace tests
         public void PopupMenu(params string[] path)
         {
             WaitForPopup();
-            Post(() => PopupMenuItem(path).Activate());
+            Post(() => Reachable(PopupMenuItem(path)).Activate());
         }
 
         /// <summary>A right click's menu pops up once the GTK thread has taken in the click.</summary>

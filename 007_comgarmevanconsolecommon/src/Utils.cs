@@ -1016,9 +1016,6 @@ namespace com.garmevan.console.common
             }
         }
         /// <summary>
-        /// Process Pendings Task for 2 second
-        /// </summary>
-        /// <summary>
         /// Fills a Reports submenu with one item per report, hiding it when there is none. A key
         /// like "DailyBackupSummary" is labelled "Daily Backup Summary" (a space at each lower-to-upper
         /// boundary and before the last capital of an acronym starting a new word); the raw key is
@@ -1039,6 +1036,9 @@ namespace com.garmevan.console.common
             menuItem.Submenu = reportMenu;
         }
 
+        /// <summary>
+        /// Process Pendings Task for 2 second
+        /// </summary>
         public static void ProccesPendingsEvents()
         {
             Stopwatch sw = Stopwatch.StartNew();

@@ -618,7 +618,7 @@ public static partial class GroupsApi
     private static XmlRpcStruct PermissionStruct(GroupPermission p, int type) =>
         new() { ["name"] = p.Name, ["role"] = p.Role, ["permType"] = type };
 
-    /// <summary>(paths, changes {name, role, permType, delete}): adds or deletes each change on every group.</summary>
+    /// <summary>(paths, changes {name, role, permtype, delete}): adds or deletes each change on every group.</summary>
     private static object ModifyPermissionsForBackupGroups(XmlRpcCall call)
     {
         GroupsState groups = Groups(call);
@@ -628,9 +628,9 @@ public static partial class GroupsApi
         {
             // a delete of an inherited permission (2) finds nothing on the group itself
             if (change["name"] is not string name || name == "" || change["role"] is not string role || role == ""
-                || change["delete"] is not bool delete || change["permType"] is not int type || type < 0 || type > (delete ? 2 : 1))
+                || change["delete"] is not bool delete || change["permtype"] is not int type || type < 0 || type > (delete ? 2 : 1))
             {
-                throw new XmlRpcFault(InvalidValueFault, "A permission needs a name, a role, a permType (0 or 1, 2 to delete) and delete");
+                throw new XmlRpcFault(InvalidValueFault, "A permission needs a name, a role, a permtype (0 or 1, 2 to delete) and delete");
             }
         }
         foreach (BackupGroup group in targets)
@@ -638,7 +638,7 @@ public static partial class GroupsApi
             List<GroupPermission> permissions = groups.Record(group).Permissions;
             foreach (XmlRpcStruct change in changes)
             {
-                var permission = new GroupPermission((string)change["name"], (string)change["role"], (int)change["permType"]);
+                var permission = new GroupPermission((string)change["name"], (string)change["role"], (int)change["permtype"]);
                 permissions.RemoveAll(p => GroupsState.Same(p.Name, permission.Name) && p.PermType == permission.PermType
                                            && ((bool)change["delete"] ? GroupsState.Same(p.Role, permission.Role) : true));
                 if (!(bool)change["delete"])

@@ -250,7 +250,7 @@ namespace com.garmevan.console.accountsview {
 						{
 							{ "name", objName },
 							{ "role", rolename },
-							{ "permType", permtype },
+							{ "permtype", permtype },
 							{ "delete", false}
 						};
 						changedGroups.Add(objState);
@@ -271,7 +271,7 @@ namespace com.garmevan.console.accountsview {
 							{
 								{ "name", permissionStruct["name"] },
 								{ "role", permissionStruct["role"] },
-								{ "permType", (int)permissionStruct["permType"] },
+								{ "permtype", (int)permissionStruct["permType"] },
 								{ "delete", true}
 							};
 

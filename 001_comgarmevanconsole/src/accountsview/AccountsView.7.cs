@@ -436,7 +436,7 @@ namespace com.garmevan.console.accountsview
 									var entry = new XmlRpcStruct();
 									entry["name"] = name;
 									entry["role"] = role;
-									entry["permType"] = perm;
+									entry["permtype"] = perm;
 									entry["delete"] = false;
 									newPermissions.Add(entry);
 								}
@@ -462,7 +462,7 @@ namespace com.garmevan.console.accountsview
 									XmlRpcStruct entry = new XmlRpcStruct();
 									entry["name"] = u["name"];
 									entry["role"] = u["role"];
-									entry["permType"] = (int)u["permType"];
+									entry["permtype"] = (int)u["permType"];
 									entry["delete"] = true; //flag for deletion
 
 									// The same triple can appear in several groups, so this list

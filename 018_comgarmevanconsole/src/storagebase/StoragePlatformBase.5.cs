@@ -422,7 +422,7 @@ namespace com.garmevan.console.storagebase
                         break;
 
                     case NodeType.StoragePool:
-                        LoadStorageServers();
+                        LoadStorageServers(false);
                         LoadMirrorServers();
                         currentInfo.InfoFetched = true;
                         break;

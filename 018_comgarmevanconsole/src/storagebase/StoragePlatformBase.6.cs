@@ -37,9 +37,9 @@ namespace com.garmevan.console.storagebase {
 		/// <summary>
 		/// The server list is fetched only while fileServerInfo is null and is reused after that.
 		/// Set it to null to force a new request. Account servers without storage pools get a flat
-		/// list and a single "Storage" tree node. Only the platform load rebuilds the tree.
+		/// list and a single "Storage" tree node.
 		/// </summary>
-		private void LoadStorageServers(bool rebuildTree = false) {
+		private void LoadStorageServers(bool rebuildTree = true) {
 			if (fileServerInfo == null) {
 				var xmlrpc = GetNSXmlRpc (AccountServerManager.Instance.ActiveServer.IpPort, AccountServerManager.Instance.ActiveServer.Password);
 				var result = xmlrpc.BeginGetStorageServers (null, null);

@@ -71,9 +71,7 @@ namespace com.garmevan.console.storageview
             upage.PackStart(spUpdateLabel, false, false, 0);
             upage.PackStart(enablePlatformUpdates, false, false, 0);
             upage.PackStart(platformUpdatesBox, false, false, 0);
-            // The box starts in the state of the saved PlatformUpdateEnabled (a Toggle here would
-            // flip the saved value, and OK would then save the opposite).
-            platformUpdatesBox.Sensitive = enablePlatformUpdates.Active;
+            enablePlatformUpdates.Toggle();
 
             VBox dpage = new VBox(false, 5);
 
