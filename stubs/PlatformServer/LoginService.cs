@@ -22,6 +22,7 @@ public static class LoginService
         {
             ["updateRequired"] = false,
             ["admin"] = user.Admin,
+            ["groupAdmin"] = user.IsGroupAdmin,
             ["readonlyGroupAdmin"] = user.IsGroupAdmin && user.ReadOnly,
             ["checkRights"] = !user.Admin,
             ["storageAdmin"] = user.StorageAdmin,
@@ -48,10 +49,9 @@ public static class LoginService
         {
             result["searchPortalUrl"] = searchPortalUrl;
         }
-        // Only group admins get these members: the console shows a menu when groupAdmin is present at all.
+        // Only group admins get their root group.
         if (user.IsGroupAdmin)
         {
-            result["groupAdmin"] = true;
             result["rootGroup"] = user.AdminGroup;
             result["rootGroupPath"] = user.AdminGroup.Split('\\');
             result["rootGroupId"] = call.State.FindGroup(user.AdminGroup)?.Id ?? 0;

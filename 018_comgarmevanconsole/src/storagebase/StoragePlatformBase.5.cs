@@ -390,7 +390,7 @@ namespace com.garmevan.console.storagebase
                         }
                         else
                         {
-                            LoadStorageServers();
+                            LoadStorageServers(false);
                             LoadMirrorServers();
                         }
                         break;
