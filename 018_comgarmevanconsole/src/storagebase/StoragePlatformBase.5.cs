@@ -417,7 +417,7 @@ namespace com.garmevan.console.storagebase
 
                     case NodeType.RPSiScsiServer:
                     case NodeType.RPSVTLServer:
-                        LoadStorageServers();
+                        LoadStorageServers(false);
                         LoadMirrorServers();
                         break;
 
