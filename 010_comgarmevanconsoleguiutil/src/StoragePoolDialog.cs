@@ -260,7 +260,8 @@ namespace com.garmevan.console.guiutil
                 SpaceManagementType = (SpaceManagementType) ThresholdType,
                 Threshold = ThresholdValue,
                 UpgradeStartTime = UpgradeStartTime,
-                Owner = Owner
+                Owner = Owner,
+                Password = PoolPassword
             };
         }
 

@@ -303,7 +303,7 @@ namespace com.garmevan.console.storagebase
                     return;
                 }
 
-                StoragePoolInfo newPoolInfo = new StoragePoolInfo(NodeType.StoragePool, poolId, dialog.PoolName, dialog.ThresholdType, dialog.ThresholdValue);
+                StoragePoolInfo newPoolInfo = new StoragePoolInfo(NodeType.StoragePool, poolId, dialog.PoolName, dialog.ThresholdType, dialog.ThresholdValue, dialog.Owner, dialog.UpgradeStartTime);
                 
                 sideTree.Selection.GetSelected(out TreeModel model, out TreeIter parent);
                 TreeIter newChild = store.AppendValues(parent, ImageStock.FileServers.Name, dialog.PoolName, newPoolInfo);
@@ -371,7 +371,7 @@ namespace com.garmevan.console.storagebase
 					return;
 				}
 
-                StoragePoolInfo poolInfo = new StoragePoolInfo(NodeType.StoragePool, old.PoolId, dialog.PoolName, dialog.ThresholdType, dialog.ThresholdValue);
+                StoragePoolInfo poolInfo = new StoragePoolInfo(NodeType.StoragePool, old.PoolId, dialog.PoolName, dialog.ThresholdType, dialog.ThresholdValue, dialog.Owner, dialog.UpgradeStartTime);
                 store.SetValue(iter, 1, dialog.PoolName);
                 store.SetValue(iter, 2, poolInfo);
                 TreePath path = store.GetPath(iter);

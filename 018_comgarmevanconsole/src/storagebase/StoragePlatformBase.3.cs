@@ -257,7 +257,7 @@ namespace com.garmevan.console.storagebase
 						{
 							StoragePool p = api.GetStoragePool(spi.PoolId);
 
-							var info2 = new StoragePoolInfo(NodeType.StoragePool, p.Id, p.Name, (int)p.SpaceManagementType, p.Threshold);
+							var info2 = new StoragePoolInfo(NodeType.StoragePool, p.Id, p.Name, (int)p.SpaceManagementType, p.Threshold, p.Owner, p.UpgradeStartTime);
 							// The new pool values are written to iter, which is the selected row,
 							// on the assumption that the selected row is the pool node currentInfo
 							// refers to.

@@ -317,7 +317,7 @@ namespace com.garmevan.console.storagebase {
 							assetGroups[assetGroup] = poolParent;
 						}
 					}
-					var poolInfo = new StoragePoolInfo (NodeType.AccountServerManagedStoragePool, pool.Id, pool.Name, (int)pool.SpaceManagementType, pool.Threshold);
+					var poolInfo = new StoragePoolInfo (NodeType.AccountServerManagedStoragePool, pool.Id, pool.Name, (int)pool.SpaceManagementType, pool.Threshold, pool.Owner, pool.UpgradeStartTime);
 					var poolGroup = pool.Name; // shorten display
 					// Only text after the first backslash is cut. A name that starts with a
 					// backslash is shown unchanged.
