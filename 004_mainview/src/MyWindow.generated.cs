@@ -1232,7 +1232,7 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
     {
         AccountServerInfo accServerInfo = null;
         bool connectAfterClose = false;
-        using (ServerInfoDialog dialog = new ServerInfoDialog("Add Storage Platform", (Gtk.Window)this.Toplevel, NodeType.AccountServer, true, canConnectAfterClose, defaultConnectAfterClose))
+        using (ServerInfoDialog dialog = new ServerInfoDialog("Add Storage Platform", (Gtk.Window)this.Toplevel, NodeType.File, true, canConnectAfterClose, defaultConnectAfterClose))
         {
             if (dialog.Run() == (int)ResponseType.Ok)
             {
@@ -2107,7 +2107,7 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
         ServerInfoDialog dialog;
         if (si is AccountServerInfo)
         {
-            dialog = new ServerInfoDialog("Edit Storage Platform", (Gtk.Window)this.Toplevel, NodeType.AccountServer, true, true, AccountServerManager.Instance.ActiveServer == null);
+            dialog = new ServerInfoDialog("Edit Storage Platform", (Gtk.Window)this.Toplevel, NodeType.File, true, true, AccountServerManager.Instance.ActiveServer == null);
         }
         else
         {

@@ -8,11 +8,10 @@ namespace com.garmevan.console.common
     /// </summary>
     public enum NodeType
     {
-        // The platform's account server, and the dialog type used to add a Storage Platform.
+        // The platform's account server.
         AccountServer = 1,
         NameServer = AccountServer,
         NAMESERVER = AccountServer,
-        File = AccountServer,
 
         StorageServer = 2,
         FileServer = StorageServer,
@@ -80,6 +79,8 @@ namespace com.garmevan.console.common
         BackupHistory = 27,
         StorageHistory = 28,
         Persistent = 29,
-        Other = 30
+        Other = 30,
+        // The dialog type used to add or edit a Storage Platform connection.
+        File = 31
     }
 }
