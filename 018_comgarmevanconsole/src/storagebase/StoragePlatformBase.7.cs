@@ -718,9 +718,11 @@ namespace com.garmevan.console.storagebase
                     summaryIter = store.AppendValues();
                 }
 
-                store.SetValue(summaryIter, 4, totals);
+                // The sums go in boxed: a plain long would take the float overload, which GTK does
+                // not convert into an Int64 column, and the row would show 0 B.
+                store.SetValue(summaryIter, 4, (object)totals);
                 store.SetValue(summaryIter, 2, "Total: " + rows);
-                store.SetValue(summaryIter, 5, freespace);
+                store.SetValue(summaryIter, 5, (object)freespace);
                 // The percentage is set only when capacity is nonzero, so a zero total leaves
                 // column 6 unset. For example, totals 1000 and free space 250 give (750/1000)*100
                 // = 75. Float precision can round very large byte counts slightly.
@@ -728,12 +730,12 @@ namespace com.garmevan.console.storagebase
                 {
                     store.SetValue(summaryIter, 6, (int)(((float)(totals - freespace) / (float)totals) * 100f));
                 }
-                store.SetValue(summaryIter, 9, folders);
-                store.SetValue(summaryIter, 11, compfiles);
-                store.SetValue(summaryIter, 12, fs_used);
-                store.SetValue(summaryIter, 14, protectedspace);
-                store.SetValue(summaryIter, 16, locked_space);
-                store.SetValue(summaryIter, 18, free_sys_space);
+                store.SetValue(summaryIter, 9, (object)folders);
+                store.SetValue(summaryIter, 11, (object)compfiles);
+                store.SetValue(summaryIter, 12, (object)fs_used);
+                store.SetValue(summaryIter, 14, (object)protectedspace);
+                store.SetValue(summaryIter, 16, (object)locked_space);
+                store.SetValue(summaryIter, 18, (object)free_sys_space);
             }
         }
 
@@ -778,10 +780,10 @@ namespace com.garmevan.console.storagebase
                     summaryIter = store.AppendValues();
                 }
 
-                store.SetValue(summaryIter, 4, totals);
+                store.SetValue(summaryIter, 4, (object)totals);
                 store.SetValue(summaryIter, 2, "Total: " + rows);
-                store.SetValue(summaryIter, 5, free);
-                store.SetValue(summaryIter, 7, used);
+                store.SetValue(summaryIter, 5, (object)free);
+                store.SetValue(summaryIter, 7, (object)used);
                 if (totals > 0)
                 {
                     store.SetValue(summaryIter, 6, (int)(((float)(totals - free) / (float)totals) * 100f));
