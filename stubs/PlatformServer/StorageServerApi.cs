@@ -286,9 +286,10 @@ public static class StorageServerApi
 
     /// <summary>
     /// {host, port, key, user, pass}: the server starts mirroring to the mirror server at that
-    /// address (not yet enabled), when the key is the one-time password the mirror server shows and
-    /// the mirror server takes the account: "admin" without a password is the master password.
-    /// An empty struct removes the mirror.
+    /// address (not yet enabled) when the mirror server takes the account: "admin" without a
+    /// password is the master password, which also needs the key, the one-time password the mirror
+    /// server shows; a mirror account needs only its name and password. An empty struct removes
+    /// the mirror.
     /// </summary>
     private static object SetMirrorServer(XmlRpcCall call)
     {
@@ -320,10 +321,6 @@ public static class StorageServerApi
         {
             throw Refused("No MirrorServer answers at " + address);
         }
-        if (StorageApi.Member<string>(call, values, "key") != mirror.OneTimePassword)
-        {
-            throw Refused("The one-time password is not the one the MirrorServer at " + address + " shows");
-        }
         string user = StorageApi.Member<string>(call, values, "user");
         string password = StorageApi.Member<string>(call, values, "pass");
         if (user == "admin" && password.Length == 0)
@@ -331,6 +328,10 @@ public static class StorageServerApi
             if (!mirror.Setting("MirrorAllowAdminAccount"))
             {
                 throw Refused("The MirrorServer at " + address + " does not take mirrors with the master password");
+            }
+            if (StorageApi.Member<string>(call, values, "key") != mirror.OneTimePassword)
+            {
+                throw Refused("The one-time password is not the one the MirrorServer at " + address + " shows");
             }
         }
         else if (!mirror.Setting("MirrorAllowMirrorAccounts")
