@@ -108,6 +108,8 @@ namespace com.garmevan.console.storagebase
                         s.MirroringEnabled = false;
                         s.MirrorName = string.Empty;
                         s.MirrorPassword = string.Empty;
+                        // fetched again below, without the mirror's row
+                        s.InfoFetched = false;
                         OnCheckServers(null, null);
                     }
                     catch (Exception e)
@@ -116,11 +118,12 @@ namespace com.garmevan.console.storagebase
                         return;
                     }
 
-                    // Selection falls back to the parent storage server, because the mirror row
-                    // goes away with the refresh.
+                    // Selection falls back to the parent storage server, which is fetched and
+                    // shown again; the mirror row goes away with that refresh.
                     var path = store.GetPath(parent);
                     lastValidNode = path;
                     SelectLastValidNode();
+                    ExpandTreeRow(path);
                     m_context.FireFrameworkEvent(new FrameworkEventArgs(mirror,
                         FrameworkEventId.NameServerConfigurationChanged));
                 }
