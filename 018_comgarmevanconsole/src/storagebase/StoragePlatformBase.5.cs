@@ -390,7 +390,7 @@ namespace com.garmevan.console.storagebase
                         }
                         else
                         {
-                            LoadStorageServers();
+                            LoadStorageServers(false);
                             LoadMirrorServers();
                         }
                         break;
@@ -417,7 +417,7 @@ namespace com.garmevan.console.storagebase
 
                     case NodeType.RPSiScsiServer:
                     case NodeType.RPSVTLServer:
-                        LoadStorageServers();
+                        LoadStorageServers(false);
                         LoadMirrorServers();
                         break;
 
@@ -867,7 +867,8 @@ namespace com.garmevan.console.storagebase
                 store.Foreach(delegate(TreeModel model, TreePath path, TreeIter iter)
                 {
                     var info = (ServerInfo)model.GetValue(iter, 2);
-                    if (info != null && info.UniqueName == uniqueName)
+                    // the root holds a copy of the account server: same address, another kind
+                    if (info != null && info.UniqueName == uniqueName && info.Type == serverInfo.Type)
                     {
                         // force name to be re-evaluated
                         serverInfo.ServerName = string.Empty;
