@@ -173,6 +173,10 @@ namespace tests
             return value;
         });
 
+        /// <summary>The texts shown in the storage or mirror server's summary panel, joined by spaces.</summary>
+        public string StorageServerInformation() => OnGtk(() =>
+            string.Join(" ", Descendants(StorageField<Widget>("fileServerPanel")).OfType<Label>().Where(l => l.Visible).Select(l => l.Text)));
+
         /// <summary>The visible columns of the StorageServers table, by title.</summary>
         public string[] StorageTableColumns() => OnGtk(() =>
             StorageField<TreeView>("storageServerView").Columns.Where(c => c.Visible).Select(c => c.Title.Trim()).ToArray());

@@ -106,6 +106,8 @@ namespace tests
             Assert.Equal("Primary", UI.StorageTableCell(StorageAddress("ss1"), 21));
             Assert.Equal(StorageAddress("ms1"), UI.StorageTableCell(StorageAddress("ss1"), 22));
             Assert.Equal(new[] { StorageAddress("ms1"), "Total: 1" }, UI.StorageTableRows("MirrorServers"));
+            // the totals row holds the sums (disk sizes 4 + 2 + 8 TB)
+            Assert.Equal("14000000000000", UI.StorageTableCell("Total: 3", 4));
             Assert.Contains(App.Server.Calls, c => c == "admin GET /api/storage/pools 200");
             Assert.Contains(App.Server.Calls, c => c == "admin service.GetMirrorServers OK");
         }
@@ -130,6 +132,7 @@ namespace tests
 
             UI.StorageClick(StoragePlatformNode);
             StorageEventually(() => UI.StorageTableRows("StorageServers").Length == 4, "all servers again");
+            Assert.Contains(string.Join(" > ", StorageAs), UI.StorageTree());
         }
 
         [Fact, Order(202)]
@@ -237,6 +240,8 @@ namespace tests
             const string add = "Add Storage Pool";
             StorageWaitForWindow(add);
             UI.Type(add, "Pool Name:", "Burst");
+            UI.Type(add, "Owner:", "verifier");
+            UI.Type(add, "Pool Password:", "burst-pw");
             int mark = StorageMark();
             StorageClose(add, "OK");
             StorageAnswered(mark, "POST /api/storage/pools");
@@ -247,6 +252,7 @@ namespace tests
             const string configure = "Configure Storage Pool";
             StorageWaitForWindow(configure);
             Assert.Equal("Burst", UI.StorageTextAfter(configure, "Pool Name:"));
+            Assert.Equal("verifier", UI.StorageTextAfter(configure, "Owner:"));
             UI.Click(configure, "Threshold");
             mark = StorageMark();
             StorageClose(configure, "OK");
@@ -256,7 +262,15 @@ namespace tests
             UI.StorageMenu("Storage Pool", "Configure");
             StorageWaitForWindow(configure);
             Assert.True(UI.Active(configure, "Threshold"));
+            Assert.Equal("verifier", UI.StorageTextAfter(configure, "Owner:"));
             StorageClose(configure, "Cancel");
+
+            // the pool has the password it was made with
+            UI.StorageMenu("Storage Pool", "Change Storage Pool Password...");
+            StorageWaitForWindow("Storage Pool Authentication");
+            UI.Type("Storage Pool Authentication", "Current Password", "wrong");
+            StorageClose("Storage Pool Authentication", "Connect");
+            StorageMessage("Error", "The password of Storage Pool 'Burst' is not correct");
 
             UI.StorageMenu("Storage Pool", "Delete");
             StorageWaitForWindow("Delete Storage Pool");
@@ -415,6 +429,24 @@ namespace tests
             UI.Type("Rename StorageServer", "Name of Entry:", "");
             StorageClose("Rename StorageServer", "OK");
             StorageEventually(() => UI.StorageTree().Contains(string.Join(" > ", StorageSs3)), "the address as its name");
+
+            // the account server's node takes the name, not the platform's root (which holds a copy)
+            string[] accountServer = StorageAs;
+            StorageOpen(accountServer);
+            UI.StorageMenu("AccountServer", "Rename...");
+            StorageWaitForWindow("Rename AccountServer");
+            string name = UI.StorageTextAfter("Rename AccountServer", "Name of Entry:");
+            UI.Type("Rename AccountServer", "Name of Entry:", "Main AS");
+            StorageClose("Rename AccountServer", "OK");
+            StorageEventually(() => UI.StorageTree().Contains(StorageAccountServers + "Main AS"), "the account server's new name");
+            Assert.Contains(StoragePlatformNode, UI.StorageTree());
+            UI.StorageClick(StorageNodePath("AccountServers", "Main AS"));
+            StorageEventually(() => UI.StorageMenuLabel() == "AccountServer", "the account server");
+            UI.StorageMenu("AccountServer", "Rename...");
+            StorageWaitForWindow("Rename AccountServer");
+            UI.Type("Rename AccountServer", "Name of Entry:", name);
+            StorageClose("Rename AccountServer", "OK");
+            StorageEventually(() => UI.StorageTree().Contains(string.Join(" > ", accountServer)), "the account server's name back");
         }
 
         [Fact, Order(225)]
@@ -438,8 +470,10 @@ namespace tests
         {
             UI.StorageMenu("StorageServer", "Advanced", "Change StorageServer address...");
             StorageWaitForWindow(dialog);
-            UI.Type(dialog, "Platform Address*:", address);
-            UI.Type(dialog, "Username*:", "admin");
+            Assert.DoesNotContain("Default Region", UI.Labels(dialog));
+            Assert.True(UI.Sensitive(dialog, "Cancel"));
+            UI.Type(dialog, "IP Address or DNS Name:", address);
+            UI.Type(dialog, "Username:", "admin");
             int mark = StorageMark();
             StorageClose(dialog, "OK");
             StorageAnswered(mark, "service.OverrideServerIp");
@@ -459,7 +493,6 @@ namespace tests
             StorageAnswered(mark, "service.SetMirrorServer");
             StorageAnswered(mark, "service.CheckServers");
             StorageEventually(() => UI.StorageMenuLabel() == "StorageServer", "the storage server to be selected");
-            UI.StorageMenu("StorageServer", "Refresh");
             StorageEventually(() => !UI.StorageTree().Contains(string.Join(" > ", StorageMs1)), "the mirror to go");
 
             // added back with the master password; its settings open to switch mirroring on
@@ -503,7 +536,7 @@ namespace tests
             UI.StorageMenu("StorageServer", "Add MirrorServer...");
             StorageWaitForWindow(add);
             UI.Type(add, "IP Address or DNS Name:", StorageAddress("ms2"));
-            UI.StorageTypeAfter(add, "One Time Password:", "MS2-OTP-8802");
+            // the one-time password is for the master password: with an account it cannot be typed
             UI.Click(add, "Use these credentials");
             UI.Type(add, "Username:", "BRANCH");
             UI.Type(add, "Password:", "branch-pw");
@@ -519,11 +552,16 @@ namespace tests
             UI.StorageClick(mirror);
             StorageEventually(() => UI.StorageMenuLabel() == "MirrorServer", "the mirror's menu");
             Assert.Empty(StorageCallsSince(calls));
+            Assert.Contains("unavailable", UI.StorageServerInformation());
             UI.StorageMenu("MirrorServer", "Delete");
             StorageWaitForWindow("Question");
             mark = StorageMark();
             StorageClose("Question", "Yes");
             StorageAnswered(mark, "service.SetMirrorServer");
+            // the storage server is shown again, with its own details
+            StorageEventually(() => !UI.StorageTree().Contains(string.Join(" > ", mirror)), "the mirror to go");
+            StorageEventually(() => UI.StorageServerInformation().Contains(StorageAddress("ss2").Split(':')[1]), "the storage server's details");
+            Assert.DoesNotContain("unavailable", UI.StorageServerInformation());
         }
 
         [Fact, Order(232)]
