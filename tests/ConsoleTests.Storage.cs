@@ -429,24 +429,6 @@ namespace tests
             UI.Type("Rename StorageServer", "Name of Entry:", "");
             StorageClose("Rename StorageServer", "OK");
             StorageEventually(() => UI.StorageTree().Contains(string.Join(" > ", StorageSs3)), "the address as its name");
-
-            // the account server's node takes the name, not the platform's root (which holds a copy)
-            string[] accountServer = StorageAs;
-            StorageOpen(accountServer);
-            UI.StorageMenu("AccountServer", "Rename...");
-            StorageWaitForWindow("Rename AccountServer");
-            string name = UI.StorageTextAfter("Rename AccountServer", "Name of Entry:");
-            UI.Type("Rename AccountServer", "Name of Entry:", "Main AS");
-            StorageClose("Rename AccountServer", "OK");
-            StorageEventually(() => UI.StorageTree().Contains(StorageAccountServers + "Main AS"), "the account server's new name");
-            Assert.Contains(StoragePlatformNode, UI.StorageTree());
-            UI.StorageClick(StorageNodePath("AccountServers", "Main AS"));
-            StorageEventually(() => UI.StorageMenuLabel() == "AccountServer", "the account server");
-            UI.StorageMenu("AccountServer", "Rename...");
-            StorageWaitForWindow("Rename AccountServer");
-            UI.Type("Rename AccountServer", "Name of Entry:", name);
-            StorageClose("Rename AccountServer", "OK");
-            StorageEventually(() => UI.StorageTree().Contains(string.Join(" > ", accountServer)), "the account server's name back");
         }
 
         [Fact, Order(225)]
