@@ -66,6 +66,75 @@ namespace tests
             WaitForNoWindow("Select Snapshot Folder");
         }
 
+        /// <summary>
+        /// Drags the folder onto the window's folder list with the X server's own pointer (XTEST),
+        /// as a user's mouse does, from a small window standing in for a file manager: a drag
+        /// source that gives the folder's file URI, as a file manager does.
+        /// </summary>
+        public void DropSnapshotFolder(string folder)
+        {
+            OnGtk(() =>
+            {
+                var source = new Button(System.IO.Path.GetFileName(folder));
+                Gtk.Drag.SourceSet(source, Gdk.ModifierType.Button1Mask, new[] { new TargetEntry("text/uri-list", 0, 0) }, Gdk.DragAction.Copy);
+                source.DragDataGet += (o, e) => e.SelectionData.Set(Gdk.Atom.Intern("text/uri-list", false), 8, System.Text.Encoding.UTF8.GetBytes(new Uri(folder).AbsoluteUri + "\r\n"));
+                var files = new Gtk.Window("Files") { source };
+                files.Move(0, 0);
+                files.ShowAll();
+            });
+            WaitFor(() => Window("Files")?.IsMapped == true, "the file manager's window");
+            System.Threading.Thread.Sleep(500);
+            int[] from = OnGtk(() => OnScreen(((Bin)Window("Files")).Child));
+            int[] to = OnGtk(() => OnScreen(Reachable(SnapshotLists()[0])));
+            IntPtr display = XOpenDisplay(null);
+            try
+            {
+                Pointer(display, from[0], from[1]);
+                XTestFakeButtonEvent(display, 1, 1, UIntPtr.Zero);
+                for (int step = 1; step <= 20; step++)
+                    Pointer(display, from[0] + (to[0] - from[0]) * step / 20, from[1] + (to[1] - from[1]) * step / 20);
+                System.Threading.Thread.Sleep(500);
+                XTestFakeButtonEvent(display, 1, 0, UIntPtr.Zero);
+                XSync(display, 0);
+            }
+            finally
+            {
+                XCloseDisplay(display);
+            }
+            System.Threading.Thread.Sleep(2000);
+            OnGtk(() => Window("Files").Destroy());
+        }
+
+        /// <summary>The middle of a widget, on the screen.</summary>
+        private static int[] OnScreen(Widget widget)
+        {
+            widget.Toplevel.GdkWindow.GetOrigin(out int x, out int y);
+            widget.TranslateCoordinates(widget.Toplevel, widget.Allocation.Width / 2, widget.Allocation.Height / 2, out int dx, out int dy);
+            return new[] { x + dx, y + dy };
+        }
+
+        private static void Pointer(IntPtr display, int x, int y)
+        {
+            XTestFakeMotionEvent(display, -1, x, y, UIntPtr.Zero);
+            XSync(display, 0);
+            System.Threading.Thread.Sleep(50);
+        }
+
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(string name);
+
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr display);
+
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        private static extern int XSync(IntPtr display, int discard);
+
+        [System.Runtime.InteropServices.DllImport("libXtst.so.6")]
+        private static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
+
+        [System.Runtime.InteropServices.DllImport("libXtst.so.6")]
+        private static extern int XTestFakeButtonEvent(IntPtr display, uint button, int press, UIntPtr delay);
+
         /// <summary>Clicks the start button twice at once, as a quick user would: the import starts and is paused at once.</summary>
         public void StartAndPauseImport() => OnGtk(() =>
         {

@@ -192,13 +192,14 @@ namespace tests
 
         /// <summary>
         /// The widget, once a user can reach it: it and every parent shown and sensitive, up to a
-        /// shown window or pop-up menu (a menu under an item opens from that item).
+        /// shown window or pop-up menu (a menu under an item opens from that item). A widget that
+        /// GTK draws and treats as insensitive (its state) counts as insensitive.
         /// </summary>
         private static T Reachable<T>(T widget) where T : Widget
         {
             for (Widget w = widget; w != null; w = w is Menu menu && menu.AttachWidget != null ? menu.AttachWidget : w.Parent)
             {
-                if (!(w is Menu { AttachWidget: not null }) && (!w.Visible || !w.Sensitive))
+                if (!(w is Menu { AttachWidget: not null }) && (!w.Visible || !w.Sensitive || w.State == StateType.Insensitive))
                     throw new InvalidOperationException("A user cannot reach " + (Text(widget) is { Length: > 0 } t ? "'" + t + "'" : widget.GetType().Name)
                         + ": " + (w == widget ? "it" : "its parent " + w.GetType().Name) + " is " + (w.Visible ? "insensitive" : "hidden"));
             }

@@ -358,6 +358,24 @@ namespace tests
             SnapshotsClose();
         }
 
+        [Fact, Order(712)]
+        public void SnapshotsFolderDroppedOnTheWindowIsScannedAsABrowsedOne()
+        {
+            string export = SnapshotExport(SnapshotOfLayout(SnapAcmeLaptop, "20240715080000"), SnapshotOfIndex(SnapBluebirdSql, "20240715090000"));
+            SnapshotsOpen();
+            UI.DropSnapshotFolder(export);
+            SnapshotWait(() => UI.SnapshotQueue().Length == 2 && !UI.Labels(SnapshotsTitle).Contains("..."), "the dropped folder's snapshots");
+            Assert.Equal(new[]
+            {
+                "Customers\\Acme\\acme-laptop-01 (" + SnapAcmeLaptop + ")|0|True|" + SnapshotDateShown("20240715080000"),
+                "Customers\\Bluebird\\bluebird-sql (" + SnapBluebirdSql + ")|0|True|" + SnapshotDateShown("20240715090000")
+            }, SnapshotsQueued());
+            UI.Click(SnapshotsTitle, "Cancel");
+            UI.WaitForWindow("No Snapshots Uploaded");
+            UI.Click("No Snapshots Uploaded", "Close");
+            UI.WaitForNoWindow(SnapshotsTitle);
+        }
+
         [Fact, Order(711)]
         public void SnapshotsItemIsHiddenFromUsersWithoutTheRight()
         {

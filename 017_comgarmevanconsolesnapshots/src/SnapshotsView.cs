@@ -384,6 +384,8 @@ namespace com.garmevan.console.snapshots
 
         private void SetupDragDrop(Widget control)
         {
+            // GTK's own drag and drop: a file manager drops folders as a list of file URIs.
+            Gtk.Drag.DestSet(control, DestDefaults.All, new[] { new TargetEntry("text/uri-list", 0, 0) }, DragAction.Copy);
             control.DragMotion += (sender, e) =>
                                      {
                                          control.HasFocus = true;
@@ -394,6 +396,10 @@ namespace com.garmevan.console.snapshots
                                     };
             control.DragDataReceived += (sender, e) =>
                                        {
+                                           // The dropped folders are scanned as the ones picked with Browse.
+                                           ProcessFiles(Encoding.UTF8.GetString(e.SelectionData.Data)
+                                               .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                                               .Select(uri => new Uri(uri).LocalPath).ToArray());
                                        };
             control.DragDrop += (sender, e) =>
                               {

@@ -24,7 +24,6 @@ namespace com.garmevan.console.snapshots
 			// exists only on Windows.
 			if (com.garmevan.console.common.OSInfo.IsWindows)
 				DragAcceptFiles(com.garmevan.console.common.Utils.GetNativeWindowHandle(this), true);
-			State = StateType.Active;
 			BorderWidth = 1;
 			HasFrame = false;
 			TransientFor = parent;
