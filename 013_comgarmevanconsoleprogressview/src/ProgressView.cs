@@ -407,6 +407,8 @@ namespace com.garmevan.console.progressview
                 cmbRegions = Gtk.ComboBox.NewText();
                 regionsPanel.PackStart(cmbRegions, false, false, 1);
                 regionToolItem.Add(regionsPanel);
+                // Shown with its box now, as the toolbar is shown before the item is added to it.
+                regionToolItem.ShowAll();
                 toolbar.Add(new SeparatorToolItem());
             }
             catch (glib.GException e)
@@ -1353,7 +1355,9 @@ namespace com.garmevan.console.progressview
 
                                 cmbRegions.Active = active;
 
-                                toolBar.Add(regionToolItem);
+                                // First on the toolbar: at its end the box lies beyond the width
+                                // of a usual window, where the overflow menu cannot offer it.
+                                toolBar.Insert(regionToolItem, 0);
                             }
                         }
                         catch (Exception e)
