@@ -158,6 +158,21 @@ namespace tests
             UI.WaitForNoWindow(about);
         }
 
+        /// <summary>
+        /// In a console of its own (tests.exe run as a program with "exit", see SessionExpiryHost):
+        /// File → Exit ends the console's Main and the process with it, which takes its window.
+        /// </summary>
+        [Fact, Order(19)]
+        public void FileExitClosesTheWindowAndEndsTheProgramAtOnce()
+        {
+            using (var host = new Program(Program.TempFolder(), Path.Combine(Program.BinDir, "tests.exe"), new[] { "exit" }))
+            {
+                Eventually(() => host.Output.Contains("File > Exit chosen") || host.Exited(0), "File > Exit", () => host.Output, 120000);
+                Assert.True(host.Exited(15000), "Still running 15 s after File > Exit: " + host.Output);
+                Assert.Contains("Main ended", host.Output);
+            }
+        }
+
         [Fact, Order(1000)]
         public void ClosingTheWindowStopsThePluginsAndSavesTheSettings()
         {

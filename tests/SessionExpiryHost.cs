@@ -6,12 +6,15 @@ namespace tests
     /// <summary>
     /// When tests.exe is run as a program: starts the console against a stand-in server whose
     /// sessions expire after a few seconds, logs in, lets the session expire and refreshes the
-    /// storage view. The console is expected to end the process itself (exit code 1).
+    /// storage view. The console is expected to end the process itself (exit code 1). With the
+    /// argument "exit" it chooses File → Exit instead, after which the process must end.
     /// </summary>
     public static class SessionExpiryHost
     {
         public static int Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "exit")
+                return Exit();
             ConsoleApp app = ConsoleApp.Start(sessionTimeoutSeconds: 4);
             var tests = new ConsoleTests();
             tests.OnStartTheDefaultPlatformIsReconnectedOnceThePasswordIsGiven();
@@ -31,6 +34,17 @@ namespace tests
             ui.Click(expired, "OK");
             // the console ends the process; still running after this is a failure
             Thread.Sleep(30000);
+            return 0;
+        }
+
+        /// <summary>With "exit": logs in, chooses File → Exit and waits for the console's Main to end.</summary>
+        private static int Exit()
+        {
+            ConsoleApp app = ConsoleApp.Start(null);
+            new ConsoleTests().OnStartTheDefaultPlatformIsReconnectedOnceThePasswordIsGiven();
+            app.Driver.Menu("File", "Exit");
+            Console.WriteLine("File > Exit chosen");
+            Console.WriteLine(app.Exited(10000) ? "Main ended" : "Main still running");
             return 0;
         }
     }

@@ -96,12 +96,10 @@ namespace com.garmevan.console.mainview.BackgroundTasks
                     // Other failures are passed to the optional handler and polling continues.
                     _onError?.Invoke(ex);
                 }
-                finally
-                {
-                    // The sleep also runs after a failed attempt, so repeated errors are retried
-                    // once per interval rather than in a tight loop.
-                    Thread.Sleep(_interval);
-                }
+                // The sleep also runs after a failed attempt, so repeated errors are retried
+                // once per interval rather than in a tight loop. It is outside a finally block,
+                // where Mono could not end the thread when the program ends.
+                Thread.Sleep(_interval);
             }
         }
     }
