@@ -154,6 +154,10 @@ namespace tests
         {
             string about = UI.Open("Help", "About");
             Assert.Contains("Version: ", UI.Labels(about));
+            // readable: text some pixels high, in a colour apart from the white it stands on
+            string[] look = UI.AboutVersion(about).Split('|');
+            Assert.True(int.Parse(look[0]) >= 8, "The version is " + look[0] + " pixels high");
+            Assert.Equal("seen", look[1]);
             UI.Click(about, "OK");
             UI.WaitForNoWindow(about);
         }

@@ -46,7 +46,8 @@ namespace com.garmevan.console.mainview
                     label.ModifyFg(StateType.Normal, clr);
                     Pango.FontDescription pf = new Pango.FontDescription
                         {
-                            Size = 1,
+                            // in Pango units, 1024 to a point
+                            Size = (int)(10 * Pango.Scale.PangoScale),
                             Weight = Pango.Weight.Normal
                         };
 
