@@ -42,6 +42,8 @@ namespace tests
             UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
             UI.Menu("Connections", "Stand-in", "Connect");
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            // reconnected, the title names the platform as it did the first time
+            Assert.Equal("Garmevan Pro Console [Stand-in]", UI.MainTitle());
         }
 
         [Fact, Order(11)]
@@ -158,7 +160,40 @@ namespace tests
             Eventually(() => App.Browser.Opened.Length >= 2, "the browser");
             Assert.Equal("https://" + App.Server.Address + "/api/swagger/index", App.Browser.Opened.Last());
         }
-    
+
+        [Fact, Order(17)]
+        public void LoginToolbarConnectAfterDisconnectConnectsToAPlatformOfAFolder()
+        {
+            const string add = "Add Storage Platform";
+            UI.Menu("Connections", "Add Storage Platform...");
+            UI.WaitForWindow(add);
+            UI.Type(add, "Platform Address*:", App.Server.Address);
+            UI.Type(add, "Platform Name:", "Harbor Lab");
+            UI.Type(add, "Folder Name:", "Labs");
+            UI.Type(add, "Username*:", "acmeadmin");
+            UI.Click(add, "Save");
+            UI.WaitForNoWindow(add);
+
+            UI.ClickMainToolItem("Disconnect");
+            UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            UI.ClickMainToolItem("Connect");
+            UI.PopupMenu("Labs", "Harbor Lab");
+            string login = UI.WaitForNewWindowAfter(UI.MainTitle());
+            UI.Type(login, "Password:", "acmeadmin");
+            UI.Click(login, "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Harbor Lab - Logged on as: acmeadmin", "the group admin's login");
+
+            UI.ClickMainToolItem("Disconnect");
+            UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            UI.ClickMainToolItem("Connect");
+            UI.PopupMenu("Stand-in");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            Assert.Equal("Garmevan Pro Console [Stand-in]", UI.MainTitle());
+            string confirm = UI.Open("Connections", "Labs", "Harbor Lab", "Remove");
+            UI.Click(confirm, "Yes");
+            UI.WaitForNoWindow(confirm);
+        }
+
         /// <summary>
         /// In a console of its own (tests.exe run as a program, see SessionExpiryHost): once the
         /// session has expired, the next message about it ends the console with exit code 1.

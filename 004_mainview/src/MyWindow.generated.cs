@@ -1524,7 +1524,7 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
         _statusBar.Push(0,
                        "Connected to: " + nameServerTitle + " - Logged on as: " + userName);
 
-        Title = Title.Split('[')[0] +
+        Title = Title.Split('[')[0].TrimEnd() +
                 string.Format(" [{0}]", nameServerTitle);
     }
 
