@@ -194,6 +194,32 @@ namespace tests
             UI.WaitForNoWindow(confirm);
         }
 
+        /// <summary>Product Help opens the page of the view shown, a dialog's Help button the dialog's page, both shipped in help/.</summary>
+        [Fact, Order(18)]
+        public void LoginHelpOpensThePagesOfTheViewShownAndOfADialog()
+        {
+            foreach (var (view, page, title) in new[] { ("Account Management", "Account Management.html", "Account Management"), ("Progress", "Progress.html", "Progress") })
+            {
+                UI.ProgressShowView(view);
+                int opened = App.Browser.Opened.Length;
+                UI.Menu("Help", "Product Help");
+                Eventually(() => App.Browser.Opened.Length > opened, "the help page of " + view);
+                Assert.Equal(Path.Combine(Program.BinDir, "help", page), App.Browser.Opened.Last());
+                Assert.Contains("<title>" + title + "</title>", File.ReadAllText(App.Browser.Opened.Last()));
+            }
+
+            UI.Menu("Tools", "Options");
+            UI.WaitForWindow("Options");
+            int before = App.Browser.Opened.Length;
+            UI.Click("Options", "Help");
+            Eventually(() => App.Browser.Opened.Length > before, "the help page of Options");
+            Assert.Equal(Path.Combine(Program.BinDir, "help", "com.garmevan.console.mainview.AppOptionsDialog.html"), App.Browser.Opened.Last());
+            Assert.Contains("<title>Options</title>", File.ReadAllText(App.Browser.Opened.Last()));
+            UI.Click("Options", "Cancel");
+            UI.WaitForNoWindow("Options");
+            UI.ProgressShowView("Account Management");
+        }
+
         /// <summary>
         /// In a console of its own (tests.exe run as a program, see SessionExpiryHost): once the
         /// session has expired, the next message about it ends the console with exit code 1.

@@ -230,7 +230,11 @@ namespace com.garmevan.console.guiutil
                 string helpUriStr = GetLocalHelpFile();
                 // Opens the help file with the shell's default handler; errors such as a missing
                 // file are shown to the user.
-                Process.Start(helpUriStr);
+                // Mono's shell start opens no page, so there the page is given to xdg-open.
+                if (common.OSInfo.IsWindows)
+                    Process.Start(helpUriStr);
+                else
+                    Process.Start("xdg-open", "\"" + helpUriStr + "\"");
             }
             catch (Exception ex)
             {

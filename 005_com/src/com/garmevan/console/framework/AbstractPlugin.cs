@@ -59,10 +59,10 @@ namespace com.garmevan.console.framework
 		/// <summary>
 		/// Holds the help url of his plugin.
 		/// </summary>
-		protected string m_helpurl=string.Empty;
+		protected string m_helpurl;
 		/// <summary>
-		/// The field starts as an empty string, not null, so the getter never reads "helpurl" from
-		/// the context unless a caller sets it to null first.
+		/// Read once from the plugin's descriptor ("helpurl") unless the plugin has set it; empty
+		/// when the descriptor names no help page.
 		/// </summary>
 		public string HelpUrl
 		{
@@ -70,7 +70,7 @@ namespace com.garmevan.console.framework
 			{
 				if (m_helpurl == null && m_context != null)
 				{
-					m_helpurl = (string)m_context.getProperty("helpurl");
+					m_helpurl = (string)m_context.getProperty("helpurl") ?? string.Empty;
 				}
 				return m_helpurl;
 			}
