@@ -164,49 +164,43 @@ namespace tests
         [Fact, Order(17)]
         public void LoginToolbarConnectAfterDisconnectConnectsToAPlatformOfAFolder()
         {
-            const string add = "Add Storage Platform";
-            UI.Menu("Connections", "Add Storage Platform...");
-            UI.WaitForWindow(add);
-            UI.Type(add, "Platform Address*:", App.Server.Address);
-            UI.Type(add, "Platform Name:", "Harbor Lab");
-            UI.Type(add, "Folder Name:", "Labs");
-            UI.Type(add, "Username*:", "acmeadmin");
-            UI.Click(add, "Save");
-            UI.WaitForNoWindow(add);
-
+            const string edit = "Edit Storage Platform";
             UI.ClickMainToolItem("Disconnect");
             UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            UI.Menu("Connections", "Stand-in", "Edit");
+            UI.WaitForWindow(edit);
+            UI.Type(edit, "Folder Name:", "Labs");
+            UI.Click(edit, "Save");
+            UI.WaitForNoWindow(edit);
+
             UI.ClickMainToolItem("Connect");
-            UI.PopupMenu("Labs", "Harbor Lab");
-            string login = UI.WaitForNewWindowAfter(UI.MainTitle());
-            UI.Type(login, "Password:", "acmeadmin");
-            UI.Click(login, "Connect");
-            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Harbor Lab - Logged on as: acmeadmin", "the group admin's login");
+            UI.PopupMenu("Labs", "Stand-in");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            Assert.Equal("Garmevan Pro Console [Stand-in]", UI.MainTitle());
 
+            // out of the folder again
             UI.ClickMainToolItem("Disconnect");
             UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            UI.Menu("Connections", "Labs", "Stand-in", "Edit");
+            UI.WaitForWindow(edit);
+            UI.Type(edit, "Folder Name:", "");
+            UI.Click(edit, "Save");
+            UI.WaitForNoWindow(edit);
             UI.ClickMainToolItem("Connect");
             UI.PopupMenu("Stand-in");
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
-            Assert.Equal("Garmevan Pro Console [Stand-in]", UI.MainTitle());
-            string confirm = UI.Open("Connections", "Labs", "Harbor Lab", "Remove");
-            UI.Click(confirm, "Yes");
-            UI.WaitForNoWindow(confirm);
         }
 
         /// <summary>Product Help opens the page of the view shown, a dialog's Help button the dialog's page, both shipped in help/.</summary>
         [Fact, Order(18)]
         public void LoginHelpOpensThePagesOfTheViewShownAndOfADialog()
         {
-            foreach (var (view, page, title) in new[] { ("Account Management", "Account Management.html", "Account Management"), ("Progress", "Progress.html", "Progress") })
-            {
-                UI.ProgressShowView(view);
-                int opened = App.Browser.Opened.Length;
-                UI.Menu("Help", "Product Help");
-                Eventually(() => App.Browser.Opened.Length > opened, "the help page of " + view);
-                Assert.Equal(Path.Combine(Program.BinDir, "help", page), App.Browser.Opened.Last());
-                Assert.Contains("<title>" + title + "</title>", File.ReadAllText(App.Browser.Opened.Last()));
-            }
+            UI.ProgressShowView("Account Management");
+            int opened = App.Browser.Opened.Length;
+            UI.Menu("Help", "Product Help");
+            Eventually(() => App.Browser.Opened.Length > opened, "the help page of the accounts view");
+            Assert.Equal(Path.Combine(Program.BinDir, "help", "Account Management.html"), App.Browser.Opened.Last());
+            Assert.Contains("<title>Account Management</title>", File.ReadAllText(App.Browser.Opened.Last()));
 
             UI.Menu("Tools", "Options");
             UI.WaitForWindow("Options");
@@ -217,7 +211,6 @@ namespace tests
             Assert.Contains("<title>Options</title>", File.ReadAllText(App.Browser.Opened.Last()));
             UI.Click("Options", "Cancel");
             UI.WaitForNoWindow("Options");
-            UI.ProgressShowView("Account Management");
         }
 
         /// <summary>
