@@ -80,6 +80,8 @@ namespace tests
             TreeView tree = ReportsField<TreeView>("stdTree");
             TreePath path = StandardRow(name);
             tree.SetCursor(path, null, false);
+            // as the first click of a double click does, the view shows the row's panel first
+            SendKeyRelease(tree, Gdk.Key.Down);
             tree.ActivateRow(path, tree.Columns[0]);
         });
 
