@@ -42,6 +42,8 @@ namespace tests
             UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
             UI.Menu("Connections", "Stand-in", "Connect");
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            // reconnected, the title names the platform as it did the first time
+            Assert.Equal("Garmevan Pro Console [Stand-in]", UI.MainTitle());
         }
 
         [Fact, Order(11)]
@@ -158,7 +160,59 @@ namespace tests
             Eventually(() => App.Browser.Opened.Length >= 2, "the browser");
             Assert.Equal("https://" + App.Server.Address + "/api/swagger/index", App.Browser.Opened.Last());
         }
-    
+
+        [Fact, Order(17)]
+        public void LoginToolbarConnectAfterDisconnectConnectsToAPlatformOfAFolder()
+        {
+            const string edit = "Edit Storage Platform";
+            UI.ClickMainToolItem("Disconnect");
+            UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            UI.Menu("Connections", "Stand-in", "Edit");
+            UI.WaitForWindow(edit);
+            UI.Type(edit, "Folder Name:", "Labs");
+            UI.Click(edit, "Save");
+            UI.WaitForNoWindow(edit);
+
+            UI.ClickMainToolItem("Connect");
+            UI.PopupMenu("Labs", "Stand-in");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            Assert.Equal("Garmevan Pro Console [Stand-in]", UI.MainTitle());
+
+            // out of the folder again
+            UI.ClickMainToolItem("Disconnect");
+            UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            UI.Menu("Connections", "Labs", "Stand-in", "Edit");
+            UI.WaitForWindow(edit);
+            UI.Type(edit, "Folder Name:", "");
+            UI.Click(edit, "Save");
+            UI.WaitForNoWindow(edit);
+            UI.ClickMainToolItem("Connect");
+            UI.PopupMenu("Stand-in");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+        }
+
+        /// <summary>Product Help opens the page of the view shown, a dialog's Help button the dialog's page, both shipped in help/.</summary>
+        [Fact, Order(18)]
+        public void LoginHelpOpensThePagesOfTheViewShownAndOfADialog()
+        {
+            UI.ProgressShowView("Account Management");
+            int opened = App.Browser.Opened.Length;
+            UI.Menu("Help", "Product Help");
+            Eventually(() => App.Browser.Opened.Length > opened, "the help page of the accounts view");
+            Assert.Equal(Path.Combine(Program.BinDir, "help", "Account Management.html"), App.Browser.Opened.Last());
+            Assert.Contains("<title>Account Management</title>", File.ReadAllText(App.Browser.Opened.Last()));
+
+            UI.Menu("Tools", "Options");
+            UI.WaitForWindow("Options");
+            int before = App.Browser.Opened.Length;
+            UI.Click("Options", "Help");
+            Eventually(() => App.Browser.Opened.Length > before, "the help page of Options");
+            Assert.Equal(Path.Combine(Program.BinDir, "help", "com.garmevan.console.mainview.AppOptionsDialog.html"), App.Browser.Opened.Last());
+            Assert.Contains("<title>Options</title>", File.ReadAllText(App.Browser.Opened.Last()));
+            UI.Click("Options", "Cancel");
+            UI.WaitForNoWindow("Options");
+        }
+
         /// <summary>
         /// In a console of its own (tests.exe run as a program, see SessionExpiryHost): once the
         /// session has expired, the next message about it ends the console with exit code 1.
