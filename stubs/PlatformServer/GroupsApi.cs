@@ -53,6 +53,7 @@ public static partial class GroupsApi
         methods.Add("service.ModifyPermissionsForBackupGroups", ModifyPermissionsForBackupGroups);
         methods.Add("service.RetrieveFiles", RetrieveFiles);
         RegisterAccounts(methods);
+        RegisterAccountJobs(methods);
 
         routes.Add("GET", "/api/timezone", call => Reply.Json(new
         {
@@ -261,7 +262,8 @@ public static partial class GroupsApi
             ["dataprotected"] = Bytes(detail.DataProtected),
             ["dataprotectedAll"] = Bytes(detail.DataProtected),
             ["savingLocalSize"] = "0",
-            ["savingLocalPerc"] = "0"
+            ["savingLocalPerc"] = "0",
+            ["mirrorPriority"] = detail.MirrorPriority
         };
         if (extraFields)
         {

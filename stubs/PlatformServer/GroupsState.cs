@@ -220,7 +220,7 @@ public class GroupsState
         {
             int[] licences = Record(group).AccountLicencesOf.GetValueOrDefault(account.AccountName) ?? Record(group).AccountLicences;
             accounts[account.Guid] = record = new GroupAccountRecord(account, licences,
-                seed.Servers.Where(s => s.Kind == "Storage").Select(s => s.Address).ToList());
+                seed.Servers.Where(s => s.Kind == "Storage").Select(s => s.Address).ToList()) { Id = accounts.Count + 1 };
         }
         return record;
     }
@@ -277,6 +277,8 @@ public class GroupAccountRecord
         DataProtected = DataSelected / 2;
     }
 
+    /// <summary>The account's number in the REST paths (api/backup/accounts/{id}).</summary>
+    public int Id { get; init; }
     public int Limit { get; set; }
     public bool Enabled { get; set; }
     public bool Paying { get; set; }
@@ -292,4 +294,14 @@ public class GroupAccountRecord
     public DateTime LastBackup { get; set; }
     public long DataSelected { get; set; }
     public long DataProtected { get; set; }
+
+    /// <summary>The account's priority in its storage server's mirroring (100 at most).</summary>
+    public int MirrorPriority { get; set; }
+
+    /// <summary>The account's integrity check settings on its storage server (Debug... names), all off at first.</summary>
+    public Dictionary<string, bool> SettingsOnFS { get; } = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["DebugManualSanityCheck"] = false, ["DebugDailySanityCheck"] = false, ["DebugOnceOffSanityCheck"] = false,
+        ["DebugFix"] = false, ["DebugCheckPatches"] = false, ["DebugCheckBaseFiles"] = false
+    };
 }

@@ -37,6 +37,7 @@ public static class ProgressApi
             methods.Add(kind, "service.StopTasks", StopTasks);
         }
         methods.Add("Storage", "service.StartTasks", StartTasks);
+        methods.Add("Mirror", "service.StartTasks", StartTasks);
         methods.Add("service.GetFileServers", GetFileServers);
         methods.Add("service.GetAllServers", GetAllServers);
         routes.Add("GET", "/api/storage/regions", GetRegions);
@@ -131,7 +132,7 @@ public static class ProgressApi
     private static object StartTasks(XmlRpcCall call)
     {
         string taskFile = call.Arg<string>(0);
-        if (!Progress(call.State).Start(call.Server, taskFile))
+        if (!Progress(call.State).Start(call.Server, taskFile, call.Args.Length > 1 ? call.Args[1] as string : null))
         {
             throw new XmlRpcFault(NoSuchTaskFault, "Unknown task file " + taskFile);
         }

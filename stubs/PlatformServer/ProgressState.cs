@@ -16,7 +16,8 @@ public class ProgressState
     /// <summary>Task names of task files ("&lt;account guid&gt;.&lt;name&gt;") that start a new task, and its activity.</summary>
     public static readonly Dictionary<string, int> TaskKinds = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["Rollup"] = 3, ["Backup"] = 4, ["Restore"] = 5, ["IntegrityCheck"] = 8, ["DataVerification"] = 26
+        ["Rollup"] = 3, ["Backup"] = 4, ["Restore"] = 5, ["IntegrityCheck"] = 8, ["DataVerification"] = 26,
+        ["Recompress"] = 11, ["BackupPurgePartial"] = 11
     };
 
     private readonly Seed seed;
@@ -88,12 +89,36 @@ public class ProgressState
         {
             return false;
         }
-        Tasks.Add(new TaskSeed
+        Add(server, group, group.Accounts.First(a => Same(a.Guid, guid)), status, taskFile[(dot + 1)..] + ": running");
+        return true;
+    }
+
+    /// <summary>
+    /// As Start, for each account the task's parameters name ("AccountGuid=guid,guid" among its
+    /// lines), all or none; without that line, for the account the task file names.
+    /// </summary>
+    public bool Start(ServerSeed server, string taskFile, string taskParams)
+    {
+        string[] guids = (taskParams ?? "").Split('\r', '\n').Where(l => l.StartsWith("AccountGuid=", StringComparison.OrdinalIgnoreCase))
+            .SelectMany(l => l["AccountGuid=".Length..].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)).ToArray();
+        int dot = taskFile.LastIndexOf('.');
+        if (guids.Length == 0 || dot < 0)
+        {
+            return Start(server, taskFile);
+        }
+        return guids.All(g => seed.Groups.Any(group => group.Accounts.Any(a => Same(a.Guid, g)))) && guids.All(g => Start(server, g + taskFile[dot..]));
+    }
+
+    /// <summary>A new task of the account on the server: running, or with a task file waiting in the queue.</summary>
+    public TaskSeed Add(ServerSeed server, BackupGroup group, Account account, int status, string message, string taskFile = null)
+    {
+        var task = new TaskSeed
         {
             Id = "started-" + ++lastId, Server = server?.Name, Region = RegionOf(server)?.Name, Status = status, Group = group.GroupPath,
-            Account = group.Accounts.First(a => Same(a.Guid, guid)).AccountName, Message = "Running"
-        });
-        return true;
+            Account = account.AccountName, Message = message, TaskFile = taskFile
+        };
+        Tasks.Add(task);
+        return task;
     }
 
     private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

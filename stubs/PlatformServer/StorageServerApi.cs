@@ -13,7 +13,7 @@ namespace PlatformServer;
 /// the InstantData launcher download (/api/agents/weblaunch, no login). Anyone logged in may read;
 /// changes are for administrators who are not read-only.
 /// </summary>
-public static class StorageServerApi
+public static partial class StorageServerApi
 {
     private static readonly string[] Kinds = { "Storage", "Mirror" };
     private static readonly string[] FixedSettings = { "ServerGuid", "IPList", "Version", "Platform", "Processor", "cert" };
@@ -38,6 +38,7 @@ public static class StorageServerApi
             methods.Add(kind, "service.Restart", Restart);
             methods.Add(kind, "service.Status", Status);
             routes.Add(kind, "GET", "/api/agents/weblaunch", WebLaunch, anonymous: true);
+            RegisterAccountJobs(methods, kind);
         }
     }
 
