@@ -196,12 +196,15 @@ namespace tests
         /// </summary>
         private static T Reachable<T>(T widget) where T : Widget
         {
-            for (Widget w = widget; w != null; w = w is Menu menu && menu.AttachWidget != null ? menu.AttachWidget : w.Parent)
+            Widget top = widget;
+            for (Widget w = widget; w != null; top = w, w = w is Menu menu && menu.AttachWidget != null ? menu.AttachWidget : w.Parent)
             {
                 if (!(w is Menu { AttachWidget: not null }) && (!w.Visible || !w.Sensitive))
                     throw new InvalidOperationException("A user cannot reach " + (Text(widget) is { Length: > 0 } t ? "'" + t + "'" : widget.GetType().Name)
                         + ": " + (w == widget ? "it" : "its parent " + w.GetType().Name) + " is " + (w.Visible ? "insensitive" : "hidden"));
             }
+            if (!(top is Gtk.Window))
+                throw new InvalidOperationException("A user cannot reach " + (Text(widget) is { Length: > 0 } t ? "'" + t + "'" : widget.GetType().Name) + ": it is in no window");
             return widget;
         }
 

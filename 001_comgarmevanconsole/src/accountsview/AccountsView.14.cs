@@ -115,7 +115,6 @@ namespace com.garmevan.console.accountsview
 				   @"       <toolitem action='ConnectToSE'/>" +
 				   @"		<separator/>" +
 				   @"       <toolitem action='Columns'/>" +
-				   @"       <toolitem action='Filter'/>" +
 				   @"       <toolitem action='Search'/>" +
 				   @"		<separator/>" +
 				   @"       <toolitem action='Configure'/>" +
