@@ -277,7 +277,7 @@ public static class AgentsApi
         string[] dirs = Paths("dirs").Select(AgentState.Normal).ToArray(), included = Paths("incFiles"), excluded = Paths("excFiles");
         var files = backedUp.Where(f => (dirs.Any(d => f.StartsWith(d.EndsWith('\\') ? d : d + "\\", StringComparison.OrdinalIgnoreCase)) || included.Contains(f, StringComparer.OrdinalIgnoreCase))
                                         && !excluded.Contains(f, StringComparer.OrdinalIgnoreCase)).ToList();
-        if (!agent.Start(AgentState.Restoring, files, Now()))
+        if (!agent.Start(AgentState.Restoring, files, Now(), request["original"] is true ? null : request["extractpath"] as string))
         {
             throw new XmlRpcFault(AgentFault, "A backup or restore is already running");
         }

@@ -255,7 +255,8 @@ public class AgentState
     public List<string> LastErrors { get; } = new();
     private List<string> taskWarnings = new();
 
-    public bool Start(int task, List<string> files, DateTime started)
+    /// <summary>Starts a backup, or a restore of the files (to a folder of the agent: "to", else where they were); false while a task runs.</summary>
+    public bool Start(int task, List<string> files, DateTime started, string to = null)
     {
         if (TaskId != Idle)
         {
@@ -268,7 +269,7 @@ public class AgentState
         Messages.Clear();
         LastErrors.Clear();
         taskWarnings = new List<string>();
-        Messages.Add("M:" + (task == BackingUp ? "Backup" : "Restore") + " started, " + files.Count + " files");
+        Messages.Add("M:" + (task == BackingUp ? "Backup" : "Restore") + " started, " + files.Count + " files" + (to == null ? "" : " to " + to));
         SubMessage = "Starting";
         return true;
     }

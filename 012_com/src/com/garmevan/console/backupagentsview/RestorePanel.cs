@@ -254,14 +254,15 @@ namespace com.garmevan.console.backupagentsview
 			if ((_fileStore != null) && _fileStore.GetIter(out iter, path))
 			{
 				// The old entry is removed first so that Add below cannot throw on a duplicate key
-				// when the file was marked excluded before.
-				_filesSelected.Remove(System.IO.Path.Combine(GetSelectedFilePath(), _fileStore.GetValue(iter, 1) as string));
+				// when the file was marked excluded before. Folder paths end with the agent's
+				// separator, so a file's path is the two joined (Path.Combine adds the console's).
+				_filesSelected.Remove(GetSelectedFilePath() + (_fileStore.GetValue(iter, 1) as string));
 				
 				if (_fileStore.GetValue(iter, 0) != _selectedFileIcon)
 				{
 					_fileStore.SetValue (iter, 0, _selectedFileIcon);
 					
-					_filesSelected.Add(System.IO.Path.Combine(GetSelectedFilePath(), _fileStore.GetValue(iter, 1) as string), true);
+					_filesSelected.Add(GetSelectedFilePath() + (_fileStore.GetValue(iter, 1) as string), true);
 					
 					_somethingSelected = true;
 				}
@@ -292,13 +293,13 @@ namespace com.garmevan.console.backupagentsview
 			
 			if ((_fileStore != null) && _fileStore.GetIter(out iter, path))
 			{				
-				_filesSelected.Remove(System.IO.Path.Combine(GetSelectedFilePath(), _fileStore.GetValue(iter, 1) as string));
+				_filesSelected.Remove(GetSelectedFilePath() + (_fileStore.GetValue(iter, 1) as string));
 				
 				if (_fileStore.GetValue(iter, 0) != _excludedFileIcon)
 				{
 					_fileStore.SetValue (iter, 0, _excludedFileIcon);
 					
-					_filesSelected.Add(System.IO.Path.Combine(GetSelectedFilePath(), _fileStore.GetValue(iter, 1) as string), false);
+					_filesSelected.Add(GetSelectedFilePath() + (_fileStore.GetValue(iter, 1) as string), false);
 				}
 				else
 				{
@@ -638,7 +639,7 @@ namespace com.garmevan.console.backupagentsview
 			// _filesSelected.
 			Gdk.Pixbuf currentIcon = GetSelectedFilePathIncluded() ? _selectedFileIcon : _fileIcon;
 			
-			if (_filesSelected.TryGetValue(System.IO.Path.Combine(path, fileName), out bool included))
+			if (_filesSelected.TryGetValue(path + fileName, out bool included))
 			{
 				currentIcon = (included) ? _selectedFileIcon : _excludedFileIcon;
 			}
@@ -742,7 +743,7 @@ namespace com.garmevan.console.backupagentsview
 		/// </summary>
 		bool IconFilesFuncInclude(TreeIter iter, object userData)
 		{
-			string name = System.IO.Path.Combine(GetSelectedFilePath(), _fileStore.GetValue(iter, 1) as string);
+			string name = GetSelectedFilePath() + (_fileStore.GetValue(iter, 1) as string);
 			if (!_filesSelected.ContainsKey(name))
 			{
 				_fileStore.SetValue (iter, 0, userData);
@@ -963,10 +964,11 @@ namespace com.garmevan.console.backupagentsview
 
 			ResponseType responseType = (ResponseType)restoreOptions.Run();
 			
-			restoreOptions.Destroy();			
-			
 			if (responseType != ResponseType.Ok)
+			{
+				restoreOptions.Destroy();
 				return;
+			}
 
 			bool compression = restoreOptions.CompressionOn;
 			bool permission = restoreOptions.RestorePermissions;
@@ -976,8 +978,10 @@ namespace com.garmevan.console.backupagentsview
 			bool restoreOriginalDir = restoreOptions.RestoreToOriginalDir;
 			bool restoreDirect = restoreOptions.RestoreDirect;
 			string restoreCustomDir = restoreOptions.CustomDir;
+			// Read first: destroyed, the dialog's folder entry is empty.
+			restoreOptions.Destroy();
 			
-			if (restoreOptions.OverwriteFiles)
+			if (overwriteFiles)
 			{
 				ResponseType resp = DialogUtils.ConfirmDialog(_leftTree.Toplevel as Window, "This operation will overwrite existing files in the target location without further confirmation. Do you want to continue?");
 				if (resp != Gtk.ResponseType.Yes)
