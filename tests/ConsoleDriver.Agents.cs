@@ -31,28 +31,61 @@ namespace tests
             throw new InvalidOperationException(owner.GetType().Name + " has no field " + name);
         }
 
-        private static Notebook AgentsNotebook() => (Notebook)AgentsField(AgentsView(), "notebook");
+        private static Notebook AgentsNotebook(bool standAlone = false) => (Notebook)AgentsField(standAlone ? AgentsStandAlone() : AgentsView(), "notebook");
 
         /// <summary>The names of the view's toolbar items.</summary>
         public string[] AgentsToolbarItems() => OnGtk(() => AgentsStandAlone().getToolbar().Children.OfType<ToolButton>().Where(b => b.Visible).Select(b => b.Label).ToArray());
 
-        /// <summary>The texts of the view's side tree.</summary>
-        public string[] AgentsSideTree() => OnGtk(() =>
+        private static TreeView AgentsSideTreeView() => (TreeView)AgentsField(AgentsStandAlone(), "sideTree");
+
+        /// <summary>The agents of the view's side tree, each as its host and the port its answer named.</summary>
+        public string[] AgentsListed() => OnGtk(() =>
         {
             var rows = new List<string>();
-            ((TreeView)AgentsField(AgentsStandAlone(), "sideTree")).Model.Foreach((m, p, i) => { rows.Add((string)m.GetValue(i, 1)); return false; });
+            AgentsSideTreeView().Model.Foreach((m, p, i) =>
+            {
+                if (p.Depth == 3)
+                    rows.Add(m.GetValue(i, 1) + " " + ((Hashtable)m.GetValue(i, 2))["rpcport"]);
+                return false;
+            });
             return rows.ToArray();
         });
 
-        /// <summary>The visible label texts of the agent tab shown.</summary>
-        public string AgentsTabLabels() => OnGtk(() =>
+        /// <summary>The port the view's discovery request names for the answers.</summary>
+        public int AgentsReplyPort() => OnGtk(() => (int)AgentsField(AgentsStandAlone(), "udpPort"));
+
+        /// <summary>Selects the side tree's row of an agent (host and port as AgentsListed has them), as a click on it does.</summary>
+        public void AgentsPick(string agent) => Post(() =>
         {
-            Notebook book = AgentsNotebook();
+            TreeView view = Reachable(AgentsSideTreeView());
+            TreePath found = null;
+            view.Model.Foreach((m, p, i) =>
+            {
+                if (p.Depth == 3 && m.GetValue(i, 1) + " " + ((Hashtable)m.GetValue(i, 2))["rpcport"] == agent)
+                    found = p.Copy();
+                return found != null;
+            });
+            view.ExpandToPath(found);
+            view.Selection.SelectPath(found);
+        });
+
+        /// <summary>Right-clicks (releases button 3 on) the view's side tree, which pops up its menu.</summary>
+        public void AgentsSideTreeMenu() => Post(() =>
+        {
+            TreeView view = Reachable(AgentsSideTreeView());
+            view.ProcessEvent(MouseButton(Gdk.EventType.ButtonRelease, view.BinWindow, 3));
+        });
+
+        /// <summary>The visible label texts of the agent tab shown (of the stand-alone view when asked).</summary>
+        public string AgentsTabLabels(bool standAlone = false) => OnGtk(() =>
+        {
+            Notebook book = AgentsNotebook(standAlone);
             return string.Join("\n", Descendants(book.GetNthPage(book.CurrentPage)).OfType<Label>().Where(l => l.Visible).Select(l => l.Text));
         });
 
-        /// <summary>Activates an action of the view's action groups (Backup, Configure, Restore, ...).</summary>
-        public void AgentsAction(string name) => Post(() => Reachable(AgentsView().getActionGroups().Select(g => g.GetAction(name)).First(a => a != null)).Activate());
+        /// <summary>Activates an action of the view's action groups (Backup, Configure, Restore, ...; of the stand-alone view when asked).</summary>
+        public void AgentsAction(string name, bool standAlone = false) =>
+            Post(() => Reachable((standAlone ? AgentsStandAlone() : AgentsView()).getActionGroups().Select(g => g.GetAction(name)).First(a => a != null)).Activate());
 
         /// <summary>Types text into the text view with that index among a window's visible text views.</summary>
         public void AgentsTypeText(string window, int index, string text) => OnGtk(() => Descendants(Window(window)).OfType<TextView>().Where(t => t.Visible).ElementAt(index).Buffer.Text = text);

@@ -6,7 +6,8 @@ namespace tests
 {
     /// <summary>
     /// The backup agents view (012) with the stand-in's agent of bluebird-web, opened from the
-    /// accounts view's account list as the program joins them, and shown in the accounts view.
+    /// accounts view's account list as the program joins them, and shown in the accounts view; and
+    /// the view of its own ("Backup Agents"), which lists the agents that answer its broadcast.
     /// </summary>
     public partial class ConsoleTests
     {
@@ -24,12 +25,19 @@ namespace tests
 
         private static int AgentsCalls(string call) => App.Server.Calls.Count(c => c.EndsWith(" " + call + " OK"));
 
+        /// <summary>A stand-in agent as the view lists it: its name and the port its answer names.</summary>
+        private static string AgentsListedAs(string agent) => agent + " " + App.Server.ServerAddresses(agent).Single().Split(':')[1];
+
+        /// <summary>The discovery requests of the console's view that the stand-in has answered.</summary>
+        private static int AgentsAsked() => App.Server.Calls.Count(c => c.StartsWith("- RSVP ") && c.EndsWith(":" + UI.AgentsReplyPort() + " OK"));
+
         [Fact, Order(600)]
-        public void AgentsViewShowsItsSideTreeAndToolbar()
+        public void AgentsViewListsTheAgentsThatAnswerItsBroadcast()
         {
             UI.ProgressShowView("Backup Agents");
-            Assert.Equal(new[] { "Backup Agents" }, UI.AgentsSideTree());
             Assert.Equal(new[] { "Refresh", "Configure", "Backup", "Restore", "Summary" }, UI.AgentsToolbarItems());
+            AgentsEventually(() => UI.AgentsListed().Contains(AgentsListedAs("agent-bluebird-web")), "the agents' answers among " + string.Join("|", UI.AgentsListed()));
+            Assert.Contains(AgentsListedAs("agent-bluebird-sql"), UI.AgentsListed());
         }
 
         [Fact, Order(601)]
@@ -199,6 +207,31 @@ namespace tests
             UI.WaitForNoWindow(dialog);
         }
 
+        [Fact, Order(609)]
+        public void AgentsAFileOfABackupIsRestoredToAFolder()
+        {
+            const string Restore = "restorePanel", Folders = "_leftTree", Files = "_fileTree", options = "Restore options", progress = "Restore progress";
+            UI.AgentsShowTab("Restore");
+            AgentsEventually(() => UI.AgentsOpen(Restore, Folders, "Backups"), "the backups");
+            AgentsEventually(() => UI.AgentsRows(Restore, Folders).Length > 1, "the backup dates");
+            string date = UI.AgentsRows(Restore, Folders)[1].Trim();
+            AgentsEventually(() => UI.AgentsOpen(Restore, Folders, "Backups", date, "C:", "Users", "ann", "Documents"), "the folders of " + date);
+            AgentsEventually(() => UI.AgentsRows(Restore, Files).Contains("notes.txt"), "the files of C:\\Users\\ann\\Documents");
+            UI.AgentsClickRow(Restore, Files, "notes.txt", 0, 1);
+            AgentsEventually(() => UI.AgentsActionState("Restore") == "True,True", "the restore on");
+            UI.AgentsAction("Restore");
+            UI.WaitForWindow(options);
+            UI.TypeKeys(options, 0, @"C:\Restored");
+            UI.Click(options, "OK");
+            UI.WaitForWindow(progress);
+            AgentsEventually(() => UI.AgentsText(progress).Contains("Restore completed"), "the restore to end");
+            Assert.Contains(@"Restore started, 1 files to C:\Restored", UI.AgentsText(progress));
+            Assert.Contains(@"Restored C:\Users\ann\Documents\notes.txt", UI.AgentsText(progress));
+            AgentsEventually(() => UI.Labels(progress).Contains("Ok"), "the Ok button");
+            UI.Click(progress, "Ok");
+            UI.WaitForNoWindow(progress);
+        }
+
         [Fact, Order(610)]
         public void AgentsABackupRunsWithItsProgressToTheEnd()
         {
@@ -250,6 +283,7 @@ namespace tests
             UI.AgentsTreeMenu(Restore, Folders);
             UI.AgentsMenu(false, "Include");
             AgentsEventually(() => UI.AgentsActionState("Restore") == "True,True", "the restore on");
+            int restores = AgentsCalls("service.startRestoreListener");
             UI.AgentsAction("Restore");
             UI.WaitForWindow(options);
             UI.Click(options, "OK");
@@ -259,7 +293,7 @@ namespace tests
             AgentsEventually(() => UI.Labels(progress).Contains("Ok"), "the Ok button");
             UI.Click(progress, "Ok");
             UI.WaitForNoWindow(progress);
-            Assert.Equal(1, AgentsCalls("service.startRestoreListener"));
+            Assert.Equal(restores + 1, AgentsCalls("service.startRestoreListener"));
         }
 
         [Fact, Order(614)]
@@ -303,6 +337,75 @@ namespace tests
             roots = AgentsCalls("selection.getFilesystemRoots");
             UI.AccountsDo("AccountsRefresh");
             AgentsEventually(() => AgentsCalls("selection.getFilesystemRoots") > roots, "the drives on the new session");
+        }
+
+        [Fact, Order(617)]
+        public void AgentsBackupWithNoAgentOpenStartsNothing()
+        {
+            UI.ProgressShowView("Backup Agents");
+            int backups = AgentsCalls("service.startBackup");
+            UI.AgentsAction("Backup", true);
+            System.Threading.Thread.Sleep(1000);
+            Assert.DoesNotContain("Error", UI.Windows());
+            Assert.Equal(backups, AgentsCalls("service.startBackup"));
+        }
+
+        [Fact, Order(618)]
+        public void AgentsRefreshAsksTheAgentsAgainAndListsThemOnce()
+        {
+            UI.ProgressShowView("Backup Agents");
+            string web = AgentsListedAs("agent-bluebird-web"), sql = AgentsListedAs("agent-bluebird-sql");
+            AgentsEventually(() => UI.AgentsListed().Contains(web), "the agents' answers");
+            int asked = AgentsAsked();
+            UI.AgentsAction("Refresh", true);
+            AgentsEventually(() => AgentsAsked() == asked + 1, "the agents asked again");
+            AgentsEventually(() => UI.AgentsListed().Contains(sql), "the answers listed");
+            Assert.Equal(1, UI.AgentsListed().Count(a => a == web));
+        }
+
+        [Fact, Order(619)]
+        public void AgentsConnectToHostOpensTheAgentThatAnswersFromIt()
+        {
+            const string host = "Connect to host";
+            UI.ProgressShowView("Backup Agents");
+            UI.AgentsSideTreeMenu();
+            UI.AgentsMenu(false, "Connect to host...");
+            UI.WaitForWindow(host);
+            UI.TypeKeys(host, 0, "127.0.0.1");
+            UI.Click(host, "OK");
+            UI.WaitForWindow(AgentsConnect);
+            Assert.Equal("127.0.0.1", UI.EntryText(AgentsConnect, 1));
+            // the agent's own login: whichever stand-in on this machine answers, it takes it
+            UI.Click(AgentsConnect, "Use these credentials");
+            UI.Type(AgentsConnect, "Username:", "agent");
+            UI.Type(AgentsConnect, "Password:", "agent");
+            UI.Click(AgentsConnect, "OK");
+            UI.WaitForNoWindow(AgentsConnect);
+            AgentsEventually(() => UI.AgentsTabLabels(true).Contains("Customers\\Bluebird"), "the host's agent");
+            Assert.Contains("bluebird-web", UI.AgentsTabLabels(true));
+        }
+
+        [Fact, Order(620)]
+        public void AgentsAListedAgentOpensAndBacksUp()
+        {
+            const string progress = "Backup progress";
+            string sql = AgentsListedAs("agent-bluebird-sql");
+            UI.ProgressShowView("Backup Agents");
+            AgentsEventually(() => UI.AgentsListed().Contains(sql), "the agents' answers");
+            UI.AgentsPick(sql);
+            UI.WaitForWindow(AgentsConnect);
+            Assert.Equal(sql.Split(' ')[1], UI.EntryText(AgentsConnect, 0));
+            UI.Click(AgentsConnect, "OK");
+            UI.WaitForNoWindow(AgentsConnect);
+            AgentsEventually(() => UI.AgentsTabLabels(true).Contains("bluebird-sql"), "the listed agent");
+            int backups = AgentsCalls("service.startBackup");
+            UI.AgentsAction("Backup", true);
+            UI.WaitForWindow(progress);
+            AgentsEventually(() => UI.AgentsText(progress).Contains("Backup completed"), "the backup to end");
+            Assert.Equal(backups + 1, AgentsCalls("service.startBackup"));
+            AgentsEventually(() => UI.Labels(progress).Contains("Ok"), "the Ok button");
+            UI.Click(progress, "Ok");
+            UI.WaitForNoWindow(progress);
         }
     }
 }

@@ -70,6 +70,7 @@ public static class Program
         app.Run(dispatcher.HandleAsync);
 
         await app.StartAsync();
+        AgentsDiscovery.Start(state);
         foreach (ServerSeed server in seed.Servers)
         {
             Console.WriteLine("{0} server {1} listening on https://{2}", server.Kind, server.Name, server.Address);

@@ -53,6 +53,8 @@ namespace com.garmevan.console.backupagentsview
 		private UdpClient listenSocket = null;
 		ArrayList nodeList = null;
 		ThreadNotify notify = null;
+    // The addresses of the host asked by "Connect to host..." until its first answer is listed.
+    private IPAddress[] connectHost = null;
     private int udpPort;
     private bool stopped = false;
     private com.garmevan.console.common.AgentModel agentModel = null;
@@ -154,12 +156,15 @@ namespace com.garmevan.console.backupagentsview
       notify = new ThreadNotify(new ReadyEvent(this.agentsUpdate));
 
       // Listens for agent replies on udpPort. That is 4568 only when the plugin is named
-      // "BackupAgentsView"; otherwise it stays 0 and the OS picks a port. listenThread is created
-      // but not started here.
-      // A port another program holds leaves the replies unheard, not the view unstarted.
-      try { listenSocket = new UdpClient(udpPort); }
-      catch (SocketException) { listenSocket = new UdpClient(0); }
-      listenThread = new Thread(new System.Threading.ThreadStart(this.UdpListener));
+      // "BackupAgentsView"; otherwise it stays 0 and the OS picks a port.
+      // A port another program holds leaves the replies on another port, which the request names.
+      // Held alone, as Mono would share it and hand the replies to one of the holders.
+      listenSocket = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = true };
+      try { listenSocket.Client.Bind(new IPEndPoint(IPAddress.Any, udpPort)); }
+      catch (SocketException) { listenSocket.Client.Bind(new IPEndPoint(IPAddress.Any, 0)); }
+      udpPort = ((IPEndPoint)listenSocket.Client.LocalEndPoint).Port;
+      listenThread = new Thread(new System.Threading.ThreadStart(this.UdpListener)) { IsBackground = true };
+      listenThread.Start();
       
       // Background thread, so it never keeps the process alive on exit.
       agentStateThread = new Thread(new System.Threading.ThreadStart(this.PingAgentForState))
@@ -473,12 +478,26 @@ namespace com.garmevan.console.backupagentsview
       }
     }
 
-    private static void OnConnectToHost (object source, EventArgs e) {
+    // Asks the agent at an address that the broadcast does not reach; its first answer is opened.
+    private void OnConnectToHost (object source, EventArgs e) {
+      checkedCaller.Call(new CheckedCall(this.DoConnectToHost));
+    }
+
+    private void DoConnectToHost (params object[] param) {
+      string host;
+      if (DialogUtils.InputDialog((Window)sideTree.Toplevel, "Connect to host", "Address of the backup agent:", out host) != ResponseType.Ok || host.Trim().Length == 0) {
+        return;
+      }
+      connectHost = Dns.GetHostAddresses(host.Trim());
+      this.refreshAgentList(connectHost[0].ToString());
     }
 
     public void InitBackupPanel(Hashtable agent, Window parent) {
       
       this.topLevelWindow = parent;
+      // The state thread waits until the agent is open: connecting first, it would ask for the
+      // credentials off the GUI thread.
+      SuspendFetchingAgentState();
 
       // With no side tree, errors are not shown as dialogs. OnRpcFailure then rethrows them to the
       // caller instead.
@@ -558,6 +577,7 @@ namespace com.garmevan.console.backupagentsview
 			// Dialogs are turned back on only after a successful init. An exception that escapes
 			// the loop leaves showErrorDialog false.
 			showErrorDialog = true;
+			ResumeFetchingAgentState();
     }
 
     private bool _agentModel_OnAgentModelAuthenticate(object sender, AgentModel.AgentModelEventArgs e) {
@@ -606,6 +626,8 @@ namespace com.garmevan.console.backupagentsview
           backupPanel = new BackupPanelV6(this);
           this.notebook.RemovePage(1);
           this.notebook.InsertPage(backupPanel.createBackupPanel(false), new Label("Backup Selection"), 1);
+          // A new page and its tab show only once shown.
+          this.notebook.ShowAll();
         }
       }
       else if (!(this.backupPanel is BackupPanel))
@@ -613,6 +635,7 @@ namespace com.garmevan.console.backupagentsview
         backupPanel = new BackupPanel(this);
         this.notebook.RemovePage(1);
         this.notebook.InsertPage(backupPanel.createBackupPanel(false), new Label("Backup Selection"), 1);
+        this.notebook.ShowAll();
       }
       // create the backuptree for the first time
       backupPanel.updateBackupStreeStore(roots);
@@ -643,7 +666,16 @@ namespace com.garmevan.console.backupagentsview
       checkedCaller.Call(new CheckedCall(DoBuildTree), e);
 		}
     
-		private static void OnRefresh (object sender, System.EventArgs e) {
+		// Lists the agents again from their answers to a new request.
+		private void OnRefresh (object sender, System.EventArgs e) {
+      TreeIter root, child;
+      agentsStore.GetIterFirst(out root);
+      while (agentsStore.IterChildren(out child, root)) {
+        agentsStore.Remove(ref child);
+      }
+      agentsPanel.Clear();
+      expanded = false;
+      this.refreshAgentList();
     }
     
     private void DoBackup (params object[] param) {
@@ -836,6 +868,10 @@ namespace com.garmevan.console.backupagentsview
             // The sender address is recorded under "fromip". A payload that already has a "fromip"
             // key is discarded here by the duplicate-key exception.
             ht.Add("fromip", senderEndpoint.Address.ToString());
+            // ShowInfo lists the plug-ins from a collection; a reply names them on one line.
+            var plugins = new System.Collections.Specialized.StringCollection();
+            plugins.AddRange(((string)ht["plugins"] ?? "").Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries));
+            ht["plugins"] = plugins;
             lock(nodeList.SyncRoot) {
               nodeList.Add(ht);
             }
@@ -923,6 +959,7 @@ namespace com.garmevan.console.backupagentsview
 			Pixbuf serverOpen = sideTree.RenderIcon(ImageStock.Server.Name, IconSize.Menu, String.Empty);
 			Pixbuf serverErr = sideTree.RenderIcon(ImageStock.ServerError.Name, IconSize.Menu, String.Empty);
 	
+      Gtk.TreeIter open = Gtk.TreeIter.Zero;
       lock (nodeList.SyncRoot) {
         foreach (Hashtable agent in nodeList) {
           Gtk.TreeIter groupIter = getGroupIter(topLevel, agent);
@@ -934,8 +971,12 @@ namespace com.garmevan.console.backupagentsview
             pix = serverOpen;
           }
           // Every reply appends a row. The same agent answering twice is listed twice.
-          agentsStore.AppendValues(groupIter, pix, agent["host"], agent);
+          Gtk.TreeIter row = agentsStore.AppendValues(groupIter, pix, agent["host"], agent);
           agentsPanel.AddAgent(agent);
+          if (connectHost != null && connectHost.Any(a => a.ToString().Equals(agent["fromip"]))) {
+            connectHost = null;
+            open = row;
+          }
         }
         nodeList.Clear();
       }
@@ -946,9 +987,18 @@ namespace com.garmevan.console.backupagentsview
         sideTree.ExpandToPath(path2);
         expanded = true;
       }
+      // Selecting the host's agent opens it, as a click on its row does: with the GDK lock held,
+      // as in a click, which the dialogs of the opening need.
+      if (!open.Equals(Gtk.TreeIter.Zero)) {
+        Gdk.Threads.AddIdle(0, () => {
+          sideTree.ExpandToPath(agentsStore.GetPath(open));
+          sideTree.Selection.SelectIter(open);
+          return false;
+        });
+      }
     }
 
-    private void refreshAgentList() {
+    private void refreshAgentList(string host = null) {
       lock (nodeList.SyncRoot) {
         nodeList.Clear();
       }
@@ -960,8 +1010,9 @@ namespace com.garmevan.console.backupagentsview
         // reply goes to the first address of the local host and to udpPort. AddressList[0] may be
         // an IPv6 or other unwanted address; any failure is only logged.
         byte[] bytes = Encoding.ASCII.GetBytes("command=RSVP\nreplyto="+hostentry.AddressList[0]+"\nport="+udpPort+"\ntransport=udp\n\n");
-				// Broadcast to the agents' discovery port 34566. Answers arrive in UdpListener.
-				client.Send(bytes, bytes.Length, IPAddress.Broadcast.ToString(), 34566);
+				// Broadcast, or sent to one host, to the agents' discovery port 34566. Answers arrive in
+				// UdpListener.
+				client.Send(bytes, bytes.Length, host ?? IPAddress.Broadcast.ToString(), 34566);
 				client.Close();
       } catch (Exception e) {
         logger.Error(e, e.ToString());
@@ -1124,14 +1175,16 @@ namespace com.garmevan.console.backupagentsview
     }
 
     internal bool AssertMinimumVersion () {
-      // Throws NullReferenceException if no version string has been set yet.
+      // No agent's summary has been shown yet: there is no agent to act on.
+      if (this._softwareVersionString == null) {
+        return false;
+      }
       int indexBlank = this._softwareVersionString.IndexOf(' ');
       if (indexBlank == -1) {
         indexBlank = this._softwareVersionString.Length - 1;
       }
       // Same slicing as the SoftwareVersionString setter: drop the first character, stop at the
-      // first blank. Throws if _softwareVersionString is still null, which holds until a summary
-      // has been shown.
+      // first blank.
       String swv = this._softwareVersionString.Substring(1, indexBlank);
       if (!this.AgentVersionOk(swv)) {
         // The message always quotes the SE minimum, because the single-argument AgentVersionOk
