@@ -66,6 +66,7 @@ namespace tests
                 return found != null;
             });
             view.ExpandToPath(found);
+            view.Selection.UnselectAll();
             view.Selection.SelectPath(found);
         });
 

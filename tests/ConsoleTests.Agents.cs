@@ -406,6 +406,8 @@ namespace tests
             AgentsEventually(() => UI.Labels(progress).Contains("Ok"), "the Ok button");
             UI.Click(progress, "Ok");
             UI.WaitForNoWindow(progress);
+            // the next areas start from the account management view, as after the accounts' agent tests
+            UI.AccountsShowView();
         }
     }
 }
