@@ -58,11 +58,20 @@ namespace com.garmevan.console.common
 
         /// <summary>
         /// Enables or disables input to a window while one of its dialogs is open; GTK's own
-        /// sensitivity does this on every platform.
+        /// sensitivity does this on every platform. GTK takes the focus from a window made
+        /// insensitive, so the widget that had it gets it back when the window is enabled again.
         /// </summary>
         public static void EnableWindow(Gtk.Window window, bool enable)
         {
+            if (!enable && window.Focus != null)
+                window.Data["FocusBeforeDisabled"] = window.Focus;
             window.Sensitive = enable;
+            if (enable && window.Data["FocusBeforeDisabled"] is Widget focus)
+            {
+                window.Data.Remove("FocusBeforeDisabled");
+                if (focus.Toplevel == window)
+                    window.Focus = focus;
+            }
         }
         [DllImport("user32.dll")]
         private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);

@@ -810,7 +810,7 @@ namespace com.garmevan.console.accountsview
             TreeIter iter;
             // When focus is in the left tree, the selection there wins, and the group's siblings
             // are loaded so the row can be found in _currentGroupsStore.
-            if (_leftTree.HasFocus || _groupSpecificTree.HasFocus)
+            if (_leftTree.IsFocus || _groupSpecificTree.IsFocus)
             {
                 if (!_leftTree.Selection.GetSelected(out iter)) return false;
 
@@ -843,7 +843,7 @@ namespace com.garmevan.console.accountsview
 
                 } while (_currentGroupsStore.IterNext(ref iter));
             }
-            else if (_groupSummaryTree.HasFocus)
+            else if (_groupSummaryTree.IsFocus)
             {
                 // The iter returned here belongs to the summary tree's current model, and only
                 // when exactly one row is selected.

@@ -262,7 +262,7 @@ namespace com.garmevan.console.accountsview
 					// A certificate file that cannot be read or parsed is ignored, and the row
 					// keeps its old certificate information.
 					var cert = new X509Certificate2(((CertManagementDialog)sender).SignedCertPath);
-					var info = new CertificateInformation();
+					var info = new CertificateInformation { CollectionName = dialog.GroupName };
 					info.Parse(cert.SubjectName.Name);
 
 					//Update cert information.
@@ -318,7 +318,7 @@ namespace com.garmevan.console.accountsview
 			var ids = groupsSelected();
 
 			// When the Groups List is focused, always ignore multiple selection.
-			if (_leftTree.HasFocus || ids.Length == 1)
+			if (_leftTree.IsFocus || ids.Length == 1)
 			{
 				DoGroupProperties(GroupDialoguePages.Permissions);
 			}

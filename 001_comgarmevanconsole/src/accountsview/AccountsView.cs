@@ -40,7 +40,7 @@ namespace com.garmevan.console.accountsview {
 			_isBusy = true;
 
 			try {
-				// Flush pending GTK events so HasFocus and the selection reflect the click that
+				// Flush pending GTK events so the focus and the selection reflect the click that
 				// triggered this update.
 				Utils.ProccesPendingsEvents();
 				UpdateButtonSensitivities();
@@ -48,19 +48,19 @@ namespace com.garmevan.console.accountsview {
 				Level currentLevel = SelectedLevel;
 
 				groupsLevelAlwaysOnActionGroup.Visible =
-					_leftTree.HasFocus && (currentLevel == Level.Root || currentLevel == Level.AdminGroups);
+					_leftTree.IsFocus && (currentLevel == Level.Root || currentLevel == Level.AdminGroups);
 
 				groupsLevelSingleSelectionActionGroup.Visible =
-					_leftTree.HasFocus && (currentLevel == Level.AdminGroups || currentLevel == Level.Groups) ||
-					_groupSummaryTree.HasFocus;
+					_leftTree.IsFocus && (currentLevel == Level.AdminGroups || currentLevel == Level.Groups) ||
+					_groupSummaryTree.IsFocus;
 
 				groupsLevelMultipleSelectionActionGroup.Visible =
-					_leftTree.HasFocus && (currentLevel == Level.AdminGroups || currentLevel == Level.Groups) ||
-					_groupSummaryTree.HasFocus;
+					_leftTree.IsFocus && (currentLevel == Level.AdminGroups || currentLevel == Level.Groups) ||
+					_groupSummaryTree.IsFocus;
 
 				// Account actions apply only while the account list has focus and the notebook is
 				// not on page 1.
-				bool isGroupSpecificFocused = _groupSpecificTree.HasFocus && _noteBookGroupSpecific.Page != 1;
+				bool isGroupSpecificFocused = _groupSpecificTree.IsFocus && _noteBookGroupSpecific.Page != 1;
 				groupsAndAccountsLevelAlwaysOnActionGroup.Visible =
 					currentLevel == Level.Root || currentLevel == Level.AdminGroups ||
 					currentLevel == Level.Groups || isGroupSpecificFocused;
@@ -182,11 +182,11 @@ namespace com.garmevan.console.accountsview {
 						groupsAndAccountsLevelAlwaysOnActionGroup.GetAction("Export").Sensitive = _groupSummaryTree.Model.GetIterFirst(out itr);
 						// Deleting a collection is allowed only when the left tree, not the
 						// summary list, has focus.
-						removeGroupAction.Sensitive = _leftTree.HasFocus;
+						removeGroupAction.Sensitive = _leftTree.IsFocus;
 						removeGroupAction.Label = "Delete Collection";
 						alwaysOnActionGroup.GetAction("AccountsDummyAction").Label = "C_ollection"; 
 						canMigrateAgent = false;
-						if (_leftTree.HasFocus) {
+						if (_leftTree.IsFocus) {
 							// With focus on the left tree, the node itself is the selection, so it
 							// is treated as a single root-level item.
 							selLevel = Level.Root;
@@ -205,7 +205,7 @@ namespace com.garmevan.console.accountsview {
 						removeGroupAction.Sensitive = true;
 						removeGroupAction.Label = "Delete Group";
 						groupsLevelSingleSelectionActionGroup.GetAction("Properties").Sensitive = true;
-						if (_leftTree.HasFocus) {
+						if (_leftTree.IsFocus) {
 							selLevel = Level.Root;
 							selCount = 1;
 							alwaysOnActionGroup.GetAction("AccountsDummyAction").Label = "_Group";

@@ -581,6 +581,7 @@ namespace com.garmevan.console.accountsview
             {
                 return; // Right button only
             }
+            _leftTree.GrabFocus();
             string popupName = null;
             string telemetryType = string.Empty;
             switch (SelectedLevel)
