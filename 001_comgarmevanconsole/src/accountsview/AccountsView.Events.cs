@@ -8,8 +8,9 @@ namespace com.garmevan.console.accountsview
 {
 	/// <summary>
 	/// The framework events this view acts on: a new account server fills the report submenus of
-	/// the group and account pop-ups; SelectGroup (from the search) and GoToAccount (from the main
-	/// window) open the group or account named by the event's path.
+	/// the group and account pop-ups and the left tree with its groups; SelectGroup (from the
+	/// search) and GoToAccount (from the main window) open the group or account named by the
+	/// event's path.
 	/// </summary>
 	public partial class AccountsView
 	{
@@ -21,6 +22,7 @@ namespace com.garmevan.console.accountsview
 				FillReportMenu("/GroupPopup/GroupReports", current.GroupReports);
 				FillReportMenu("/GroupAdmin/GroupReports", current.GroupReports);
 				FillReportMenu("/UsersPopup/AccountReportsSubMenu", current.AccountReports);
+				ReloadGroups(current);
 			}
 			else if ((anArgs.Id == FrameworkEventId.SelectGroup || anArgs.Id == FrameworkEventId.GoToAccount) && anArgs.Server?.Title != null)
 			{
@@ -36,6 +38,31 @@ namespace com.garmevan.console.accountsview
 			MenuItem menuItem = (MenuItem)_uim?.GetWidget(path);
 			if (menuItem != null)
 				Utils.FillReportMenu(menuItem, reports, OnReport);
+		}
+
+		/// <summary>
+		/// Once the view has been built for an earlier connection, the root node takes the new
+		/// platform's root group, the lists kept from the earlier one are dropped and the root is
+		/// selected again, which loads its groups.
+		/// </summary>
+		private void ReloadGroups(AccountServerInfo acct)
+		{
+			if (_leftTreeStore == null)
+				return;
+			_leftTreeStore.SetValue(_groupRootIter, 1, acct.RootGroup ?? "Storage Platform");
+			_leftTreeStore.SetValue(_groupRootIter, 5, acct.RootGroup ?? "\\");
+			_leftTreeStore.SetValue(_groupRootIter, 6, acct.RootGroupId ?? 0);
+			_leftTreeStore.SetValue(_groupRootIter, 11, GetFriendlyRootCompanyPath(acct));
+			UpdateLicencingTabVisibility();
+			RemoveAllGroupsFromStore();
+			RemoveAllLicencesFromStore();
+			_accountStores.Clear();
+			serversForLastGroup = null;
+			serversForGroups?.Clear();
+			TreePath root = _leftTreeStore.GetPath(_groupRootIter);
+			_leftTree.Selection.UnselectAll();
+			_leftTree.SetCursor(root, _leftTree.Columns[0], false);
+			_leftTree.ExpandRow(root, false);
 		}
 
 		/// <summary>
@@ -71,6 +98,13 @@ namespace com.garmevan.console.accountsview
 
 		private void SelectAccount(string name)
 		{
+			// a group that has groups of its own shows them: its accounts are listed first
+			if (_noteBookGroupSummary.Visible)
+			{
+				_noteBookGroupSummary.Hide();
+				_noteBookGroupSpecific.ShowAll();
+				showAccounts();
+			}
 			TreeModel model = _groupSpecificTree.Model;
 			if (model == null || !model.GetIterFirst(out TreeIter row))
 				return;
