@@ -260,6 +260,7 @@ public static partial class GroupsApi
             ["dataselected"] = Bytes(detail.DataSelected),
             ["dataprotected"] = Bytes(detail.DataProtected),
             ["dataprotectedAll"] = Bytes(detail.DataProtected),
+            ["dataprotectedDup"] = Bytes(detail.DataSelected),
             ["savingLocalSize"] = "0",
             ["savingLocalPerc"] = "0"
         };

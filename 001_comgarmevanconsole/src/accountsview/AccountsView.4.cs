@@ -527,16 +527,16 @@ namespace com.garmevan.console.accountsview
                     // another row's plugins.
                     store.SetValue(it, 19, new ListStore(typeof(string)));
                     store.SetValue(it, 1, sumLimits);
-                    store.SetValue(it, 4, sumOnDisk);
+                    store.SetValue(it, 4, (object)sumOnDisk);
                     store.SetValue(it, 5, sumArchiveCount);
-                    store.SetValue(it, 6, sumFilesSelected);
-                    store.SetValue(it, 8, sumFileFolderCount);
-                    store.SetValue(it, 10, sumDataSelected);
-                    store.SetValue(it, 15, sumDataProtected);
-                    store.SetValue(it, 16, sumDataProtectedAll);
-                    store.SetValue(it, 29, sumDataProtectedDup);
-                    store.SetValue(it, 30, sumSavingSize);
-                    store.SetValue(it, 31, sumOnDiskFootprint);
+                    store.SetValue(it, 6, (object)sumFilesSelected);
+                    store.SetValue(it, 8, (object)sumFileFolderCount);
+                    store.SetValue(it, 10, (object)sumDataSelected);
+                    store.SetValue(it, 15, (object)sumDataProtected);
+                    store.SetValue(it, 16, (object)sumDataProtectedAll);
+                    store.SetValue(it, 29, (object)sumDataProtectedDup);
+                    store.SetValue(it, 30, (object)sumSavingSize);
+                    store.SetValue(it, 31, (object)sumOnDiskFootprint);
                     // Percent of the summed quota used by all protected data; the quota is in MB,
                     // hence 1048576 bytes per unit. Example: 512 MB of limits and 268435456 bytes
                     // protected gives 268435456 / (512 * 1048576) * 100 = 50. When every limit is
@@ -548,9 +548,9 @@ namespace com.garmevan.console.accountsview
                     {
                         store.SetValue(it, 34, -1);
                     }
-                    store.SetValue(it, 36, sumArchivedSize);
-                    store.SetValue(it, 37, sumArchivedCount);
-                    store.SetValue(it, 38, sumArchivedFiles);
+                    store.SetValue(it, 36, (object)sumArchivedSize);
+                    store.SetValue(it, 37, (object)sumArchivedCount);
+                    store.SetValue(it, 38, (object)sumArchivedFiles);
                 }
 
             }

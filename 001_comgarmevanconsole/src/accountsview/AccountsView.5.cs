@@ -421,7 +421,7 @@ namespace com.garmevan.console.accountsview
                                 );
 
                             store.SetValue(treeIter, TreeViewColumnsEnum.HasStorage.ToInt(), hasStorage);
-                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.BackupSize, backupSize);
+                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.BackupSize, (object)backupSize);
                             // Percent of quota used: limit is treated as megabytes (×1048576
                             // bytes). Example: limit 1024, data_protected 536870912 gives 50. The
                             // limit * 1048576L product is done in long, so it cannot overflow int.
@@ -434,9 +434,9 @@ namespace com.garmevan.console.accountsview
                             store.SetValue(treeIter, (int)TreeViewColumnsEnum.BrandName, brandName);
                             store.SetValue(treeIter, (int)TreeViewColumnsEnum.Guid, clientGuid);
                             store.SetValue(treeIter, (int)TreeViewColumnsEnum.FsIpOverride, fsIPOverride);
-                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.dataprotectedAll, data_protectedAll);
-                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.DataprotectedDup, data_protectedDup);
-                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.SavingLocalSize, savingLocalSize);
+                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.dataprotectedAll, (object)data_protectedAll);
+                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.DataprotectedDup, (object)data_protectedDup);
+                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.SavingLocalSize, (object)savingLocalSize);
                             store.SetValue(treeIter, (int)TreeViewColumnsEnum.SavingLocalPerc, savingLocalPerc);
                             // RowId is declared UInt32 in initialTypes, and accountRowIdx is a
                             // uint to match.
@@ -449,9 +449,9 @@ namespace com.garmevan.console.accountsview
                                 store.SetValue(treeIter, (int)TreeViewColumnsEnum.LastBackupMessage, lastBackupMessage);
                             }
                             store.SetValue(treeIter, (int)TreeViewColumnsEnum.SavingLocalPerc, savingLocalPerc);
-                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.OnDiskFootprint, onDiskFootprint);
-                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.ArchiveSize, archiveSize);
-                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.ArchiveCount, archiveCount);
+                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.OnDiskFootprint, (object)onDiskFootprint);
+                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.ArchiveSize, (object)archiveSize);
+                            store.SetValue(treeIter, (int)TreeViewColumnsEnum.ArchiveCount, (object)archiveCount);
                             store.SetValue(treeIter, (int)TreeViewColumnsEnum.LastArchiveDate, lastArchiveDate);
                             store.SetValue(treeIter, (int)TreeViewColumnsEnum.LastSearchDate, lastSearchDate);
                             store.SetValue(treeIter, (int)TreeViewColumnsEnum.SearchIndexPerc, searchIndexedPerc);
