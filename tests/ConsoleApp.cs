@@ -63,7 +63,8 @@ namespace tests
             // the settings of an earlier run: the stand-in server is the default connection, to be
             // reconnected on start
             Driver.PrepareSettings(SettingsDir, Server.Port);
-            main = new Thread(() => domain.ExecuteAssembly(Path.Combine(Program.BinDir, "Console.exe"), new string[0])) { IsBackground = true };
+            // started as `mono Console.exe OverrideSSIP`, which offers the accounts' storage-server address override
+            main = new Thread(() => domain.ExecuteAssembly(Path.Combine(Program.BinDir, "Console.exe"), new[] { "OverrideSSIP" })) { IsBackground = true };
             main.Start();
             Driver.WaitForMainWindow();
         }

@@ -201,22 +201,76 @@ namespace tests
         /// <summary>Whether an action is offered (visible, in a visible group) and sensitive.</summary>
         public bool AccountsCan(string action) => OnGtk(() => AccountsAction(action).IsVisible && AccountsAction(action).IsSensitive);
 
-        /// <summary>Labels of the visible items of one of the view's pop-up menus, e.g. "/GroupPopup".</summary>
-        public string[] AccountsPopup(string popup) => OnGtk(() =>
-            ((Menu)AccountsField<UIManager>("_uim").GetWidget(popup)).Children.Where(i => i.Visible && !(i is SeparatorMenuItem)).Select(Text).ToArray());
+        /// <summary>Right-clicks a left-tree node (by its names from the root), which pops up the node's menu.</summary>
+        public void AccountsRightClickNode(params string[] names) => AccountsRightClick("_leftTree", model => FindNode(model, names));
 
-        /// <summary>Activates an item of one of the view's pop-up menus by its label (a sub-menu by the path to it).</summary>
-        public void AccountsPopupItem(string popup, params string[] labels) => Post(() =>
+        /// <summary>Right-clicks an account's row in the account list (a selected row stays selected with the others), which pops up the accounts' menu.</summary>
+        public void AccountsRightClickAccount(string account) => AccountsRightClick("_groupSpecificTree", model =>
         {
-            IEnumerable<Widget> items = ((Menu)AccountsField<UIManager>("_uim").GetWidget(popup)).Children;
-            MenuItem item = null;
-            foreach (string label in labels)
-            {
-                item = items.OfType<MenuItem>().First(i => Text(i) == label);
-                items = (item.Submenu as Menu)?.Children ?? new Widget[0];
-            }
-            item.Activate();
+            TreeIter found = TreeIter.Zero;
+            model.Foreach((m, path, iter) => { found = Convert.ToString(m.GetValue(iter, 0)) == account ? iter : found; return !found.Equals(TreeIter.Zero); });
+            return found.Equals(TreeIter.Zero) ? throw new InvalidOperationException("No account " + account) : found;
         });
+
+        /// <summary>
+        /// A right click on a tree's row as the view takes it: the button goes down on the row (the
+        /// tree takes the focus, the row is selected unless it is already) and comes up there.
+        /// </summary>
+        private void AccountsRightClick(string field, Func<TreeModel, TreeIter> row)
+        {
+            Gdk.Rectangle RowArea()
+            {
+                TreeView tree = Reachable(AccountsTree(field));
+                TreePath path = tree.Model.GetPath(row(tree.Model));
+                tree.ExpandToPath(path);
+                tree.ScrollToCell(path, null, false, 0, 0);
+                return tree.GetCellArea(path, tree.Columns.First(c => c.Visible));
+            }
+            WaitFor(() => RowArea().Height > 0, "the row to right-click on " + field);
+            AccountsFocusMainWindow();
+            Post(() =>
+            {
+                Gdk.Rectangle cell = RowArea();
+                TreeView tree = AccountsTree(field);
+                foreach (Gdk.EventType type in new[] { Gdk.EventType.ButtonPress, Gdk.EventType.ButtonRelease })
+                    tree.ProcessEvent(MouseButton(type, tree.BinWindow, 3, cell.X + cell.Width / 2.0, cell.Y + cell.Height / 2.0));
+            });
+        }
+
+        /// <summary>
+        /// The main window takes the keyboard focus, as a window manager gives it to the window a
+        /// user clicks in (the tests run without one), and the view has taken in what came before
+        /// (while it updates its actions, it drops the updates that focus changes ask for).
+        /// </summary>
+        private void AccountsFocusMainWindow()
+        {
+            OnGtk(() => MainWindow.Present());
+            WaitFor(() => MainWindow.HasToplevelFocus && !AccountsField<bool>("_isBusy"), "the main window to take the focus");
+        }
+
+        /// <summary>
+        /// Clicks an item of the open pop-up menu by its label (a submenu's item by the path to it,
+        /// each submenu opened on the way as the pointer does), which the menu then activates.
+        /// </summary>
+        public void AccountsPopupItem(params string[] labels)
+        {
+            WaitForPopup();
+            for (int i = 1; i < labels.Length; i++)
+            {
+                string[] submenu = labels.Take(i).ToArray();
+                OnGtk(() =>
+                {
+                    MenuItem item = Reachable(PopupMenuItem(submenu));
+                    ((MenuShell)item.Parent).SelectItem(item);
+                });
+                WaitFor(() => PopupMenuItem(submenu).Submenu is Menu { Toplevel: { Visible: true } }, "the submenu " + string.Join(" > ", submenu));
+            }
+            Post(() =>
+            {
+                MenuItem item = Reachable(PopupMenuItem(labels));
+                ((MenuShell)item.Parent).ActivateItem(item, true);
+            });
+        }
 
         /// <summary>Toggles the check box of the row (first column's text) in a dialog's list, as a click on it does.</summary>
         public void AccountsToggleRow(string window, string text) => OnGtk(() =>

@@ -53,6 +53,10 @@ namespace tests
             StoreRows(Descendants(Window(window)).OfType<TreeView>().First().Model, 0, 1));
 
         /// <summary>Puts the focus on the left tree, as the user's click on its selected node does.</summary>
-        public void AccountsClientFocusTree() => Post(() => AccountsTree("_leftTree").GrabFocus());
+        public void AccountsClientFocusTree()
+        {
+            AccountsFocusMainWindow();
+            Post(() => AccountsTree("_leftTree").GrabFocus());
+        }
     }
 }

@@ -41,6 +41,21 @@ namespace tests
             UI.AccountsSelectNodeNow(names);
         }
 
+        /// <summary>Selects a left-tree node (see AccountsOpen), right-clicks it and picks an item of its pop-up menu.</summary>
+        private static void AccountsNodeMenu(string[] node, params string[] item)
+        {
+            AccountsOpen(node);
+            UI.AccountsRightClickNode(node);
+            UI.AccountsPopupItem(item);
+        }
+
+        /// <summary>Right-clicks an account of the list and picks an item of the accounts' pop-up menu.</summary>
+        private static void AccountsAccountMenu(string account, params string[] item)
+        {
+            UI.AccountsRightClickAccount(account);
+            UI.AccountsPopupItem(item);
+        }
+
         /// <summary>Another user of the platform, working beside the console.</summary>
         private static NSServiceXmlRPC AccountsOtherConsole() => new NSServiceXmlRPC("https://127.0.0.1:" + App.Server.Port, "admin", "admin");
 
@@ -82,6 +97,9 @@ namespace tests
             AccountsOpen("Storage Platform", "Customers", "Bluebird");
             AccountsWaitFor(() => !ConsoleDriver.AccountsSummaryShowingOnGtk(), "the account list");
             Assert.Equal(new[] { "bluebird-sql|10240|True", "bluebird-web|10240|True", "|20480|False" }, UI.AccountsRows(0, 1, 2));
+            // bytes protected, protected in all, restorable (the server's figures), summed in the totals row
+            Assert.Equal(new[] { "bluebird-sql|350748672|350748672|701497344", "bluebird-web|322437120|322437120|644874240", "|673185792|673185792|1346371584" },
+                UI.AccountsRows(0, 16, 29, 30));
             Assert.Contains(App.Server.Calls, c => c.StartsWith("admin group.GetUserDataList OK"));
         }
 
@@ -273,8 +291,7 @@ namespace tests
         [Fact, Order(111)]
         public void AccountsAGroupIsMovedToAnotherCollection()
         {
-            AccountsOpen("Storage Platform", "Customers", "Delta");
-            UI.AccountsDo("MoveGroup");
+            AccountsNodeMenu(new[] { "Storage Platform", "Customers", "Delta" }, "Move...");
             UI.WaitForWindow("Move Group");
             Assert.Equal(new[] { "Customers", "Customers\\Acme", "Partners" }, UI.AccountsChoices("Move Group", 0));
             // the current collection is not a move
@@ -292,8 +309,7 @@ namespace tests
         [Fact, Order(112)]
         public void AccountsAGroupIsRenamed()
         {
-            AccountsOpen("Storage Platform", "Customers", "Echo");
-            UI.AccountsDo("RenameGroup");
+            AccountsNodeMenu(new[] { "Storage Platform", "Customers", "Echo" }, "Rename...");
             UI.WaitForWindow("Rename Backup Group");
             Assert.Equal("Echo", UI.EntryText("Rename Backup Group", 0));
             Assert.False(UI.Sensitive("Rename Backup Group", "OK"));
@@ -310,22 +326,19 @@ namespace tests
         public void AccountsOnlyAnEmptyGroupOrCollectionIsDeleted()
         {
             const string Main = "Garmevan Pro Console [Stand-in]";
-            AccountsOpen("Storage Platform", "Customers", "Bluebird");
-            UI.AccountsDo("RemoveGroup");
+            AccountsNodeMenu(new[] { "Storage Platform", "Customers", "Bluebird" }, "Delete Group");
             string refused = UI.WaitForNewWindowAfter(Main);
             Assert.Contains("This group is not empty. Please delete all Accounts within the Group first.", UI.Labels(refused));
             UI.Click(refused, "OK");
             UI.WaitForNoWindow(refused);
 
-            AccountsOpen("Storage Platform", "Customers");
-            UI.AccountsDo("RemoveGroup");
+            AccountsNodeMenu(new[] { "Storage Platform", "Customers" }, "Delete Collection");
             refused = UI.WaitForNewWindowAfter(Main);
             Assert.Contains("This collection is not empty. Please delete all Groups within the Collection first.", UI.Labels(refused));
             UI.Click(refused, "OK");
             UI.WaitForNoWindow(refused);
 
-            AccountsOpen("Storage Platform", "Customers", "Foxtrot");
-            UI.AccountsDo("RemoveGroup");
+            AccountsNodeMenu(new[] { "Storage Platform", "Customers", "Foxtrot" }, "Delete Group");
             string confirm = UI.WaitForNewWindowAfter(Main);
             Assert.Contains("Are you sure you want to delete the group Foxtrot ?", UI.Labels(confirm));
             int before = App.Server.Calls.Length;
@@ -338,11 +351,10 @@ namespace tests
 
         private const string GroupDialog = "Editing group";
 
-        /// <summary>Opens the properties of a group chosen in the left tree.</summary>
+        /// <summary>Opens the properties of a group from its pop-up menu in the left tree.</summary>
         private static void AccountsOpenProperties(params string[] names)
         {
-            AccountsOpen(names);
-            UI.AccountsDo("Properties");
+            AccountsNodeMenu(names, "Configure");
             UI.WaitForWindow(GroupDialog);
         }
 

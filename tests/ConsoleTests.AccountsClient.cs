@@ -80,8 +80,11 @@ namespace tests
             }, "the left tree's groups");
             string folder = UI.AccountsClientCertificateFolder(AccountsClientGroup);
 
-            AccountsOpen("Storage Platform", "Customers", "Bluebird");
-            UI.AccountsDo("Certificate");
+            // the group's certificate tab stays on show while the certificate is made
+            string[] bluebird = { "Storage Platform", "Customers", "Bluebird" };
+            AccountsOpen(bluebird);
+            UI.AccountsPage(true, 2);
+            AccountsNodeMenu(bluebird, "Certificate");
             UI.WaitForWindow(AccountsClientCertDialog);
             Assert.True(UI.Sensitive(AccountsClientCertDialog, "Request Group Certificate"));
             Assert.False(UI.Sensitive(AccountsClientCertDialog, "Upload Group Certificate"));
@@ -113,8 +116,7 @@ namespace tests
             AccountsClientProviderSigns(folder);
             UI.Click(AccountsClientCertDialog, "Close");
             UI.WaitForNoWindow(AccountsClientCertDialog);
-            AccountsOpen("Storage Platform", "Customers", "Bluebird");
-            UI.AccountsDo("Certificate");
+            AccountsNodeMenu(bluebird, "Certificate");
             UI.WaitForWindow(AccountsClientCertDialog);
             UI.Click(AccountsClientCertDialog, "Upload Group Certificate");
             AccountsClientPassphrase("second-pass", AccountsClientCertDialog);
@@ -129,11 +131,7 @@ namespace tests
             Assert.Contains("admin group.UploadCertificate OK", App.Server.Calls);
             Assert.Contains("admin group.UploadSearchCertificate OK", App.Server.Calls);
 
-            // job 5: the group's certificate tab shows what the certificate says, as the platform now tells
-            AccountsOpen("Storage Platform", "Customers");
-            UI.AccountsDo("AccountsRefresh");
-            AccountsOpen("Storage Platform", "Customers", "Bluebird");
-            UI.AccountsPage(true, 2);
+            // job 5: the group's certificate tab shows what the uploaded certificate says
             AccountsEventually(() => UI.AccountsClientCertificateShown().Contains("|" + AccountsClientGroup + "|"), "the certificate shown");
             Assert.Contains("|ZA|Country code|State|State|City|City|", UI.AccountsClientCertificateShown());
             UI.AccountsPage(true, 0);
@@ -157,8 +155,7 @@ namespace tests
             UI.WaitForNoWindow(Keys);
 
             // the search portal: the keys go into a rolling session, which opens the portal for the group
-            UI.AccountsClientFocusTree();
-            UI.AccountsDo("SearchGroup");
+            AccountsNodeMenu(new[] { "Storage Platform", "Customers", "Bluebird" }, "Search");
             AccountsClientPassphrase("second-pass", AccountsClientMain);
             AccountsEventually(() => App.Browser.Opened.Any(u => u.StartsWith("https://search.platform.example/?group=")), "the search portal opened");
             Assert.Contains(App.Server.Calls, c => c.EndsWith(" PUT /api/sessions/keys 200"));
@@ -169,13 +166,13 @@ namespace tests
         {
             AccountsOpen("Storage Platform", "Customers", "Bluebird");
             AccountsEventually(() => !UI.AccountsSummaryShowing(), "the account list");
-            UI.AccountsSelectAccounts();
-            UI.AccountsPopupItem("/GroupPopup", "Reports", "1");
-            AccountsEventually(() => App.Browser.Opened.Any(u => u.Contains("/reports/1?GroupName=Customers%5CBluebird&Session=")), "the report opened");
+            // a report is offered by its name
+            AccountsNodeMenu(new[] { "Storage Platform", "Customers", "Bluebird" }, "Reports", "Group Summary");
+            AccountsEventually(() => App.Browser.Opened.Any(u => u.Contains("/reports/GroupSummary?GroupName=Customers%5CBluebird&Session=")), "the report opened");
             // for accounts chosen, one report each
             UI.AccountsSelectAccounts("bluebird-sql");
-            UI.AccountsPopupItem("/UsersPopup", "Reports", "2");
-            AccountsEventually(() => App.Browser.Opened.Any(u => u.Contains("/reports/2?GroupName=Customers%5CBluebird&AccountName=bluebird-sql&Session=")), "the account's report opened");
+            AccountsAccountMenu("bluebird-sql", "Reports", "Account Summary");
+            AccountsEventually(() => App.Browser.Opened.Any(u => u.Contains("/reports/AccountSummary?GroupName=Customers%5CBluebird&AccountName=bluebird-sql&Session=")), "the account's report opened");
         }
 
         [Fact, Order(153)]
@@ -223,6 +220,14 @@ namespace tests
             UI.WaitForNoWindow(dialog);
             AccountsEventually(() => UI.AccountsClientSelectedAccounts().SequenceEqual(new[] { "bluebird-web" }), "bluebird-web selected");
             Assert.Equal("Bluebird", UI.AccountsSelectedNode());
+            // an account of a group that has groups of its own
+            dialog = UI.Open("Tools", "Go to Account...");
+            UI.TypeKeys(dialog, 0, "Customers\\Acme\\acme-fileserver");
+            UI.Click(dialog, "OK");
+            UI.WaitForNoWindow(dialog);
+            AccountsEventually(() => UI.AccountsClientSelectedAccounts().SequenceEqual(new[] { "acme-fileserver" }), "acme-fileserver selected");
+            Assert.Equal("Acme", UI.AccountsSelectedNode());
+            Assert.False(UI.AccountsSummaryShowing());
 
             UI.AccountsDo("Search");
             UI.WaitForWindow("Search");
@@ -238,10 +243,14 @@ namespace tests
         [Fact, Order(156)]
         public void AccountsClientInstantDataIsSharedAndDownloadedUpToStartingIt()
         {
+            // the group holds the InstantData feature (given beside the console), which its collection's list shows
+            new NSGroupXmlRpc("https://127.0.0.1:" + App.Server.Port, "admin", "admin").addPlugins(AccountsClientGroup, 75, 1, "");
+            AccountsOpen("Storage Platform", "Customers");
+            UI.AccountsDo("AccountsRefresh");
             AccountsOpen("Storage Platform", "Customers", "Bluebird");
             AccountsEventually(() => !UI.AccountsSummaryShowing(), "the account list");
             UI.AccountsSelectAccounts("bluebird-web");
-            UI.AccountsDo("InstantDataShare");
+            AccountsAccountMenu("bluebird-web", "InstantData", "Share...");
             AccountsEventually(() => App.Browser.Opened.Any(u => Uri.UnescapeDataString(u).Contains("/WebLaunch.htm?agent=InstantData&account=Customers\\Bluebird\\bluebird-web&brand=")), "the share link opened");
 
             // the launcher comes from the account's storage server; it is a Windows program, so starting it is refused here
@@ -270,9 +279,36 @@ namespace tests
             Assert.Contains("- GET /api/agents/weblaunch 200", App.Server.Calls);
 
             UI.AccountsSelectAccounts(account);
-            UI.AccountsDo("StartBackup");
+            AccountsAccountMenu(account, "Advanced", "Start Backup");
             Assert.Contains("The remote Backup for account '" + account + "' will start shortly", AccountsClientAnswer("Ok", AccountsClientMain));
             Assert.Contains("- POST /api/v1/backups 200", App.Server.Calls);
+        }
+
+        [Fact, Order(158)]
+        public void AccountsClientAnotherPlatformShowsItsOwnGroups()
+        {
+            const string Add = "Add Storage Platform";
+            using (var second = new PlatformServerProcess())
+            {
+                // a group the first platform has not
+                new NSServiceXmlRPC("https://" + second.Address, "admin", "admin").addGroup("Harbour", "HARBOUR-KEY", "");
+                UI.Menu("Connections", "Add Storage Platform...");
+                UI.WaitForWindow(Add);
+                UI.Type(Add, "Platform Address*:", second.Address);
+                UI.Type(Add, "Platform Name:", "Second");
+                UI.Type(Add, "Username*:", "admin");
+                UI.Click(Add, "Save & Connect");
+                string login = UI.WaitForNewWindowAfter(Add);
+                UI.Type(login, "Password:", "admin");
+                UI.Click(login, "Connect");
+                AccountsEventually(() => UI.AccountsNodes().Contains("  Harbour"), "the second platform's groups");
+
+                UI.Menu("Connections", "Stand-in", "Connect");
+                AccountsEventually(() => !UI.AccountsNodes().Contains("  Harbour") && UI.AccountsNodes().Contains("  Workshop"), "the first platform's groups again");
+                string confirm = UI.Open("Connections", "Second", "Remove");
+                UI.Click(confirm, "Yes");
+                UI.WaitForNoWindow(confirm);
+            }
         }
     }
 }

@@ -30,7 +30,7 @@ namespace tests
         public void AccountsSizesChangeWhileTheGroupsLimitHoldsThem()
         {
             AccountsSelect("Workshop", "workshop-01", "workshop-02");
-            UI.AccountsDo("ChangeLimit");
+            AccountsAccountMenu("workshop-01", "Change Account Size...");
             UI.WaitForWindow("Change Account Size");
             Assert.Equal("10", UI.EntryText("Change Account Size", 0));
             UI.TypeKeys("Change Account Size", 0, "25");
@@ -50,7 +50,7 @@ namespace tests
         public void AccountsAreDisabledAndEnabled()
         {
             AccountsSelect("Workshop", "workshop-03");
-            UI.AccountsDo("DisableUser");
+            AccountsAccountMenu("workshop-03", "Disable");
             AccountsWaitFor(() => ConsoleDriver.AccountsRowOnGtk("workshop-03", 2) == "False", "the account disabled");
             Assert.StartsWith("workshop-03|10240|False|", AccountOnServer("Workshop", "workshop-03"));
             UI.AccountsDo("EnableUser");
@@ -119,7 +119,7 @@ namespace tests
             const string Change = "Change StorageServer for Accounts";
             AccountsSelect("Workshop", "workshop-01");
             string current = UI.AccountsRow("workshop-01", 11);
-            UI.AccountsDo("ChangeFS");
+            AccountsAccountMenu("workshop-01", "Change StorageServer...");
             UI.WaitForWindow(Change);
             string[] offered = UI.AccountsChoices(Change, 0);
             // the account's own server is not offered
@@ -139,9 +139,8 @@ namespace tests
             const string Override = "Temporarily override StorageServer address";
             AccountsSelect("Workshop", "workshop-02");
             string own = UI.AccountsRow("workshop-02", 11);
-            // offered only when the console was started with OverrideSSIP
-            Assert.False(UI.AccountsCan("SetFileServerIP"));
-            UI.AccountsDo("SetFileServerIP");
+            // offered as the console was started with OverrideSSIP
+            AccountsAccountMenu("workshop-02", "Advanced", "Override StorageServer IP...");
             UI.WaitForWindow(Override);
             UI.Click(Override, Override);
             UI.Type(Override, "IP Address or DNS Name:", "10.20.30.40");
@@ -153,7 +152,7 @@ namespace tests
 
             // back to the account's own server: the list is reloaded
             UI.AccountsSelectAccounts("workshop-02");
-            UI.AccountsDo("SetFileServerIP");
+            AccountsAccountMenu("workshop-02", "Advanced", "Override StorageServer IP...");
             UI.WaitForWindow(Override);
             Assert.True(UI.Active(Override, Override));
             UI.Click(Override, Override);
@@ -189,7 +188,7 @@ namespace tests
         public void AccountsADeletedAccountComesBackUnlessDeletedNow()
         {
             AccountsSelect("Workshop", "bench-03");
-            UI.AccountsDo("DeleteUser");
+            AccountsAccountMenu("bench-03", "Delete");
             UI.WaitForWindow("Delete Backup Account(s)");
             Assert.Contains("Do you want to delete the account bench-03 and its backup data?", UI.Labels("Delete Backup Account(s)"));
             UI.Click("Delete Backup Account(s)", "Delete");
@@ -198,7 +197,7 @@ namespace tests
             Assert.Null(AccountOnServer("Workshop", "bench-03"));
 
             UI.AccountsSelectAccounts("workshop-01");
-            UI.AccountsDo("DeleteUserNow");
+            AccountsAccountMenu("workshop-01", "Advanced", "Delete Now");
             UI.WaitForWindow("Delete Backup Account(s)");
             Assert.Contains("Do you want to delete the account workshop-01 and its backup data IMMEDIATELY?", UI.Labels("Delete Backup Account(s)"));
             UI.Click("Delete Backup Account(s)", "Delete Now");
@@ -225,21 +224,42 @@ namespace tests
         [Fact, Order(126)]
         public void AccountsAGroupsGuidAndPathAreCopied()
         {
-            AccountsOpen("Storage Platform", "Workshop");
-            UI.AccountsDo("CopyGroupPath");
+            AccountsNodeMenu(new[] { "Storage Platform", "Workshop" }, "Copy Group Path to Clipboard");
             AccountsEventually(() => UI.ClipboardText() == "Workshop", "the group's path");
-            UI.AccountsDo("CopyGroupGuid");
+            AccountsNodeMenu(new[] { "Storage Platform", "Workshop" }, "Copy Group GUID to Clipboard");
             AccountsEventually(() => UI.ClipboardText() == (string)AccountsSettingsOf("Workshop")["groupGuid"], "the group's GUID");
         }
 
         [Fact, Order(127)]
         public void AccountsACollectionsLevelIsSet()
         {
-            AccountsOpen("Storage Platform", "Partners");
-            UI.AccountsDo("GroupLevelMarketplace");
+            string[] partners = { "Storage Platform", "Partners" };
+            AccountsNodeMenu(partners, "Set Group Type", "Marketplace");
             AccountsEventually(() => (string)AccountsSettingsOf("Partners")["groupLevel"] == "Marketplace", "the level on the server");
-            UI.AccountsDo("GroupLevelClear");
+            int before = App.Server.Calls.Length;
+            AccountsNodeMenu(partners, "Set Group Type", "Base Product", "Xero");
+            AccountsEventually(() => (string)AccountsSettingsOf("Partners")["groupLevel"] == "BaseProduct", "the base product on the server");
+            Assert.Contains(AccountsCallsSince(before), c => c.StartsWith("admin PATCH /api/backup/groups/") && c.EndsWith(" 200"));
+            AccountsNodeMenu(partners, "Set Group Type", "Clear");
             AccountsEventually(() => !AccountsSettingsOf("Partners").ContainsKey("groupLevel"), "the level cleared");
+        }
+
+        [Fact, Order(128)]
+        public void AccountsTheIntegrityCheckScheduleAndTheConversionAskThePlatformAboutTheAccount()
+        {
+            // what the platform answers is not looked at here; a Server Edition account can be converted
+            AccountsOpen("Storage Platform", "Customers", "Bluebird");
+            AccountsWaitFor(() => ConsoleDriver.AccountsRowCountOnGtk() > 0, "the account list");
+            UI.AccountsSelectAccounts("bluebird-sql");
+            int before = App.Server.Calls.Length;
+            AccountsAccountMenu("bluebird-sql", "Advanced", "Integrity Checks", "Schedule an Integrity Check...");
+            AccountsEventually(() => AccountsCallsSince(before).Any(c => c.StartsWith("admin group.GetUsersSettingsOnFS ")), "the account's integrity check settings asked for");
+            UI.WaitForNewWindowAfter(AccountsMain);
+            UI.CloseModalDialogs();
+            AccountsAccountMenu("bluebird-sql", "Advanced", "Convert Data to ESE Format");
+            AccountsEventually(() => AccountsCallsSince(before).Any(c => c.StartsWith("admin group.CanConvertAccount ")), "the account's conversion asked about");
+            UI.WaitForNewWindowAfter(AccountsMain);
+            UI.CloseModalDialogs();
         }
     }
 }
