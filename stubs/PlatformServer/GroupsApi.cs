@@ -80,7 +80,7 @@ public static partial class GroupsApi
     /// <summary>
     /// The normalised path when the user may make this call on it: admins on any group, group
     /// admins inside their collection (or on it, when readOnly), others with the method among their
-    /// rights. A group that must exist and does not is a fault.
+    /// rights or browsing. A group that must exist and does not is a fault.
     /// </summary>
     private static string Authorized(XmlRpcCall call, string path, bool readOnly, bool mustExist = true)
     {
@@ -108,7 +108,9 @@ public static partial class GroupsApi
             bool inside = path.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase);
             return (inside || (readOnly && GroupsState.Same(path, root))) && (readOnly || !user.ReadOnly);
         }
-        return user.Rights.Any(r => string.Equals(r, method, StringComparison.OrdinalIgnoreCase));
+        // browsing is no right of its own (a role gives group.* and reports.* methods): a user is
+        // shown the groups he may see
+        return method == "service.GetGroupsInfo" || user.Rights.Any(r => string.Equals(r, method, StringComparison.OrdinalIgnoreCase));
     }
 
     private static bool Visible(User user, BackupGroup group) =>
