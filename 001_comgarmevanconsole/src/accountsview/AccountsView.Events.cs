@@ -98,8 +98,8 @@ namespace com.garmevan.console.accountsview
 
 		private void SelectAccount(string name)
 		{
-			// a group that has groups of its own shows them: its accounts are listed first
-			if (_noteBookGroupSummary.Visible)
+			// a group that has groups of its own (a collection) shows them: its accounts are listed first
+			if (SelectedLevel == Level.AdminGroups)
 			{
 				_noteBookGroupSummary.Hide();
 				_noteBookGroupSpecific.ShowAll();
