@@ -811,8 +811,6 @@ namespace com.garmevan.console.accountsview {
 				this.treeview_right.FocusInEvent += delegate { updateButtonSensitivities(); };
 				this.treeview_left.FocusOutEvent += delegate { updateButtonSensitivities(); };
 				this.treeview_right.FocusOutEvent += delegate { updateButtonSensitivities(); };
-				this.treeview_left.Selection.Changed += delegate { updateButtonSensitivities(); };
-				this.treeview_right.Selection.Changed += delegate { updateButtonSensitivities(); };
 
 				if(this.lblDescription != null) {
 					this.lblDescription.Layout.Wrap = Pango.WrapMode.WordChar;
