@@ -12,8 +12,8 @@ namespace com.garmevan.console.accountsview
 	public partial class AccountsView
 	{
 		/// <summary>
-		/// The view's menu in the main menu bar, with the account list pop-up's Advanced sub-menu.
-		/// Its items show or hide with their action groups, as the toolbar's do.
+		/// The view's menu in the main menu bar. Its items show or hide with their action groups,
+		/// as the toolbar's do.
 		/// </summary>
 		private const string uiMainMenuXml =
 			"<ui>" +
@@ -42,27 +42,6 @@ namespace com.garmevan.console.accountsview
 			"			<menuitem action='DeleteUser'/>" +
 			"			<menuitem action='OverrideUserPass'/>" +
 			"			<menuitem action='MoveToGroup'/>" +
-			"			<menu action='SubMenu2'>" +
-			"				<menuitem action='BackupSnapshotImport'/>" +
-			"				<menuitem action='SnapshotRestore'/>" +
-			"				<separator/>" +
-			"				<menu action='SubMenu4'>" +
-			"					<menuitem action='InitSanityCheck'/>" +
-			"					<menuitem action='SetSanityCheck'/>" +
-			"					<menuitem action='DataVerification'/>" +
-			"				</menu>" +
-			"				<menuitem action='SetFileServerIP'/>" +
-			"				<menuitem action='StartBackup'/>" +
-			"				<menuitem action='StartUpdate'/>" +
-			"				<menuitem action='StartScan'/>" +
-			"				<menuitem action='CopyGuid'/>" +
-			"				<menuitem action='MirrorPriority'/>" +
-			"				<separator/>" +
-			"				<menuitem action='DeleteUserNow'/>" +
-			"				<menuitem action='PurgePartialBackup'/>" +
-			"				<menuitem action='ConvertData'/>" +
-			"				<menuitem action='RecompressData'/>" +
-			"			</menu>" +
 			"			<separator/>" +
 			"			<menuitem action='Columns'/>" +
 			"			<menuitem action='Export'/>" +
