@@ -243,23 +243,5 @@ namespace tests
             AccountsNodeMenu(partners, "Set Group Type", "Clear");
             AccountsEventually(() => !AccountsSettingsOf("Partners").ContainsKey("groupLevel"), "the level cleared");
         }
-
-        [Fact, Order(128)]
-        public void AccountsTheIntegrityCheckScheduleAndTheConversionAskThePlatformAboutTheAccount()
-        {
-            // what the platform answers is not looked at here; a Server Edition account can be converted
-            AccountsOpen("Storage Platform", "Customers", "Bluebird");
-            AccountsWaitFor(() => ConsoleDriver.AccountsRowCountOnGtk() > 0, "the account list");
-            UI.AccountsSelectAccounts("bluebird-sql");
-            int before = App.Server.Calls.Length;
-            AccountsAccountMenu("bluebird-sql", "Advanced", "Integrity Checks", "Schedule an Integrity Check...");
-            AccountsEventually(() => AccountsCallsSince(before).Any(c => c.StartsWith("admin group.GetUsersSettingsOnFS ")), "the account's integrity check settings asked for");
-            UI.WaitForNewWindowAfter(AccountsMain);
-            UI.CloseModalDialogs();
-            AccountsAccountMenu("bluebird-sql", "Advanced", "Convert Data to ESE Format");
-            AccountsEventually(() => AccountsCallsSince(before).Any(c => c.StartsWith("admin group.CanConvertAccount ")), "the account's conversion asked about");
-            UI.WaitForNewWindowAfter(AccountsMain);
-            UI.CloseModalDialogs();
-        }
     }
 }

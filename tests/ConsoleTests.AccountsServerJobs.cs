@@ -8,8 +8,8 @@ using Xunit;
 namespace tests
 {
     /// <summary>
-    /// The account jobs that run on the storage servers, started from the accounts view's menu in the
-    /// menu bar (Account > Advanced): integrity checks, recompressing, restore and backup snapshots,
+    /// The account jobs that run on the storage servers, started from the account's pop-up menu
+    /// (Advanced): integrity checks, recompressing, restore and backup snapshots,
     /// purging partial backups, converting to ESE and the mirror priority. Their effect is read from
     /// the platform beside the console: its live activity (what the progress view lists) and the
     /// accounts' settings.
@@ -45,7 +45,8 @@ namespace tests
             UI.AccountsSelectAccounts(account);
         }
 
-        private static void ServerJobsAdvanced(params string[] item) => UI.ServerJobsMenu(new[] { "Account", "Advanced" }.Concat(item).ToArray());
+        /// <summary>Right-clicks the account and picks an item of its pop-up menu's Advanced sub-menu.</summary>
+        private static void ServerJobsAdvanced(string account, params string[] item) => AccountsAccountMenu(account, new[] { "Advanced" }.Concat(item).ToArray());
 
         /// <summary>The account's tasks in the platform's live activity (what the progress view lists): "activity|description".</summary>
         private static string[] ServerJobsActivity(string account) =>
@@ -74,7 +75,7 @@ namespace tests
         {
             const string Dialog = "Initiate Integrity Check now";
             ServerJobsSelect(ServerJobsAccount, ServerJobsGroup);
-            ServerJobsAdvanced("Integrity Checks", "Initiate Integrity Check...");
+            ServerJobsAdvanced(ServerJobsAccount, "Integrity Checks", "Initiate Integrity Check...");
             UI.WaitForWindow(Dialog);
             UI.Click(Dialog, "Standard (CRCs)");
             UI.Click(Dialog, "Start");
@@ -88,7 +89,7 @@ namespace tests
             const string Dialog = "Set Account Integrity Check Options";
             string[] names = { "DebugOnceOffSanityCheck", "DebugDailySanityCheck", "DebugCheckBaseFiles", "DebugCheckPatches", "DebugFix" };
             ServerJobsSelect(ServerJobsAccount, ServerJobsGroup);
-            ServerJobsAdvanced("Integrity Checks", "Schedule an Integrity Check...");
+            ServerJobsAdvanced(ServerJobsAccount, "Integrity Checks", "Schedule an Integrity Check...");
             UI.WaitForWindow(Dialog);
             UI.Click(Dialog, "Once after next backup");
             UI.Click(Dialog, "Standard (CRC's)");
@@ -100,7 +101,7 @@ namespace tests
 
             UI.ServerJobsFocusMainWindow();
             UI.AccountsSelectAccounts(ServerJobsAccount);
-            ServerJobsAdvanced("Integrity Checks", "Schedule an Integrity Check...");
+            ServerJobsAdvanced(ServerJobsAccount, "Integrity Checks", "Schedule an Integrity Check...");
             UI.WaitForWindow(Dialog);
             Assert.True(UI.Active(Dialog, "Once after next backup"));
             Assert.True(UI.Active(Dialog, "Standard (CRC's)"));
@@ -113,7 +114,7 @@ namespace tests
         {
             const string Dialog = "Recompress Data";
             ServerJobsSelect(ServerJobsAccount, ServerJobsGroup);
-            ServerJobsAdvanced("Recompress Data...");
+            ServerJobsAdvanced(ServerJobsAccount, "Recompress Data...");
             UI.WaitForWindow(Dialog);
             UI.Click(Dialog, "Start");
             UI.WaitForNoWindow(Dialog);
@@ -126,7 +127,7 @@ namespace tests
             const string Export = "Export Restore Snapshot", Import = "Import Backup Snapshot from disk";
             ServerJobsSelect(ServerJobsAccount, ServerJobsGroup);
             string guid = UI.AccountsRow(ServerJobsAccount, 27);
-            ServerJobsAdvanced("Export Restore Snapshot...");
+            ServerJobsAdvanced(ServerJobsAccount, "Export Restore Snapshot...");
             UI.WaitForWindow(Export);
             Assert.Equal(@"D:\Snapshots\Export\" + guid, UI.EntryText(Export, 0));
             Assert.False(UI.Sensitive(Export, "OK"));
@@ -138,7 +139,7 @@ namespace tests
             // nothing lies in the account's import folder: the console asks where the snapshot is
             UI.ServerJobsFocusMainWindow();
             UI.AccountsSelectAccounts(ServerJobsAccount);
-            ServerJobsAdvanced("Import Backup Snapshot...");
+            ServerJobsAdvanced(ServerJobsAccount, "Import Backup Snapshot...");
             UI.WaitForWindow(Import);
             Assert.Equal(@"D:\Snapshots\Import\" + guid, UI.EntryText(Import, 0));
             UI.TypeKeys(Import, 0, @"D:\Snapshots\Export\" + guid);
@@ -151,7 +152,7 @@ namespace tests
         public void ServerJobsPartialBackupsArePurged()
         {
             ServerJobsSelect(ServerJobsAccount, ServerJobsGroup);
-            ServerJobsAdvanced("Purge Partial Backups");
+            ServerJobsAdvanced(ServerJobsAccount, "Purge Partial Backups");
             ServerJobsAnswer("Warning", "All partial backups will be deleted");
             ServerJobsListed(ServerJobsAccount, (int)ProgressStatus.Maintenance + "|BackupPurgePartial: running");
         }
@@ -162,14 +163,14 @@ namespace tests
             const string Account = "bluebird-web", Confirm = "Proceed with data conversion?";
             string[] group = { "Storage Platform", "Customers", "Bluebird" };
             ServerJobsSelect(Account, group);
-            ServerJobsAdvanced("Convert Data to ESE Format");
+            ServerJobsAdvanced(Account, "Convert Data to ESE Format");
             ServerJobsAnswer("Error", "The group Customers\\Bluebird has no Ent Server Edition licence free");
 
             // another administrator gives the group an ESE licence
             ServerJobsGroupRpc().addPlugins("Customers", 3, 1, "");
             ServerJobsGroupRpc().addPlugins("Customers\\Bluebird", 3, 1, "");
             ServerJobsSelect(Account, group);
-            ServerJobsAdvanced("Convert Data to ESE Format");
+            ServerJobsAdvanced(Account, "Convert Data to ESE Format");
             UI.WaitForWindow(Confirm);
             Assert.False(UI.Sensitive(Confirm, "Next"));
             UI.Click(Confirm, "I confirm that each selected Backup Account's encryption key is available");
@@ -188,7 +189,7 @@ namespace tests
         {
             const string Dialog = "Change Account's Mirror Priority...";
             ServerJobsSelect(ServerJobsAccount, ServerJobsGroup);
-            ServerJobsAdvanced("Change Account's Mirror Priority...");
+            ServerJobsAdvanced(ServerJobsAccount, "Change Account's Mirror Priority...");
             UI.WaitForWindow(Dialog);
             UI.TypeKeys(Dialog, 0, "42");
             UI.Click(Dialog, "OK");

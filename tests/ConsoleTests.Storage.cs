@@ -810,9 +810,9 @@ namespace tests
             StorageOpen(StorageSs2);
             UI.StorageRightClick(StorageSs2);
             int opened = App.Browser.Opened.Length;
-            UI.StoragePickPopup("Reports", "3");
+            UI.StoragePickPopup("Reports", "Server Summary");
             StorageEventually(() => App.Browser.Opened.Length > opened, "the browser");
-            Assert.Matches(@"^https://127\.0\.0\.1:\d+/reports/3\?Server=" + Uri.EscapeDataString(StorageAddress("ss2")).Replace(".", "\\.") + @"&Session=\w+$", App.Browser.Opened.Last());
+            Assert.Matches(@"^https://127\.0\.0\.1:\d+/reports/ServerSummary\?Server=" + Uri.EscapeDataString(StorageAddress("ss2")).Replace(".", "\\.") + @"&Session=\w+$", App.Browser.Opened.Last());
         }
 
         [Fact, Order(262)]
