@@ -157,7 +157,8 @@ namespace tests
             ServerJobsListed(ServerJobsAccount, (int)ProgressStatus.Maintenance + "|BackupPurgePartial: running");
         }
 
-        [Fact, Order(465)]
+        // after the agents' tests, which open bluebird-web's agent as a Server Edition client
+        [Fact, Order(690)]
         public void ServerJobsAnAccountIsConvertedToEseOnceItsGroupHasTheLicence()
         {
             const string Account = "bluebird-web", Confirm = "Proceed with data conversion?";

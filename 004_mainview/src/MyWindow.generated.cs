@@ -1278,11 +1278,7 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
     {
         if (!string.IsNullOrEmpty(helpPath))
         {
-            // Mono's shell start opens no page, so there the page is given to xdg-open.
-            if (OSInfo.IsWindows)
-                Process.Start(helpPath);
-            else
-                Process.Start("xdg-open", "\"" + helpPath + "\"");
+            Utils.ShellOpen(helpPath);
         }
     }
 

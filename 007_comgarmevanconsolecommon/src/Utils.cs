@@ -973,12 +973,20 @@ namespace com.garmevan.console.common
             {
                 url = "https://" + url;
             }
-            // Starting a URL hands it to the shell, which opens the default handler for it. Mono's
-            // shell start never reaches xdg-open, so there the URL is given to xdg-open itself.
+            // Starting a URL hands it to the shell, which opens the default handler for it.
+            ShellOpen(url);
+        }
+
+        /// <summary>
+        /// Opens a page or file with the desktop's default handler. Mono's shell start never
+        /// reaches xdg-open, so there the target is given to xdg-open itself.
+        /// </summary>
+        public static void ShellOpen(string target)
+        {
             if (Environment.OSVersion.Platform == PlatformID.Unix)
-                System.Diagnostics.Process.Start("xdg-open", "\"" + url + "\"");
+                System.Diagnostics.Process.Start("xdg-open", "\"" + target + "\"");
             else
-                System.Diagnostics.Process.Start(url);
+                System.Diagnostics.Process.Start(target);
         }
 
         /// <summary>

@@ -230,11 +230,7 @@ namespace com.garmevan.console.guiutil
                 string helpUriStr = GetLocalHelpFile();
                 // Opens the help file with the shell's default handler; errors such as a missing
                 // file are shown to the user.
-                // Mono's shell start opens no page, so there the page is given to xdg-open.
-                if (common.OSInfo.IsWindows)
-                    Process.Start(helpUriStr);
-                else
-                    Process.Start("xdg-open", "\"" + helpUriStr + "\"");
+                common.Utils.ShellOpen(helpUriStr);
             }
             catch (Exception ex)
             {
