@@ -204,6 +204,11 @@ public class DebugInfoConnection
       {
         break;
       }
+      // Mono hands an interrupt that comes during a request on inside a WebException.
+      catch (Exception ex) when (ex.GetBaseException() is ThreadInterruptedException)
+      {
+        break;
+      }
       catch (Exception ex)
       {
         // Any failure drops the connection so the next pass builds a new one, possibly with a new
