@@ -242,7 +242,7 @@ namespace tests
         /// user clicks in (the tests run without one), and the view has taken in what came before
         /// (while it updates its actions, it drops the updates that focus changes ask for).
         /// </summary>
-        private void AccountsFocusMainWindow()
+        public void AccountsFocusMainWindow()
         {
             OnGtk(() => MainWindow.Present());
             WaitFor(() => MainWindow.HasToplevelFocus && !AccountsField<bool>("_isBusy"), "the main window to take the focus");

@@ -37,16 +37,6 @@ namespace tests
         /// <summary>Whether the accounts view is on show and done with its first showing (which selects the root of its tree).</summary>
         public bool ServerJobsViewReady() => OnGtk(() => AccountsView().Showing && AccountsField<bool>("_autoloaded"));
 
-        /// <summary>
-        /// Gives the main window the keyboard focus, as a user's click into it does: the view's menus
-        /// follow the list that has the focus.
-        /// </summary>
-        public void ServerJobsFocusMainWindow()
-        {
-            OnGtk(() => MainWindow.Present());
-            WaitFor(() => MainWindow.HasToplevelFocus, "the main window to have the focus");
-        }
-
         /// <summary>Chooses the first entry of a dialog's first combo box, as a user's pick from its list does.</summary>
         public string ServerJobsChooseFirst(string window) => OnGtk(() =>
         {

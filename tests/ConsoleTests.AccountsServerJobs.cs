@@ -28,7 +28,7 @@ namespace tests
             UI.AccountsShowView();
             Eventually(UI.ServerJobsViewReady, "the accounts view");
             UI.AccountsCloseDialogs();
-            UI.ServerJobsFocusMainWindow();
+            UI.AccountsFocusMainWindow();
             Eventually(() =>
             {
                 try
@@ -99,7 +99,7 @@ namespace tests
             XmlRpcStruct stored = ServerJobsGroupRpc().getSettingsOnFS("Customers\\Acme\\Office", new[] { ServerJobsAccount }, names, "")[0];
             Assert.Equal("True False True False False", string.Join(" ", names.Select(n => stored[n])));
 
-            UI.ServerJobsFocusMainWindow();
+            UI.AccountsFocusMainWindow();
             UI.AccountsSelectAccounts(ServerJobsAccount);
             ServerJobsAdvanced(ServerJobsAccount, "Integrity Checks", "Schedule an Integrity Check...");
             UI.WaitForWindow(Dialog);
@@ -137,7 +137,7 @@ namespace tests
             ServerJobsListed(ServerJobsAccount, (int)ProgressStatus.SnapshotExport + "|Exporting the backup of ", @" to D:\Snapshots\Export\" + guid);
 
             // nothing lies in the account's import folder: the console asks where the snapshot is
-            UI.ServerJobsFocusMainWindow();
+            UI.AccountsFocusMainWindow();
             UI.AccountsSelectAccounts(ServerJobsAccount);
             ServerJobsAdvanced(ServerJobsAccount, "Import Backup Snapshot...");
             UI.WaitForWindow(Import);
