@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using com.garmevan.rpc;
 using Xunit;
 
@@ -408,6 +410,59 @@ namespace tests
             UI.WaitForNoWindow(progress);
             // the next areas start from the account management view, as after the accounts' agent tests
             UI.AccountsShowView();
+        }
+
+        [Fact, Order(640)]
+        public void AgentsRefreshAfterAnUnansweredConnectToHostOpensNothing()
+        {
+            const string host = "Connect to host";
+            UI.ProgressShowView("Backup Agents");
+            int asked = AgentsAsked();
+            // no agent answers at the host: a listener there keeps quiet
+            using (var quiet = new UdpClient())
+            {
+                quiet.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                quiet.Client.Bind(new IPEndPoint(IPAddress.Loopback, 34566));
+                quiet.Client.ReceiveTimeout = 30000;
+                UI.AgentsSideTreeMenu();
+                UI.AgentsMenu(false, "Connect to host...");
+                UI.WaitForWindow(host);
+                UI.TypeKeys(host, 0, "127.0.0.1");
+                UI.Click(host, "OK");
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                Assert.StartsWith("command=RSVP", System.Text.Encoding.ASCII.GetString(quiet.Receive(ref from)));
+            }
+            UI.AgentsAction("Refresh", true);
+            AgentsEventually(() => AgentsAsked() == asked + 1 && UI.AgentsListed().Contains(AgentsListedAs("agent-bluebird-web")), "the agents' answers");
+            System.Threading.Thread.Sleep(1000);
+            Assert.DoesNotContain(AgentsConnect, UI.Windows());
+        }
+
+        [Fact, Order(641)]
+        public void AgentsTheMainWindowAnswersAfterTheResumeQuestion()
+        {
+            const string progress = "Backup progress";
+            AgentsConnectTo("bluebird-web", AgentsAddress);
+            AgentsEventually(() => UI.AgentsActionState("Backup") == "True,True", "the agent open");
+            // a backup stopped on the agent itself is offered for resuming
+            BackupSelectionRpc agent = AgentsDirect();
+            agent.startBackup();
+            agent.stopBackup();
+            UI.AgentsAction("Backup");
+            string question = UI.WaitForNewWindowAfter();
+            Assert.Contains("resume the failed backup", UI.Labels(question));
+            UI.Click(question, "Cancel");
+            UI.WaitForNoWindow(question);
+            // the main window answers: the backup is asked for again, and runs once answered
+            UI.AgentsAction("Backup");
+            UI.WaitForWindow(question);
+            UI.Click(question, "No");
+            UI.WaitForWindow(progress);
+            AgentsEventually(() => UI.Labels(progress).Contains("Ok"), "the Ok button");
+            UI.Click(progress, "Ok");
+            UI.WaitForNoWindow(progress);
+            UI.WaitForNoWindow(question);
+            Assert.Equal("0", AgentsDirect().getUserSettings()["backup.last.created"]);
         }
     }
 }

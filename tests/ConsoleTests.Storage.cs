@@ -756,6 +756,12 @@ namespace tests
             StorageOpen(StorageMs1);
             UI.StorageMenu("MirrorServer", "Advanced", "Change MirrorServer Password...");
             string auth = StorageNextDialog();
+            UI.Type(auth, "Current Password", "wrong");
+            StorageClose(auth, "Connect");
+            StorageMessage("Error", "Authorization failed");
+
+            UI.StorageMenu("MirrorServer", "Advanced", "Change MirrorServer Password...");
+            auth = StorageNextDialog();
             UI.Type(auth, "Current Password", "admin");
             int mark = StorageMark();
             StorageClose(auth, "Connect");
@@ -795,13 +801,14 @@ namespace tests
         {
             UI.StorageClick(StoragePlatformNode);
             StorageEventually(() => UI.StorageTableRows("StorageServers").Length == 4, "the platform's servers");
+            Assert.Contains("Saving  %", UI.StorageTableColumns());
             UI.StorageTableRightClick();
-            UI.StoragePickPopup("Show Saving as Percentage");
-            StorageEventually(() => UI.StorageTableColumns().Contains("Saving  %"), "the percentage column");
-            UI.StorageTableRightClick();
-            Assert.Contains("Hide Saving as Percentage", UI.StoragePopupItems());
             UI.StoragePickPopup("Hide Saving as Percentage");
             StorageEventually(() => !UI.StorageTableColumns().Contains("Saving  %"), "the percentage column to go");
+            UI.StorageTableRightClick();
+            Assert.Contains("Show Saving as Percentage", UI.StoragePopupItems());
+            UI.StoragePickPopup("Show Saving as Percentage");
+            StorageEventually(() => UI.StorageTableColumns().Contains("Saving  %"), "the percentage column");
         }
 
         [Fact, Order(261)]

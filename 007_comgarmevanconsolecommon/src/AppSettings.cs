@@ -101,7 +101,7 @@ namespace com.garmevan.console.common
         public int sortColumnID;
         public Gtk.SortType sortOrder = Gtk.SortType.Ascending;
         public PluginDisplay pluginDisplay = PluginDisplay.MultipleLines;
-        public bool displayStoragePercentages;
+        public bool displayStoragePercentages = true;
         public bool backupOperator;
 
         // reports

@@ -447,7 +447,7 @@ namespace com.garmevan.console.storagebase
                     if (info.Type == NodeType.FileServer || info.Type == NodeType.Mirror)
                     {
                         // validate with file server
-                        FSServiceXmlRPC rpc = new FSServiceXmlRPC(info.Url, info.UserName, info.Password, AccountServerManager.Instance.ActiveServer.ProxyUrl, false, null);
+                        FSServiceXmlRPC rpc = new FSServiceXmlRPC(info.Url, info.UserName, password, AccountServerManager.Instance.ActiveServer.ProxyUrl, false, null);
 
                         // An empty variable request serves only to prove the connection and
                         // credentials. Any exception means the check failed.

@@ -53,7 +53,7 @@ namespace com.garmevan.console.backupagentsview
 		private UdpClient listenSocket = null;
 		ArrayList nodeList = null;
 		ThreadNotify notify = null;
-    // The addresses of the host asked by "Connect to host..." until its first answer is listed.
+    // The addresses of the host asked by "Connect to host..." until its first answer is listed or Refresh asks all.
     private IPAddress[] connectHost = null;
     private int udpPort;
     private bool stopped = false;
@@ -675,6 +675,7 @@ namespace com.garmevan.console.backupagentsview
       }
       agentsPanel.Clear();
       expanded = false;
+      connectHost = null;
       this.refreshAgentList();
     }
     
@@ -703,6 +704,7 @@ namespace com.garmevan.console.backupagentsview
               Stock.Cancel, ResponseType.Cancel
             });
             ResponseType resp = (ResponseType)md.Run ();
+            md.Destroy();
             switch ((int)resp) {
             case (int)ResponseType.Yes:
               agentSettings.setString ("backup.retry.failed", "true");
@@ -731,7 +733,9 @@ namespace com.garmevan.console.backupagentsview
               Stock.Yes, ResponseType.Yes,
               Stock.No, ResponseType.No
             });
-            if (md.Run() == (int)ResponseType.No) {
+            int resp = md.Run();
+            md.Destroy();
+            if (resp == (int)ResponseType.No) {
               return;
             }
           }
