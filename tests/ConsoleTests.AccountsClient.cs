@@ -214,19 +214,9 @@ namespace tests
         public void AccountsClientGoToAccountAndASearchResultLandOnWhatTheyName()
         {
             AccountsOpen("Storage Platform", "Workshop");
-            string dialog = UI.Open("Tools", "Go to Account...");
-            UI.TypeKeys(dialog, 0, "Customers\\Bluebird\\bluebird-web");
-            UI.Click(dialog, "OK");
-            UI.WaitForNoWindow(dialog);
-            AccountsEventually(() => UI.AccountsClientSelectedAccounts().SequenceEqual(new[] { "bluebird-web" }), "bluebird-web selected");
-            Assert.Equal("Bluebird", UI.AccountsSelectedNode());
+            AccountsClientGoTo("Customers\\Bluebird\\bluebird-web", "bluebird-web", "Bluebird");
             // an account of a group that has groups of its own
-            dialog = UI.Open("Tools", "Go to Account...");
-            UI.TypeKeys(dialog, 0, "Customers\\Acme\\acme-fileserver");
-            UI.Click(dialog, "OK");
-            UI.WaitForNoWindow(dialog);
-            AccountsEventually(() => UI.AccountsClientSelectedAccounts().SequenceEqual(new[] { "acme-fileserver" }), "acme-fileserver selected");
-            Assert.Equal("Acme", UI.AccountsSelectedNode());
+            AccountsClientGoTo("Customers\\Acme\\acme-fileserver", "acme-fileserver", "Acme");
             Assert.False(UI.AccountsSummaryShowing());
 
             UI.AccountsDo("Search");
@@ -238,6 +228,30 @@ namespace tests
             UI.Click("Search", "OK");
             UI.WaitForNoWindow("Search");
             AccountsEventually(() => UI.AccountsSelectedNode() == "Acme", "Acme selected");
+        }
+
+        [Fact, Order(170)]
+        public void AccountsClientGoToAccountFindsAnAccountByItsNameOrGuid()
+        {
+            AccountsOpen("Storage Platform", "Workshop");
+            AccountsClientGoTo("acme-fileserver", "acme-fileserver", "Acme");
+            AccountsClientGoTo("6f1c2a4e-0b7d-4c1e-9a53-2d8e4f6a1b05", "bluebird-web", "Bluebird");
+            AccountsClientGoTo("no-such-account");
+            Assert.Contains("Account not found", AccountsClientAnswer("OK", AccountsClientMain));
+        }
+
+        /// <summary>Tools → Go to Account... with the text typed; waits for the account named to be selected in its group.</summary>
+        private static void AccountsClientGoTo(string text, string account = null, string group = null)
+        {
+            string dialog = UI.Open("Tools", "Go to Account...");
+            UI.TypeKeys(dialog, 0, text);
+            UI.Click(dialog, "OK");
+            UI.WaitForNoWindow(dialog);
+            if (account != null)
+            {
+                AccountsEventually(() => UI.AccountsClientSelectedAccounts().SequenceEqual(new[] { account }), account + " selected");
+                Assert.Equal(group, UI.AccountsSelectedNode());
+            }
         }
 
         [Fact, Order(156)]

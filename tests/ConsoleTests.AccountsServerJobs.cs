@@ -81,6 +81,14 @@ namespace tests
             UI.Click(Dialog, "Start");
             UI.WaitForNoWindow(Dialog);
             ServerJobsListed(ServerJobsAccount, (int)ProgressStatus.IntegrityCheck + "|Standard integrity check");
+
+            // a second check waits in the server's queue: the box names the server and the account
+            UI.AccountsFocusMainWindow();
+            UI.AccountsSelectAccounts(ServerJobsAccount);
+            ServerJobsAdvanced(ServerJobsAccount, "Integrity Checks", "Initiate Integrity Check...");
+            UI.WaitForWindow(Dialog);
+            UI.Click(Dialog, "Start");
+            ServerJobsAnswer("Info", "Integrity check queued on StorageServer " + UI.AccountsRow(ServerJobsAccount, 11) + " for account " + ServerJobsAccount);
         }
 
         [Fact, Order(461)]
@@ -126,9 +134,10 @@ namespace tests
         {
             const string Export = "Export Restore Snapshot", Import = "Import Backup Snapshot from disk";
             ServerJobsSelect(ServerJobsAccount, ServerJobsGroup);
-            string guid = UI.AccountsRow(ServerJobsAccount, 27);
+            string guid = UI.AccountsRow(ServerJobsAccount, 27), server = UI.AccountsRow(ServerJobsAccount, 11);
             ServerJobsAdvanced(ServerJobsAccount, "Export Restore Snapshot...");
             UI.WaitForWindow(Export);
+            Assert.Contains("The Restore Snapshot location on StorageServer at " + server + ":", UI.Labels(Export));
             Assert.Equal(@"D:\Snapshots\Export\" + guid, UI.EntryText(Export, 0));
             Assert.False(UI.Sensitive(Export, "OK"));
             UI.ServerJobsChooseFirst(Export);
@@ -141,6 +150,7 @@ namespace tests
             UI.AccountsSelectAccounts(ServerJobsAccount);
             ServerJobsAdvanced(ServerJobsAccount, "Import Backup Snapshot...");
             UI.WaitForWindow(Import);
+            Assert.Contains("location on StorageServer at " + server + ":", UI.Labels(Import));
             Assert.Equal(@"D:\Snapshots\Import\" + guid, UI.EntryText(Import, 0));
             UI.TypeKeys(Import, 0, @"D:\Snapshots\Export\" + guid);
             UI.Click(Import, "OK");

@@ -191,7 +191,7 @@ namespace tests
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
         }
 
-        /// <summary>Product Help opens the page of the view shown, a dialog's Help button the dialog's page, both shipped in help/.</summary>
+        /// <summary>Product Help opens the page of the view shown, a dialog's Help button the dialog's page, both shipped in help/; Disconnect opens none.</summary>
         [Fact, Order(18)]
         public void LoginHelpOpensThePagesOfTheViewShownAndOfADialog()
         {
@@ -211,6 +211,14 @@ namespace tests
             Assert.Contains("<title>Options</title>", File.ReadAllText(App.Browser.Opened.Last()));
             UI.Click("Options", "Cancel");
             UI.WaitForNoWindow("Options");
+
+            // Disconnect clears Product Help's tick, which opens nothing more
+            int shown = App.Browser.Opened.Length;
+            UI.Menu("Connections", "Stand-in", "Disconnect");
+            UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
+            UI.Menu("Connections", "Stand-in", "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            Assert.Equal(shown, App.Browser.Opened.Length);
         }
 
         /// <summary>

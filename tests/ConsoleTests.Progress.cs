@@ -282,6 +282,8 @@ namespace tests
             UI.ProgressRecordEvents();
             UI.DebugTextMenu("Stand-in", "SPLogin");
             ProgressChoose("Go To Account");
+            // no account has that name: the accounts view says so
+            ServerJobsAnswer("Error", "Account not found");
             ProgressUntil(() => UI.ProgressFiredEvents().Contains((int)FrameworkEventId.LoadAccount + ":SPLogin:"), "the account's event");
             Assert.Equal("Account Management", UI.ProgressCurrentView());
             UI.ProgressShowView("Progress");

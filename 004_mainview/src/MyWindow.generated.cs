@@ -1276,7 +1276,9 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
 
     private void OnHelpMenuItemActivate (object sender, EventArgs e)
     {
-        if (!string.IsNullOrEmpty(helpPath))
+        // Clearing the tick (Disconnect, the help panel's iconify button) activates the item too:
+        // only a tick opens the page.
+        if (helpMenuItem.Active && !string.IsNullOrEmpty(helpPath))
         {
             Utils.ShellOpen(helpPath);
         }

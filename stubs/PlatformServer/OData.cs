@@ -6,14 +6,15 @@ namespace PlatformServer;
 
 /// <summary>
 /// The small part of OData query options that the console sends, applied to rows of field values:
-/// $filter as clauses joined by "and", each contains(Field,'text') or Field eq 'text' (both
-/// case-insensitive); $orderby as a comma list of fields, each optionally "desc"; $top; $select.
+/// $filter as clauses joined by "and", each contains(Field,'text'), Field eq 'text' (both
+/// case-insensitive) or Field eq number; $orderby as a comma list of fields, each optionally
+/// "desc"; $top; $select.
 /// Anything else in $filter, or an unknown field, is a FormatException.
 /// </summary>
 public static class OData
 {
     private static readonly Regex Clause = new(
-        @"\G\s*(?:(?<contains>contains)\(\s*(?<field>\w+)\s*,\s*'(?<text>(?:[^']|'')*)'\s*\)|(?<field>\w+)\s+eq\s+'(?<text>(?:[^']|'')*)')\s*",
+        @"\G\s*(?:(?<contains>contains)\(\s*(?<field>\w+)\s*,\s*'(?<text>(?:[^']|'')*)'\s*\)|(?<field>\w+)\s+eq\s+(?:'(?<text>(?:[^']|'')*)'|(?<text>\d+)))\s*",
         RegexOptions.IgnoreCase);
 
     private static readonly Regex And = new(@"\Gand\b", RegexOptions.IgnoreCase);

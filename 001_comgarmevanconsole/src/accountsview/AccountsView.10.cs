@@ -526,7 +526,7 @@ namespace com.garmevan.console.accountsview
                     dateStrings[i] = backups[i].ToLocalTime().ToString();
                 }
                 // The second argument is true when the proxy holds no key for this account.
-                var restoreDialog = new SnapshotRestoreDialog("Export Restore Snapshot",!accountServerProxy.ContainsKey(accountId), accountName, MainWindow, dateStrings);
+                var restoreDialog = new SnapshotRestoreDialog("Export Restore Snapshot",!accountServerProxy.ContainsKey(accountId), ipPortPrimary, MainWindow, dateStrings);
 
                 // The export location is prefilled with the server's default path for
                 // SnapshotExport, and the user can edit it.
@@ -583,7 +583,7 @@ namespace com.garmevan.console.accountsview
                     return;
                 }
 
-                var restoreDialog = new BackupSnapshotImportDialog("Import Backup Snapshot from disk",false, accountName, MainWindow);
+                var restoreDialog = new BackupSnapshotImportDialog("Import Backup Snapshot from disk",false, ipPortPrimary, MainWindow);
 
                 // The import location is prefilled with the server's default path for
                 // SnapshotImport.

@@ -86,6 +86,20 @@ namespace com.garmevan.console.accountsview
 				}
 				if (!found)
 				{
+					// a bare name that is no group of the root is an account's name or GUID: its path is asked for
+					if (!path.Contains("\\"))
+					{
+						try
+						{
+							var api = new REST.AsAccountsApi(AccountServerManager.Instance.ActiveServer);
+							SelectPath(Guid.TryParse(name, out Guid guid) ? api.GetAccountPath(guid) : api.GetAccountPath(name));
+						}
+						catch (Exception ex)
+						{
+							guiutil.DialogUtils.ShowException(MainWindow, ex);
+						}
+						return;
+					}
 					SelectAccount(name);
 					return;
 				}
