@@ -97,23 +97,13 @@ namespace tests
         /// Chooses a region in the toolbar's region box as a user does: the box, on screen, pops up
         /// its list and the region is clicked in it.
         /// </summary>
-        public void ProgressChooseRegion(string name)
+        public void ProgressChooseRegion(string name) => ChooseInList(() =>
         {
-            Post(() =>
-            {
-                var combo = Reachable((ComboBox)ProgressPluginField("ProgressView", "cmbRegions"));
-                if (!combo.IsMapped)
-                    throw new InvalidOperationException("A user cannot reach the region box: it lies beyond the toolbar's width");
-                combo.Popup();
-            });
-            WaitForPopup();
-            OnGtk(() =>
-            {
-                var combo = (ComboBox)ProgressPluginField("ProgressView", "cmbRegions");
-                Menu list = Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().First(m => m.AttachWidget == combo);
-                list.ActivateItem(Reachable((MenuItem)list.Children[Array.IndexOf(ProgressColumnOf(combo.Model, 0), name)]), true);
-            });
-        }
+            var combo = (ComboBox)ProgressPluginField("ProgressView", "cmbRegions");
+            if (!combo.IsMapped)
+                throw new InvalidOperationException("A user cannot reach the region box: it lies beyond the toolbar's width");
+            return combo;
+        }, combo => Array.IndexOf(ProgressColumnOf(combo.Model, 0), name));
 
         private static TreePath ProgressSelect(string account)
         {

@@ -105,36 +105,6 @@ namespace tests
             OnGtk(() => Window("Files").Destroy());
         }
 
-        /// <summary>The middle of a widget, on the screen.</summary>
-        private static int[] OnScreen(Widget widget)
-        {
-            widget.Toplevel.GdkWindow.GetOrigin(out int x, out int y);
-            widget.TranslateCoordinates(widget.Toplevel, widget.Allocation.Width / 2, widget.Allocation.Height / 2, out int dx, out int dy);
-            return new[] { x + dx, y + dy };
-        }
-
-        private static void Pointer(IntPtr display, int x, int y)
-        {
-            XTestFakeMotionEvent(display, -1, x, y, UIntPtr.Zero);
-            XSync(display, 0);
-            System.Threading.Thread.Sleep(50);
-        }
-
-        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
-        private static extern IntPtr XOpenDisplay(string name);
-
-        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
-        private static extern int XCloseDisplay(IntPtr display);
-
-        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
-        private static extern int XSync(IntPtr display, int discard);
-
-        [System.Runtime.InteropServices.DllImport("libXtst.so.6")]
-        private static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
-
-        [System.Runtime.InteropServices.DllImport("libXtst.so.6")]
-        private static extern int XTestFakeButtonEvent(IntPtr display, uint button, int press, UIntPtr delay);
-
         /// <summary>Clicks the start button twice at once, as a quick user would: the import starts and is paused at once.</summary>
         public void StartAndPauseImport() => OnGtk(() =>
         {

@@ -213,21 +213,8 @@ namespace tests
             return item;
         }
 
-        /// <summary>Picks an item of the open pop-up menu as a click does: the menu closes, then the item acts.</summary>
-        public void StoragePickPopup(params string[] path)
-        {
-            WaitForPopup();
-            Post(() => StoragePick(path));
-        }
-
-        private static void StoragePick(string[] path)
-        {
-            Menu menu = StorageOpenPopup();
-            MenuItem item = Reachable(StoragePopupItem(path));
-            menu.Deactivate();
-            item.Activate();
-            GLib.Signal.Emit(menu, "selection-done");
-        }
+        /// <summary>Picks an item of the open pop-up menu (a submenu's item by the path to it) while the menu is up, as a click does.</summary>
+        public void StoragePickPopup(params string[] path) => AccountsPopupItem(path);
 
         /// <summary>Closes the open pop-up menu without picking anything.</summary>
         public void StorageClosePopup()

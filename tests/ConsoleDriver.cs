@@ -432,6 +432,22 @@ namespace tests
             Post(() => Reachable(PopupMenuItem(path)).Activate());
         }
 
+        /// <summary>
+        /// Chooses an entry of a combo box as a user does: the box pops up its list and the entry
+        /// (by its position) is clicked in it.
+        /// </summary>
+        private void ChooseInList(Func<ComboBox> box, Func<ComboBox, int> entry)
+        {
+            Post(() => Reachable(box()).Popup());
+            WaitForPopup();
+            OnGtk(() =>
+            {
+                ComboBox combo = box();
+                Menu list = Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().First(m => m.AttachWidget == combo);
+                list.ActivateItem(Reachable((MenuItem)list.Children[entry(combo)]), true);
+            });
+        }
+
         /// <summary>A right click's menu pops up once the GTK thread has taken in the click.</summary>
         private void WaitForPopup() =>
             WaitFor(() => Gtk.Window.ListToplevels().Where(w => w.Visible).SelectMany(w => w.Children).OfType<Menu>().Any(), "a pop-up menu");
@@ -447,6 +463,78 @@ namespace tests
             }
             return item;
         }
+
+        /// <summary>
+        /// Clicks an item of the open pop-up menu by its label (a submenu's item by the path to it)
+        /// with the X server's own pointer (XTEST), as a user's mouse does: the pointer rests on
+        /// each item on the way until it is lit (and its submenu is up), then the button goes down
+        /// and up on the last. The pointer then goes back where it was: with no window manager on
+        /// the display, the keyboard focus follows it.
+        /// </summary>
+        public void PointerPopupItem(params string[] labels)
+        {
+            WaitForPopup();
+            int[] was = OnGtk(() =>
+            {
+                Gdk.Display.Default.GetPointer(out int x, out int y);
+                return new[] { x, y };
+            });
+            IntPtr display = XOpenDisplay(null);
+            try
+            {
+                for (int i = 1; i <= labels.Length; i++)
+                {
+                    string[] path = labels.Take(i).ToArray();
+                    int[] at = OnGtk(() => OnScreen(Reachable(PopupMenuItem(path))));
+                    // a menu that pops up leaves the first move over it unheeded
+                    Pointer(display, at[0] - 5, at[1]);
+                    Pointer(display, at[0], at[1]);
+                    WaitFor(() => PopupMenuItem(path).State == StateType.Prelight
+                                  && (i == labels.Length || PopupMenuItem(path).Submenu is Menu { Toplevel: { Visible: true } }), "the pointer on " + string.Join(" > ", path));
+                }
+                XTestFakeButtonEvent(display, 1, 1, UIntPtr.Zero);
+                XSync(display, 0);
+                Thread.Sleep(100);
+                XTestFakeButtonEvent(display, 1, 0, UIntPtr.Zero);
+                XSync(display, 0);
+                Thread.Sleep(100);
+                Pointer(display, was[0], was[1]);
+            }
+            finally
+            {
+                XCloseDisplay(display);
+            }
+        }
+
+        /// <summary>The middle of a widget, on the screen.</summary>
+        private static int[] OnScreen(Widget widget)
+        {
+            widget.Toplevel.GdkWindow.GetOrigin(out int x, out int y);
+            widget.TranslateCoordinates(widget.Toplevel, widget.Allocation.Width / 2, widget.Allocation.Height / 2, out int dx, out int dy);
+            return new[] { x + dx, y + dy };
+        }
+
+        private static void Pointer(IntPtr display, int x, int y)
+        {
+            XTestFakeMotionEvent(display, -1, x, y, UIntPtr.Zero);
+            XSync(display, 0);
+            Thread.Sleep(50);
+        }
+
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(string name);
+
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr display);
+
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        private static extern int XSync(IntPtr display, int discard);
+
+        [System.Runtime.InteropServices.DllImport("libXtst.so.6")]
+        private static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
+
+        [System.Runtime.InteropServices.DllImport("libXtst.so.6")]
+        private static extern int XTestFakeButtonEvent(IntPtr display, uint button, int press, UIntPtr delay);
 
         public string ToolbarStyles() => OnGtk(() => string.Join(",", Descendants(MainWindow).OfType<Toolbar>().Where(t => t.Visible).Select(t => t.ToolbarStyle + "/" + t.IconSize)));
 

@@ -234,7 +234,9 @@ namespace tests
         public void AccountsACollectionsLevelIsSet()
         {
             string[] partners = { "Storage Platform", "Partners" };
-            AccountsNodeMenu(partners, "Set Group Type", "Marketplace");
+            AccountsOpen(partners);
+            UI.AccountsRightClickNode(partners);
+            UI.PointerPopupItem("Set Group Type", "Marketplace");
             AccountsEventually(() => (string)AccountsSettingsOf("Partners")["groupLevel"] == "Marketplace", "the level on the server");
             int before = App.Server.Calls.Length;
             AccountsNodeMenu(partners, "Set Group Type", "Base Product", "Xero");
@@ -242,6 +244,17 @@ namespace tests
             Assert.Contains(AccountsCallsSince(before), c => c.StartsWith("admin PATCH /api/backup/groups/") && c.EndsWith(" 200"));
             AccountsNodeMenu(partners, "Set Group Type", "Clear");
             AccountsEventually(() => !AccountsSettingsOf("Partners").ContainsKey("groupLevel"), "the level cleared");
+        }
+
+        [Fact, Order(159)]
+        public void AccountsAnAccountsGuidIsCopied()
+        {
+            AccountsOpen("Storage Platform", "Customers", "Bluebird");
+            AccountsEventually(() => UI.AccountsRow("bluebird-sql", 0) == "bluebird-sql", "the group's accounts");
+            UI.AccountsSelectAccounts("bluebird-sql");
+            UI.AccountsRightClickAccount("bluebird-sql");
+            UI.PointerPopupItem("Advanced", "Copy Account GUID to Clipboard");
+            AccountsEventually(() => UI.ClipboardText() == UI.AccountsRow("bluebird-sql", 27), "the account's GUID");
         }
     }
 }

@@ -196,7 +196,7 @@ namespace tests
             UI.Click(Dialog, "OK");
             UI.WaitForNoWindow(Dialog);
             Eventually(() => (int)ServerJobsGroupRpc().getUserDataList("Customers\\Acme\\Office", ServerJobsAccount, "").Single()["mirrorPriority"] == 42, "the priority stored");
-            UI.ServerJobsMenu("Account", "Refresh");
+            UI.AccountsDo("AccountsRefresh");
             Eventually(() => UI.AccountsRow(ServerJobsAccount, 43) == "42", "the priority read back");
         }
     }

@@ -174,7 +174,7 @@ namespace tests
             UI.WaitForNoWindow(edit);
 
             UI.ClickMainToolItem("Connect");
-            UI.PopupMenu("Labs", "Stand-in");
+            UI.PointerPopupItem("Labs", "Stand-in");
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
             Assert.Equal("Garmevan Pro Console [Stand-in]", UI.MainTitle());
 

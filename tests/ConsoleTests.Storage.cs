@@ -810,7 +810,7 @@ namespace tests
             StorageOpen(StorageSs2);
             UI.StorageRightClick(StorageSs2);
             int opened = App.Browser.Opened.Length;
-            UI.StoragePickPopup("Reports", "Server Summary");
+            UI.PointerPopupItem("Reports", "Server Summary");
             StorageEventually(() => App.Browser.Opened.Length > opened, "the browser");
             Assert.Matches(@"^https://127\.0\.0\.1:\d+/reports/ServerSummary\?Server=" + Uri.EscapeDataString(StorageAddress("ss2")).Replace(".", "\\.") + @"&Session=\w+$", App.Browser.Opened.Last());
         }

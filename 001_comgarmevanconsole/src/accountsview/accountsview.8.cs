@@ -454,7 +454,7 @@ namespace com.garmevan.console.accountsview
                     }
 
                     Menu menu = (Menu)_uim.GetWidget("/UsersPopup");
-                    menu.Popup();                                        
+                    menu.Popup(null, null, null, 0, args.Event.Time);
                     TelemetryHelper.RecordOpenContextMenu("Account");
                     args.RetVal = true; // To prevent a double popup...
                 }
@@ -612,7 +612,7 @@ namespace com.garmevan.console.accountsview
                 {
                     UpdateButtonVisibilities();
                     TelemetryHelper.RecordOpenContextMenu(telemetryType);
-                    menu.Popup();
+                    menu.Popup(null, null, null, 0, e.Event.Time);
                 }
             }
         }

@@ -334,7 +334,7 @@ namespace com.garmevan.console.storagebase
                     selectionDoneHandler = new EventHandler(TreeMenuSelectionDone);
 
                 menu.SelectionDone += selectionDoneHandler;
-                menu.Popup(null, null, null, a.Event.Button, a.Event.Time);
+                menu.Popup(null, null, null, 0, a.Event.Time);
             }
             else
             {

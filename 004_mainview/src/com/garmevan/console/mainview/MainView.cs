@@ -423,7 +423,7 @@ namespace com.garmevan.console.mainview
                 _itemConnectActionsMergeID = _uim.AddUiFromString(popXml);
 
                 var popup = (Menu) _uim.GetWidget("/ConnectMenu");
-                popup.Popup();
+                popup.Popup(null, null, null, 0, Gtk.Global.CurrentEventTime);
             }
         }
 
