@@ -247,9 +247,11 @@ namespace tests
             UI.Click(Wizard, "Finish");
             UI.WaitForNoWindow(Wizard);
             AccountsWaitFor(() => ConsoleDriver.AccountsNodesOnGtk().Contains("    Echo"), "the new group in the left tree");
-            AccountsWaitFor(() => ConsoleDriver.AccountsLicencesDueForOnGtk() == "Echo", "the new group selected");
-            // the new group is selected, and its licences are offered once the user comes back to the list
-            UI.AccountsFocusSummary();
+            // the new group is selected, and its licences are offered once the main window has the focus again
+            // (at once where the pointer rests on it)
+            AccountsWaitFor(() => ConsoleDriver.AccountsLicencesDueForOnGtk() == "Echo" || Gtk.Window.ListToplevels().Any(w => w.Visible && w.Title == "Editing group"), "the new group selected");
+            if (!UI.Windows().Contains("Editing group"))
+                UI.AccountsFocusSummary();
             UI.WaitForWindow("Editing group");
             Assert.Equal("Licences", UI.AccountsTab("Editing group"));
             UI.Click("Editing group", "Cancel");
