@@ -41,14 +41,17 @@ namespace tests
             }
         }
 
-        /// <summary>Starts the console (once a process) against a server whose sessions expire after the given time.</summary>
-        public static ConsoleApp Start(int? sessionTimeoutSeconds)
+        /// <summary>
+        /// Starts the console (once a process) against a server whose sessions expire after the
+        /// given time, with Saving as Percentage on or off in its settings.
+        /// </summary>
+        public static ConsoleApp Start(int? sessionTimeoutSeconds, bool savingAsPercentage = true)
         {
             lock (typeof(ConsoleApp))
-                return instance = new ConsoleApp(sessionTimeoutSeconds);
+                return instance = new ConsoleApp(sessionTimeoutSeconds, savingAsPercentage);
         }
 
-        private ConsoleApp(int? sessionTimeoutSeconds)
+        private ConsoleApp(int? sessionTimeoutSeconds, bool savingAsPercentage = true)
         {
             Server = new PlatformServerProcess(sessionTimeoutSeconds);
             SettingsDir = Program.TempFolder();
@@ -62,7 +65,7 @@ namespace tests
             Driver = (ConsoleDriver)domain.CreateInstanceAndUnwrap(typeof(ConsoleDriver).Assembly.FullName, typeof(ConsoleDriver).FullName);
             // the settings of an earlier run: the stand-in server is the default connection, to be
             // reconnected on start
-            Driver.PrepareSettings(SettingsDir, Server.Port);
+            Driver.PrepareSettings(SettingsDir, Server.Port, savingAsPercentage);
             // started as `mono Console.exe OverrideSSIP`, which offers the accounts' storage-server address override
             main = new Thread(() => domain.ExecuteAssembly(Path.Combine(Program.BinDir, "Console.exe"), new[] { "OverrideSSIP" })) { IsBackground = true };
             main.Start();

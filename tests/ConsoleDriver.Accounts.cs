@@ -110,6 +110,9 @@ namespace tests
         public static string AccountsSelectedNodeOnGtk() =>
             AccountsTree("_leftTree").Selection.GetSelected(out TreeModel model, out TreeIter iter) ? (string)model.GetValue(iter, 1) : null;
 
+        /// <summary>True while the account list is its window's focus widget.</summary>
+        public static bool AccountsListFocusedOnGtk() => AccountsTree("_groupSpecificTree").IsFocus;
+
         public static int AccountsRowCountOnGtk() => AccountsTree("_groupSpecificTree").Model?.IterNChildren() ?? 0;
 
         public static int AccountsSummaryRowCountOnGtk() => AccountsTree("_groupSummaryTree").Model?.IterNChildren() ?? 0;
@@ -205,12 +208,22 @@ namespace tests
         public void AccountsRightClickNode(params string[] names) => AccountsRightClick("_leftTree", model => FindNode(model, names));
 
         /// <summary>Right-clicks an account's row in the account list (a selected row stays selected with the others), which pops up the accounts' menu.</summary>
-        public void AccountsRightClickAccount(string account) => AccountsRightClick("_groupSpecificTree", model =>
+        public void AccountsRightClickAccount(string account) => AccountsRightClick("_groupSpecificTree", model => AccountRow(model, account));
+
+        private static TreeIter AccountRow(TreeModel model, string account)
         {
             TreeIter found = TreeIter.Zero;
             model.Foreach((m, path, iter) => { found = Convert.ToString(m.GetValue(iter, 0)) == account ? iter : found; return !found.Equals(TreeIter.Zero); });
             return found.Equals(TreeIter.Zero) ? throw new InvalidOperationException("No account " + account) : found;
-        });
+        }
+
+        /// <summary>Clicks a left-tree node with the pointer (see PointerClickRow).</summary>
+        public void AccountsPointerClickNode(uint button, params string[] names) =>
+            PointerClickRow(() => AccountsTree("_leftTree"), model => model.GetPath(FindNode(model, names)), button);
+
+        /// <summary>Clicks an account's row in the account list with the pointer (see PointerClickRow).</summary>
+        public void AccountsPointerClickAccount(uint button, string account) =>
+            PointerClickRow(() => AccountsTree("_groupSpecificTree"), model => model.GetPath(AccountRow(model, account)), button);
 
         /// <summary>
         /// A right click on a tree's row as the view takes it: the button goes down on the row (the

@@ -74,6 +74,9 @@ namespace tests
             SendKeyRelease(tree, Gdk.Key.Down);
         });
 
+        /// <summary>Right-clicks a row of the Standard tree with the pointer (see PointerClickRow).</summary>
+        public void ReportsPointerRightClick(string name) => PointerClickRow(() => ReportsField<TreeView>("stdTree"), model => StandardRow(name), 3);
+
         /// <summary>Double-clicks (activates) a row of the Standard tree, which opens its properties.</summary>
         public void ReportsActivate(string name) => Post(() =>
         {

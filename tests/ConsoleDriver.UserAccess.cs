@@ -114,6 +114,14 @@ namespace tests
             });
         });
 
+        /// <summary>Right-clicks the row with that name in the shown list with the pointer (see PointerClickRow).</summary>
+        public void UserAccessPointerRightClick(string name) => PointerClickRow(UserAccessList, model =>
+        {
+            TreePath found = null;
+            model.Foreach((m, path, iter) => (found = Convert.ToString(m.GetValue(iter, 1)) == name ? path.Copy() : null) != null);
+            return found ?? throw new InvalidOperationException("No row " + name);
+        }, 3);
+
         /// <summary>Double-clicks the row with that name in the shown list (its properties dialog opens).</summary>
         public void UserAccessActivate(string name) => Post(() =>
         {

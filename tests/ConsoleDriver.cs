@@ -23,7 +23,7 @@ namespace tests
         /// registered here first: GTK# registers them once a process, so the console's domain
         /// must be the first to do it.
         /// </summary>
-        public void PrepareSettings(string folder, int port)
+        public void PrepareSettings(string folder, int port, bool savingAsPercentage)
         {
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GLib.GType).TypeHandle);
             AppSettings.AppDataDir = folder;
@@ -31,6 +31,7 @@ namespace tests
             AccountServerManager.Instance.Add(server);
             AppSettings.Instance.reconnectOnStartUp = true;
             AppSettings.Instance.defaultNameServer = server.UniqueName;
+            AppSettings.Instance.displayStoragePercentages = savingAsPercentage;
             AppSettings.Instance.Save();
         }
 
@@ -499,6 +500,43 @@ namespace tests
                 XSync(display, 0);
                 Thread.Sleep(100);
                 Pointer(display, was[0], was[1]);
+            }
+            finally
+            {
+                XCloseDisplay(display);
+            }
+        }
+
+        /// <summary>
+        /// Clicks a tree's row (shown first) with the X server's own pointer (XTEST): the button
+        /// goes down and up at once, so both reach the program together, as a quick click's do.
+        /// </summary>
+        private void PointerClickRow(Func<TreeView> tree, Func<TreeModel, TreePath> row, uint button)
+        {
+            // the point in the row's first cell, once the tree has scrolled to it (null before)
+            int[] RowOnScreen()
+            {
+                TreeView view = Reachable(tree());
+                TreePath path = row(view.Model);
+                view.ExpandToPath(path);
+                view.ScrollToCell(path, null, false, 0, 0);
+                Gdk.Rectangle cell = view.GetCellArea(path, view.Columns.First(c => c.Visible));
+                int cellX = cell.X + Math.Min(cell.Width / 2, 30), cellY = cell.Y + cell.Height / 2;
+                if (cellX >= view.VisibleRect.Width || cellY < 0 || cellY >= view.VisibleRect.Height
+                    || !view.GetPathAtPos(cellX, cellY, out TreePath there) || there.Compare(path) != 0)
+                    return null;
+                view.BinWindow.GetOrigin(out int x, out int y);
+                return new[] { x + cellX, y + cellY };
+            }
+            int[] at = null;
+            WaitFor(() => (at = RowOnScreen()) != null, "the row to click on");
+            IntPtr display = XOpenDisplay(null);
+            try
+            {
+                Pointer(display, at[0], at[1]);
+                XTestFakeButtonEvent(display, button, 1, UIntPtr.Zero);
+                XTestFakeButtonEvent(display, button, 0, UIntPtr.Zero);
+                XSync(display, 0);
             }
             finally
             {

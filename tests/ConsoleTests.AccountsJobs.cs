@@ -246,6 +246,22 @@ namespace tests
             AccountsEventually(() => !AccountsSettingsOf("Partners").ContainsKey("groupLevel"), "the level cleared");
         }
 
+        [Fact, Order(128)]
+        public void AccountsTheFirstRightClickOnANodeShowsThatNodesMenu()
+        {
+            AccountsOpen("Storage Platform", "Customers", "Bluebird");
+            AccountsEventually(() => UI.AccountsRow("bluebird-sql", 0) == "bluebird-sql", "the group's accounts");
+            UI.AccountsFocusMainWindow();
+            UI.AccountsPointerClickAccount(1, "bluebird-sql");
+            AccountsWaitFor(ConsoleDriver.AccountsListFocusedOnGtk, "the account list to take the focus");
+            UI.AccountsFocusMainWindow();
+            UI.AccountsPointerClickNode(3, "Storage Platform", "Customers");
+            // the menu's items follow the view's update, which the click sets off
+            AccountsEventually(() => UI.StoragePopupItems().Contains("Set Group Type"), "the collection's menu");
+            Assert.Equal("Customers", UI.AccountsSelectedNode());
+            UI.StorageClosePopup();
+        }
+
         [Fact, Order(159)]
         public void AccountsAnAccountsGuidIsCopied()
         {

@@ -165,6 +165,18 @@ namespace tests
             Assert.Contains(",SendDay=LastDayOfMonth,", saved);
         }
 
+        [Fact, Order(513)]
+        public void ReportsAStandardReportIsConfiguredFromItsPopUpMenu()
+        {
+            ReportsShowStandard();
+            UI.ReportsPointerRightClick("Overview");
+            UI.PointerPopupItem("Configure");
+            const string dialog = "Specific report properties Overview";
+            UI.WaitForWindow(dialog);
+            UI.Click(dialog, "Cancel");
+            UI.WaitForNoWindow(dialog);
+        }
+
         [Fact, Order(506)]
         public void ReportsAReportIsSentNow()
         {

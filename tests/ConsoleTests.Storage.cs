@@ -833,5 +833,33 @@ namespace tests
             Assert.Contains("admin service.GetVariableValues OK", StorageCallsSince(mark));
             StorageEventually(() => UI.StorageMenuLabel() == "StorageServer", "the StorageServer menu");
         }
+
+        /// <summary>
+        /// In a console of its own (tests.exe run as a program with "saving-hidden", see
+        /// SessionExpiryHost), started with Saving as Percentage off in its settings.
+        /// </summary>
+        [Fact, Order(263)]
+        public void StorageSavingAsPercentageOffInTheSettingsHidesTheColumnAtStart()
+        {
+            using (var host = new Program(Program.TempFolder(), System.IO.Path.Combine(Program.BinDir, "tests.exe"), new[] { "saving-hidden" }))
+            {
+                Assert.True(host.Exited(180000), host.Output);
+                Assert.True(host.Output.Contains("Saving  % shown again"), host.Output);
+            }
+        }
+
+        /// <summary>The steps of the test above: the column is hidden, and the table's menu shows it.</summary>
+        public void StorageSavingAsPercentageOffAtStartSteps()
+        {
+            OnStartTheDefaultPlatformIsReconnectedOnceThePasswordIsGiven();
+            UI.StorageShowView();
+            StorageEventually(() => UI.StorageTree().Any(row => row.StartsWith(StorageAccountServers)), "the platform to load");
+            UI.StorageClick(StoragePlatformNode);
+            StorageEventually(() => UI.StorageTableRows("StorageServers").Length == 4, "the platform's servers");
+            Assert.DoesNotContain("Saving  %", UI.StorageTableColumns());
+            UI.StorageTableRightClick();
+            UI.StoragePickPopup("Show Saving as Percentage");
+            StorageEventually(() => UI.StorageTableColumns().Contains("Saving  %"), "the percentage column");
+        }
     }
 }

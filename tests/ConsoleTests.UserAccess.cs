@@ -420,6 +420,20 @@ namespace tests
 
         // ---- rules and error paths -------------------------------------------------------------
 
+        [Fact, Order(417)]
+        public void UserAccessAUsersPopUpMenuOffersItsJobs()
+        {
+            UserAccessShow("Classic Users");
+            UI.UserAccessPointerRightClick("operator");
+            UI.StoragePopupItems();
+            UI.OnGtk(() => true); // the view's update, which runs after each pass of the main loop
+            Assert.Equal(new[] { "Configure", "New User...", "Delete User" }, UI.StoragePopupItems().Take(3));
+            string properties = UserAccessOpened(() => UI.PointerPopupItem("Configure"));
+            Assert.Equal("Edit Classic User", properties);
+            Assert.Equal("operator", UI.Member(properties, "generalPage.entUserName.Text"));
+            UserAccessClose(properties, "Cancel");
+        }
+
         [Fact, Order(450)]
         public void UserAccessAUserNameThatIsTakenIsRefusedAndTheDialogKeepsTheEntries()
         {

@@ -7,7 +7,8 @@ namespace tests
     /// When tests.exe is run as a program: starts the console against a stand-in server whose
     /// sessions expire after a few seconds, logs in, lets the session expire and refreshes the
     /// storage view. The console is expected to end the process itself (exit code 1). With the
-    /// argument "exit" it chooses File → Exit instead, after which the process must end.
+    /// argument "exit" it chooses File → Exit instead, after which the process must end. With
+    /// "saving-hidden" it runs ConsoleTests.StorageSavingAsPercentageOffAtStartSteps.
     /// </summary>
     public static class SessionExpiryHost
     {
@@ -15,6 +16,13 @@ namespace tests
         {
             if (args.Length > 0 && args[0] == "exit")
                 return Exit();
+            if (args.Length > 0 && args[0] == "saving-hidden")
+            {
+                ConsoleApp.Start(null, savingAsPercentage: false);
+                new ConsoleTests().StorageSavingAsPercentageOffAtStartSteps();
+                Console.WriteLine("Saving  % shown again");
+                return 0;
+            }
             ConsoleApp app = ConsoleApp.Start(sessionTimeoutSeconds: 4);
             var tests = new ConsoleTests();
             tests.OnStartTheDefaultPlatformIsReconnectedOnceThePasswordIsGiven();

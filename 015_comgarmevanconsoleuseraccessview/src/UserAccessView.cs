@@ -1903,10 +1903,10 @@ namespace com.garmevan.console.useraccessview
 			}
 
 
-			bool hasFocus = (_groupsTreeView?.HasFocus == true)
-							|| (_rolesTreeView?.HasFocus == true)
-							|| (_classicUsersTreeView?.HasFocus == true)
-							|| (_tenantUsersTreeView?.HasFocus == true);
+			bool hasFocus = (_groupsTreeView?.IsFocus == true)
+							|| (_rolesTreeView?.IsFocus == true)
+							|| (_classicUsersTreeView?.IsFocus == true)
+							|| (_tenantUsersTreeView?.IsFocus == true);
 			
 			// Configure works only on exactly one selected row. For roles this is narrowed further
 			// below.

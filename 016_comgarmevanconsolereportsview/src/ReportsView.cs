@@ -612,7 +612,7 @@ namespace com.garmevan.console.reportsview
             TreeModel model;
             TreeIter iter;
 
-            if (stdTree.HasFocus)
+            if (stdTree.IsFocus)
             {
                 stdTree.Selection.GetSelected(out model, out iter);
                 if (iter.Equals(TreeIter.Zero))
@@ -620,7 +620,7 @@ namespace com.garmevan.console.reportsview
                 TreePath path = stdStore.GetPath(iter);
                 DoShowStdProperties(model, path, iter);
             }
-            else if (rsTree.HasFocus)
+            else if (rsTree.IsFocus)
             {
                 rsTree.Selection.GetSelected(out model, out iter);
                 if (iter.Equals(TreeIter.Zero))
@@ -628,7 +628,7 @@ namespace com.garmevan.console.reportsview
                 TreePath path = rsStore.GetPath(iter);
                 DoShowRsProperties(path);
             }
-            else if (entReportSchedulesList != null && entReportSchedulesList.Tree.HasFocus)
+            else if (entReportSchedulesList != null && entReportSchedulesList.Tree.IsFocus)
             {
                 TreePath[] selectedRows = entReportSchedulesList.Tree.Selection.GetSelectedRows(out model);
                 if (selectedRows == null || selectedRows.Length != 1)
@@ -1510,7 +1510,7 @@ namespace com.garmevan.console.reportsview
             bool deleteRequestIsEnabled = deleteRequestFromSplitWindowIsEnabled ||
                 entReportSchedulesList != null
                 && entReportSchedulesList.Tree != null
-                && entReportSchedulesList.Tree.HasFocus
+                && entReportSchedulesList.Tree.IsFocus
                 && entReportSchedulesList.Tree.Selection.CountSelectedRows() > 0
                 && !deleteMultipleRequestsAllowed;
             Gtk.Action deleteReportAction = enterpriseGroup.GetAction("DeleteReportRequest");
@@ -1525,8 +1525,8 @@ namespace com.garmevan.console.reportsview
                 {
                     showPropertiesAction.Sensitive = false;
                 }
-                else if (stdTree != null && stdTree.HasFocus || rsTree != null &&
-                    rsTree.HasFocus && rsTree.Selection.IterIsSelected(rsRootIter) && isAdminUser)
+                else if (stdTree != null && stdTree.IsFocus || rsTree != null &&
+                    rsTree.IsFocus && rsTree.Selection.IterIsSelected(rsRootIter) && isAdminUser)
                 {
                     showPropertiesAction.Sensitive = true;
                 }
@@ -1612,7 +1612,7 @@ namespace com.garmevan.console.reportsview
 
         private void OnEmailReportNow(object sender, EventArgs args)
         {
-            if (entReportSchedulesList.Tree.HasFocus)
+            if (entReportSchedulesList.Tree.IsFocus)
             {
                 TreeModel model;
                 TreePath[] selectedRows = entReportSchedulesList.Tree.Selection.GetSelectedRows(out model);
@@ -1628,11 +1628,11 @@ namespace com.garmevan.console.reportsview
 
         private void OnRunReportNow(object sender, EventArgs args)
         {
-            if (!entTemplateList.Tree.HasFocus && !entReportSchedulesList.Tree.HasFocus)
+            if (!entTemplateList.Tree.IsFocus && !entReportSchedulesList.Tree.IsFocus)
                 return;
             TreeModel model;
             TreeIter iter;
-            if (entTemplateList.Tree.HasFocus)
+            if (entTemplateList.Tree.IsFocus)
             {
                 entTemplateList.Tree.Selection.GetSelected(out model, out iter);
                 if (iter.Equals(TreeIter.Zero))
@@ -1641,7 +1641,7 @@ namespace com.garmevan.console.reportsview
                 if (t != null)
                     RunReportNow(t);
             }
-            else if (entReportSchedulesList.Tree.HasFocus)
+            else if (entReportSchedulesList.Tree.IsFocus)
             {
                 TreePath[] selectedRows = entReportSchedulesList.Tree.Selection.GetSelectedRows(out model);
                 if (selectedRows == null || selectedRows.Length != 1)
@@ -1666,7 +1666,7 @@ namespace com.garmevan.console.reportsview
             // being destroyed.
             AddReportWizard wizard = new AddReportWizard(reportCategories, MainWindow, ResMan.GetString("CreateRequestTitle"), true);
             ReportCategory cat = null;
-            if (rsTree.HasFocus)
+            if (rsTree.IsFocus)
             {
                 rsTree.Selection.GetSelected(out model, out iter);
                 if (iter.Equals(TreeIter.Zero))
@@ -1701,7 +1701,7 @@ namespace com.garmevan.console.reportsview
                         break;
                 }
             }
-            else if (entTemplateList.Tree.HasFocus)
+            else if (entTemplateList.Tree.IsFocus)
             {
                 entTemplateList.Tree.Selection.GetSelected(out model, out iter);
                 if (iter.Equals(TreeIter.Zero))

@@ -582,6 +582,9 @@ namespace com.garmevan.console.accountsview
                 return; // Right button only
             }
             _leftTree.GrabFocus();
+            // A quick click's release can be handled inside the press handler, before the row is selected.
+            if (_leftTree.GetPathAtPos((int)e.Event.X, (int)e.Event.Y, out TreePath clickedPath) && !_leftTree.Selection.PathIsSelected(clickedPath))
+                _leftTree.SetCursor(clickedPath, _leftTree.GetColumn(0), false);
             string popupName = null;
             string telemetryType = string.Empty;
             switch (SelectedLevel)

@@ -228,7 +228,7 @@ namespace com.garmevan.console.storageview
             {
                 Resizable = true,
                 Alignment = 0.5f,
-                Visible = true
+                Visible = AppSettings.Instance.displayStoragePercentages
             };
             cellCol3.SetCellDataFunc(rendererText1, OnSizeTreeCellDraw);
             storageServerView.AppendColumn(cellCol3);
