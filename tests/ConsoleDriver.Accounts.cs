@@ -234,10 +234,7 @@ namespace tests
             Gdk.Rectangle RowArea()
             {
                 TreeView tree = Reachable(AccountsTree(field));
-                TreePath path = tree.Model.GetPath(row(tree.Model));
-                tree.ExpandToPath(path);
-                tree.ScrollToCell(path, null, false, 0, 0);
-                return tree.GetCellArea(path, tree.Columns.First(c => c.Visible));
+                return ShownRowArea(tree, tree.Model.GetPath(row(tree.Model)));
             }
             WaitFor(() => RowArea().Height > 0, "the row to right-click on " + field);
             AccountsFocusMainWindow();

@@ -518,9 +518,7 @@ namespace tests
             {
                 TreeView view = Reachable(tree());
                 TreePath path = row(view.Model);
-                view.ExpandToPath(path);
-                view.ScrollToCell(path, null, false, 0, 0);
-                Gdk.Rectangle cell = view.GetCellArea(path, view.Columns.First(c => c.Visible));
+                Gdk.Rectangle cell = ShownRowArea(view, path);
                 int cellX = cell.X + Math.Min(cell.Width / 2, 30), cellY = cell.Y + cell.Height / 2;
                 if (cellX >= view.VisibleRect.Width || cellY < 0 || cellY >= view.VisibleRect.Height
                     || !view.GetPathAtPos(cellX, cellY, out TreePath there) || there.Compare(path) != 0)
@@ -542,6 +540,17 @@ namespace tests
             {
                 XCloseDisplay(display);
             }
+        }
+
+        /// <summary>
+        /// A row's area in the tree's first visible column (bin window coordinates), once the row
+        /// is shown: its parents expanded and the tree scrolled to it.
+        /// </summary>
+        private static Gdk.Rectangle ShownRowArea(TreeView view, TreePath path)
+        {
+            view.ExpandToPath(path);
+            view.ScrollToCell(path, null, false, 0, 0);
+            return view.GetCellArea(path, view.Columns.First(c => c.Visible));
         }
 
         /// <summary>The middle of a widget, on the screen.</summary>
