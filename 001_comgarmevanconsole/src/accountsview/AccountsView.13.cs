@@ -393,6 +393,8 @@ namespace com.garmevan.console.accountsview
                             if (response.StatusCode != HttpStatusCode.Unauthorized)
                                 throw;
                         }
+                        else
+                            throw;
                     }
                 } while (AuthDialog.Execute($"Start Remote {task}", $"Password required to access remote Backup Client '{username}'", ref usr, ref pss, false, ref accountExists, this.MainWindow));
             }
@@ -416,6 +418,10 @@ namespace com.garmevan.console.accountsview
                     {
                         DialogUtils.ShowDialog(MainWindow, "Remote connection refused", MessageType.Error, new string[] { "Ok" }, $"We could not connect to the remote Client '{username}'.\r\n\r\n{response.StatusDescription}", false);
                     }
+                }
+                else
+                {
+                    DialogUtils.ShowDialog(MainWindow, "Remote connection refused", MessageType.Error, new string[] { "Ok" }, $"We could not connect to the remote Client '{username}'.\r\n\r\n{ex.Message}", false);
                 }
             }
             catch (System.Exception ex)
