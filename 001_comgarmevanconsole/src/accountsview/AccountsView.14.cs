@@ -948,7 +948,7 @@ namespace com.garmevan.console.accountsview
 						DialogUtils.ShowException(MainWindow, e, false);
 					}
 				}
-				else if (2 == _noteBookGroupSpecific.Page)
+				else if (2 == args.PageNum)
 				{
 					ShowGroupCert();
 				}
