@@ -297,8 +297,8 @@ namespace com.garmevan.console.accountsview
 					//New running length
 					runningLengthSpaces = currentTokenBreak + 1;
 
-					//We now have an extra chr(13),chr(10) charachter set
-					oracle++;
+					//The newline replaced one space, so the buffer grew by its length less one
+					oracle += Environment.NewLine.Length - 1;
 				} else {
 					//currentTokenBreak > runningLengthSpaces is not true
 					//We need to quickly resort to splitting up splitting
@@ -310,13 +310,13 @@ namespace com.garmevan.console.accountsview
 					//New running length
 
 					runningLengthSpaces = splicingLenght;
-					// Inserting two characters without removing any grows the buffer by 2, while a
-					// space replacement grows it by one (assuming a two-character newline).
-					oracle += 2;
+					// Inserting a newline grows the buffer by its length; replacing a space grows it
+					// by one less.
+					oracle += Environment.NewLine.Length;
 				}
 
 				//recalculate length
-				remainLength = msg.Length - splicingLenght;
+				remainLength = msg.Length - runningLengthSpaces;
 			}
 
 			return resultMsg.ToString();
@@ -356,11 +356,11 @@ namespace com.garmevan.console.accountsview
 		#endregion
 
 		/// <summary>
-		/// Entries are whole strings, not single characters; the backslash entry is two
-		/// backslashes, so a lone backslash is not removed.
+		/// Entries are whole strings, not single characters; the backslash entry is a single
+		/// backslash.
 		/// </summary>
 		private static string[] _illegalCharacters = new string[] {
-			"*", "/", "\\\\", "<", ">", "|", "'", "\"", "?", ":", "_", "&", "#", "@", "!"
+			"*", "/", "\\", "<", ">", "|", "'", "\"", "?", ":", "_", "&", "#", "@", "!"
 		};
 	}
 }
