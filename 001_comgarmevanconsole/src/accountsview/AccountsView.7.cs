@@ -450,7 +450,7 @@ namespace com.garmevan.console.accountsview
 					// exact triple or a mixed marker for that name and type.
 					foreach (XmlRpcStruct key in dbPermissions)
 					{
-						var perms = (object[])key["permissions"];
+						var perms = (object[])key?["permissions"];
 						if (perms != null)
 						{
 							foreach (XmlRpcStruct u in perms)
