@@ -119,18 +119,21 @@ namespace com.garmevan.console.accountsview
 
             // ESE Version Validation - Check selected Accounts and Licence Availability for the Group
             string[] notAllowedReasons = null;
-            // faultyIter and notAllowedReasons are overwritten on every pass. After the loop they
-            // hold the last selected row and that row's result.
+            // faultyIter and notAllowedReasons keep the first selected row that has reasons. When
+            // no row has reasons they hold the last selected row and that row's empty result.
             TreeIter faultyIter = TreeIter.Zero;
             int selectedItrsCount = 0;
 
             foreach (TreeIter itr in itrs)
             {
                 selectedItrsCount++;
-                faultyIter = itr;
+                if (notAllowedReasons == null || notAllowedReasons.Length == 0)
+                    faultyIter = itr;
                 try
                 {
-                    notAllowedReasons = VerifyAccountConversion(md, itr);
+                    string[] reasons = VerifyAccountConversion(md, itr);
+                    if (notAllowedReasons == null || notAllowedReasons.Length == 0)
+                        notAllowedReasons = reasons;
                 }
                 catch (XmlRpcFaultException)
                 {
@@ -229,8 +232,9 @@ namespace com.garmevan.console.accountsview
                         "ConversionCheck="+conversionStatus
                     };
 
-                    XmlRpcStruct status = nsService.Status();
-                    // The version is re-read for each entry. A server that is too old is reported
+                    FSServiceXmlRPC fsService = new FSServiceXmlRPC(item.Key, accServer.UserName, accServer.Password, accServer.ProxyUrl, false);
+                    XmlRpcStruct status = fsService.Status();
+                    // The storage server version is read for each entry. A server that is too old is reported
                     // and skipped while the others still get their tasks.
                     accServerVersion = new System.Version(status["Version"].ToString());
 
