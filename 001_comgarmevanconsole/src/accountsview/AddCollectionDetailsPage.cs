@@ -40,10 +40,13 @@ namespace com.garmevan.console.accountsview
 				if (_storageLimitSize == null)
 					return;
 
+				bool wasInitialised = _isInitialised;
+				_isInitialised = false;
 				if (value < 10)
 					_storageLimitSize.Value = _maxTotal;
 
 				_storageLimitSize.SetRange(1, _maxTotal);
+				_isInitialised = wasInitialised;
 			}
 		}
 

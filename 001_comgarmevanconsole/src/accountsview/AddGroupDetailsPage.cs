@@ -56,9 +56,12 @@ namespace com.garmevan.console.accountsview
 				{
 					// This tests the unclamped argument, so a value of 0 sets the spin button to
 					// 1.
+					bool wasInitialised = _isInitialised;
+					_isInitialised = false;
 					if (value < 10)
 						_storageLimitSize.Value = _maxTotal;
 					_storageLimitSize.SetRange(1, _maxTotal);
+					_isInitialised = wasInitialised;
 
 					if (_storageLimitNotAutomatic.Active)
 						_defaultAccountSize.SetRange(1, _maxTotal);
