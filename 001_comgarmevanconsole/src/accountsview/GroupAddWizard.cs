@@ -84,25 +84,25 @@ namespace com.garmevan.console.accountsview
             get
             {
                 // Plain groups never use automatic pool selection.
-                return IsAdminGroup && _addCollectionPoolConfigurationPage.IsPoolSelectionAutomatic;
+                return IsAdminGroup && _addCollectionPoolConfigurationPage != null && _addCollectionPoolConfigurationPage.IsPoolSelectionAutomatic;
             }
         }
 
         public int[] SelectedPools
         {
             // Plain groups select no pools and get an empty array rather than null.
-            get { return IsAdminGroup ? _addCollectionPoolConfigurationPage.SelectedPools : new int[0]; }
+            get { return IsAdminGroup && _addCollectionPoolConfigurationPage != null ? _addCollectionPoolConfigurationPage.SelectedPools : new int[0]; }
         }
 
         public string SelectedDefaultBackupServer
         {
-            get { return IsAdminGroup ? _addCollectionPoolConfigurationPage.SelectedDefaultBackupServer : _addGroupDetailsPage.SelectedDefaultBackupServer; }
+            get { return IsAdminGroup && _addCollectionPoolConfigurationPage != null ? _addCollectionPoolConfigurationPage.SelectedDefaultBackupServer : _addGroupDetailsPage.SelectedDefaultBackupServer; }
         }
 
         public int? SelectedDefaultPool
         {
             get {
-                    return IsAdminGroup
+                    return IsAdminGroup && _addCollectionPoolConfigurationPage != null
                                ? _addCollectionPoolConfigurationPage.SelectedDefaultStoragePoolId
                                : _addGroupDetailsPage.SelectedDefaultStoragePoolId;
             }
@@ -112,7 +112,7 @@ namespace com.garmevan.console.accountsview
         {
             get
             {
-                return IsAdminGroup ? _addCollectionPoolConfigurationPage.SelectedDefaultBackupServerIsPool : _addGroupDetailsPage.SelectedDefaultBackupServerIsPool;
+                return IsAdminGroup && _addCollectionPoolConfigurationPage != null ? _addCollectionPoolConfigurationPage.SelectedDefaultBackupServerIsPool : _addGroupDetailsPage.SelectedDefaultBackupServerIsPool;
             }
         }
 
