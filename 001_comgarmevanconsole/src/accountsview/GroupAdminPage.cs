@@ -23,8 +23,8 @@ namespace com.garmevan.console.accountsview
 		
 		public CheckButton chkMirror;
 		public CheckButton chkDataSovereignty;
-		private static ComboBox cmbFSIP;
-		private static Table tableFSIP;
+		private ComboBox cmbFSIP;
+		private Table tableFSIP;
 
 		public ComboBox cmbSIS;
 		public readonly Tooltips Tooltips = new Tooltips();
@@ -493,7 +493,7 @@ namespace com.garmevan.console.accountsview
 				else
 				{
 
-					XmlRpcStruct[] ssInfo = this.StorageServerInfo;
+					XmlRpcStruct[] ssInfo = this.StorageServerInfo ?? new XmlRpcStruct[0];
 					string[] backupServerTokens = selection.SelectedBackupServer.Split(':');
 					string ip = backupServerTokens[0];
 					// A server entry without an explicit port is matched as port 443, which is
@@ -535,7 +535,7 @@ namespace com.garmevan.console.accountsview
 				this.AddItemToFSComboBox(p.Name, true);
 				// Servers follow their pool directly, giving the order pool, its servers, next
 				// pool, which ValidateProperties relies on.
-				foreach(var s in storageServerInfo)
+				foreach(var s in storageServerInfo ?? new XmlRpcStruct[0])
 				{
 					if(s.ContainsKey("StoragePoolId") && p.Id == (int)s["StoragePoolId"])
 						this.AddItemToFSComboBox($"{s["Ip"]}:{s["Port"]}");
