@@ -254,6 +254,7 @@ namespace com.garmevan.console.accountsview {
 				this.treeview_filters.Model = this.filters;
 				this.treeview_filters.FocusInEvent += delegate { updateFilterButtons(); };
 				this.treeview_filters.FocusOutEvent += delegate { updateFilterButtons(); };
+				this.treeview_filters.Selection.Changed += delegate { updateFilterButtons(); };
 
 				this.inclusions = new ListStore(typeof (string), typeof (string), typeof (Inclusion));
 				col = new TreeViewColumn("Path", new Gtk.CellRendererText(), "text", 0) { MinWidth = 200 };
@@ -262,6 +263,7 @@ namespace com.garmevan.console.accountsview {
 				this.treeview_inclusions.Model = this.inclusions;
 				this.treeview_inclusions.FocusInEvent += delegate { updateInclusionButtons(); };
 				this.treeview_inclusions.FocusOutEvent += delegate { updateInclusionButtons(); };
+				this.treeview_inclusions.Selection.Changed += delegate { updateInclusionButtons(); };
 				
 				updateFilterButtons();
 				updateInclusionButtons();
