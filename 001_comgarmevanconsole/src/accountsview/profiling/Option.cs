@@ -91,7 +91,7 @@ namespace com.garmevan.console.accountsview.profiling
 						// The reverse of the getter keeps at most three decimals. For example,
 						// 1536 with multiplier 1024 gives "1.5".
 						storeValue = 
-							(Decimal.Parse(storeValue,CultureInfo.InvariantCulture)/iType.Multiplier).ToString("#0.###"); 
+							(Decimal.Parse(storeValue,CultureInfo.InvariantCulture)/iType.Multiplier).ToString("#0.###",CultureInfo.InvariantCulture); 
 					}
 				}
 				this.specifiedValue = storeValue;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using com.garmevan.console.accountsview.glade;
 
 namespace com.garmevan.console.accountsview.profiling
@@ -137,7 +138,7 @@ namespace com.garmevan.console.accountsview.profiling
 						value = value.Replace('\n',',');
 					}
 					else if (valueCtrl is Gtk.SpinButton){
-						value = ((Gtk.SpinButton) valueCtrl).Value.ToString();
+						value = ((Gtk.SpinButton) valueCtrl).Value.ToString(CultureInfo.InvariantCulture);
 					}
 					else if (valueCtrl is Gtk.CheckButton){
 						value = ((Gtk.CheckButton) valueCtrl).Active.ToString();
@@ -164,7 +165,7 @@ namespace com.garmevan.console.accountsview.profiling
 						else {
 							((Gtk.SpinButton) valueCtrl).Digits = 0;
 						}
-						((Gtk.SpinButton) valueCtrl).Value = Double.Parse(value);
+						((Gtk.SpinButton) valueCtrl).Value = Double.Parse(value, CultureInfo.InvariantCulture);
 						
 					}
 					else if (valueCtrl is Gtk.CheckButton){
