@@ -355,7 +355,7 @@ namespace com.garmevan.console.accountsview
             var defaultAccountSize = (int)groupDetails["defaultAccountSize"];
             // The entry is in units 1024 times larger than the stored value, so an entry of 1.5
             // becomes 1536. The result is rounded to the nearest int.
-            var newAccSize = Convert.ToInt32(double.Parse(senderDialog.adminPage.entAccSize.Text) * 1024);
+            var newAccSize = Convert.ToInt32(double.Parse(senderDialog.adminPage.entAccSize.Text, System.Globalization.CultureInfo.InvariantCulture) * 1024);
 
             if (defaultAccountSize != newAccSize)
             {

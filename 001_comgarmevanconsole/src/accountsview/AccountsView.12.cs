@@ -44,7 +44,7 @@ namespace com.garmevan.console.accountsview {
 			// The account size is typed in one unit and stored as that value times 1024, rounded
 			// to an int. For example, an entry of "1.5" is stored as 1536. The default-size column
 			// later multiplies the stored value by 1048576 to get bytes.
-			this._currentGroupsStore.SetValue(iter, (int)LeftTreeGroupCols.AccSize, System.Convert.ToInt32(double.Parse(gpd.adminPage.entAccSize.Text) * 1024));
+			this._currentGroupsStore.SetValue(iter, (int)LeftTreeGroupCols.AccSize, System.Convert.ToInt32(double.Parse(gpd.adminPage.entAccSize.Text, System.Globalization.CultureInfo.InvariantCulture) * 1024));
 			this._currentGroupsStore.SetValue(iter, (int)LeftTreeGroupCols.ArchiveMonthEnds, gpd.groupArchivePage.spinMonthEnds.ValueAsInt.ToString());
 			this._currentGroupsStore.SetValue(iter, (int)LeftTreeGroupCols.GroupEnabled,!groupDisabled);
 			this._currentGroupsStore.SetValue(iter, (int)LeftTreeGroupCols.Mirror,gpd.adminPage.chkMirror.Active);

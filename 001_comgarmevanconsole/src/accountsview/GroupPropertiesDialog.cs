@@ -417,7 +417,7 @@ namespace com.garmevan.console.accountsview
             int accountSizeKB = (int)data["defaultAccountSize"];
             // defaultAccountSize arrives in KB and is shown in MB with up to three decimals. For
             // example, 1536 becomes "1.5".
-            admin.entAccSize.Text = (accountSizeKB / 1024.0).ToString("######0.###");
+            admin.entAccSize.Text = (accountSizeKB / 1024.0).ToString("######0.###", System.Globalization.CultureInfo.InvariantCulture);
 
             if (admin.IsBackupGroup)
             {
@@ -902,7 +902,7 @@ namespace com.garmevan.console.accountsview
                 }
             }
             double newAcc;
-            if (!double.TryParse(adminPage.entAccSize.Text, out newAcc))
+            if (!double.TryParse(adminPage.entAccSize.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out newAcc))
             {
                 notebook.CurrentPage = 0;
                 adminPage.entAccSize.GrabFocus();

@@ -2,6 +2,7 @@ using Gtk;
 using com.garmevan.console.common;
 using System;
 using System.Security.Cryptography;
+using System.Globalization;
 using Enums = com.garmevan.console.accountsview.Enums;
 
 namespace com.garmevan.console.guiutil
@@ -211,8 +212,8 @@ namespace com.garmevan.console.guiutil
 		{
 			// Text is in GB and the result in MB-like units of 1024, e.g. "1.5" gives 1536; throws
 			// on empty or invalid text.
-			get => Convert.ToInt32(double.Parse(_accountSize.Text) * 1024);
-            set => _accountSize.Text = (value / 1024.0).ToString("######0.###");
+			get => Convert.ToInt32(double.Parse(_accountSize.Text, CultureInfo.InvariantCulture) * 1024);
+            set => _accountSize.Text = (value / 1024.0).ToString("######0.###", CultureInfo.InvariantCulture);
         }
 
 		public bool AdminGroup => rbContainerGroup.Active;
