@@ -181,7 +181,7 @@ public class DebugInfoConnection
               byte red = (byte)(color >> 16);
               byte green = (byte)(color >> 8);
               byte blue = (byte)color;
-              Color gColor = new(blue, green, red);
+              Color gColor = new(red, green, blue);
               DebugEvent text = new(message, gColor);
               events.Add(text);
             }
