@@ -2394,8 +2394,8 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
         if (!string.IsNullOrEmpty(plugin))
         {
             _currentView = (ViewPlugin)pluginContext.getPlugin(plugin);
-            // ToString on a null plugin throws here if the saved default view is no longer loaded.
-            if (!AccountServerManager.ActiveUserIsAllowedView(_currentView.ToString()))
+            // A saved default view that is no longer loaded gives null here and is skipped.
+            if (_currentView != null && !AccountServerManager.ActiveUserIsAllowedView(_currentView.ToString()))
             {
                 _currentView = null;
             }
