@@ -132,20 +132,17 @@ internal class Updater
 
     private static bool FileIsTrusted(string path, Action notOsTrusted = null, Action notTrusted = null)
     {
-        if( OSInfo.IsWindows )
+        if( !AuthenticodeTools.IsWinTrusted(path) )
         {
-            if( !AuthenticodeTools.IsWinTrusted(path) )
-            {
-                if( notOsTrusted != null )
-                    notOsTrusted();
-                return false;
-            }
-            if( !AuthenticodeTools.IsTrusted(path) )
-            {
-                if( notTrusted != null )
-                    notTrusted();
-                return false;
-            }
+            if( notOsTrusted != null )
+                notOsTrusted();
+            return false;
+        }
+        if( !AuthenticodeTools.IsTrusted(path) )
+        {
+            if( notTrusted != null )
+                notTrusted();
+            return false;
         }
         return true;
     }
