@@ -70,9 +70,18 @@ namespace com.garmevan.console.framework
 			string isEnabledStr = xmlReader.GetAttribute("enabled");
 			if (isEnabledStr != null && isEnabledStr.Equals("false"))
 				return null;
-			// XmlConvert throws on a missing or non-numeric id, and this call sits outside the
-			// try.
-			int id = XmlConvert.ToInt32(xmlReader.GetAttribute("id"));
+			// XmlConvert throws on a missing or non-numeric id; such a plugin is logged and
+			// skipped.
+			int id;
+			try
+			{
+				id = XmlConvert.ToInt32(xmlReader.GetAttribute("id"));
+			}
+			catch (Exception e)
+			{
+				logger.ErrorException("Failed to load plugin (invalid id): " + name, e);
+				return null;
+			}
 			string assembly = xmlReader.GetAttribute("assembly");
 			// A relative path that is not found from the working directory is tried again under
 			// the plugin directory; a rooted path gets no second try.
