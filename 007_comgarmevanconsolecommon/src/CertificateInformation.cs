@@ -103,14 +103,15 @@ namespace com.garmevan.console.common
                 string[] all_vars = rx.Split(certText);
                 foreach (string var in all_vars)
                 {
-                    // Quotes and spaces are trimmed only at the ends of the whole entry, not
-                    // around the '=', so "CN = x" looks up the key "CN " and finds no handler.
+                    // Quotes and spaces are trimmed at the ends of the whole entry, and a leading
+                    // quote from the value, but spaces are not trimmed around the '=', so
+                    // "CN = x" looks up the key "CN " and finds no handler.
                     string[] nv = var.Trim(trimchar).Split(seps);
                     // An unknown key gives null here and the call below then throws, so any
                     // unrecognised attribute makes Parse return false; an entry without '=' fails
                     // the same way when nv[1] is read.
                     CertVariableMapper cvm = (CertVariableMapper)mappers[nv[0]];
-                    cvm(this, nv[1]);
+                    cvm(this, nv[1].TrimStart('\"'));
                 }
                 // Reached only when every entry was handled.
                 loaded = true;
