@@ -274,10 +274,11 @@ namespace com.garmevan.console.common
             if (indexOfNumber == -1)
                 return defaultValue;
             var stringPart = value.Substring(indexOfNumber).Trim();
-            // TryParse writes 0 into defaultValue when it fails, so text that holds a digit but
-            // does not parse returns 0, not the given default.
-            int.TryParse(stringPart, out defaultValue);
-            return defaultValue;
+            // Text that holds a digit but does not parse returns the given default.
+            int result;
+            if (!int.TryParse(stringPart, out result))
+                result = defaultValue;
+            return result;
         }
 
         /// <summary>
@@ -814,6 +815,7 @@ namespace com.garmevan.console.common
                 if (String.IsNullOrEmpty(section))
                 {
                     yield return line;
+                    continue;
                 }
                 // Example: after "[Db]", the line "Host=x" comes out as "Db.Host=x".
                 yield return section + "." + line;
@@ -1397,6 +1399,8 @@ namespace com.garmevan.console.common
             // For an enum the attribute is read from the field named by the value; for any other
             // type it is read from the type itself.
             System.Reflection.MemberInfo mi = typeOf.IsEnum ? (System.Reflection.MemberInfo)typeOf.GetField(value.ToString()) : typeOf;
+            if (mi == null)
+                return value.ToString();
             // Get the attribute
             object[] attributes = mi.GetCustomAttributes(typeof(DescriptionAttribute), false);
             if (attributes.Length > 0)
