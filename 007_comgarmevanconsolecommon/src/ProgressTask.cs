@@ -58,7 +58,7 @@ namespace com.garmevan.console.common {
                     // Only the last ten messages are fetched on the first poll. Example:
                     // messageCount 25 starts at index 15; later polls continue from the last index
                     // read.
-                    int messageCount = (int) taskStatus["messageCount"]; // on restore this is nullable
+                    int messageCount = taskStatus["messageCount"] as int? ?? 0; // on restore this is nullable
                     _lastLogMessage = Math.Max(messageCount - 10, _lastLogMessage);
                     bool logsAdded = false;
                     try {
