@@ -127,8 +127,8 @@ namespace com.garmevan.console.common
     {
       // The count is a capacity hint only. Entries are sorted by display name with
       // culture-sensitive CompareTo.
-      List <ServerInfo> list = new List<ServerInfo>(AccountServerManager.Instance.Count);
-      foreach (ServerInfo server in Instance)
+      List <ServerInfo> list = new List<ServerInfo>(Count);
+      foreach (ServerInfo server in this)
         list.Add(server);
 
       list.Sort((e1, e2) => GetServerDisplayName(e1).CompareTo(GetServerDisplayName(e2)));
@@ -141,7 +141,7 @@ namespace com.garmevan.console.common
     public List<string> GetFolders ()
     {
       List<string> folders = new List<string>();
-      foreach (ServerInfo server in Instance)
+      foreach (ServerInfo server in this)
       {
         if (! string.IsNullOrEmpty (server.Folder))
           folders.Add (server.Folder);
