@@ -73,10 +73,17 @@ namespace com.garmevan.console.common.Telemetry
             if (logEvent.Parameters != null && logEvent.Parameters.Length > 0)
             {
                 // Parameters are formatted with the invariant culture; a message whose
-                // placeholders do not match the parameters throws FormatException here. A null
-                // parameter makes the ToString call below throw.
-                renderedLogEvent = string.Format(CultureInfo.InvariantCulture, logEvent.Message, logEvent.Parameters);
-                logParams = logEvent.Parameters.Select(obj => obj.ToString()).ToCSV();
+                // placeholders do not match the parameters falls back to NLog's formatted
+                // message. A null parameter is listed as an empty string.
+                try
+                {
+                    renderedLogEvent = string.Format(CultureInfo.InvariantCulture, logEvent.Message, logEvent.Parameters);
+                }
+                catch (FormatException)
+                {
+                    renderedLogEvent = logEvent.FormattedMessage;
+                }
+                logParams = logEvent.Parameters.Select(obj => obj?.ToString() ?? string.Empty).ToCSV();
             }
             else
             {
