@@ -336,18 +336,20 @@ namespace com.garmevan.console.common
 
             IntPtr topWindow = HWND_TOPMOST;
             IntPtr windowHandle = gdk_win32_drawable_get_handle(window.Handle);
+            IntPtr placedWindow = windowHandle;
             if (parent != null)
             {
-                // When a parent is given, its handle is used as hWndInsertAfter, which places the
-                // window just below that parent in the z-order rather than making it topmost.
-                topWindow = gdk_win32_drawable_get_handle(parent.Handle);
+                // When a parent is given, the parent is placed just after the window in the
+                // z-order, which leaves the window above that parent rather than making it topmost.
+                placedWindow = gdk_win32_drawable_get_handle(parent.Handle);
+                topWindow = windowHandle;
             }
             
             // The first call passes IntPtr.Zero (HWND_TOP) with SWP_SHOWWINDOW to show the window
-            // and raise it. Only the second call places it topmost or after the parent.
+            // and raise it. Only the second call places it topmost or above the parent.
             SetWindowPos(windowHandle, IntPtr.Zero, 0, 0, 0, 0,
                          SWP_SHOWWINDOW | SWP_NOMOVE | SWP_NOSIZE);
-            if (!SetWindowPos(windowHandle, topWindow, 0, 0, 0, 0, flags))
+            if (!SetWindowPos(placedWindow, topWindow, 0, 0, 0, 0, flags))
             {
                 // GetLastError is imported without SetLastError, so the code it reports may have
                 // been overwritten by the runtime.
