@@ -456,9 +456,9 @@ namespace com.garmevan.REST
                         if (cancellationToken.IsCancellationRequested)
                             return null;
 
-                        response.Close();
-
                         var location = response.Headers[HttpResponseHeader.Location];
+
+                        response.Close();
 
                         // A relative Location is joined to the original scheme, host and port.
                         if (location.StartsWith("http"))
@@ -600,7 +600,7 @@ namespace com.garmevan.REST
                         {
                             // Pre-sizing may not be supported, so that failure is ignored. This
                             // path never calls onProgress.
-                            output.SetLength(length);
+                            output.SetLength(output.Position + length);
                         }
                         catch (NotSupportedException) { }
                         catch (IOException) { }
