@@ -43,7 +43,7 @@ namespace com.garmevan.REST {
 					if (!queryStringPreamble.EndsWith("&")) queryString.Append("&");
 				}
 
-				var sysService = new AsSystemServiceApi(AccountServerManager.Instance.ActiveServer);
+				var sysService = new AsSystemServiceApi(accountServerInfo);
 				// Get a new onceoff session to create our report with
 				var dto = sysService.GetOnceOffSession(new Dictionary<string, string>());
 				queryString.Append("Session=");
