@@ -97,7 +97,10 @@ namespace Garmevan.ClientDeployment
 					{
 						try
 						{
-							output.SetLength(maxCopy);
+							if (output.Position + maxCopy > output.Length)
+							{
+								output.SetLength(output.Position + maxCopy);
+							}
 						}
 						catch (NotSupportedException)
 						{
@@ -193,7 +196,7 @@ namespace Garmevan.ClientDeployment
 			MemoryStream ms = input as MemoryStream;
 			if (ms != null)
 			{
-				return encoding.GetString(ms.GetBuffer(), 0, (int)length);
+				return encoding.GetString(ms.ToArray(), 0, (int)length);
 			}
 			input.Position = 0;
 			using (StreamReader reader = new StreamReader(input, encoding))
