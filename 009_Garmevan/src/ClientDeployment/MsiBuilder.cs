@@ -682,7 +682,11 @@ namespace Garmevan.ClientDeployment
                     }
                     break;
                 case "EnumFilesAndDirs":
+                    if (strArray != null)
+                        parameters["Exclude"] = string.Join("|", strArray);
                     ProcessCommand(workingFolder, "EnumFiles", parameters, xmlWriter, deployment);
+                    if (strArray != null)
+                        parameters["Exclude"] = string.Join("|", strArray);
                     ProcessCommand(workingFolder, "EnumDirs", parameters, xmlWriter, deployment);
                     break;
                 case "EnumComponentRefs":
