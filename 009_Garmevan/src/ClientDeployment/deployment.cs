@@ -475,6 +475,7 @@ namespace Garmevan.ClientDeployment
 			set { getLatestJRE = value; }
 		}
 
+		[XmlIgnore]
 		public bool GetLatestClientUpdates
 		{
 			get { return getLatestClientUpdates; }
@@ -485,6 +486,18 @@ namespace Garmevan.ClientDeployment
 				// GetLatestJRE afterwards to make it differ.
 				this.GetLatestJRE = value;
 			} // Get latest JRE, too
+		}
+
+		/// <summary>
+		/// The stored GetLatestClientUpdates element: it sets only this flag, so loading keeps the
+		/// stored GetLatestJRE whatever the order of the elements.
+		/// </summary>
+		[XmlElement("GetLatestClientUpdates")]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		public bool GetLatestClientUpdatesStored
+		{
+			get { return getLatestClientUpdates; }
+			set { getLatestClientUpdates = value; }
 		}
 
 		public bool UseDialup
