@@ -25,6 +25,7 @@ namespace com.garmevan.console.guiutil
 		protected Label lblOTPassword;
 		protected string pass;
 		protected int passLength;
+		protected bool padded;
 		protected Entry passwordEntry;
 		protected Entry portEntry;
 		protected Entry createKey;
@@ -281,6 +282,7 @@ namespace com.garmevan.console.guiutil
 					// not overwrite pass. For example, "secret" shows as 20 masked characters and
 					// passLength is 6. Values over 20 characters are not padded.
 					passLength = value.Length;
+					padded = value.Length < padTotal;
 					passwordEntry.Changed -= new EventHandler (passwordEntry_Changed);
 					passwordEntry.Text = value.PadRight (padTotal);
 					passwordEntry.Changed += new EventHandler (passwordEntry_Changed);
@@ -300,13 +302,17 @@ namespace com.garmevan.console.guiutil
 		}
 		
 		/// <summary>
-		/// Any edit copies the whole entry text into pass, including padding left by the Password
-		/// setter.
+		/// While the entry still holds the Password setter's padded text, an edit copies it into
+		/// pass without the trailing spaces; once the entry has been emptied, the text is taken as
+		/// typed.
 		/// </summary>
 		void passwordEntry_Changed (object sender, EventArgs e)
 		{
-			if (passwordEntry != null)
-				this.pass = passwordEntry.Text;
+			if (passwordEntry != null) {
+				if (passwordEntry.Text.Length == 0)
+					padded = false;
+				this.pass = padded ? passwordEntry.Text.TrimEnd (' ') : passwordEntry.Text;
+			}
 		}
 		
 		/// <summary>

@@ -16,6 +16,7 @@ namespace com.garmevan.console.guiutil
 	public class ServerInfoDialog : SaveLayoutDialog, IWindowLayout
 	{
 		protected const int padTotal = 20;
+		protected bool padded;
 
 		#region protected members
 
@@ -602,6 +603,7 @@ namespace com.garmevan.console.guiutil
 					// Pads to 20 characters, e.g. a 6-character password shows 20 masked
 					// characters in the entry.
 					passwordEntry.Text = value.PadRight(padTotal);
+					padded = value.Length < padTotal;
 					passwordEntry.Changed += passwordChangedHandler;
 				}
 			}
@@ -632,9 +634,11 @@ namespace com.garmevan.console.guiutil
 		{
 			if (passwordEntry != null)
 			{
-				// Once the user edits, pass takes the raw entry text, including any padding left
-				// from the setter.
-				this.pass = passwordEntry.Text;
+				// While the entry still holds the setter's padded text, pass takes it without the
+				// trailing spaces; once the entry has been emptied, the text is taken as typed.
+				if (passwordEntry.Text.Length == 0)
+					padded = false;
+				this.pass = padded ? passwordEntry.Text.TrimEnd(' ') : passwordEntry.Text;
 				ValidateEntriesWithUserName();
 			}
 		}
