@@ -74,7 +74,7 @@ namespace com.garmevan.console.guiutil
 			}
 			// Format arguments are applied only when both the message and the arguments are
 			// present.
-			if (message != null && messageArgs != null)
+			if (message != null && messageArgs != null && messageArgs.Length > 0)
 			{
 				message = string.Format(message, messageArgs);
 			}
