@@ -230,8 +230,8 @@ namespace com.garmevan.console.guiutil
             // This throws if Pools is set to null.
             foreach (var storagePool in pools)
             {
-                store.AppendValues(storagePool.IsSelected, storagePool.Name, storagePool);
-                if (storagePool.IsSelected)
+                store.AppendValues(storagePool.IsSelected || automaticSelectionRadioButton.Active, storagePool.Name, storagePool);
+                if (storagePool.IsSelected || automaticSelectionRadioButton.Active)
                     SelectedPools.Add(storagePool);
             }
 
