@@ -73,6 +73,8 @@ namespace com.garmevan.console.guiutil
             RemoveAllToolBars();
             Add(childToolbar);
             _placeHolder = new Gtk.Toolbar();
+            _placeHolder.Name = "PlaceHolder";
+            _placeHolder.PopupContextMenu += (contextMenuHandler);
             _hBox.PackEnd(_placeHolder, true, true, 0);
             ShowAll();
         }
@@ -169,11 +171,12 @@ namespace com.garmevan.console.guiutil
                 var item = toolbar.GetNthItem(i);
                 item.PopupMenu += (menuHandler) ;
                 // Trailing and leading dots are stripped from button labels, so "Open..." shows as
-                // "Open". A null label would throw here.
+                // "Open". A null label is left as it is.
                 if (item as ToolButton is { } tb)
                 {
                     string l = tb.Label;
-                    tb.Label = l.Trim('.');
+                    if (l != null)
+                        tb.Label = l.Trim('.');
                 }
             }
         }
