@@ -378,9 +378,12 @@ namespace com.garmevan.console.guiutil
         protected override bool OnExposeEvent(EventExpose args)
         {
             var window = args.Window;
-            var cr = Gdk.CairoHelper.Create(window);
-            window.GetSize(out var width, out var height);
-            Draw(cr, width, height);
+            using (var cr = Gdk.CairoHelper.Create(window))
+            {
+                window.GetSize(out var width, out var height);
+                Draw(cr, width, height);
+                ((IDisposable) cr.Target).Dispose();
+            }
             return true;
         }
 
