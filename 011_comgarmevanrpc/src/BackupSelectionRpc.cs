@@ -132,16 +132,17 @@ namespace com.garmevan.rpc
     [XmlRpcMethod("selection.getFilesystemRoots")]
     public IList getFilesystemRoots(int sessionId)
     {
-      // Login happens after the caller has already passed sessionId, so a -1 given by a
-      // no-argument overload is still sent for this call; only later calls get the new session.
+      // Login happens after the caller has already passed sessionId, so a -1 given by the
+      // caller is still sent for this call; only later calls get the new session.
       VerifyLoginStatus();
       return (IList)Invoke("getFilesystemRoots", new object[] { sessionId });
     }
 
     public IList getFilesystemRoots()
     {
-      // This reads m_sessionId before the login check inside the callee runs. The same pattern
-      // applies to every parameterless overload below.
+      // The login check runs here before m_sessionId is read, as in the other overloads below
+      // that pass m_sessionId.
+      VerifyLoginStatus();
       return getFilesystemRoots(m_sessionId);
     }
 
@@ -171,6 +172,7 @@ namespace com.garmevan.rpc
 
     public IList getFilters()
     {
+      VerifyLoginStatus();
       return getFilters(m_sessionId);
     }
 
@@ -192,6 +194,7 @@ namespace com.garmevan.rpc
 
     public Boolean applyFilter(String path, String filterName)
     {
+      VerifyLoginStatus();
       return applyFilter(m_sessionId, path, filterName);
     }
 
@@ -210,6 +213,7 @@ namespace com.garmevan.rpc
 
     public Boolean removeFilter(String path, String filterName)
     {
+      VerifyLoginStatus();
       return removeFilter(m_sessionId, path, filterName);
     }
 
@@ -230,6 +234,7 @@ namespace com.garmevan.rpc
 
     public Boolean addFilterSpec(String name, String spec)
     {
+      VerifyLoginStatus();
       return addFilterSpec(m_sessionId, name, spec);
     }
 
@@ -247,6 +252,7 @@ namespace com.garmevan.rpc
 
     public Boolean removeFilterSpec(String name)
     {
+      VerifyLoginStatus();
       return removeFilterSpec(m_sessionId, name);
     }
 
@@ -265,6 +271,7 @@ namespace com.garmevan.rpc
 
     public Boolean setPathInclusion(String path, Boolean included)
     {
+      VerifyLoginStatus();
       return setPathInclusion(m_sessionId, path, included);
     }
 
@@ -284,6 +291,7 @@ namespace com.garmevan.rpc
 
     public Boolean setPathExclusion(String path, Boolean excluded)
     {
+      VerifyLoginStatus();
       return setPathExclusion(m_sessionId, path, excluded);
     }
 
@@ -306,6 +314,7 @@ namespace com.garmevan.rpc
 
     public Hashtable setPluginSelection(String path, String idPath, String attribs, String select)
     {
+      VerifyLoginStatus();
       return setPluginSelection(m_sessionId, path, idPath, attribs, select);
     }
 
@@ -327,6 +336,7 @@ namespace com.garmevan.rpc
 
     public Hashtable setFolderSelection(String path, String select)
     {
+      VerifyLoginStatus();
       return setFolderSelection(m_sessionId, path, select);
     }
 
@@ -369,6 +379,7 @@ namespace com.garmevan.rpc
 
     public Boolean clearSelection(String path)
     {
+      VerifyLoginStatus();
       return clearSelection(m_sessionId, path);
     }
 
@@ -390,6 +401,7 @@ namespace com.garmevan.rpc
 
     public XmlRpcStruct[] getPluginNodes(String path, String idPath, String attribs)
     {
+      VerifyLoginStatus();
       return getPluginNodes(m_sessionId, path, idPath, attribs);
     }
 
@@ -411,6 +423,7 @@ namespace com.garmevan.rpc
 
     public XmlRpcStruct getFolderAttributes(String path)
     {
+      VerifyLoginStatus();
       return getFolderAttributes(m_sessionId, path);
     }
 
@@ -445,6 +458,7 @@ namespace com.garmevan.rpc
 
     public IList getDirs(String path)
     {
+      VerifyLoginStatus();
       return getDirs(m_sessionId, path);
     }
 
@@ -475,6 +489,7 @@ namespace com.garmevan.rpc
 
     public Boolean addNetworkVolume(String newPath, Boolean addVolume)
     {
+      VerifyLoginStatus();
       return addNetworkVolume(m_sessionId, newPath, addVolume);
     }
 
@@ -493,6 +508,7 @@ namespace com.garmevan.rpc
 
     public Boolean toggleFileExclusion(String path, IList files)
     {
+      VerifyLoginStatus();
       return toggleFileExclusion(m_sessionId, path, files);
     }
 
@@ -511,6 +527,7 @@ namespace com.garmevan.rpc
 
     public Boolean toggleFileInclusion(String path, IList files)
     {
+      VerifyLoginStatus();
       return toggleFileInclusion(m_sessionId, path, files);
     }
 
@@ -539,6 +556,7 @@ namespace com.garmevan.rpc
     public Dictionary<String, Hashtable> setFileListSelectionX(String path, IList files, String select)
     {
       // fileSelection must not be null, since its Count is read below.
+      VerifyLoginStatus();
       IList fileSelection = setFileListSelection(m_sessionId, path, select, files);
 
       Dictionary<String, Hashtable> selectedObjects = new Dictionary<String, Hashtable>(fileSelection.Count);
@@ -565,6 +583,7 @@ namespace com.garmevan.rpc
     /// <returns>Array of icons corresponding to the directory/path specified.</returns>
     public IList getIconsAlongNodePath(String path)
     {
+      VerifyLoginStatus();
       return getIconsAlongNodePath(m_sessionId, path);
     }
 
@@ -606,6 +625,7 @@ namespace com.garmevan.rpc
 
     public IList getFiles(String path)
     {
+      VerifyLoginStatus();
       return getFiles(m_sessionId, path);
     }
 
