@@ -110,12 +110,12 @@ namespace com.garmevan.rpc
 
         public IAsyncResult BeginAddGroupInfo(XmlRpcStruct groupInfo, string groupPass)
         {
-            return BeginInvoke("AddGroupInfo", new object[] { groupInfo, groupPass }, this, null, null, null);
+            return BeginInvoke("addGroupInfo", new object[] { groupInfo, groupPass }, this, null, null, null);
         }
 
         public string EndAddGroupInfo(IAsyncResult asr)
         {
-            string res = (string)EndInvoke(asr);
+            string res = ((int)EndInvoke(asr)).ToString(System.Globalization.CultureInfo.InvariantCulture);
             return res;
         }
 
