@@ -487,6 +487,7 @@ namespace com.garmevan.console.backupagentsview
 
 				IDictionary fdefs = getFilters();
 
+				if (fdefs != null)
 				foreach (string name in fdefs.Keys)
 				{
 					item = new CheckMenuItem(name);
@@ -598,9 +599,10 @@ namespace com.garmevan.console.backupagentsview
 			if (e.Event.Button == 3)
 			{
 				_backupFilesTree.Selection.UnselectAll();
-				// Assumes a tree row is selected when the button is released; with no selection
-				// this index would throw.
-				handleTreePopup(_backupTree.Selection.GetSelectedRows()[0]);
+				// The popup is shown only when a tree row is selected when the button is released.
+				TreePath[] selectedRows = _backupTree.Selection.GetSelectedRows();
+				if (selectedRows.Length > 0)
+					handleTreePopup(selectedRows[0]);
 			}
 		}
 
@@ -1390,7 +1392,8 @@ namespace com.garmevan.console.backupagentsview
 		{
 			TreePath[] paths = _backupTree.Selection.GetSelectedRows();
 			if (paths.Length == 0) return;
-			DoTreeExpanded(paths[0]);
+			((DirNode) _dirNodeStore.GetNode(paths[0])).ChildrenRetrieved = false;
+			DoTreeExpanded(paths[0], false);
 		}
 
 		#endregion

@@ -522,6 +522,7 @@ namespace com.garmevan.console.backupagentsview
 			}
 
 			Hashtable filters = getFilters();
+			if (filters != null)
 			foreach (string filter in filters.Keys)
 			{
 				CheckMenuItem checkFilterMenuItem = new CheckMenuItem(filter);
@@ -926,7 +927,9 @@ namespace com.garmevan.console.backupagentsview
 		{
 			EditFilterDialog df = new EditFilterDialog("Edit filters", (Gtk.Window) _backupTree.Toplevel);
 
-			foreach (string filter in getFilters().Keys)
+			Hashtable filters = getFilters();
+			if (filters == null) return;
+			foreach (string filter in filters.Keys)
 				df.entFilterName.AppendText(filter);
 
 			df.entFilterName.Changed += OnEditFilterDialogComboBoxChanged;
@@ -1481,6 +1484,7 @@ namespace com.garmevan.console.backupagentsview
 		{
 			TreePath[] rows = _backupTree.Selection.GetSelectedRows();
 			if (rows.Length == 0) return;
+			((DirNode) _dirNodeStore.GetNode(rows[0])).ChildrenRetrieved = false;
 			DoTreeExpanded(rows[0], false);
 		}
 
