@@ -818,7 +818,7 @@ namespace com.garmevan.console.backupagentsview
 			TreePath rootPath = _leftTreeStore.GetPath(rootIter);
 			_filesSelected.Clear();
 			_aFolderIncluded = false;
-			DoTreeExpanded(rootIter, rootPath);
+			_view.checkedCaller.Call(new CheckedCall(DoTreeExpanded), rootIter, rootPath);
 		}
 		
 		private void OnTreeButtonPress(object sender, ButtonReleaseEventArgs e)
