@@ -68,9 +68,11 @@ namespace com.garmevan.console.backupagentsview
 				{
 					hrBt.Value = int.Parse(value);
 					minBt.Value = 0;
-					// Minutes cannot be stored in hour-only format, so the minute spinner is
+					// Minutes cannot be stored in hour-only format, so the minute spinners are
 					// locked.
 					minBt.Sensitive = false;
+					advMinBt.Value = 0;
+					advMinBt.Sensitive = false;
 				}
 			}	
 		}
