@@ -815,9 +815,10 @@ namespace com.garmevan.console.useraccessview
 			{
 				// Unchecking Admin clears every admin-only setting, so a non-admin user is never
 				// submitted with a group or role flags.
-				chkViewStorage.Sensitive = false;
 				chkReadOnly.Active = false;
 				chkViewStorage.Active = false;
+				chkViewStorage.Sensitive = false;
+				chkReadOnly.Sensitive = false;
 				entAdminGroup.Text = String.Empty;
 				chkTopLevelAdmin.Active = false;
 			}
@@ -881,7 +882,7 @@ namespace com.garmevan.console.useraccessview
 				entPassword.Text != string.Empty &&
 				((nsi.BackwardsCompatibleAddUserMethod) || entEmail.Text != String.Empty) &&
 				(entPassword.Text == entConfirmPassword.Text) &&
-				entPassword.Text.Length > 7 &&
+				entPassword.Text.Length > 11 &&
 				this.checkPasswordComplexity(entPassword.Text) &&
 				(defaultBrandRd.Active || chkBrands.Length > 0))
 			{

@@ -282,10 +282,10 @@ namespace com.garmevan.console.useraccessview {
         // storage admin.
         chkViewStorage.Sensitive = nsi.IsAdmin || nsi.IsStorageAdmin;
       } else {
-        chkViewStorage.Sensitive = false;
-        chkReadOnly.Sensitive = false;
         chkReadOnly.Active = false;
         chkViewStorage.Active = false;
+        chkViewStorage.Sensitive = false;
+        chkReadOnly.Sensitive = false;
         entAdminGroup.Text = string.Empty;
         chkTopLevelAdmin.Active = false;
       }
