@@ -561,6 +561,8 @@ namespace com.garmevan.console.reportsview
             if (!iter.Equals(TreeIter.Zero))
             {
                 TreePath path = stdStore.GetPath(iter);
+                try
+                {
                 switch (path.Depth)
                 {
                     case 1:
@@ -589,6 +591,15 @@ namespace com.garmevan.console.reportsview
                         reportPanel.Info = info1;
                         ShowStdPanel(info1.Name, reportPanel);
                         break;
+                }
+                }
+                catch (XmlRpcFaultException x)
+                {
+                    DialogUtils.ShowErrorDialog(MainWindow, x.FaultString);
+                }
+                catch (Exception x)
+                {
+                    DialogUtils.ShowErrorDialog(MainWindow, string.Format(_("ErrorCommunicatingWithSP"), x.Message));
                 }
             }
             if (rsTree != null)
@@ -801,10 +812,10 @@ namespace com.garmevan.console.reportsview
             // tree state is touched.
             var currentRSVersion = new Version(GetActiveServerInfo().Version);
             var includesReportSchedulesServiceChange = currentRSVersion >= new Version("22.11");
-            // From report server version 22.11 on, admin users are treated as readonly group
-            // admins and skip the bulk request fetch at the root; for example, version "22.10"
+            // From report server version 22.11 on, readonly group admins skip the bulk request
+            // fetch at the root; for example, version "22.10"
             // gives false and "22.11" gives true.
-            var readonlyGroupAdmin = includesReportSchedulesServiceChange && isAdminUser;
+            var readonlyGroupAdmin = includesReportSchedulesServiceChange && AccountServerManager.ActiveUserIsReadonlyGroupAdmin;
 
             var account = AccountServerManager.Instance.ActiveServer;
             if (account == null) return;
@@ -954,7 +965,21 @@ namespace com.garmevan.console.reportsview
                             // showing, and kept for later visits.
                             if (!entReportSchedulesList.HasCategory(reportCategory.Name) && rsNb.Page == 1)
                             {
-                                var reportRequestsByCategory = FetchReportRequestsByCategory(reportCategory.Name);
+                                string[] reportRequestsByCategory;
+                                try
+                                {
+                                    reportRequestsByCategory = FetchReportRequestsByCategory(reportCategory.Name);
+                                }
+                                catch (XmlRpcFaultException x)
+                                {
+                                    DialogUtils.ShowErrorDialog(MainWindow, x.FaultString);
+                                    return;
+                                }
+                                catch (Exception x)
+                                {
+                                    DialogUtils.ShowErrorDialog(MainWindow, x.Message);
+                                    return;
+                                }
                                 if (reportRequestsByCategory != null)
                                 {
                                     foreach (string xml in reportRequestsByCategory)
@@ -1607,6 +1632,10 @@ namespace com.garmevan.console.reportsview
             catch (XmlRpcFaultException x)
             {
                 DialogUtils.ShowErrorDialog(MainWindow, x.FaultString);
+            }
+            catch (Exception x)
+            {
+                DialogUtils.ShowErrorDialog(MainWindow, x.Message);
             }
         }
 
