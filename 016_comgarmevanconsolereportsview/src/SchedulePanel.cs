@@ -197,22 +197,15 @@ namespace com.garmevan.console.reportsview
 			ReportServerInterop.WeeklySchedule weekly = this.schedule as ReportServerInterop.WeeklySchedule;
 			if (weekly != null)
 			{
-				// Boxes are only switched on. A box left checked by an earlier schedule stays
-				// checked when the new schedule lacks that day.
-				if ((weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Monday) == ReportServerInterop.DayOfWeekEnum.Monday)
-					mondayChk.Active = true;
-				if ((weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Tuesday) == ReportServerInterop.DayOfWeekEnum.Tuesday)
-					tuesdayChk.Active = true;
-				if ((weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Wednesday) == ReportServerInterop.DayOfWeekEnum.Wednesday)
-					wednesdayChk.Active = true;
-				if ((weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Thursday) == ReportServerInterop.DayOfWeekEnum.Thursday)
-					thursdayChk.Active = true;
-				if ((weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Friday) == ReportServerInterop.DayOfWeekEnum.Friday)
-					fridayChk.Active = true;
-				if ((weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Saturday) == ReportServerInterop.DayOfWeekEnum.Saturday)
-					saturdayChk.Active = true;
-				if ((weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Sunday) == ReportServerInterop.DayOfWeekEnum.Sunday)
-					sundayChk.Active = true;
+				// Each box is set to match the schedule, so nothing carries over from an
+				// earlier schedule.
+				mondayChk.Active = (weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Monday) == ReportServerInterop.DayOfWeekEnum.Monday;
+				tuesdayChk.Active = (weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Tuesday) == ReportServerInterop.DayOfWeekEnum.Tuesday;
+				wednesdayChk.Active = (weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Wednesday) == ReportServerInterop.DayOfWeekEnum.Wednesday;
+				thursdayChk.Active = (weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Thursday) == ReportServerInterop.DayOfWeekEnum.Thursday;
+				fridayChk.Active = (weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Friday) == ReportServerInterop.DayOfWeekEnum.Friday;
+				saturdayChk.Active = (weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Saturday) == ReportServerInterop.DayOfWeekEnum.Saturday;
+				sundayChk.Active = (weekly.DaysSelected & ReportServerInterop.DayOfWeekEnum.Sunday) == ReportServerInterop.DayOfWeekEnum.Sunday;
 			}
 		}
 
@@ -221,8 +214,9 @@ namespace com.garmevan.console.reportsview
 			ReportServerInterop.WeeklySchedule weekly = customSchedule as ReportServerInterop.WeeklySchedule;
 			if (weekly != null)
 			{
-				// Checked days are OR-ed in and no bit is cleared, so days already set on
-				// customSchedule remain set even when their box is unchecked.
+				// The seven day bits are cleared first, then checked days are OR-ed in, so
+				// unchecked days are removed from customSchedule.
+				weekly.DaysSelected &= ~(ReportServerInterop.DayOfWeekEnum.Monday | ReportServerInterop.DayOfWeekEnum.Tuesday | ReportServerInterop.DayOfWeekEnum.Wednesday | ReportServerInterop.DayOfWeekEnum.Thursday | ReportServerInterop.DayOfWeekEnum.Friday | ReportServerInterop.DayOfWeekEnum.Saturday | ReportServerInterop.DayOfWeekEnum.Sunday);
 				if (mondayChk.Active)
 					weekly.DaysSelected |= ReportServerInterop.DayOfWeekEnum.Monday;
 				if (tuesdayChk.Active)
