@@ -66,12 +66,12 @@ namespace com.garmevan.console.snapshots
 		}
 		public static bool operator ==(SnapshotKey left, SnapshotKey right)
 		{
-			// A null left side is never equal, even to null.
-			return left?.Equals(right) ?? false;
+			// A null left side is equal only to null.
+			return left?.Equals(right) ?? ReferenceEquals(right, null);
 		}
 		public static bool operator !=(SnapshotKey left, SnapshotKey right)
 		{
-			return left?.Equals(right) != true;
+			return !(left == right);
 		}
 	}
 }
