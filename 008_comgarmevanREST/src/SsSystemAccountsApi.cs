@@ -28,7 +28,7 @@ namespace com.garmevan.REST
         /// </summary>
         public long DoesSnapshotFileExist(string file)
         {
-            var requestUri = RequestUri + $"data/snapshots?filename={file}";
+            var requestUri = RequestUri + $"data/snapshots?filename={Uri.EscapeDataString(file)}";
 
             Method = "HEAD";
 
@@ -46,7 +46,7 @@ namespace com.garmevan.REST
         public HttpStatusCode UploadSnapshotFile(string rootFolder, string file, FileUploadOperationState operationState, long start = 0)
         {
             // The file name sent is the local path with rootFolder removed.
-            var requestUri = RequestUri + $"data/snapshots?filename={file.Replace(rootFolder, string.Empty)}";
+            var requestUri = RequestUri + $"data/snapshots?filename={Uri.EscapeDataString(file.Replace(rootFolder, string.Empty))}";
 
             Method = "PUT";
 

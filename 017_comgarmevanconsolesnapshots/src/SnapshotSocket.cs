@@ -50,7 +50,7 @@ namespace com.garmevan.console.snapshots
 			uri = new Uri(proxy ?? location);
 
 			var builder = new StringBuilder(512);
-			string str = "PUT /sys/accounts/data/snapshots?filename=" + file+" HTTP/1.1";
+			string str = "PUT /sys/accounts/data/snapshots?filename=" + Uri.EscapeDataString(file) + " HTTP/1.1";
 
 			builder.AppendLine(str);
 			str = UserAgentInfo.Instance.ToString();
