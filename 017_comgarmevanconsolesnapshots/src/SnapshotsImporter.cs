@@ -181,8 +181,8 @@ namespace com.garmevan.console.snapshots
 					}
 					catch (AggregateException x)
 					{
-						// Parallel uploads wrap their exceptions; only a signature failure is
-						// handled here, anything else goes to the generic catch.
+						// Parallel uploads wrap their exceptions; each wrapped kind is handled as
+						// its own catch below handles it.
 						var se = x.InnerExceptions.FirstOrDefault(ex => ex is SignatureException);
 						if (se != null)
 						{
@@ -191,9 +191,20 @@ namespace com.garmevan.console.snapshots
 							// the next snapshot from starting cancelled.
 							operationState.CancellationToken = GetNewCancellationToken();
 						}
+						else if (x.InnerExceptions.FirstOrDefault(ex => ex is IOException) is IOException io)
+						{
+							WriteToLogAndSetError(io);
+							operationState.CancellationToken = GetNewCancellationToken();
+						}
+						else if (x.InnerExceptions.FirstOrDefault(ex => ex is WebException) is WebException we)
+						{
+							Logger.ErrorException(we.Message, we);
+							HandleWebException(we, import, ref sessionKey);
+							delayRetry = !import.IsComplete;
+						}
 						else
 						{
-							throw;
+							WriteToLogAndSetError(x.InnerException ?? x);
 						}
 					}
 					catch (SignatureException x)
@@ -227,6 +238,10 @@ namespace com.garmevan.console.snapshots
 				if (sessionKey != string.Empty)
 				{
 					RemoveSession(location, sessionKey, account);
+					import.IsComplete = true;
+				}
+				if (operationState.CancellationToken.IsCancellationRequested)
+				{
 					import.IsComplete = true;
 				}
 				OnStatusUpdate(string.Empty, false);
@@ -517,6 +532,7 @@ namespace com.garmevan.console.snapshots
 							complete = true;
 							import.IsComplete = true;
 							import.Error = x.Message;
+							throw;
 						}
 					}
 				}
