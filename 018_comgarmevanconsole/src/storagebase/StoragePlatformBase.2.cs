@@ -641,13 +641,15 @@ namespace com.garmevan.console.storagebase
 
                 //make the server available, and add an entry in the tree..
                 StorageServerInfo info = new StorageServerInfo(NodeType.FileServer, null, dialog.Ip, dialog.Port)
-                    { IsLocked = false, UserName = AccountServerManager.Instance.ActiveServer.UserName, Password = AccountServerManager.Instance.ActiveServer.Password, ProxySsViaAs = AccountServerManager.Instance.ActiveServer.ProxySsViaAs, RegionId = poolInfo.RegionId};
+                    { IsLocked = false, UserName = AccountServerManager.Instance.ActiveServer.UserName, Password = AccountServerManager.Instance.ActiveServer.Password, ProxySsViaAs = AccountServerManager.Instance.ActiveServer.ProxySsViaAs};
+                if (poolInfo != null)
+                    info.RegionId = poolInfo.RegionId;
                 string displayName = Utils.GetServerDisplayName(info);
                 info.ServerName = displayName;
                 //...and add a new one
                 //render the new entry in the ServerName string is there's a friendly name defined...
                 TreeIter child = store.AppendValues(fsRootIter, ImageStock.FileServer.Name, displayName, info);
-                if (DoesAccountServerSupportStoragePools())
+                if (DoesAccountServerSupportStoragePools() && poolInfo != null)
                     storagePoolCounts[poolInfo.PoolId]++;
                 var path = store.GetPath(child);
                 AccountServerManager.Instance.ActiveServer.FileServers.Add(info);
