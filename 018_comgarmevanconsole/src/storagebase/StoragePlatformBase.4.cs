@@ -549,7 +549,7 @@ namespace com.garmevan.console.storagebase
                 {
                     // A selected pool row becomes fsRootIter only when the account server supports
                     // storage pools.
-                    if (currentInfo.Type == NodeType.StoragePool && DoesAccountServerSupportStoragePools())
+                    if (info.Type == NodeType.StoragePool && DoesAccountServerSupportStoragePools())
                         fsRootIter = i;
                     // The selected node takes the active account server's bearer token so that
                     // later calls from this node authenticate the same way.
