@@ -290,7 +290,8 @@ namespace com.garmevan.console.storagebase {
 				AccountServerManager.Instance.ActiveServer.FileServers.Clear ();
 				foreach (var pool in pools) {
 					var poolParent = this.rootIter;
-					if (pool.RegionId != null && _accountServerInfo.Regions != null && this.regionNodes.TryGetValue ((int)pool.RegionId, out poolParent)) {
+					if (pool.RegionId != null && _accountServerInfo.Regions != null && this.regionNodes.TryGetValue ((int)pool.RegionId, out var regionNode)) {
+						poolParent = regionNode;
 						var regionInfo = (RegionInfo)store.GetValue(poolParent, 2);
 						regionInfo.PoolIds.Add (pool.Id);
 					}
