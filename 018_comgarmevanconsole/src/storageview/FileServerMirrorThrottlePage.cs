@@ -416,8 +416,9 @@ namespace com.garmevan.console.storageview
 			int rowI = Array.IndexOf(this.scheduleRows, row);
 			
 			//translate column [of X] into width
-			int from = (column * minutesPerDay) / row.NumColumns;
-			int to = ((column + 1) * minutesPerDay) / row.NumColumns;
+			int interval = this.intervalLength.ValueAsInt;
+			int from = column * interval;
+			int to = (column + 1) * interval;
 		
 			for (int i = from; i < to; i++)
 			{
@@ -494,13 +495,13 @@ namespace com.garmevan.console.storageview
 			if (changed)
 			{
 				if (!test)
-					info.MirrorSpeedLimits = MirrorSpeedLimits;
+					info.MirrorSpeedLimits = (int[])MirrorSpeedLimits.Clone();
 				changedKeys.Add("MirrorSpeedLimits");
 			}
 
 			// The schedule is only compared when one is already stored. An empty stored schedule
-			// is never reported as changed.
-			bool broken = false;
+			// is reported as changed only when some slot uses a limit other than the first.
+			bool broken = info.MirrorSpeedLimitSchedule.Length == 0 && MirrorSpeedLimitSchedule.Any(day => day.Any(v => v != 0));
 			if (!broken && info.MirrorSpeedLimitSchedule.Length > 0)
 			{
 				// Assumes the stored schedule has all seven days when it has any.
