@@ -116,9 +116,8 @@ namespace com.garmevan.console.storageview
         /// </summary>
         public override void UpdateChanges(IList<string> changedKeys, bool test) {
 
-            // Only an exactly single address skips the check; with none, the store is empty and
-            // any saved bindings count as removed.
-            if (ipList.Length == 1)
+            // With one address or none the page never offers bindings, so they are left as saved.
+            if (ipList.Length <= 1)
                 return;
 
             ArrayList newBindings = new ArrayList(ipList.Length);

@@ -122,9 +122,8 @@ namespace com.garmevan.console.storageview {
             {
                 foreach(String name in ipList)
                 {
-                    // The check button starts from the saved bindings, but the store row starts
-                    // false, so an address already bound is left out on save unless its button is
-                    // toggled again.
+                    // The store row starts false: a button that starts checked clicks itself once
+                    // as it is built, and ItemToggled then sets the row from the saved bindings.
                     bool initialState = Array.IndexOf(info.Bindings, name) > -1;
                     ipStore.AppendValues(false, name);
                     // row starts at 1 because row 0 holds the headers, so row-1 is the zero-based
@@ -191,13 +190,14 @@ namespace com.garmevan.console.storageview {
             }
             if(info.DbBackupServer != dbService)
             {
-                // The backup server is written even when test is true, unlike the bindings below.
-                info.DbBackupServer = dbService;
+                // The backup server is only written when test is false, like the bindings below.
+                if (!test)
+                    info.DbBackupServer = dbService;
                 changedKeys.Add("DbBackupServer");
             }
 
-            // With a single address the page never offers bindings, so they are left as saved.
-            if (ipList.Length == 1)
+            // With one address or none the page never offers bindings, so they are left as saved.
+            if (ipList.Length <= 1)
                 return;
 
             ArrayList newBindings = new ArrayList(ipList.Length);
