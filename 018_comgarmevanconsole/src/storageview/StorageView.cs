@@ -95,9 +95,9 @@ namespace com.garmevan.console.storageview
         {
             currentPageNumber = (int)args.PageNum;
 
-            // Page 1 is the storage servers page in the order built above; mirror servers load
+            // Page 2 is the mirror servers page in the order built above; mirror servers load
             // only when their store has no first row, so a filled store is not reloaded.
-            if (args.PageNum == 1 && !mirrorServerStore.GetIterFirst(out TreeIter _))
+            if (args.PageNum == 2 && !mirrorServerStore.GetIterFirst(out TreeIter _))
             {
                 LoadMirrorServers();
             }
