@@ -65,12 +65,11 @@ namespace com.garmevan.console.storageview
         public static readonly Color DisabledScheduleBlockColor = new Color(128, 128, 128);
 
         /// <summary>
-        /// Returns the current paint colour, not the value stored for the column; the column
-        /// argument is not used.
+        /// Returns the colour index stored for the column.
         /// </summary>
         public int GetSelectedIndex(int column)
         {
-            return selectedColor;
+            return indexes[column];
         }
 
         public void SetSelectedIndex(int column, int value)
