@@ -242,7 +242,9 @@ namespace tests
             Assert.True(UI.Sensitive(Wizard, "Finish"));
             UI.AccountsTypeBeside(Wizard, "Name", "   ");
             Assert.False(UI.Sensitive(Wizard, "Finish"));
-            UI.AccountsTypeBeside(Wizard, "Name", "Echo");
+            // a backslash, which separates a group's path, is taken out of the name
+            UI.AccountsTypeBeside(Wizard, "Name", "Ec\\ho");
+            Assert.Equal("Echo", UI.AccountsTextBeside(Wizard, "Name"));
             int before = App.Server.Calls.Length;
             UI.Click(Wizard, "Finish");
             UI.WaitForNoWindow(Wizard);

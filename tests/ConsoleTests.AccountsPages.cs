@@ -88,6 +88,13 @@ namespace tests
             Assert.Equal(new[] { "Backup", "  Backup threads=8" }, UI.AccountsPagesRows(AccountsPagesDialog, AccountsPagesProfiling + "treeview_right", 0));
             Assert.Equal(new[] { "Docs|*.doc" }, UI.AccountsPagesRows(AccountsPagesDialog, AccountsPagesInclusions + "treeview_filters", 0, 1));
             Assert.Equal(new[] { "C:\\Data|Docs" }, UI.AccountsPagesRows(AccountsPagesDialog, AccountsPagesInclusions + "treeview_inclusions", 0, 1));
+            // choosing the filter offers its Edit and Remove
+            UI.AccountsPagesSelect(AccountsPagesDialog, AccountsPagesInclusions + "treeview_filters", 0, "Docs");
+            UI.AccountsPagesClick(AccountsPagesDialog, AccountsPagesInclusions + "btnFilterEdit.Parent", "Edit...");
+            UI.WaitForWindow("Edit Filter...");
+            Assert.Equal("Docs", UI.AccountsTextBeside("Edit Filter...", "Name:"));
+            UI.Click("Edit Filter...", "Cancel");
+            UI.WaitForNoWindow("Edit Filter...");
             AccountsCloseProperties("Cancel");
         }
 

@@ -43,11 +43,11 @@ namespace tests
             (account + "/" + date + "/0001.pc", payload)
         };
 
-        /// <summary>A snapshot of an index.dat and a "00" folder of data.</summary>
+        /// <summary>A snapshot of an index.dat and a "00" folder of data (a file whose name has a space).</summary>
         private static (string, string)[] SnapshotOfIndex(string account, string date) => new[]
         {
             (account + "/" + date + "/index.dat", SnapshotSignature + " index"),
-            (account + "/" + date + "/00/0001.pc", SnapshotSignature + " data")
+            (account + "/" + date + "/00/data 0001.pc", SnapshotSignature + " data")
         };
 
         /// <summary>A snapshot's folder date as the window shows it (UTC, in local time).</summary>

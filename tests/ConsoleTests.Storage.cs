@@ -201,7 +201,28 @@ namespace tests
             Assert.Equal("https://www.example.com/new-banner", UI.StorageTextAfter(dialog, "Default client banner URL:"));
             Assert.False(UI.Active(dialog, "Automatically download updates"));
             UI.StorageTypeAfter(dialog, "Default client banner URL:", "https://www.example.com/backup-banner");
+            mark = StorageMark();
             StorageClose(dialog, "OK");
+            StorageAnswered(mark, "service.SetVariableValues");
+            // the address binding that nobody changed is kept
+            var platform = new com.garmevan.rpc.NSServiceXmlRPC(App.Server.Address, "admin", "admin");
+            Assert.Equal("127.0.0.1", platform.getVariableValues(new[] { "Bindings" })["Bindings"]);
+
+            // the account server's data is backed up to a storage server; the CRL download saves that first
+            UI.StorageMenu("AccountServer", "Configure...");
+            StorageWaitForWindow(dialog);
+            UI.Click(dialog, "StorageServer:");
+            mark = StorageMark();
+            UI.Click(dialog, "Download Now");
+            StorageMessage("Question", "Changes need to be saved before downloading CRL.", "Yes");
+            StorageMessage("Info", "The CRL download was successfully requested.");
+            StorageAnswered(mark, "service.DownloadCRL");
+            Assert.NotEqual("", platform.getVariableValues(new[] { "DbBackupServer" })["DbBackupServer"]);
+            UI.Click(dialog, "Automatic");
+            mark = StorageMark();
+            StorageClose(dialog, "OK");
+            StorageAnswered(mark, "service.SetVariableValues");
+            Assert.Equal("", platform.getVariableValues(new[] { "DbBackupServer" })["DbBackupServer"]);
         }
 
         [Fact, Order(205)]

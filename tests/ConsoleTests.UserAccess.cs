@@ -160,8 +160,17 @@ namespace tests
             UI.SetMember(dialog, "entUserName.Text", "pat");
             UI.SetMember(dialog, "entFullName.Text", "Pat Doe");
             UI.SetMember(dialog, "entEmail.Text", "pat@example.com");
-            // no password, then a confirmation that differs: Create stays off
+            // no password, then one of ten characters (the dialog asks for twelve), then a
+            // confirmation that differs: Create stays off
             Assert.False(UI.Sensitive(dialog, "Create"));
+            UI.SetMember(dialog, "entPassword.Text", "Abcdefgh12");
+            UI.SetMember(dialog, "entConfirmPassword.Text", "Abcdefgh12");
+            Assert.False(UI.Sensitive(dialog, "Create"));
+            // View Storage locks Read Only; taking Admin away again leaves both locked
+            UI.Click(dialog, "Admin");
+            UI.Click(dialog, "View Storage");
+            UI.Click(dialog, "Admin");
+            Assert.False(UI.Sensitive(dialog, "Read Only"));
             UI.SetMember(dialog, "entPassword.Text", UserAccessPassword);
             UI.SetMember(dialog, "entConfirmPassword.Text", UserAccessPassword + "x");
             Assert.False(UI.Sensitive(dialog, "Create"));
