@@ -907,8 +907,9 @@ namespace com.garmevan.console.accountsview
             foreach (var account in accountList)
             {
                 TreeIter iter = store.Find((i) => object.Equals(store.GetValue(i, 0), account));
-                object[] backingStore = new object[_groupSpecificTree.Model.NColumns];
-                for (int i = 0; i < _groupSpecificTree.Model.NColumns; i++)
+                // The new group's list may have fewer custom-field columns than this one.
+                object[] backingStore = new object[newStore.NColumns];
+                for (int i = 0; i < Math.Min(newStore.NColumns, _groupSpecificTree.Model.NColumns); i++)
                 {
                     backingStore[i] = store.GetValue(iter, i);
                 }
