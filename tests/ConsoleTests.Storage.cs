@@ -87,7 +87,7 @@ namespace tests
             StorageClose(title, button);
         }
 
-        // ---- S1-S4: the tree, the tables, a server's details, refresh ------------------------
+        // ---- the tree, the tables, a server's details, refresh ------------------------
 
         [Fact, Order(200)]
         public void StorageTheTreeAndTablesShowThePlatformsPoolsAndServers()
@@ -176,7 +176,7 @@ namespace tests
             StorageEventually(() => UI.StorageTree().Any(row => row.StartsWith(StorageAccountServers)), "the tree again");
         }
 
-        // ---- S5, S6: the account server's and a storage server's settings ---------------------
+        // ---- the account server's and a storage server's settings ---------------------
 
         [Fact, Order(204)]
         public void StorageAccountServerSettingsLoadAndSavedChangesComeBack()
@@ -250,7 +250,7 @@ namespace tests
             StorageClose(dialog, "OK");
         }
 
-        // ---- S7-S10: storage pools ------------------------------------------------------------
+        // ---- storage pools ------------------------------------------------------------
 
         [Fact, Order(210)]
         public void StorageAPoolIsAddedConfiguredAndDeleted()
@@ -359,7 +359,7 @@ namespace tests
             Assert.Contains("admin PUT /api/storage/pools/1/password 200", StorageCallsSince(mark));
         }
 
-        // ---- S11-S15: storage servers ---------------------------------------------------------
+        // ---- storage servers ---------------------------------------------------------
 
         [Fact, Order(220)]
         public void StorageAStorageServerIsAddedToAPoolAndDeleted()
@@ -482,7 +482,7 @@ namespace tests
             StorageAnswered(mark, "service.OverrideServerIp");
         }
 
-        // ---- S16-S18, S32: mirror servers -----------------------------------------------------
+        // ---- mirror servers -----------------------------------------------------
 
         [Fact, Order(230)]
         public void StorageAMirrorIsRemovedAddedBackAndFoundByTheScan()
@@ -596,7 +596,7 @@ namespace tests
             StorageAnswered(mark, "service.OverrideMirrorIp");
         }
 
-        // ---- S19-S23: what runs on a storage server -------------------------------------------
+        // ---- what runs on a storage server -------------------------------------------
 
         [Fact, Order(240)]
         public void StorageAServerIsLockedAndUnlocked()
@@ -684,7 +684,7 @@ namespace tests
             Assert.Contains("InstantData launcher for StorageServer 2b7f4c1e-8d3a-4f60-a1b2-c3d4e5f60102", System.IO.File.ReadAllText(launcher));
         }
 
-        // ---- S24-S31: account servers ---------------------------------------------------------
+        // ---- account servers ---------------------------------------------------------
 
         [Fact, Order(250)]
         public void StorageASlaveAccountServerIsAddedAndRemoved()
@@ -815,7 +815,7 @@ namespace tests
             Assert.Contains("admin service.GetActivationURL fault 5", StorageCallsSince(mark));
         }
 
-        // ---- S33-S35: the tables -------------------------------------------------------------
+        // ---- the tables -------------------------------------------------------------
 
         [Fact, Order(260)]
         public void StorageSavingAsPercentageIsSwitchedFromTheTablesMenu()

@@ -231,7 +231,7 @@ namespace com.garmevan.console.guiutil
 			var filtered = FilterChars(this._groupname.Text);
 			if (filtered != this._groupname.Text)
 				this._groupname.Text = filtered;
-			// Bug #11168. Should not have to enter a create key if you only want to create a container
+			// Should not have to enter a create key if you only want to create a container
 			this.SetResponseSensitive(
                 ResponseType.Ok,
 				this._groupname.Text.Trim() != ""
