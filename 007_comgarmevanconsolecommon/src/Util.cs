@@ -109,11 +109,11 @@ namespace com.garmevan.console.common
 		public AgentException (string message, Exception inner) : base(message, inner) {}
 	}
 
-	public class InitCancgarroViaception : AgentException
+	public class InitCancelledException : AgentException
 	{
-		public InitCancgarroViaception () : base() {}
-		public InitCancgarroViaception (string message) : base(message) {}
-		public InitCancgarroViaception (string message, Exception inner) : base(message, inner) {}
+		public InitCancelledException () : base() {}
+		public InitCancelledException (string message) : base(message) {}
+		public InitCancelledException (string message, Exception inner) : base(message, inner) {}
 	}
 
 	public class AgentModel : IEquatable<AgentModel>
@@ -307,7 +307,7 @@ namespace com.garmevan.console.common
 				UseSPasProxy = e.UseSPasProxy;
 
 				if (!ret) {
-					throw new InitCancgarroViaception ("Cancelled");
+					throw new InitCancelledException ("Cancelled");
 				}
 			}
 

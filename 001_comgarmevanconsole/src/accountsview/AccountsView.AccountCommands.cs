@@ -349,8 +349,8 @@ namespace com.garmevan.console.accountsview
             Gtk.Action actionItem = (Gtk.Action)sender;
             string selectedGroupPath;
             string[] users = usersSelected(out selectedGroupPath); if (users == null) return;
-            int deleteMDS = -1;
-            int deleteHSR = -1;
+            int hoursOnSS = -1;
+            int hoursOnMS = -1;
             bool deleteImmAllowed = false;
             ResponseType result;
             TreeIter storeIter;
@@ -378,8 +378,8 @@ namespace com.garmevan.console.accountsview
                 msg = users.Length == 1 ? "Do you want to delete the account " + users[0] + " and its backup data IMMEDIATELY?" : "Do you want to delete " + users.Length.ToString() + " accounts and their backup data IMMEDIATELY?";
                 DeleteAccountDialog dad = new DeleteAccountDialog("Delete Backup Account(s)", MainWindow, msg, deleteImmAllowed, actionItem.Label);
                 result = (ResponseType)dad.Run();
-                deleteMDS = 0;
-                if (dad.DeleteDataOnMS) deleteHSR = 0;
+                hoursOnSS = 0;
+                if (dad.DeleteDataOnMS) hoursOnMS = 0;
                 dad.Destroy();
             }
         
@@ -392,7 +392,7 @@ namespace com.garmevan.console.accountsview
                 if (serverHalts1CharacterAccountBug)
                     deleteUsers(selectedGroupPath, users);
                 else
-                    deleteUsers(selectedGroupPath, users, deleteMDS, deleteHSR);
+                    deleteUsers(selectedGroupPath, users, hoursOnSS, hoursOnMS);
             }
             catch (Exception ex)
             {
@@ -703,7 +703,7 @@ namespace com.garmevan.console.accountsview
                 _groupSpecificTree.Model.GetIterFirst(out iter);
                 do
                 {
-                    bool updateTacho = true;
+                    bool updateSucceeded = true;
                     if (_groupSpecificTree.Selection.IterIsSelected(iter))
                     {
                         string u = (string)(object)_groupSpecificTree.Model.GetValue(iter, 0);
@@ -716,11 +716,11 @@ namespace com.garmevan.console.accountsview
 
                                 if (username != null && username.Equals(u, StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    updateTacho = false;
+                                    updateSucceeded = false;
                                 }
                             }
                         }
-                        if (updateTacho)
+                        if (updateSucceeded)
                         {
                             updateUserDetails(u, 3, false);
                         }
@@ -774,13 +774,13 @@ namespace com.garmevan.console.accountsview
 
                 if (selectedGroupDatabaseRetentionEnabled)
                 {
-                    var glient = new AsGroupsApi((ServerInfo)AccountServerManager.Instance.ActiveServer);
-                    selectedGroupDatabase = glient.GetRetentionSettingsForGroup((int)selectedGroupDetails["groupId"]);
+                    var sourceGroupsApi = new AsGroupsApi((ServerInfo)AccountServerManager.Instance.ActiveServer);
+                    selectedGroupDatabase = sourceGroupsApi.GetRetentionSettingsForGroup((int)selectedGroupDetails["groupId"]);
                 }
                 if (targetGroupDatabaseRetentionEnabled)
                 {
-                    var glient2 = new AsGroupsApi((ServerInfo)AccountServerManager.Instance.ActiveServer);
-                    targetGroupDatabase = glient2.GetRetentionSettingsForGroup((int)targetGroupDetails["groupId"]);
+                    var targetGroupsApi = new AsGroupsApi((ServerInfo)AccountServerManager.Instance.ActiveServer);
+                    targetGroupDatabase = targetGroupsApi.GetRetentionSettingsForGroup((int)targetGroupDetails["groupId"]);
 
 
                 }

@@ -267,13 +267,13 @@ namespace com.garmevan.console.accountsview
 			StringBuilder resultMsg = new StringBuilder(msg);
 
 			//This variable oracles through the added removed spaces in length
-			int oracle = 0;
+			int insertedChars = 0;
 
 			//Init these
 			//current remaining length of the message
 			int remainLength = msg.Length;
 			// runningLengthSpaces is the index in the original message where the current line
-			// starts. oracle is how far resultMsg has grown, and it shifts original indices into
+			// starts. insertedChars is how far resultMsg has grown, and it shifts original indices into
 			// resultMsg.
 			int runningLengthSpaces = 0;
 
@@ -281,14 +281,14 @@ namespace com.garmevan.console.accountsview
 			//most width
 			while (remainLength > width) {
 				//Where would the newline go if it has to
-				int splicingLenght = runningLengthSpaces + width;
+				int splitAt = runningLengthSpaces + width;
 				//Identify how far there is to go to hit a token that can split
-				int currentTokenBreak = msg.LastIndexOfAny(new char[] { ' ' }, splicingLenght);
+				int currentTokenBreak = msg.LastIndexOfAny(new char[] { ' ' }, splitAt);
 
 				//We can as part of the splicing untill the current token break
 				if (currentTokenBreak > runningLengthSpaces) {
 					//Where would the newLine go if it has to
-					int splicing = currentTokenBreak + oracle;
+					int splicing = currentTokenBreak + insertedChars;
 					//Cut the intended whitespace
 					resultMsg.Remove(splicing, 1);
 					//Insert new Environment based newline instead
@@ -298,21 +298,21 @@ namespace com.garmevan.console.accountsview
 					runningLengthSpaces = currentTokenBreak + 1;
 
 					//The newline replaced one space, so the buffer grew by its length less one
-					oracle += Environment.NewLine.Length - 1;
+					insertedChars += Environment.NewLine.Length - 1;
 				} else {
 					//currentTokenBreak > runningLengthSpaces is not true
 					//We need to quickly resort to splitting up splitting
 					//the message as is
-					int splicing = splicingLenght + oracle;
+					int splicing = splitAt + insertedChars;
 					//Insert new Environment based newline instead
 					resultMsg.Insert(splicing, Environment.NewLine);
 
 					//New running length
 
-					runningLengthSpaces = splicingLenght;
+					runningLengthSpaces = splitAt;
 					// Inserting a newline grows the buffer by its length; replacing a space grows it
 					// by one less.
-					oracle += Environment.NewLine.Length;
+					insertedChars += Environment.NewLine.Length;
 				}
 
 				//recalculate length

@@ -74,8 +74,8 @@ namespace com.garmevan.console.accountsview {
 				bool showStartScan = false;
 				
 				// Show Set Type for single selection on the Groups list
-				var dUser = AccountServerManager.ActiveUserIsAdmin && !AccountServerManager.ActiveUserIsGroupAdmin;
-				groupsLevelSingleSelectionActionGroup.GetAction("SetGroupType").Visible = dUser;
+				var canSetGroupType = AccountServerManager.ActiveUserIsAdmin && !AccountServerManager.ActiveUserIsGroupAdmin;
+				groupsLevelSingleSelectionActionGroup.GetAction("SetGroupType").Visible = canSetGroupType;
 
 				if (isGroupSpecificFocused) {
 					// Hidden first, so any failure while reading the row type below leaves the
@@ -91,13 +91,13 @@ namespace com.garmevan.console.accountsview {
 							if (type != null) {
 								accountsLevelSingleSelectionActionGroup.GetAction("SubMenu6").Visible = true;
 								var serverInfo = AccountServerManager.Instance.ActiveServer;
-								bool ProxySsViaAs = false;
+								bool proxySsViaAs = false;
 								if (serverInfo != null) {
 									// Instant data open is hidden when the server proxies through
 									// the account server, unless proxying is disabled.
-									ProxySsViaAs = serverInfo.ProxySsViaAs && !serverInfo.ProxyDisabled;
+									proxySsViaAs = serverInfo.ProxySsViaAs && !serverInfo.ProxyDisabled;
 								}
-								accountsLevelSingleSelectionActionGroup.GetAction("InstantDataOpen").Visible = type.Contains("75") && !ProxySsViaAs;
+								accountsLevelSingleSelectionActionGroup.GetAction("InstantDataOpen").Visible = type.Contains("75") && !proxySsViaAs;
 
 								if (type.Contains("93"))
 									showStartScan = true;
@@ -270,28 +270,28 @@ namespace com.garmevan.console.accountsview {
 				if (selectedIters != null && selectedIters.Length > 0) {
 					// Column 9 holds an int array of account types; rows with null contribute
 					// nothing, and all selected rows are combined into one stock name.
-					var itype = selectedIters.SelectMany((TreeIter treeItr) => {
+					var accountTypes = selectedIters.SelectMany((TreeIter treeItr) => {
 						return (int[])model.GetValue(treeItr, 9) ?? new int[] { };
 						
 					}).ToArray();
 
-					string type = GetUserAccountStockName(itype);
+					string type = GetUserAccountStockName(accountTypes);
 
 					// For example, when the combined name is the DL or SE client stock,
 					// StartBackup, StartScan and StartUpdate are disabled and ConvertData enabled.
 					startBackupEnabled = (type == ImageStock.DlClient.Name) || (type == ImageStock.SeClient.Name);
 				}
 
-				bool ipadestype = grpSelected && selCount == 1;
-				accountsLevelSingleSelectionActionGroup.GetAction("SubMenu6").Sensitive = ipadestype;
-				accountsLevelSingleSelectionActionGroup.GetAction("InstantDataOpen").Sensitive = ipadestype;
+				bool singleAccountSelected = grpSelected && selCount == 1;
+				accountsLevelSingleSelectionActionGroup.GetAction("SubMenu6").Sensitive = singleAccountSelected;
+				accountsLevelSingleSelectionActionGroup.GetAction("InstantDataOpen").Sensitive = singleAccountSelected;
 
 				if (selLevel == Level.Groups) {
 					bool enableUserAllowed = false;
-					bool disableUserAllowed = false;
-					bool downgradeAllowed = false;
+					bool enableAllowed = false;
 					bool upgradeAllowed = false;
-					bool KeyServerAlowed = false;
+					bool disableAllowed = false;
+					bool downgradeAllowed = false;
 
 					// Determine current configs for each selected user
 					if (selRows != null) {
@@ -305,7 +305,7 @@ namespace com.garmevan.console.accountsview {
 							if (IsTotalsRow(selModel, itr)) {
 								totalsRowSelected = true;
 								enableUserAllowed = false;
-								upgradeAllowed = true;
+								disableAllowed = true;
 								break;
 							}
 							// Column 20 false stops the scan with enable-dependent actions
@@ -320,16 +320,16 @@ namespace com.garmevan.console.accountsview {
 							// true allows DowngradeUser, false allows UpgradeUser. With mixed rows
 							// both actions of a pair can be enabled.
 							if ((bool)_groupSpecificTree.Model.GetValue(itr, 2)) {
-								upgradeAllowed = true;
+								disableAllowed = true;
 							}
 							else {
-								disableUserAllowed = true;
+								enableAllowed = true;
 							}
 							if ((bool)_groupSpecificTree.Model.GetValue(itr, 3)) {
-								KeyServerAlowed = true;
+								downgradeAllowed = true;
 							}
 							else {
-								downgradeAllowed = true;
+								upgradeAllowed = true;
 							}
 						}
 					}
@@ -361,10 +361,10 @@ namespace com.garmevan.console.accountsview {
 								action.Sensitive = selCount > 0 && !totalsRowSelected;
 								break;
 							case "EnableUser":
-								action.Sensitive = disableUserAllowed;
+								action.Sensitive = enableAllowed;
 								break;
 							case "DisableUser":
-								action.Sensitive = upgradeAllowed;
+								action.Sensitive = disableAllowed;
 								break;
 							case "OverrideUserPass":
 								action.Sensitive = (selCount == 1);
@@ -373,10 +373,10 @@ namespace com.garmevan.console.accountsview {
 								action.Sensitive = (selCount == 1);
 								break;
 							case "UpgradeUser":
-								action.Sensitive = downgradeAllowed;
+								action.Sensitive = upgradeAllowed;
 								break;
 							case "DowngradeUser":
-								action.Sensitive = KeyServerAlowed;
+								action.Sensitive = downgradeAllowed;
 								break;
 							case "SetSanityCheck":
 								action.Sensitive = enableUserAllowed;
@@ -438,9 +438,9 @@ namespace com.garmevan.console.accountsview {
 		/// Column 22 of the groups store holds the group id.
 		/// </summary>
 		private bool DoesGroupHaveServersForMove() {
-			TreeIter group_itr;
-			if (getSelectedGroupIter(out group_itr)) {
-				var gid = (int)_currentGroupsStore.GetValue(group_itr, 22);
+			TreeIter groupIter;
+			if (getSelectedGroupIter(out groupIter)) {
+				var gid = (int)_currentGroupsStore.GetValue(groupIter, 22);
 				return GetServersForGroup(gid).Length > 1;
 			}
 

@@ -31,9 +31,9 @@ namespace com.garmevan.console.accountsview
 		{
 			if (getSelectedGroupIter(out var iter))
 			{
-				// Column 21 is read here as the group name, while the certificate and key handlers
-				// read the name from column 17 and the GUID from column 21.
-				var groupName = (string)_currentGroupsStore.GetValue(iter, 21);
+				// Column 21, the group's GUID, identifies the group here; the certificate and key
+				// handlers read the group's name from column 17.
+				var groupGuid = (string)_currentGroupsStore.GetValue(iter, 21);
 				var asi = AccountServerManager.Instance.ActiveServer;
 
 				if (asi.ASProtocolVersion == 0)
@@ -70,7 +70,7 @@ namespace com.garmevan.console.accountsview
 
 				try
 				{
-					var licences = fetchGroupLicenceDetails(groupName);
+					var licences = fetchGroupLicenceDetails(groupGuid);
 					foreach (XmlRpcStruct licence in licences)
 					{
 						var cons = (int)licence["constant"];
@@ -119,7 +119,7 @@ namespace com.garmevan.console.accountsview
 					// The protocol version uses the invariant culture so the wizard always
 					// receives plain digits. The secret and brand list are quoted because they may
 					// contain spaces or semicolons.
-					var args = $"-g=\"{groupName}\" -ns=\"{ip}\" -k=\"{secret}\" -b=\"{brandlist}\"  -pv={asi.ASProtocolVersion.ToString(CultureInfo.InvariantCulture)} -e={backup} -epv={asi.EseProtocolVersion}";
+					var args = $"-g=\"{groupGuid}\" -ns=\"{ip}\" -k=\"{secret}\" -b=\"{brandlist}\"  -pv={asi.ASProtocolVersion.ToString(CultureInfo.InvariantCulture)} -e={backup} -epv={asi.EseProtocolVersion}";
 
 					if (AppSettings.Instance.backupOperator || FrameworkContext.ArgsContains("bo"))
 					{
@@ -739,12 +739,12 @@ namespace com.garmevan.console.accountsview
 				_leftTree.Selection.GetSelected(out var model, out var iter);
 
 				var groupPath = (string)model.GetValue(iter, 5);
-				var collectionType = (int) model.GetValue(iter, 6); // integer from GroupType enum
+				var parentGroupId = (int) model.GetValue(iter, 6);
 				var parentFileSys = model.GetValue(iter, 7) as string;
 				// Convert.ToInt32 turns a null value into 0, so an unset pool reads as "not
 				// known".
 				var parentSP = Convert.ToInt32(model.GetValue(iter, 8));
-				var bu5Supported = (int) model.GetValue(iter, 9);
+				var defaultAccountSize = (int) model.GetValue(iter, 9);
 				var freespace = getFreeSpace(groupPath);
 
 				if (freespace <= 0)
@@ -774,8 +774,8 @@ namespace com.garmevan.console.accountsview
 				}
 
 				var newGroup = string.Empty;
-				var wizard = new GroupAddWizard(MainWindow, collectionType, "Add New Group or Collection", parentFileSys,
-					parentSP, bu5Supported);
+				var wizard = new GroupAddWizard(MainWindow, parentGroupId, "Add New Group or Collection", parentFileSys,
+					parentSP, defaultAccountSize);
 				try
 				{
 					wizard.MaxTotal = freespace;

@@ -484,7 +484,7 @@ namespace com.garmevan.console.accountsview {
 							try {
 								GatherCurrentAgentInfo(currAgentIter);
 								_BackupAgentsView.Refresh(currAgentSettings);
-							} catch (InitCancgarroViaception) {
+							} catch (InitCancelledException) {
 								return;
 							} catch (Exception ex) {
 								DialogUtils.ShowException(this.MainWindow, ex, false);

@@ -42,8 +42,8 @@ namespace com.garmevan.console.accountsview
                     return;
             }
             CellRendererText cellRendererText = c as CellRendererText;
-            bool flag1 = IsTotalsRow(m, i);
-            if (flag1)
+            bool isTotalsRow = IsTotalsRow(m, i);
+            if (isTotalsRow)
             {
                 c.CellBackground = "#7F7F7F";
                 if ((object)cellRendererText != null)
@@ -66,46 +66,46 @@ namespace com.garmevan.console.accountsview
             }
             else if ((object)cellRendererText != null)
             {
-                bool flag2 = false;
-                bool boolean = (bool)m.GetValue(i, 2);
-                object obj1 = m.GetValue(i, 14);
-                long num1 = (long)m.GetValue(i, 10);
-                uint num2 = (uint)m.GetValue(i, 33);
-                float num3 = (float)m.GetValue(i, 22);
-                cellRendererText.ForegroundGdk = !boolean ? this._InsensitiveAccountTextColor : this._NormalTextColor;
-                if ((double)num3 > (double)AppSettings.Instance.accLimitWarning)
+                bool highlighted = false;
+                bool enabled = (bool)m.GetValue(i, 2);
+                object lastBackup = m.GetValue(i, 14);
+                long usedBytes = (long)m.GetValue(i, 10);
+                uint rowNumber = (uint)m.GetValue(i, 33);
+                float usagePercent = (float)m.GetValue(i, 22);
+                cellRendererText.ForegroundGdk = !enabled ? this._InsensitiveAccountTextColor : this._NormalTextColor;
+                if ((double)usagePercent > (double)AppSettings.Instance.accLimitWarning)
                 {
                     c.CellBackground = AppSettings.Instance.percAccountLimitColor;
-                    flag2 = true;
+                    highlighted = true;
                 }
-                int num5;
-                if (obj1 == null || (object)sender != (object)this._groupSpecificTreeLastBackupDateCol || DateTime.Now.Subtract(((DateTime)obj1).ToLocalTime()).Days < AppSettings.Instance.daysWarning)
-                    num5 = 0;
+                int backupOverdue;
+                if (lastBackup == null || (object)sender != (object)this._groupSpecificTreeLastBackupDateCol || DateTime.Now.Subtract(((DateTime)lastBackup).ToLocalTime()).Days < AppSettings.Instance.daysWarning)
+                    backupOverdue = 0;
                 else
-                    num5 = 1;
-                if (num5 != 0)
+                    backupOverdue = 1;
+                if (backupOverdue != 0)
                 {
                     c.CellBackground = AppSettings.Instance.daysBackupWarningColor;
-                    flag2 = true;
+                    highlighted = true;
                 }
-                int obj2 = (int)m.GetValue(i, 1);
-                if (num1 > (long)obj2 * 1024L * 1024L)
+                int limitMb = (int)m.GetValue(i, 1);
+                if (usedBytes > (long)limitMb * 1024L * 1024L)
                 {
                     c.CellBackground = AppSettings.Instance.overLimitColor;
-                    flag2 = true;
+                    highlighted = true;
                 }
-                if (!flag2 && this._currentAccountsModel != null)
+                if (!highlighted && this._currentAccountsModel != null)
                 {
-                    int num6;
+                    int sortColumn;
                     SortType order;
-                    ((TreeStore)this._currentAccountsModel).GetSortColumnId(out num6, out order);
-                    if (num6 == sender.SortColumnId)
+                    ((TreeStore)this._currentAccountsModel).GetSortColumnId(out sortColumn, out order);
+                    if (sortColumn == sender.SortColumnId)
                     {
                         c.CellBackgroundGdk = this._SortedBackGroundColor;
                     }
                     else
                     {
-                        if (num2 % 2U == 0U)
+                        if (rowNumber % 2U == 0U)
                         {
                             c.CellBackground = AppSettings.Instance.gridLinesColor;
                         }
@@ -176,7 +176,7 @@ namespace com.garmevan.console.accountsview
                 OnTreeCellOnLastArchiveDateDraw(cellRendererText, m, i);
             else if ((object)sender == (object)this._groupSpecificTreeLastSearchDate)
                 OnTreeCellOnLastSearchDateDraw(cellRendererText, m, i);
-            if (!flag1 || (object)cellRendererText == null)
+            if (!isTotalsRow || (object)cellRendererText == null)
                 return;
             cellRendererText.ForegroundGdk = white;
         }
@@ -267,7 +267,7 @@ namespace com.garmevan.console.accountsview
                     {
                         this._BackupAgentsView.InitBackupPanel(this.currAgentSettings, this.MainWindow);
                     }
-                    catch (InitCancgarroViaception ex)
+                    catch (InitCancelledException ex)
                     {
                         break;
                     }
@@ -281,8 +281,8 @@ namespace com.garmevan.console.accountsview
                     TreeModel model;
                     if (this._leftTree.Selection.GetSelected(out model, out iter1))
                     {
-                        int[] numArray = (int[])this._groupSpecificTree.Model.GetValue(iter, 9);
-                        TreeIter treeIter = this._leftTreeStore.AppendValues(iter1, (object)GetUserAccountStockName(numArray), (object)this.currUsername, (object)4, (object)true, (object)3, (object)this.currAgentSettings["group"]);
+                        int[] licences = (int[])this._groupSpecificTree.Model.GetValue(iter, 9);
+                        TreeIter treeIter = this._leftTreeStore.AppendValues(iter1, (object)GetUserAccountStockName(licences), (object)this.currUsername, (object)4, (object)true, (object)3, (object)this.currAgentSettings["group"]);
                         this._leftTree.ExpandRow(this._leftTreeStore.GetPath(iter1), true);
                         this._leftTree.Selection.SelectIter(treeIter);
                     }
@@ -319,7 +319,7 @@ namespace com.garmevan.console.accountsview
                 return;
             }
 
-            var wasteOhNotTwo = false;
+            var eseOnlyNoticeShown = false;
             foreach (TreeIter outerIter in selectedTreeIterArray)
             {
                 if (!_groupSpecificTree.Selection.IterIsSelected(outerIter))
@@ -333,12 +333,12 @@ namespace com.garmevan.console.accountsview
                 }
                 if (!currAgentSettings["client"].Equals("ESE"))
                 {
-                    if (wasteOhNotTwo)
+                    if (eseOnlyNoticeShown)
                     {
                         continue;
                     }
                     DialogUtils.ShowInfoDialog(this.MainWindow, "This feature is only available on ESE clients.", false);
-                    wasteOhNotTwo = true;
+                    eseOnlyNoticeShown = true;
                     continue;
                 }
                 if (CallEndpointOnClient(currAgentSettings, endPoint, task, minVersion))
@@ -556,15 +556,15 @@ namespace com.garmevan.console.accountsview
             hashtable.Add((object)"arccount", this._groupSpecificTree.Model.GetValue(iter, 5));
             hashtable.Add((object)"guid", this._groupSpecificTree.Model.GetValue(iter, 27));
             hashtable.Add((object)"version", this._groupSpecificTree.Model.GetValue(iter, 23));
-            var ill = new System.Collections.Specialized.StringCollection();
+            var pluginNames = new System.Collections.Specialized.StringCollection();
             int[] agentLicences = this.currAgentLicences;
             for (int index = 0; index < agentLicences.Length; ++index)
             {
                 int num = agentLicences[index];
                 if (num > 1)
-                    ill.Add(AccountsView.PluginDefinitions.PluginConstToString(num));
+                    pluginNames.Add(AccountsView.PluginDefinitions.PluginConstToString(num));
             }
-            hashtable.Add((object)"plugins", (object)ill);
+            hashtable.Add((object)"plugins", (object)pluginNames);
             this.currAgentSettings = hashtable;
             return true;
         }

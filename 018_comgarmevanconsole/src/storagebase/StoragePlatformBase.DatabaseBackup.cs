@@ -354,10 +354,10 @@ namespace com.garmevan.console.storagebase
 
         private void UpdateButtons()
         {
-            var activeSearver = AccountServerManager.Instance.ActiveServer;
+            var activeServer = AccountServerManager.Instance.ActiveServer;
             // With no active server, every action in the group is disabled and nothing below runs.
-            actionGroup.Sensitive = activeSearver != null;
-            if (activeSearver == null || sideTree == null) return;
+            actionGroup.Sensitive = activeServer != null;
+            if (activeServer == null || sideTree == null) return;
 
 
             // iter stays TreeIter.Zero when nothing is selected. In that case currentInfo keeps
@@ -380,63 +380,63 @@ namespace com.garmevan.console.storagebase
                 {
                     case NodeType.NameServer:
                         actionGroup.GetAction("StorageDummyAction").Label = "_AccountServer";
-                        actionGroup.GetAction("AdvancedAS").Visible = !activeSearver.IsReadOnly;
+                        actionGroup.GetAction("AdvancedAS").Visible = !activeServer.IsReadOnly;
                         break;
                     case NodeType.StoragePool:
                         actionGroup.GetAction("StorageDummyAction").Label = "_Storage Pool";
                         break;
                     case NodeType.StorageMaster:
                         actionGroup.GetAction("StorageDummyAction").Label = "_StorageServer";
-                        actionGroup.GetAction("AdvancedSS").Visible = !activeSearver.IsReadOnly;
+                        actionGroup.GetAction("AdvancedSS").Visible = !activeServer.IsReadOnly;
                         break;
                     case NodeType.MirrorFollower:
                         actionGroup.GetAction("StorageDummyAction").Label = "_MirrorServer";
                         actionGroup.GetAction("AdvancedSS").Visible =
-                            !activeSearver.IsReadOnly && currentInfo.IsMirrorUser != true;
-                        actionGroup.GetAction("AdvancedAS").Visible = !activeSearver.IsReadOnly;
+                            !activeServer.IsReadOnly && currentInfo.IsMirrorUser != true;
+                        actionGroup.GetAction("AdvancedAS").Visible = !activeServer.IsReadOnly;
                         actionGroup.GetAction("Advanced4").Visible = currentInfo.IsMirrorUser != true;
                         break;
                     case NodeType.SlaveMaster:
                         actionGroup.GetAction("StorageDummyAction").Label = "S_lave AccountServer";
-                        actionGroup.GetAction("AdvancedAS").Visible = !activeSearver.IsReadOnly;
+                        actionGroup.GetAction("AdvancedAS").Visible = !activeServer.IsReadOnly;
                         break;
                     case NodeType.Platform:
                         actionGroup.GetAction("StorageDummyAction").Label = "_Storage Platform";
-                        actionGroup.GetAction("AdvancedAS").Visible = !activeSearver.IsReadOnly;
+                        actionGroup.GetAction("AdvancedAS").Visible = !activeServer.IsReadOnly;
                         break;
                 }
 
                 var supportStoragePool = DoesAccountServerSupportStoragePools();
                 // Advanced actions are shown to everyone except storage admins. Storage admins see
                 // them only if they hold the pool password-change capability.
-                var showAdvanced = !activeSearver.IsStorageAdmin || activeSearver.HasCapability(Capabilities.StoragePoolChangePassword);
+                var showAdvanced = !activeServer.IsStorageAdmin || activeServer.HasCapability(Capabilities.StoragePoolChangePassword);
                 var storageServer = currentInfo as StorageServerInfo;
 
                 UpdateAction("RenameServer", true, currentInfo != null && currentInfo.Type != NodeType.StoragePool && currentInfo.Type != NodeType.Platform);
-                UpdateAction("ChangeStoragePool", !activeSearver.IsReadOnly && storagePoolCounts.Count > 1, currentInfo != null && currentInfo.Type == NodeType.StorageMaster && supportStoragePool);
-                UpdateAction("ChangeStoragePoolPassword", !activeSearver.IsReadOnly, currentInfo != null && currentInfo.Type == NodeType.StoragePool && supportStoragePool && activeSearver.HasCapability(Capabilities.StoragePoolChangePassword));
-                UpdateAction("RemoveServer", !activeSearver.IsReadOnly, showAdvanced && currentInfo != null && currentInfo.Type == NodeType.StorageMaster);
-                UpdateAction("RemoveMirrorServer", !activeSearver.IsReadOnly, currentInfo != null && showAdvanced && activeSearver != currentInfo && currentInfo.Type == NodeType.MirrorFollower);
-                UpdateAction("RemoveTapeServer", !activeSearver.IsReadOnly, currentInfo != null && !activeSearver.IsStorageAdmin && activeSearver != currentInfo && currentInfo.Type == NodeType.TapeServer);
-                UpdateAction("RemoveSlaveServer", !activeSearver.IsReadOnly, !activeSearver.IsStorageAdmin && (currentInfo != null && currentInfo.Type == NodeType.SlaveMaster));
-                UpdateAction("ChangeNSPassword", !activeSearver.IsReadOnly, !activeSearver.IsStorageAdmin);
-                UpdateAction("AddStoragePool", !activeSearver.IsReadOnly, (currentInfo != null && (currentInfo.Type == NodeType.Platform || currentInfo.Type == NodeType.StoragePoolRoot)) && supportStoragePool && !activeSearver.IsStorageAdmin);
-                UpdateAction("ConfigureStoragePool", !activeSearver.IsReadOnly, currentInfo != null && currentInfo.Type == NodeType.StoragePool && supportStoragePool);
-                UpdateAction("DeleteStoragePool", !activeSearver.IsReadOnly && PoolCanDelete(), supportStoragePool && !activeSearver.IsStorageAdmin && currentInfo != null && currentInfo.Type == NodeType.StoragePool);
-                UpdateAction("NewFileServer", !activeSearver.IsReadOnly && (currentInfo != null && currentInfo.Type == NodeType.StoragePool || iter.Equals(rootIter) && !supportStoragePool), currentInfo.Type == NodeType.StoragePool || iter.Equals(rootIter) && !supportStoragePool);
-                UpdateAction("NewSlaveServer", !activeSearver.IsReadOnly, !activeSearver.IsStorageAdmin && currentInfo.Type == NodeType.NameNode);
-                UpdateAction("UpdateLicense", true, !activeSearver.IsStorageAdmin);
+                UpdateAction("ChangeStoragePool", !activeServer.IsReadOnly && storagePoolCounts.Count > 1, currentInfo != null && currentInfo.Type == NodeType.StorageMaster && supportStoragePool);
+                UpdateAction("ChangeStoragePoolPassword", !activeServer.IsReadOnly, currentInfo != null && currentInfo.Type == NodeType.StoragePool && supportStoragePool && activeServer.HasCapability(Capabilities.StoragePoolChangePassword));
+                UpdateAction("RemoveServer", !activeServer.IsReadOnly, showAdvanced && currentInfo != null && currentInfo.Type == NodeType.StorageMaster);
+                UpdateAction("RemoveMirrorServer", !activeServer.IsReadOnly, currentInfo != null && showAdvanced && activeServer != currentInfo && currentInfo.Type == NodeType.MirrorFollower);
+                UpdateAction("RemoveTapeServer", !activeServer.IsReadOnly, currentInfo != null && !activeServer.IsStorageAdmin && activeServer != currentInfo && currentInfo.Type == NodeType.TapeServer);
+                UpdateAction("RemoveSlaveServer", !activeServer.IsReadOnly, !activeServer.IsStorageAdmin && (currentInfo != null && currentInfo.Type == NodeType.SlaveMaster));
+                UpdateAction("ChangeNSPassword", !activeServer.IsReadOnly, !activeServer.IsStorageAdmin);
+                UpdateAction("AddStoragePool", !activeServer.IsReadOnly, (currentInfo != null && (currentInfo.Type == NodeType.Platform || currentInfo.Type == NodeType.StoragePoolRoot)) && supportStoragePool && !activeServer.IsStorageAdmin);
+                UpdateAction("ConfigureStoragePool", !activeServer.IsReadOnly, currentInfo != null && currentInfo.Type == NodeType.StoragePool && supportStoragePool);
+                UpdateAction("DeleteStoragePool", !activeServer.IsReadOnly && PoolCanDelete(), supportStoragePool && !activeServer.IsStorageAdmin && currentInfo != null && currentInfo.Type == NodeType.StoragePool);
+                UpdateAction("NewFileServer", !activeServer.IsReadOnly && (currentInfo != null && currentInfo.Type == NodeType.StoragePool || iter.Equals(rootIter) && !supportStoragePool), currentInfo.Type == NodeType.StoragePool || iter.Equals(rootIter) && !supportStoragePool);
+                UpdateAction("NewSlaveServer", !activeServer.IsReadOnly, !activeServer.IsStorageAdmin && currentInfo.Type == NodeType.NameNode);
+                UpdateAction("UpdateLicense", true, !activeServer.IsStorageAdmin);
                 UpdateAction("OverrideServerIp", currentInfo != null && currentInfo.Type == NodeType.StorageMaster, currentInfo != null && currentInfo.Type == NodeType.StorageMaster);
-                UpdateAction("OverrideMirrorIp", activeSearver != currentInfo && currentInfo != null && currentInfo.Type == NodeType.MirrorFollower, currentInfo != null && currentInfo.Type == NodeType.MirrorFollower);
+                UpdateAction("OverrideMirrorIp", activeServer != currentInfo && currentInfo != null && currentInfo.Type == NodeType.MirrorFollower, currentInfo != null && currentInfo.Type == NodeType.MirrorFollower);
                 UpdateAction("LicenceInformation", isNs, isNs);
-                var enable = (currentInfo.Type == NodeType.NameServer && !activeSearver.IsReadOnly);
+                var enable = (currentInfo.Type == NodeType.NameServer && !activeServer.IsReadOnly);
                 UpdateAction("BackupDatabase", enable, enable);
                 UpdateAction("RestoreDatabase", enable, enable);
                 UpdateAction("ShowProperties", currentInfo != null && currentInfo.Type != NodeType.StoragePool && currentInfo.Type != NodeType.Platform, currentInfo != null && showAdvanced && (currentInfo.Type == NodeType.NameServer || currentInfo.Type == NodeType.SlaveFollower || currentInfo.Type == NodeType.SlaveMaster || currentInfo.Type == NodeType.StorageMaster || currentInfo.Type == NodeType.MirrorFollower));
                 UpdateAction("ChangeMSPassword", true, storageServer != null && storageServer.Type == NodeType.MirrorFollower);
 
-                UpdateAction("NewMirrorServer", !activeSearver.IsReadOnly && storageServer != null && string.IsNullOrEmpty(storageServer.MirrorIp), currentInfo != null && showAdvanced && ((currentInfo.Type == NodeType.StorageMaster) || (currentInfo.Type == NodeType.MirrorFollower && currentInfo.IsMirrorUser != true)));
-                UpdateAction("CheckServers", (currentInfo.Type == NodeType.NameNode || iter.Equals(rootIter)) && !(activeSearver.Type == NodeType.SlaveMaster));
+                UpdateAction("NewMirrorServer", !activeServer.IsReadOnly && storageServer != null && string.IsNullOrEmpty(storageServer.MirrorIp), currentInfo != null && showAdvanced && ((currentInfo.Type == NodeType.StorageMaster) || (currentInfo.Type == NodeType.MirrorFollower && currentInfo.IsMirrorUser != true)));
+                UpdateAction("CheckServers", (currentInfo.Type == NodeType.NameNode || iter.Equals(rootIter)) && !(activeServer.Type == NodeType.SlaveMaster));
 
                 // The lock action appears only on storage master nodes. Its label flips with the
                 // server's current lock state.

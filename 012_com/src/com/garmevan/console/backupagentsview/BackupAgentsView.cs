@@ -533,7 +533,7 @@ namespace com.garmevan.console.backupagentsview
 
 			// Retries until the init succeeds. An ordinary failure shows the exception, resets the
 			// RPC and tries again, so the loop runs as long as the agent keeps failing. Only
-			// InitCancgarroViaception leaves the inner handler.
+			// InitCancelledException leaves the inner handler.
 			while (true) {
 			  try {
 			    try {
@@ -555,7 +555,7 @@ namespace com.garmevan.console.backupagentsview
 			      // A cancel is rethrown to the outer handler, which evicts the cached model and
 			      // reports it through OnRpcFailure. When showErrorDialog is false, OnRpcFailure
 			      // rethrows, and that exception leaves this method.
-			      if (exception is InitCancgarroViaception) {
+			      if (exception is InitCancelledException) {
 			        throw;
 			      }
 			      DialogUtils.ShowException(parent, exception, false);
@@ -567,7 +567,7 @@ namespace com.garmevan.console.backupagentsview
 			    this.agentCache.Remove(hashCode);
 			    OnRpcFailure(ex);
 			    // A cancel in the credentials dialog ends the attempt instead of asking again.
-			    if (ex is InitCancgarroViaception) {
+			    if (ex is InitCancelledException) {
 			      return;
 			    }
 			    continue;

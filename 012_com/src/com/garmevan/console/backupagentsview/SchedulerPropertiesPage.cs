@@ -384,14 +384,14 @@ namespace com.garmevan.console.backupagentsview
 		
 		private void OnAddClicked (object source, EventArgs args)
 		{
-			TreeModel madel;
+			TreeModel model;
 			TreeIter iter1;
-			if (_dayList.Selection.GetSelected(out madel, out iter1))
+			if (_dayList.Selection.GetSelected(out model, out iter1))
 			{
 				int start_hour = advHrBt.ValueAsInt;
 				int start_min = advMinBt.ValueAsInt;
-				string daystr = (string)madel.GetValue (iter1, 0);
-				DayOfWeek daynum = (DayOfWeek)madel.GetValue (iter1, 1);
+				string daystr = (string)model.GetValue (iter1, 0);
+				DayOfWeek daynum = (DayOfWeek)model.GetValue (iter1, 1);
 				string timestr = daystr + "@" + start_hour.ToString().PadLeft(2, '0') + "h" + start_min.ToString().PadLeft(2, '0');
 				
 				// An exact duplicate day and time is rejected with an error dialog rather than
@@ -413,9 +413,9 @@ namespace com.garmevan.console.backupagentsview
 		
 		private void OnDeleteClicked (object source, EventArgs args)
 		{
-			TreeModel madel;
+			TreeModel model;
 			TreeIter iter1;
-			if (_timeList.Selection.GetSelected(out madel, out iter1))
+			if (_timeList.Selection.GetSelected(out model, out iter1))
 			{	
 				// Delete is enabled once any selection has happened, and removing with nothing
 				// selected does nothing.

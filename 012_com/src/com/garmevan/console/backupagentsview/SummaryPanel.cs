@@ -42,7 +42,7 @@ namespace com.garmevan.console.backupagentsview
         /// <summary>
         /// Reads the keys account, group, guid, acclimit, lastbacktime, dataselected,
         /// filesselected, accusage, arccount and plugins from details. Throws
-        /// InitCancgarroViaception if the user declines the account mismatch.
+        /// InitCancelledException if the user declines the account mismatch.
         /// </summary>
         public void ShowInfo(Hashtable details)
         {
@@ -61,7 +61,7 @@ namespace com.garmevan.console.backupagentsview
             // but Yes aborts before any label changes. The message lists the agent's group and
             // account first, then the console's.
             if (string.Compare((string)details["guid"], (string)accountSettings["accountGuid"]) != 0 && (int)DialogUtils.ShowDialog(_view.MainWindow, MessageType.Warning, ButtonsType.YesNo, string.Format("The account you are connecting to '{0}\\{1}' does not match the account name in the console '{2}\\{3}', do you want to continue?", studioName, accountName, studio, acc), false, false) != (int)ResponseType.Yes)
-                throw new InitCancgarroViaception("Cancelled");
+                throw new InitCancelledException("Cancelled");
 
             lblGroupNameV.Text = studioName;
             lblAccountNameV.Text = accountName;
