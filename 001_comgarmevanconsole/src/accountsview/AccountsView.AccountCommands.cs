@@ -200,7 +200,7 @@ namespace com.garmevan.console.accountsview
 
                     foreach (TreeIter treeIter in selIters)
                     {
-                        string user = (string)(object)model.GetValue(treeIter, 0);
+                        string user = (string)model.GetValue(treeIter, 0);
                         if (!selUsers.Contains(user))
                         {
                             updateUserDetails(user, 1, dlg.Limit);
@@ -302,7 +302,7 @@ namespace com.garmevan.console.accountsview
             {
                 do
                 {
-                    if (string.Compare((string)(object)_currentAccountsModel.GetValue(iter, 0), user) == 0)
+                    if (string.Compare((string)_currentAccountsModel.GetValue(iter, 0), user) == 0)
                     {
                         _currentAccountsModel.SetValue(iter, col, val);
                         break;
@@ -316,13 +316,13 @@ namespace com.garmevan.console.accountsview
             TreeIter iter;
             if (getSelectedGroupIter(out iter))
             {
-                selectedGroupPath = (string)(object)_currentGroupsStore.GetValue(iter, 17);
+                selectedGroupPath = (string)_currentGroupsStore.GetValue(iter, 17);
                 List<string> users = new List<string>();
                 _groupSpecificTree.Model.GetIterFirst(out iter);
                 do
                 {
                     if (_groupSpecificTree.Selection.IterIsSelected(iter))
-                        users.Add((string)(object)_groupSpecificTree.Model.GetValue(iter, 0));
+                        users.Add((string)_groupSpecificTree.Model.GetValue(iter, 0));
                 } while (_groupSpecificTree.Model.IterNext(ref iter));
                 if (users.Count > 0)
                     return users.ToArray();
@@ -676,7 +676,7 @@ namespace com.garmevan.console.accountsview
                 do
                 {
                     if (_groupSpecificTree.Selection.IterIsSelected(iter))
-                        updateUserDetails((string)(object)_groupSpecificTree.Model.GetValue(iter, 0), 2, true);
+                        updateUserDetails((string)_groupSpecificTree.Model.GetValue(iter, 0), 2, true);
                 } while (_groupSpecificTree.Model.IterNext(ref iter));
             }
             catch (Exception ex)
@@ -706,7 +706,7 @@ namespace com.garmevan.console.accountsview
                     bool updateSucceeded = true;
                     if (_groupSpecificTree.Selection.IterIsSelected(iter))
                     {
-                        string u = (string)(object)_groupSpecificTree.Model.GetValue(iter, 0);
+                        string u = (string)_groupSpecificTree.Model.GetValue(iter, 0);
                         // Make sure any user-specific errors didn't occur
                         if (updateResults != null)
                         {

@@ -424,15 +424,15 @@ namespace com.garmevan.console.accountsview
                 //add new child nodes.
                 for (int i = 0; i < groups.Length; i++)
                 {
-                    string groupName = (((XmlRpcStruct)groups[i])["groupName"]) as string;
+                    string groupName = (groups[i]["groupName"]) as string;
                     // A missing or non-numeric groupId leaves groupId at 0 instead of throwing.
-                    int.TryParse((((XmlRpcStruct)groups[i])["groupId"] ?? string.Empty).ToString(), out int groupId);
-                    string lGroupPath = (((XmlRpcStruct)groups[i])["groupPath"]) as string;
-                    string groupGuid = (((XmlRpcStruct)groups[i])["groupGuid"]) as string;
-                    int groupType = (int)((XmlRpcStruct)groups[i])["groupType"];
+                    int.TryParse((groups[i]["groupId"] ?? string.Empty).ToString(), out int groupId);
+                    string lGroupPath = (groups[i]["groupPath"]) as string;
+                    string groupGuid = (groups[i]["groupGuid"]) as string;
+                    int groupType = (int)groups[i]["groupType"];
 
                     //Certificate information
-                    string certText = (((XmlRpcStruct)groups[i])["cert"]) as string;
+                    string certText = (groups[i]["cert"]) as string;
                     // A group without its own certificate shows the certificate of the parent
                     // node. Only a group that has its own "cert" gets a new object carrying its
                     // own path and guid.
@@ -445,44 +445,44 @@ namespace com.garmevan.console.accountsview
                         groupCertInfo.CollectionGuid = groupGuid;
                     }
 
-                    int monthEndsToKeep = (int)((XmlRpcStruct)groups[i])["monthEndsToKeep"];
+                    int monthEndsToKeep = (int)groups[i]["monthEndsToKeep"];
                     // Zero or negative means no limit and is shown as "All", e.g. 0 gives "All"
                     // and 6 gives "6".
                     string monthEndsToKeepText = monthEndsToKeep <= 0 ? "All" : monthEndsToKeep.ToString();
-                    bool enabled = !(bool)((XmlRpcStruct)groups[i])["disabled"];
-                    string groupLevel = (string)((XmlRpcStruct)groups[i])["groupLevel"];
+                    bool enabled = !(bool)groups[i]["disabled"];
+                    string groupLevel = (string)groups[i]["groupLevel"];
                     string icon = GetCollectionIcon(groupType, groupLevel, enabled);
-                    string prefFS = ((XmlRpcStruct)groups[i])["prefFS"] as string;
-                    int storagePoolId = Convert.ToInt32(((XmlRpcStruct)groups[i])["storagePoolId"]);
-                    object defaultAccountSize = ((XmlRpcStruct)groups[i])["defaultAccountSize"];
-                    object companyName = ((XmlRpcStruct)groups[i])["companyName"];
+                    string prefFS = groups[i]["prefFS"] as string;
+                    int storagePoolId = Convert.ToInt32(groups[i]["storagePoolId"]);
+                    object defaultAccountSize = groups[i]["defaultAccountSize"];
+                    object companyName = groups[i]["companyName"];
 
                     _currentGroupsStore.AppendValues(
                         groupName,
-                        ((XmlRpcStruct)groups[i])["maxTotalSpace"],
-                        ((XmlRpcStruct)groups[i])["maxUsers"],
+                        groups[i]["maxTotalSpace"],
+                        groups[i]["maxUsers"],
                         defaultAccountSize,
                         monthEndsToKeepText,
                         enabled,
-                        ((XmlRpcStruct)groups[i])["mirrorEnabled"],
-                        ((XmlRpcStruct)groups[i])["hsmEnabled"],
-                        ((XmlRpcStruct)groups[i])["autoUpdate"],
-                        ((XmlRpcStruct)groups[i])["disableDate"] ?? new DateTime(),
-                        ((XmlRpcStruct)groups[i])["createKey"],
+                        groups[i]["mirrorEnabled"],
+                        groups[i]["hsmEnabled"],
+                        groups[i]["autoUpdate"],
+                        groups[i]["disableDate"] ?? new DateTime(),
+                        groups[i]["createKey"],
                         groupCertInfo,
-                        ((XmlRpcStruct)groups[i])["profiling"],
-                        ((XmlRpcStruct)groups[i])["eval"],
+                        groups[i]["profiling"],
+                        groups[i]["eval"],
                         icon,
-                        ((XmlRpcStruct)groups[i])["overspill"],
+                        groups[i]["overspill"],
                         //Is the group an AdminGroup or a Collection
                         groupType != (int)GroupType.Collection,
                         lGroupPath,
-                        ((XmlRpcStruct)groups[i])["features"],
-                        ((XmlRpcStruct)groups[i])["hasSearchCert"] ?? false,
-                        ((XmlRpcStruct)groups[i])["customStoragePools"],
+                        groups[i]["features"],
+                        groups[i]["hasSearchCert"] ?? false,
+                        groups[i]["customStoragePools"],
                         groupGuid,
                         groupId,
-                        ((XmlRpcStruct)groups[i])["clientMaxVersion"],
+                        groups[i]["clientMaxVersion"],
                         groupLevel,
                         companyName);
 

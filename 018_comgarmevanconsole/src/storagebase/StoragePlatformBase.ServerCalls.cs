@@ -649,7 +649,7 @@ namespace com.garmevan.console.storagebase
             // FileShare.None makes the open fail if another process holds the file.
             using (FileStream fs = File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.None))
             {
-                byte[] readBuffer = new byte[(int)1024];
+                byte[] readBuffer = new byte[1024];
                 Int32 count = 0;
                 Int32 bytesRead;
 

@@ -25,7 +25,7 @@ namespace com.garmevan.console.storagebase
 	{
 		private void OnNewMirrorServer(object sender, System.EventArgs args)
 		{
-			ServerInfoDialog dlg = new ServerInfoDialog("Add MirrorServer", sender as FileServerPropertiesDialog ?? (Gtk.Window)MainWindow, NodeType.MirrorServer, true, false, false, false, true, true, true, false);
+			ServerInfoDialog dlg = new ServerInfoDialog("Add MirrorServer", sender as FileServerPropertiesDialog ?? MainWindow, NodeType.MirrorServer, true, false, false, false, true, true, true, false);
 			dlg.UseSPCredentials = true;
 			ResponseType ret = (ResponseType)dlg.Run();
 			// The dialog's entries are read below; a destroyed entry has no text any more.
@@ -122,7 +122,7 @@ namespace com.garmevan.console.storagebase
 
 		private void OnNewSlaveAccountServer(object sender, System.EventArgs args)
 		{
-			ServerInfoDialog dlg = new ServerInfoDialog("Add Slave AccountServer", (Gtk.Window)MainWindow, NodeType.AccountServerSlave, false, false, false, true, true, true, true, false);
+			ServerInfoDialog dlg = new ServerInfoDialog("Add Slave AccountServer", MainWindow, NodeType.AccountServerSlave, false, false, false, true, true, true, true, false);
 			ResponseType ret = (ResponseType)dlg.Run();
 			// The dialog's entries are read below; a destroyed entry has no text any more.
 			dlg.Hide();
@@ -339,7 +339,7 @@ namespace com.garmevan.console.storagebase
 					return;
 			}
 
-			using (RenameServerDialog	renameDlg = new RenameServerDialog(dialogName, (Gtk.Window)MainWindow, selectedServer.Type))
+			using (RenameServerDialog	renameDlg = new RenameServerDialog(dialogName, MainWindow, selectedServer.Type))
 			{
 				if (selectedServer.Type == NodeType.MirrorServer)
 				{
@@ -391,7 +391,7 @@ namespace com.garmevan.console.storagebase
 
 			try
 			{
-				using (OverrideServerIpDialog dlg = new OverrideServerIpDialog((Gtk.Window)MainWindow))
+				using (OverrideServerIpDialog dlg = new OverrideServerIpDialog(MainWindow))
 				{
 					try
 					{
@@ -439,7 +439,7 @@ namespace com.garmevan.console.storagebase
 
 			try
 			{
-				using (ServerInfoDialog dlg = new ServerInfoDialog ("Change MirrorServer address on StorageServer", (Gtk.Window)MainWindow, NodeType.StorageServer, 
+				using (ServerInfoDialog dlg = new ServerInfoDialog ("Change MirrorServer address on StorageServer", MainWindow, NodeType.StorageServer, 
 																	false, false, false, false, false, false))
 				{
 					try
@@ -659,7 +659,7 @@ namespace com.garmevan.console.storagebase
 					// so the closing quote survives the cut.
 					if (displayString.Length > 63) { displayString = displayString.Substring(0, 62) + "...'"; }
 
-					ResponseType result = (ResponseType)DialogUtils.ShowDialog(MainWindow, "Delete StorageServer", MessageType.Question,
+					ResponseType result = DialogUtils.ShowDialog(MainWindow, "Delete StorageServer", MessageType.Question,
 															new string[] { "Delete", "Cancel" },
 															"Do you want to delete " + displayString + "?");
 					if (result != ResponseType.Ok)
@@ -710,7 +710,7 @@ namespace com.garmevan.console.storagebase
 								}
 								string msg2 = string.Format("Warning: There are groups configured to create new accounts in '{0}'.\r\n" +
 															"Please select a new Storage Pool for accounts in these groups.", pool.Name);
-								ChangeStoragePoolDialog cspDlg = new ChangeStoragePoolDialog((Gtk.Window)MainWindow,
+								ChangeStoragePoolDialog cspDlg = new ChangeStoragePoolDialog(MainWindow,
 																			new string[] { "OK", "Cancel" },
 																			pool, nonEmptyPools, "Delete StorageServer", msg2);
 								var response2 = (ResponseType)cspDlg.Run();
@@ -833,7 +833,7 @@ namespace com.garmevan.console.storagebase
 					return;
 				}
 
-				ResponseType result = (ResponseType)DialogUtils.ShowDialog(MainWindow, MessageType.Question, ButtonsType.YesNo,
+				ResponseType result = DialogUtils.ShowDialog(MainWindow, MessageType.Question, ButtonsType.YesNo,
 																		 "Are you sure you wish to remove " + Utils.GetServerDisplayName(selectedServer) + "?");
 				if (result != ResponseType.Yes)
 				{
