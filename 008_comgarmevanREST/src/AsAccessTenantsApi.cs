@@ -13,8 +13,7 @@ namespace com.garmevan.REST
 		{
 			// Tenants come back as a tree; each one may carry nested Children.
 			string url = RequestUri;
-			var answer = DoApiCall<IEnumerable<DtoTenantGet>>(url);
-			return answer;
+			return DoApiCall<IEnumerable<DtoTenantGet>>(url);
 		}
 
 		public class DtoTenantGet

@@ -94,8 +94,7 @@ namespace com.garmevan.REST
 			Method = "PATCH";
 			Serialize(settings);
 			var url = RequestUri + Conversion.ToInvariantString(accountId);
-			var answer = DoApiCall<dtoBackupAccountUpdate>(url);
-			return answer;
+			return DoApiCall<dtoBackupAccountUpdate>(url);
 		}
 		public class ODataResponse<T>
 		{

@@ -16,16 +16,14 @@ namespace com.garmevan.REST
 		{
 			// The pool list is sorted by name on the server side.
 			string url = RequestUri + groupId + "/pools?$orderby=Name";
-			var answer = DoApiCall<IEnumerable<StoragePoolAvailable>>(url);
-			return answer;
+			return DoApiCall<IEnumerable<StoragePoolAvailable>>(url);
 		}
 
 		public dtoRetentionSettings GetRetentionSettingsForGroup(int groupId)
 		{
 			Method = "GET";
 			string url = RequestUri + groupId + "/retention";
-			var answer = DoApiCall<dtoRetentionSettings>(url);
-			return answer;
+			return DoApiCall<dtoRetentionSettings>(url);
 		}
 
 		public bool UnDeleteAccounts(int groupId)
@@ -52,8 +50,7 @@ namespace com.garmevan.REST
 					+ "?$select=GroupPath&$orderby=GroupPath&$top="
 					+ Conversion.ToInvariantString(topRows)
 					+ "&$filter=contains(GroupPath,'" + searchString.Replace("'", "''") + "') and GroupType eq 'AdminGroup'";
-			var answer = DoApiCall<dtoGroupPath[]>(url);
-			return answer;
+			return DoApiCall<dtoGroupPath[]>(url);
 		}
 
 		public dtoRetentionSettings PutRetentionSettingsForGroup(string groupId, dtoRetentionSettings settings)
@@ -61,8 +58,7 @@ namespace com.garmevan.REST
 			Method = "Put";
 			Serialize(settings);
 			string url = RequestUri + groupId + "/retention";
-			var answer = DoApiCall<dtoRetentionSettings>(url);
-			return answer;
+			return DoApiCall<dtoRetentionSettings>(url);
 		}
 
 

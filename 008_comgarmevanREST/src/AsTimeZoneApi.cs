@@ -16,8 +16,7 @@ namespace com.garmevan.REST
 			// An empty string stands in for a null RequestUri so the call still gets a URL.
 			var url = (RequestUri ?? "");
 			Method = "GET";
-            var answer = DoApiCall<DtoTimeZoneGet>(url);
-			return answer;
+            return DoApiCall<DtoTimeZoneGet>(url);
 		}
 
 		public class DtoTimeZoneGet

@@ -71,7 +71,7 @@ namespace com.garmevan.console.storageview
 			// A day with no stored schedule falls back to a single slot of limit 0 covering the
 			// whole day.
 			int[] default60min = new int[] { 0 };
-			for (int i = 0; i < 7; i++)
+			for (int i = 0; i < daysPerWeek; i++)
 			{
 				int[] speedValues = i < info.MirrorSpeedLimitSchedule.Length ? info.MirrorSpeedLimitSchedule[i] : default60min;
 				for (int j = 0; j < minutesPerDay; j++)
@@ -340,7 +340,7 @@ namespace com.garmevan.console.storageview
 				this.scheduleRows[rowIndex] = new ToggleRow(this, this.selectableColors);
 				this.scheduleRows[rowIndex].IndexChanged += new ToggleRow.IndexChange(RowIndexChanged);
 				this.scheduleRows[rowIndex].toolTip = this.toolTip;
-				this.scheduleRows[rowIndex].day = dtfi.DayNames[(rowIndex + 1) % 7];
+				this.scheduleRows[rowIndex].day = dtfi.DayNames[(rowIndex + 1) % daysPerWeek];
 				this.scheduleTable.Attach(this.scheduleRows[rowIndex], 1, 2, rowIndex + 2, rowIndex + 3);
 			}
 			
@@ -505,7 +505,7 @@ namespace com.garmevan.console.storageview
 			if (!broken && info.MirrorSpeedLimitSchedule.Length > 0)
 			{
 				// Assumes the stored schedule has all seven days when it has any.
-				for (int i = 0; i < 7; i++)
+				for (int i = 0; i < daysPerWeek; i++)
 				{
 					if (MirrorSpeedLimitSchedule[i].Length != info.MirrorSpeedLimitSchedule[i].Length)
 					{
