@@ -1202,9 +1202,9 @@ namespace Garmevan.ClientDeployment
 
         private static string GetLegacyJreFileName(bool osPlatformX86)
         {
-            var str1 = osPlatformX86 ? "32" : "64";
-            const string str2 = "Windows";
-            return $"{str2}_{str1}.jre";
+            var bitness = osPlatformX86 ? "32" : "64";
+            const string osName = "Windows";
+            return $"{osName}_{bitness}.jre";
         }
         
         private static string GetGen1JreInputFile(string updatesFolder, bool osPlatformX86)
@@ -1249,43 +1249,43 @@ namespace Garmevan.ClientDeployment
 
         public string GetLatestClientUpdate(string brand, string os, string edition)
         {
-            var num = edition == "ESE"
+            var protocolVersion = edition == "ESE"
                 ? deploymentSettings.EseProtocolVersion
                 : deploymentSettings.SeDlprotocolVersion;
             var updatePairList =
                 new List<KeyValuePair<Version, string>>();
-            var stringList = new List<string>();
+            var protocolFolders = new List<string>();
             if (!Directory.Exists(clientUpdatesFolder))
                 return null;
             var searchPattern = edition == "ESE" ? "client" : "Java*";
-            var str1 = edition == "ESE" ? string.Empty : brand;
-            var stringList1 = new List<string>(Directory.GetDirectories(clientUpdatesFolder, searchPattern));
-            stringList1.Sort();
-            stringList1.Reverse();
-            foreach (var path in stringList1)
+            var brandSubfolder = edition == "ESE" ? string.Empty : brand;
+            var productFolders = new List<string>(Directory.GetDirectories(clientUpdatesFolder, searchPattern));
+            productFolders.Sort();
+            productFolders.Reverse();
+            foreach (var path in productFolders)
                 foreach (var directory in Directory.GetDirectories(Path.Combine(clientUpdatesFolder, path)))
                     try
                     {
                         // Only protocol folders whose numeric name is at most the edition's
                         // protocol version qualify. Non-numeric folder names are skipped by the
                         // catch.
-                        if (Convert.ToInt32(Path.GetFileName(directory)) <= num)
-                            stringList.Add(Path.Combine(path, Path.GetFileName(directory)));
+                        if (Convert.ToInt32(Path.GetFileName(directory)) <= protocolVersion)
+                            protocolFolders.Add(Path.Combine(path, Path.GetFileName(directory)));
                     }
                     catch (Exception)
                     {
                     }
-            foreach (var str2 in stringList)
-                foreach (var directory in Directory.GetDirectories(Path.Combine(clientUpdatesFolder, str2)))
+            foreach (var protocolFolder in protocolFolders)
+                foreach (var directory in Directory.GetDirectories(Path.Combine(clientUpdatesFolder, protocolFolder)))
                     try
                     {
                         // The directory values are full paths because clientUpdatesFolder is
                         // rooted, so Path.Combine returns the second argument unchanged. The later
                         // Combine with clientUpdatesFolder therefore also resolves to that full
                         // path.
-                        var str3 = Path.Combine(str2, directory);
+                        var versionFolder = Path.Combine(protocolFolder, directory);
                         updatePairList.Add(new KeyValuePair<Version, string>(
-                            new Version(Path.GetFileName(directory)), str3));
+                            new Version(Path.GetFileName(directory)), versionFolder));
                     }
                     catch (Exception)
                     {
@@ -1298,12 +1298,12 @@ namespace Garmevan.ClientDeployment
             foreach (var keyValuePair in updatePairList)
             {
                 // For non-ESE editions the zip is searched in a brand subfolder under each
-                // version, while for ESE str1 is empty and the version folder itself is searched.
-                var searchPattern1 = $"ClientUpdate_{os}_{edition}*.zip";
-                var upPath = Path.Combine(clientUpdatesFolder, keyValuePair.Value, str1);
+                // version, while for ESE brandSubfolder is empty and the version folder itself is searched.
+                var zipPattern = $"ClientUpdate_{os}_{edition}*.zip";
+                var upPath = Path.Combine(clientUpdatesFolder, keyValuePair.Value, brandSubfolder);
                 if (Directory.Exists(upPath))
                 {
-                    var strArray = Directory.GetFiles(upPath, searchPattern1);
+                    var strArray = Directory.GetFiles(upPath, zipPattern);
                     // clientVersion is set for every candidate folder tried, not just the one
                     // returned. When nothing is found it is left at the last (oldest) version
                     // examined.

@@ -520,16 +520,16 @@ namespace com.garmevan.console.accountsview
             if (string.IsNullOrEmpty(groupName)) return;
             
             string serverVersion = AccountServerManager.Instance.ActiveServer.Version;
-            Version serverVersion1 = new Version("1.0");
+            Version parsedServerVersion = new Version("1.0");
             if (string.IsNullOrEmpty(serverVersion))
             {
                 serverVersion = string.Empty;
             }
             else
             {
-                serverVersion1 = new Version(serverVersion);
+                parsedServerVersion = new Version(serverVersion);
             }
-            if (serverVersion.Equals(string.Empty) || serverVersion1 < new Version("7.0.2.0"))
+            if (serverVersion.Equals(string.Empty) || parsedServerVersion < new Version("7.0.2.0"))
             {
                 DialogUtils.ShowErrorDialog(MainWindow, "This version of the AccountServer does not support this feature. Please update your platform.");
                 return;

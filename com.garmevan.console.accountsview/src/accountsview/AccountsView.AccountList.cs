@@ -348,10 +348,10 @@ namespace com.garmevan.console.accountsview
                                 filesSelected = Convert.ToInt64((string)userDetail["filesselected"]);
                                 mirroringEnabled = (bool)userDetail["mirroringenabled"];
                                 filefoldercount = Convert.ToInt64((string)userDetail["filefoldercount"]);
-                                var xx = userDetail["lastBackupDate"];
-                                if (xx != null)
+                                var lastBackupValue = userDetail["lastBackupDate"];
+                                if (lastBackupValue != null)
                                 {
-                                    lastBackupDate = (DateTime)xx;
+                                    lastBackupDate = (DateTime)lastBackupValue;
                                 }
                                 data_selected = Convert.ToInt64((string)userDetail["dataselected"], CultureInfo.InvariantCulture);
                                 data_protected = Convert.ToInt64((string)userDetail["dataprotected"], CultureInfo.InvariantCulture);
@@ -360,10 +360,10 @@ namespace com.garmevan.console.accountsview
                                     data_protectedDup = Convert.ToInt64((string)userDetail["dataprotectedDup"], CultureInfo.InvariantCulture);
                                 savingLocalSize = Convert.ToInt64((string)userDetail["savingLocalSize"], CultureInfo.InvariantCulture);
                                 savingLocalPerc = Convert.ToDecimal((string)userDetail["savingLocalPerc"], CultureInfo.InvariantCulture);
-                                var yy = userDetail["cbriefsize"];
-                                if (yy != null)
+                                var backupSizeValue = userDetail["cbriefsize"];
+                                if (backupSizeValue != null)
                                 {
-                                    backupSize = Convert.ToInt64((string)yy);
+                                    backupSize = Convert.ToInt64((string)backupSizeValue);
                                 }
 
                                 string infoString = userDetail["infostring"] as string;

@@ -331,7 +331,7 @@ namespace com.garmevan.console.accountsview
 
             XmlRpcStruct groupDetails = args.GroupData.Data;
 
-            bool updateSpinoff = false;
+            bool updateAccounts = false;
 
             // START PreChecks and initialisations
             var updatedSettings = new XmlRpcStruct();
@@ -376,13 +376,13 @@ namespace com.garmevan.console.accountsview
                 }
             }
 
-            // A mirror change also sets updateSpinoff, which is passed to UpdateGroupDetails after
+            // A mirror change also sets updateAccounts, which is passed to UpdateGroupDetails after
             // the save.
             bool mirrorEnable = (bool)(groupDetails["mirrorEnabled"]);
             if (mirrorEnable != senderDialog.adminPage.chkMirror.Active)
             {
                 updatedSettings.Add("mirrorEnabled", senderDialog.adminPage.chkMirror.Active);
-                updateSpinoff = true;
+                updateAccounts = true;
             }
 
             if (groupDetails.ContainsKey("dataSovereignty"))
@@ -401,7 +401,7 @@ namespace com.garmevan.console.accountsview
                 if (mirrorPriority != priorityNumber)
                 {
                     updatedSettings.Add("mirrorPriority", priorityNumber);
-                    updateSpinoff = true;
+                    updateAccounts = true;
                 }
             }
             // END storage settings
@@ -750,7 +750,7 @@ namespace com.garmevan.console.accountsview
                 }
 
                 updateGroupDetails(groupPath, updatedSettings);
-                UpdateGroupDetails(senderDialog, args.GroupData.CurrentGroupIter, groupPath, updateSpinoff, disabled);
+                UpdateGroupDetails(senderDialog, args.GroupData.CurrentGroupIter, groupPath, updateAccounts, disabled);
             }
 
             // Licences, features and permissions are saved even when no group setting changed.

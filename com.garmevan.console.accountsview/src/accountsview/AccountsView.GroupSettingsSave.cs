@@ -121,11 +121,11 @@ namespace com.garmevan.console.accountsview {
 		private void SetupGroupAdminPage(GroupPropertiesDialog gpd, XmlRpcStruct groupDetails, AccountServerInfo nsi, string preferredFS, int preferredPool, TreeIter currentGroupIter) {
 			// Servers from 8.15.513 on use storage pools. Older servers list plain file servers
 			// and offer an "Automatic" entry first.
-			var version8515 = new Version(nsi.Version) >= new Version("8.15.513");
+			var usesStoragePools = new Version(nsi.Version) >= new Version("8.15.513");
 
-			if (!version8515) gpd.adminPage.AddItemToFSComboBox(_("Automatic"), false);
+			if (!usesStoragePools) gpd.adminPage.AddItemToFSComboBox(_("Automatic"), false);
 
-			if (version8515) {
+			if (usesStoragePools) {
 				var hidePanel = false;
 				var isCollectionPoolsSupported = nsi.IsCollectionPoolsSupported;
 				// When collection pools are supported and the panel exists, the pools for this
@@ -141,11 +141,11 @@ namespace com.garmevan.console.accountsview {
 				}
 				else if (nsi.UserHasRight("service.GetStorageServers")) {
 					var nss = GetNSServiceXmlRPC();
-					var gssAttempt = nss.BeginGetStorageServers(null, null);
+					var serversCall = nss.BeginGetStorageServers(null, null);
 					// This waits on the asynchronous call with a visual indicator before the
 					// result is read.
-					new WaitVisually(gssAttempt, this.MainWindow);
-					var storageServers = nss.EndGetStorageServers(gssAttempt);
+					new WaitVisually(serversCall, this.MainWindow);
+					var storageServers = nss.EndGetStorageServers(serversCall);
 					if (isCollectionPoolsSupported) {
 						var groupsApi = new REST.AsGroupsApi(nsi);
 						var pools = groupsApi.GetStoragePoolsForGroup((int)groupDetails["groupId"]);

@@ -29,18 +29,18 @@ namespace com.garmevan.console.accountsview
 		/// </summary>
 		public GroupLicencesPage(bool homogeneous, int spacing) : base(homogeneous, spacing)
 		{
-			VBox vb1 = new VBox(false, 5);
+			VBox contentBox = new VBox(false, 5);
 
 		    WrapLabel titleLabel = new WrapLabel
 		    {
 		        Markup = "<b>Clients &amp; Plugins</b>"
 		    };
-		    vb1.PackStart(titleLabel, false, false, 0);
+		    contentBox.PackStart(titleLabel, false, false, 0);
 
 		    licsInstructionHBox = new HBox(false, 5);
 			Label label = new Label(@_("Lics_instructions"));
 			licsInstructionHBox.PackStart(label, false, false, 0);
-			vb1.PackStart(licsInstructionHBox, false, false, 0);
+			contentBox.PackStart(licsInstructionHBox, false, false, 0);
 
 			ScrolledWindow scrolledWindow = new ScrolledWindow
 			{
@@ -61,7 +61,7 @@ namespace com.garmevan.console.accountsview
 			tvc.SetCellDataFunc(tvc.CellRenderers[0], new Gtk.TreeCellDataFunc(OnRemainingLicsDraw));
             licencesGroupTree.Selection.Mode = SelectionMode.Multiple;
 			scrolledWindow.Add(licencesGroupTree);
-			vb1.PackStart(scrolledWindow, true, true, 0);
+			contentBox.PackStart(scrolledWindow, true, true, 0);
 
 		    Table table = new Table(3, 1, false) {BorderWidth = 5, ColumnSpacing = 5, RowSpacing = 5};
 		    lblLics = new Label("0");
@@ -96,9 +96,9 @@ namespace com.garmevan.console.accountsview
             table.Attach(licsAvailHBox,0,1,0,1);
 		    table.Attach(licsAddHBox, 0, 1, 1, 2);
 
-            vb1.PackStart(table, false, false, 0);
+            contentBox.PackStart(table, false, false, 0);
 
-			PackStart(vb1);
+			PackStart(contentBox);
 		}
 
 		/// <summary>

@@ -137,12 +137,12 @@ namespace com.garmevan.console.accountsview.Moves
 
             // Defaults to the first entry. A path with no backslash is treated as a top-level
             // group, so its parent is that entry.
-            var currentmyParentPath = groups[0].GroupPath;
+            var currentParentPath = groups[0].GroupPath;
             if (groupPath.Contains(@"\"))
             {
                 // Strips the group's own name and trailing separator, e.g. "A\B\C" with name "C"
                 // gives "A\B". This assumes groupPath ends with groupName.
-                currentmyParentPath = groupPath.Substring(0, groupPath.Length - groupName.Length).TrimEnd('\\');
+                currentParentPath = groupPath.Substring(0, groupPath.Length - groupName.Length).TrimEnd('\\');
             }
 
             Int32 myParentIndex = 0;
@@ -153,7 +153,7 @@ namespace com.garmevan.console.accountsview.Moves
                 var group = groups[id];
                 // The index is taken from `groups`, not `targets`. Removing the moved subtree can
                 // shift positions, so the index may not match the dialog's rows.
-                if (group.GroupPath.Equals(currentmyParentPath, StringComparison.OrdinalIgnoreCase))
+                if (group.GroupPath.Equals(currentParentPath, StringComparison.OrdinalIgnoreCase))
                     myParentIndex = id;
 
                 // Excludes the group and everything beneath it, so a group cannot be moved into
