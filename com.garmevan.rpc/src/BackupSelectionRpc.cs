@@ -112,6 +112,18 @@ namespace com.garmevan.rpc
     }
 
     /// <summary>
+    /// The session id, after a login when there is no session yet.
+    /// </summary>
+    private int SessionId
+    {
+      get
+      {
+        VerifyLoginStatus();
+        return m_sessionId;
+      }
+    }
+
+    /// <summary>
     /// Begins the (asynchronous) process of retrieving a list, collection of 
     /// file system roots. File system roots are physical volumes, or 'drive'
     /// letters (on Windows).
@@ -140,10 +152,8 @@ namespace com.garmevan.rpc
 
     public IList getFilesystemRoots()
     {
-      // The login check runs here before m_sessionId is read, as in the other overloads below
-      // that pass m_sessionId.
-      VerifyLoginStatus();
-      return getFilesystemRoots(m_sessionId);
+      // SessionId logs in first when there is no session, as in the other overloads below.
+      return getFilesystemRoots(SessionId);
     }
 
     /// <summary>
@@ -172,8 +182,7 @@ namespace com.garmevan.rpc
 
     public IList getFilters()
     {
-      VerifyLoginStatus();
-      return getFilters(m_sessionId);
+      return getFilters(SessionId);
     }
 
     /// <summary>
@@ -194,8 +203,7 @@ namespace com.garmevan.rpc
 
     public Boolean applyFilter(String path, String filterName)
     {
-      VerifyLoginStatus();
-      return applyFilter(m_sessionId, path, filterName);
+      return applyFilter(SessionId, path, filterName);
     }
 
     /// <summary>
@@ -213,8 +221,7 @@ namespace com.garmevan.rpc
 
     public Boolean removeFilter(String path, String filterName)
     {
-      VerifyLoginStatus();
-      return removeFilter(m_sessionId, path, filterName);
+      return removeFilter(SessionId, path, filterName);
     }
 
     /// <summary>
@@ -234,8 +241,7 @@ namespace com.garmevan.rpc
 
     public Boolean addFilterSpec(String name, String spec)
     {
-      VerifyLoginStatus();
-      return addFilterSpec(m_sessionId, name, spec);
+      return addFilterSpec(SessionId, name, spec);
     }
 
     /// <summary>
@@ -252,8 +258,7 @@ namespace com.garmevan.rpc
 
     public Boolean removeFilterSpec(String name)
     {
-      VerifyLoginStatus();
-      return removeFilterSpec(m_sessionId, name);
+      return removeFilterSpec(SessionId, name);
     }
 
     /// <summary>
@@ -271,8 +276,7 @@ namespace com.garmevan.rpc
 
     public Boolean setPathInclusion(String path, Boolean included)
     {
-      VerifyLoginStatus();
-      return setPathInclusion(m_sessionId, path, included);
+      return setPathInclusion(SessionId, path, included);
     }
 
     /// <summary>
@@ -291,8 +295,7 @@ namespace com.garmevan.rpc
 
     public Boolean setPathExclusion(String path, Boolean excluded)
     {
-      VerifyLoginStatus();
-      return setPathExclusion(m_sessionId, path, excluded);
+      return setPathExclusion(SessionId, path, excluded);
     }
 
     /// <summary>
@@ -314,8 +317,7 @@ namespace com.garmevan.rpc
 
     public Hashtable setPluginSelection(String path, String idPath, String attribs, String select)
     {
-      VerifyLoginStatus();
-      return setPluginSelection(m_sessionId, path, idPath, attribs, select);
+      return setPluginSelection(SessionId, path, idPath, attribs, select);
     }
 
     /// <summary>
@@ -336,8 +338,7 @@ namespace com.garmevan.rpc
 
     public Hashtable setFolderSelection(String path, String select)
     {
-      VerifyLoginStatus();
-      return setFolderSelection(m_sessionId, path, select);
+      return setFolderSelection(SessionId, path, select);
     }
 
     [XmlRpcMethod("selection.setActiveBackupset")]
@@ -379,8 +380,7 @@ namespace com.garmevan.rpc
 
     public Boolean clearSelection(String path)
     {
-      VerifyLoginStatus();
-      return clearSelection(m_sessionId, path);
+      return clearSelection(SessionId, path);
     }
 
     /// <summary>
@@ -401,8 +401,7 @@ namespace com.garmevan.rpc
 
     public XmlRpcStruct[] getPluginNodes(String path, String idPath, String attribs)
     {
-      VerifyLoginStatus();
-      return getPluginNodes(m_sessionId, path, idPath, attribs);
+      return getPluginNodes(SessionId, path, idPath, attribs);
     }
 
     /// <summary>
@@ -423,8 +422,7 @@ namespace com.garmevan.rpc
 
     public XmlRpcStruct getFolderAttributes(String path)
     {
-      VerifyLoginStatus();
-      return getFolderAttributes(m_sessionId, path);
+      return getFolderAttributes(SessionId, path);
     }
 
     /// <summary>
@@ -458,8 +456,7 @@ namespace com.garmevan.rpc
 
     public IList getDirs(String path)
     {
-      VerifyLoginStatus();
-      return getDirs(m_sessionId, path);
+      return getDirs(SessionId, path);
     }
 
     /// <summary>
@@ -489,8 +486,7 @@ namespace com.garmevan.rpc
 
     public Boolean addNetworkVolume(String newPath, Boolean addVolume)
     {
-      VerifyLoginStatus();
-      return addNetworkVolume(m_sessionId, newPath, addVolume);
+      return addNetworkVolume(SessionId, newPath, addVolume);
     }
 
     /// <summary>
@@ -508,8 +504,7 @@ namespace com.garmevan.rpc
 
     public Boolean toggleFileExclusion(String path, IList files)
     {
-      VerifyLoginStatus();
-      return toggleFileExclusion(m_sessionId, path, files);
+      return toggleFileExclusion(SessionId, path, files);
     }
 
     /// <summary>
@@ -527,8 +522,7 @@ namespace com.garmevan.rpc
 
     public Boolean toggleFileInclusion(String path, IList files)
     {
-      VerifyLoginStatus();
-      return toggleFileInclusion(m_sessionId, path, files);
+      return toggleFileInclusion(SessionId, path, files);
     }
 
     /// <summary>
@@ -556,8 +550,7 @@ namespace com.garmevan.rpc
     public Dictionary<String, Hashtable> setFileListSelectionX(String path, IList files, String select)
     {
       // fileSelection must not be null, since its Count is read below.
-      VerifyLoginStatus();
-      IList fileSelection = setFileListSelection(m_sessionId, path, select, files);
+      IList fileSelection = setFileListSelection(SessionId, path, select, files);
 
       Dictionary<String, Hashtable> selectedObjects = new Dictionary<String, Hashtable>(fileSelection.Count);
 
@@ -583,8 +576,7 @@ namespace com.garmevan.rpc
     /// <returns>Array of icons corresponding to the directory/path specified.</returns>
     public IList getIconsAlongNodePath(String path)
     {
-      VerifyLoginStatus();
-      return getIconsAlongNodePath(m_sessionId, path);
+      return getIconsAlongNodePath(SessionId, path);
     }
 
     [XmlRpcMethod("selection.getIconsAlongNodePath")]
@@ -625,8 +617,7 @@ namespace com.garmevan.rpc
 
     public IList getFiles(String path)
     {
-      VerifyLoginStatus();
-      return getFiles(m_sessionId, path);
+      return getFiles(SessionId, path);
     }
 
     /// <summary>
