@@ -179,55 +179,35 @@ namespace com.garmevan.console.snapshots
 						WaitForImportToComplete(location, sessionKey, import);
 						import.IsComplete = true;
 					}
-					catch (AggregateException x)
+					catch (Exception caught)
 					{
-						// Parallel uploads wrap their exceptions; each wrapped kind is handled as
-						// its own catch below handles it.
-						var se = x.InnerExceptions.FirstOrDefault(ex => ex is SignatureException);
-						if (se != null)
+						// Parallel uploads wrap their exceptions; the first signature, I/O or web
+						// failure among them is handled as if it had been thrown alone.
+						Exception x = caught is AggregateException all
+							? all.InnerExceptions.FirstOrDefault(ex => ex is SignatureException)
+							  ?? all.InnerExceptions.FirstOrDefault(ex => ex is IOException)
+							  ?? all.InnerExceptions.FirstOrDefault(ex => ex is WebException)
+							  ?? all.InnerException ?? all
+							: caught;
+						if (x is SignatureException || x is IOException)
 						{
-							WriteToLogAndSetError(se);
+							WriteToLogAndSetError(x);
 							// The failed upload cancelled the shared source; a fresh token keeps
 							// the next snapshot from starting cancelled.
 							operationState.CancellationToken = GetNewCancellationToken();
 						}
-						else if (x.InnerExceptions.FirstOrDefault(ex => ex is IOException) is IOException io)
-						{
-							WriteToLogAndSetError(io);
-							operationState.CancellationToken = GetNewCancellationToken();
-						}
-						else if (x.InnerExceptions.FirstOrDefault(ex => ex is WebException) is WebException we)
+						else if (x is WebException we)
 						{
 							Logger.ErrorException(we.Message, we);
 							HandleWebException(we, import, ref sessionKey);
+							// Retry only if the status code did not already end the import.
 							delayRetry = !import.IsComplete;
 						}
 						else
 						{
-							WriteToLogAndSetError(x.InnerException ?? x);
+							// Any other failure ends the import with its message and no retry.
+							WriteToLogAndSetError(x);
 						}
-					}
-					catch (SignatureException x)
-					{
-						WriteToLogAndSetError(x);
-						operationState.CancellationToken = GetNewCancellationToken();
-					}
-					catch (IOException x)
-					{
-						WriteToLogAndSetError(x);
-						operationState.CancellationToken = GetNewCancellationToken();
-					}
-					catch (WebException x)
-					{
-						Logger.ErrorException(x.Message, x);
-						HandleWebException(x, import, ref sessionKey);
-						// Retry only if the status code did not already end the import.
-						delayRetry = !import.IsComplete;
-					}
-					catch (Exception x)
-					{
-						// Any other failure ends the import with its message and no retry.
-						WriteToLogAndSetError(x);
 					}
 				}
 			}
