@@ -384,17 +384,10 @@ namespace com.garmevan.console.accountsview
                         response.Close();
                         break;
                     }
-                    catch (WebException ex)
+                    catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
                     {
+                        // Only a refused password asks again; any other failure goes to the catches below.
                         Utils.DeactivateBusyCursor(this.MainWindow);
-                        if (ex.Response != null)
-                        {
-                            HttpWebResponse response = (HttpWebResponse)ex.Response;
-                            if (response.StatusCode != HttpStatusCode.Unauthorized)
-                                throw;
-                        }
-                        else
-                            throw;
                     }
                 } while (AuthDialog.Execute($"Start Remote {task}", $"Password required to access remote Backup Client '{username}'", ref usr, ref pss, false, ref accountExists, this.MainWindow));
             }
