@@ -127,12 +127,13 @@ namespace com.garmevan.console.accountsview
             foreach (TreeIter itr in itrs)
             {
                 selectedItrsCount++;
-                if (notAllowedReasons == null || notAllowedReasons.Length == 0)
+                bool refusedBefore = notAllowedReasons != null && notAllowedReasons.Length > 0;
+                if (!refusedBefore)
                     faultyIter = itr;
                 try
                 {
                     string[] reasons = VerifyAccountConversion(md, itr);
-                    if (notAllowedReasons == null || notAllowedReasons.Length == 0)
+                    if (!refusedBefore)
                         notAllowedReasons = reasons;
                 }
                 catch (XmlRpcFaultException)

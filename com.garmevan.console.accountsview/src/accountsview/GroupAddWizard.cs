@@ -79,30 +79,36 @@ namespace com.garmevan.console.accountsview
             get { return IsAdminGroup ? _addCollectionDetailsPage.IsAutomatic : _addGroupDetailsPage.IsAutomatic; }
         }
 
+        /// <summary>
+        /// A collection takes its pools from the pool page. Without the server-listing right
+        /// there is no such page, and it keeps the parent's location as a group does.
+        /// </summary>
+        private bool UsesPoolPage => IsAdminGroup && _addCollectionPoolConfigurationPage != null;
+
         public bool IsPoolSelectionAutomatic
         {
             get
             {
                 // Plain groups never use automatic pool selection.
-                return IsAdminGroup && _addCollectionPoolConfigurationPage != null && _addCollectionPoolConfigurationPage.IsPoolSelectionAutomatic;
+                return UsesPoolPage && _addCollectionPoolConfigurationPage.IsPoolSelectionAutomatic;
             }
         }
 
         public int[] SelectedPools
         {
             // Plain groups select no pools and get an empty array rather than null.
-            get { return IsAdminGroup && _addCollectionPoolConfigurationPage != null ? _addCollectionPoolConfigurationPage.SelectedPools : new int[0]; }
+            get { return UsesPoolPage ? _addCollectionPoolConfigurationPage.SelectedPools : new int[0]; }
         }
 
         public string SelectedDefaultBackupServer
         {
-            get { return IsAdminGroup && _addCollectionPoolConfigurationPage != null ? _addCollectionPoolConfigurationPage.SelectedDefaultBackupServer : _addGroupDetailsPage.SelectedDefaultBackupServer; }
+            get { return UsesPoolPage ? _addCollectionPoolConfigurationPage.SelectedDefaultBackupServer : _addGroupDetailsPage.SelectedDefaultBackupServer; }
         }
 
         public int? SelectedDefaultPool
         {
             get {
-                    return IsAdminGroup && _addCollectionPoolConfigurationPage != null
+                    return UsesPoolPage
                                ? _addCollectionPoolConfigurationPage.SelectedDefaultStoragePoolId
                                : _addGroupDetailsPage.SelectedDefaultStoragePoolId;
             }
@@ -112,7 +118,7 @@ namespace com.garmevan.console.accountsview
         {
             get
             {
-                return IsAdminGroup && _addCollectionPoolConfigurationPage != null ? _addCollectionPoolConfigurationPage.SelectedDefaultBackupServerIsPool : _addGroupDetailsPage.SelectedDefaultBackupServerIsPool;
+                return UsesPoolPage ? _addCollectionPoolConfigurationPage.SelectedDefaultBackupServerIsPool : _addGroupDetailsPage.SelectedDefaultBackupServerIsPool;
             }
         }
 
