@@ -183,6 +183,26 @@ namespace tests
             Assert.Contains("Max users", UI.AccountsColumns(false));
         }
 
+        /// <summary>
+        /// Last of the accounts tests: its reconnections drop the account lists the others have
+        /// loaded.
+        /// </summary>
+        [Fact, Order(713)]
+        public void AccountsColumnsCustomisedByAUserWhoIsNoStorageAdminKeepTheSavedOnDiskChoice()
+        {
+            string OnDisk() => UI.OnGtk(() => com.garmevan.console.common.AppSettings.Instance.groupSpecificTree.Cast<com.garmevan.console.common.TreeSetting>()
+                .First(t => t.ColName == "OnDisk").Visible.ToString());
+            Assert.Equal("True", OnDisk());
+            LoginAsTheGroupAdminOfAcme();
+            AccountsWaitFor(ConsoleDriver.AccountsSummaryShowingOnGtk, "the groups summary");
+            UI.AccountsDo("Columns");
+            UI.WaitForWindow("Customize columns");
+            UI.Click("Customize columns", "Close");
+            UI.WaitForNoWindow("Customize columns");
+            Assert.Equal("True", OnDisk());
+            LoginBackAsAdminRemovingAcme();
+        }
+
         [Fact, Order(107)]
         public void AccountsTheGroupsAreExportedToACsvFileAndItsFolderOpened()
         {

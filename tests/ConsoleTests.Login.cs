@@ -9,13 +9,50 @@ namespace tests
     {
         private const string Connected = "Connected to: Stand-in - Logged on as: admin";
 
+        /// <summary>Adds the platform again as "Acme" for the group administrator of Customers\Acme and connects to it.</summary>
+        private static void LoginAsTheGroupAdminOfAcme()
+        {
+            const string add = "Add Storage Platform";
+            UI.Menu("Connections", "Add Storage Platform...");
+            UI.WaitForWindow(add);
+            UI.Type(add, "Platform Address*:", App.Server.Address);
+            UI.Type(add, "Platform Name:", "Acme");
+            UI.Type(add, "Username*:", "acmeadmin");
+            UI.Click(add, "Save & Connect");
+            string login = UI.WaitForNewWindowAfter(add);
+            UI.Type(login, "Password:", "acmeadmin");
+            UI.Click(login, "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Acme - Logged on as: acmeadmin", "the group admin's login");
+        }
+
+        /// <summary>Connects to the stand-in as admin again and removes the "Acme" connection.</summary>
+        private static void LoginBackAsAdminRemovingAcme()
+        {
+            UI.Menu("Connections", "Stand-in", "Connect");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            string confirm = UI.Open("Connections", "Acme", "Remove");
+            UI.Click(confirm, "Yes");
+            UI.WaitForNoWindow(confirm);
+        }
+
         [Fact, Order(0)]
         public void OnStartTheDefaultPlatformIsReconnectedOnceThePasswordIsGiven()
         {
             const string login = "Reconnect to Stand-in";
             UI.WaitForWindow(login);
-            UI.Type(login, "Password:", "admin");
+            UI.Type(login, "Password:", "wrong");
             UI.Click(login, "Connect");
+            UI.WaitForWindow("Error");
+            UI.Click("Error", "OK");
+            UI.WaitForNoWindow("Error");
+
+            // the refused reconnect leaves the console unconnected, so the toolbar connects
+            const string connect = "Connect to Stand-in";
+            UI.ClickMainToolItem("Connect");
+            UI.PopupMenu("Stand-in");
+            UI.WaitForWindow(connect);
+            UI.Type(connect, "Password:", "admin");
+            UI.Click(connect, "Connect");
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
 
             Assert.EndsWith("[Stand-in]", UI.MainTitle());

@@ -379,25 +379,11 @@ namespace tests
         [Fact, Order(711)]
         public void SnapshotsItemIsHiddenFromUsersWithoutTheRight()
         {
-            const string add = "Add Storage Platform";
-            UI.Menu("Connections", "Add Storage Platform...");
-            UI.WaitForWindow(add);
-            UI.Type(add, "Platform Address*:", App.Server.Address);
-            UI.Type(add, "Platform Name:", "Acme");
-            UI.Type(add, "Username*:", "acmeadmin");
-            UI.Click(add, "Save & Connect");
-            string login = UI.WaitForNewWindowAfter(add);
-            UI.Type(login, "Password:", "acmeadmin");
-            UI.Click(login, "Connect");
-            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Acme - Logged on as: acmeadmin", "the group admin's login");
+            LoginAsTheGroupAdminOfAcme();
             Assert.False(UI.MainToolItemVisible("Snapshots"));
 
-            UI.Menu("Connections", "Stand-in", "Connect");
-            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+            LoginBackAsAdminRemovingAcme();
             Assert.True(UI.MainToolItemVisible("Snapshots"));
-            string confirm = UI.Open("Connections", "Acme", "Remove");
-            UI.Click(confirm, "Yes");
-            UI.WaitForNoWindow(confirm);
         }
     }
 }

@@ -547,8 +547,8 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
     }
 
     /// <summary>
-    /// Reconnects on startup only when that option is set. The saved default server becomes the
-    /// active server if it still exists. With no saved servers the user is asked to add one.
+    /// Reconnects on startup only when that option is set. The saved default server is the one
+    /// reconnected if it still exists. With no saved servers the user is asked to add one.
     /// </summary>
     public void SetupNameServerConnection ()
     {
@@ -572,6 +572,9 @@ public class MyWindow : Gtk.Window, IMyWindow, IPlugins
         info = AccountServerManager.Instance.ActiveServer;
         if (info != null)
         {
+            // The login makes it the active server again once it succeeds; a failed one leaves
+            // the console unconnected.
+            AccountServerManager.Instance.ActiveServer = null;
             // A failed reconnect returns early, so the add-server prompt is skipped.
             if (!ConnectToAccountServer(info, true))
             {

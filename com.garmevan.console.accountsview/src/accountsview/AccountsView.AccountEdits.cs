@@ -227,38 +227,38 @@ namespace com.garmevan.console.accountsview
             else
             {
                 activeTreeView = _groupSpecificTree;
-                // When on-disk columns must stay hidden, the saved OnDisk visibility is kept first
-                // and the two on-disk titles are blanked. This keeps those columns out of the
-                // dialog's choices, which the code implies the dialog lists only by title.
-                if (_groupSpecificTreeOnDiskCol != null && !AccountServerManager.ActiveUserIsStorageAdmin && !FeatureFlags.Instance.ShowOnDisk) // Hide odd columns
+            }
+            // When on-disk columns must stay hidden, the saved OnDisk visibility is kept first
+            // and the two on-disk titles are blanked. This keeps those columns out of the
+            // dialog's choices, which the code implies the dialog lists only by title.
+            if (_groupSpecificTreeOnDiskCol != null && !AccountServerManager.ActiveUserIsStorageAdmin && !FeatureFlags.Instance.ShowOnDisk) // Hide odd columns
+            {
+                foreach (TreeSetting settings in AppSettings.Instance.groupSpecificTree)
                 {
-                    foreach (TreeSetting settings in AppSettings.Instance.groupSpecificTree)
+                    try
                     {
-                        try
+                        if (!Enum.IsDefined(typeof(GroupSpecificDefaultCols), settings.ColName))
                         {
-                            if (!Enum.IsDefined(typeof(GroupSpecificDefaultCols), settings.ColName))
-                            {
-                                continue;
-                            }
-
-                            GroupSpecificDefaultCols x = (GroupSpecificDefaultCols)Enum.Parse(typeof(GroupSpecificDefaultCols), settings.ColName);
-                            if (x == GroupSpecificDefaultCols.OnDisk)
-                            {
-                                v = settings.Visible;
-                                break;
-                            }
-
+                            continue;
                         }
-                        catch (Exception ex)
+
+                        GroupSpecificDefaultCols x = (GroupSpecificDefaultCols)Enum.Parse(typeof(GroupSpecificDefaultCols), settings.ColName);
+                        if (x == GroupSpecificDefaultCols.OnDisk)
                         {
-                            Logger.ErrorException("Error AppSettings groupSpecificTree: " + ex.Message, ex);
+                            v = settings.Visible;
+                            break;
                         }
+
                     }
-                    title1 = _groupSpecificTreeOnDiskCol.Title;
-                    title2 = _groupSpecificTreeOnDiskFootprintCol.Title;
-                    _groupSpecificTreeOnDiskCol.Title = string.Empty;
-                    _groupSpecificTreeOnDiskFootprintCol.Title = string.Empty;
+                    catch (Exception ex)
+                    {
+                        Logger.ErrorException("Error AppSettings groupSpecificTree: " + ex.Message, ex);
+                    }
                 }
+                title1 = _groupSpecificTreeOnDiskCol.Title;
+                title2 = _groupSpecificTreeOnDiskFootprintCol.Title;
+                _groupSpecificTreeOnDiskCol.Title = string.Empty;
+                _groupSpecificTreeOnDiskFootprintCol.Title = string.Empty;
             }
             using (TreeViewColumnDialog dialog = new TreeViewColumnDialog(_("Customize_Columns"), MainWindow, activeTreeView))
             {
@@ -283,8 +283,7 @@ namespace com.garmevan.console.accountsview
             {
                 _groupSpecificTreeOnDiskCol.Visible = false;
                 _groupSpecificTreeOnDiskFootprintCol.Visible = false;
-                // Titles are only put back if they were captured earlier; title1 stays null when
-                // the summary tree was the active one.
+                // Titles are only put back if they were captured earlier.
                 if (!string.IsNullOrEmpty(title1))
                 {
                     _groupSpecificTreeOnDiskCol.Title = title1;
