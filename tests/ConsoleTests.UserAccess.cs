@@ -110,6 +110,33 @@ namespace tests
             Assert.Equal(new[] { "operator" }, UI.UserAccessRows());
             UserAccessRefresh("Access Users");
             Assert.Equal(new[] { "acmeadmin", "admin", "operator" }, UI.UserAccessRows());
+
+            // on a platform without tenants the one user list's toolbar gives the text fetched with
+            const string add = "Add Storage Platform";
+            using (var plain = new PlatformServerProcess(tenants: false))
+            {
+                UI.Menu("Connections", "Add Storage Platform...");
+                UI.WaitForWindow(add);
+                UI.Type(add, "Platform Address*:", plain.Address);
+                UI.Type(add, "Platform Name:", "Plain");
+                UI.Type(add, "Username*:", "admin");
+                UI.Click(add, "Save & Connect");
+                string login = UI.WaitForNewWindowAfter(add);
+                UI.Type(login, "Password:", "admin");
+                UI.Click(login, "Connect");
+                UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Plain - Logged on as: admin", "the login");
+                UserAccessShow("Access Users");
+                UI.UserAccessFilter("OPER");
+                UserAccessRefresh("Access Users");
+                UI.UserAccessFilter("");
+                Assert.Equal(new[] { "operator" }, UI.UserAccessRows());
+
+                UI.Menu("Connections", "Stand-in", "Connect");
+                UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
+                string confirm = UI.Open("Connections", "Plain", "Remove");
+                UI.Click(confirm, "Yes");
+                UI.WaitForNoWindow(confirm);
+            }
         }
 
         [Fact, Order(403)]
@@ -238,6 +265,13 @@ namespace tests
             Assert.Equal("Pat Smith", UI.UserAccessCell("pat", 2));
             Assert.Equal("Night shift", UI.UserAccessCell("pat", 3));
             Assert.Equal("Auditors", UI.UserAccessCell("pat", 4));
+
+            // turning Admin off leaves a Top Level admin with no collection
+            string acme = UserAccessOpened(() => UI.UserAccessActivate("acmeadmin"));
+            UI.Click(acme, "Top Level");
+            UI.Click(acme, "Admin");
+            Assert.Equal("", UI.Member(acme, "generalPage.entAdminGroup.Text"));
+            UserAccessClose(acme, "Cancel");
         }
 
         [Fact, Order(408)]

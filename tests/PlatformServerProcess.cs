@@ -20,12 +20,15 @@ namespace tests
         private readonly ManualResetEventSlim listening = new ManualResetEventSlim();
 
         /// <param name="sessionTimeoutSeconds">when given, a copy of the seed with this session timeout is used</param>
-        public PlatformServerProcess(int? sessionTimeoutSeconds = null)
+        /// <param name="tenants">false: a copy of the seed without the tenant users' capability is used</param>
+        public PlatformServerProcess(int? sessionTimeoutSeconds = null, bool tenants = true)
         {
             string seed = Path.Combine(ServerDir, "seed.json");
-            if (sessionTimeoutSeconds != null)
+            if (sessionTimeoutSeconds != null || !tenants)
             {
-                string text = File.ReadAllText(seed).Replace("\"SessionTimeoutSeconds\": 1800", "\"SessionTimeoutSeconds\": " + sessionTimeoutSeconds);
+                string text = File.ReadAllText(seed).Replace("\"SessionTimeoutSeconds\": 1800", "\"SessionTimeoutSeconds\": " + (sessionTimeoutSeconds ?? 1800));
+                if (!tenants)
+                    text = text.Replace("\"AuthTenantUsers\", ", "");
                 seed = Path.Combine(Program.TempFolder(), "seed.json");
                 File.WriteAllText(seed, text);
             }

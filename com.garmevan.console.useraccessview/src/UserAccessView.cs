@@ -2180,9 +2180,10 @@ namespace com.garmevan.console.useraccessview
 			// Use the Filter API if it available to support paging.
 			if (((ServerInfo) AccountServerManager.Instance.ActiveServer).HasCapability(Capabilities.AccessUserFilter)) {
 				// The filtered API takes the search text from the matching toolbar, and AllUsers
-				// reuses the tenant filter text. Fetched flags are only set for classic and tenant
-				// users here, so _allUsersFetched stays false on this path.
-				var filter = userType == UserTypes.ClassicUsers ? searchClassicUsersFilter.FilterText : searchTenantUsersFilter.FilterText;
+				// reuses the tenant filter text, or the classic one on a server without tenants,
+				// where only the classic toolbar is shown. Fetched flags are only set for classic
+				// and tenant users here, so _allUsersFetched stays false on this path.
+				var filter = userType == UserTypes.ClassicUsers || !ActiveServerSupportsTenants ? searchClassicUsersFilter.FilterText : searchTenantUsersFilter.FilterText;
 				accounts = GetActiveNSServiceXmlRPC().GetUserAccessFiltered((int) userType, filter ?? "");
 
 				// A result exactly the page size in length is taken to mean it was cut off, so the

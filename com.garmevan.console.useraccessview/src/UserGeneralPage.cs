@@ -286,8 +286,8 @@ namespace com.garmevan.console.useraccessview {
         chkViewStorage.Active = false;
         chkViewStorage.Sensitive = false;
         chkReadOnly.Sensitive = false;
-        entAdminGroup.Text = string.Empty;
         chkTopLevelAdmin.Active = false;
+        entAdminGroup.Text = string.Empty;
       }
     }
 
