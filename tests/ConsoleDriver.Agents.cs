@@ -94,6 +94,10 @@ namespace tests
         /// <summary>Ticks or clears a check button of a window.</summary>
         public void AgentsTick(string window, string label, bool active) => OnGtk(() => ((ToggleButton)ButtonIn(window, label)).Active = active);
 
+        /// <summary>Types text into the entry beside a check button, once a user can reach it.</summary>
+        public void AgentsTypeBeside(string window, string label, string text) => OnGtk(() =>
+            Reachable(((Box)ButtonIn(window, label).Parent).Children.OfType<Entry>().First()).Text = text);
+
         /// <summary>Shows the page with that tab label in a window's notebook.</summary>
         public void AgentsPage(string window, string tab) => OnGtk(() =>
         {

@@ -205,6 +205,17 @@ namespace tests
                 UI.AgentsPage(dialog, tab);
                 Assert.NotEmpty(UI.Labels(dialog));
             }
+
+            // an emptied patching size is refused, and the dialog stays open
+            UI.AgentsPage(dialog, "Patching");
+            UI.AgentsTick(dialog, "Enable Delta Blocking for:", true);
+            UI.AgentsTick(dialog, "Files larger than", true);
+            UI.AgentsTypeBeside(dialog, "Files larger than", "");
+            UI.Click(dialog, "OK");
+            UI.WaitForWindow("Error");
+            Assert.Contains("The patching size is invalid.", UI.Labels("Error"));
+            UI.Click("Error", "OK");
+            UI.WaitForNoWindow("Error");
             UI.Click(dialog, "Cancel");
             UI.WaitForNoWindow(dialog);
         }

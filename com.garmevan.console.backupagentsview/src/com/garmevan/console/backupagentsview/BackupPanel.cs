@@ -867,6 +867,7 @@ namespace com.garmevan.console.backupagentsview
 		{
 			var dlg = new EditFilterDialog("Edit filters", (Window) _backupTree.Toplevel);
 			IDictionary fdefs = getFilters();
+			if (fdefs == null) return;
 			foreach (string _name in fdefs.Keys)
 				dlg.entFilterName.AppendText(_name);
 			dlg.entFilterName.Changed += OnEditFilterDialogComboBoxChanged;

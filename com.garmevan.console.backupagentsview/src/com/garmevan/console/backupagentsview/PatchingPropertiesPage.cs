@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using CookComputing.XmlRpc;
 using Gtk;
 using com.garmevan.console.guiutil;
@@ -36,14 +37,19 @@ namespace com.garmevan.console.backupagentsview
 		
 		public override void ValidateProperties()
 		{
-			// Stored in MB: 2.5 GB x 1024 = 2560. double.Parse uses the current culture and throws
-			// on empty or non-numeric text, so nothing after this line is written if it fails.
-			_settings.setInt("patch.nocache_algo_start", (int)(double.Parse(_deltaSizeEntry.Text)*1024.0));//GB ->MB
+			// Stored in MB: 2.5 GB x 1024 = 2560. Both sizes are read with a '.', the only decimal
+			// mark the entries take; empty or non-numeric text is refused before anything is written.
+			const NumberStyles number = NumberStyles.Float | NumberStyles.AllowThousands;
+			double deltaSize, threshold;
+			if (!double.TryParse(_deltaSizeEntry.Text, number, CultureInfo.InvariantCulture, out deltaSize)
+			    || !double.TryParse(_nonMatchingBt.Text, number, CultureInfo.InvariantCulture, out threshold))
+				throw new PropertyException("The patching size is invalid.");
+			_settings.setInt("patch.nocache_algo_start", (int)(deltaSize*1024.0));//GB ->MB
 			_settings.setString("patch.delta.file.ext.str", _extEntry.Text);
 			
 			_settings.setBoolean("patch.abort_bad", _enableLimitsCb.Active);
 			// attempt in Blocks ( Blocksize is 2048KB)
-			_settings.setInt("patch.bad_block_threshold", (int)(double.Parse(_nonMatchingBt.Text)*1024.0/2.0));//GB -> MB -> HKB (2blocks)
+			_settings.setInt("patch.bad_block_threshold", (int)(threshold*1024.0/2.0));//GB -> MB -> HKB (2blocks)
 			
 			_settings.setBoolean("patch.enable.delta.blocking", _enableDeltaCb.Active);
 			_settings.setBoolean("patch.delta.file.size.on", _filesLargerCb.Active);
@@ -165,7 +171,7 @@ namespace com.garmevan.console.backupagentsview
 			// This reverses the block conversion for display. The default of 512 blocks x 2 / 1024
 			// shows as 0.5 GB. "N1" rounds to one decimal, so saving without editing can change
 			// the stored count.
-			_nonMatchingBt.Text = (_settings.getInt("patch.bad_block_threshold", 512)*2.0/1024.0).ToString("N1");
+			_nonMatchingBt.Text = (_settings.getInt("patch.bad_block_threshold", 512)*2.0/1024.0).ToString("N1", CultureInfo.InvariantCulture);
       
 			_enableDeltaCb.Active = _settings.getBoolean("patch.enable.delta.blocking", false);
 			// Both radio buttons share one group, so activating one clears the other. A missing
@@ -175,9 +181,10 @@ namespace com.garmevan.console.backupagentsview
 			else
 				_andBt.Active = true;
 
-			// A stored value of 1024 MB shows as 1.0 GB. "N1" is culture-formatted, and for large
-			// values it adds group separators that the key filter will not let the user type back.
-			_deltaSizeEntry.Text = (_settings.getInt("patch.nocache_algo_start", 1024)/1024.0).ToString("N1");
+			// A stored value of 1024 MB shows as 1.0 GB, with a '.' as the key filter takes it. For
+			// large values "N1" adds group separators that the key filter will not let the user
+			// type back.
+			_deltaSizeEntry.Text = (_settings.getInt("patch.nocache_algo_start", 1024)/1024.0).ToString("N1", CultureInfo.InvariantCulture);
 			// OnDeltaToggled runs as each checkbox is restored, so the order here does not affect
 			// the final sensitivity.
 			_filesLargerCb.Active = _settings.getBoolean("patch.delta.file.size.on", false);
