@@ -232,6 +232,20 @@ namespace tests
             ReportsSetServerVariable("SmtpOverviewReport", overview);
             UI.Menu("Reports", "Refresh");
             UI.ReportsWaitForPanel("admin@localhost");
+
+            // with no reports configured the server sends no report names, which a refresh takes
+            string names = ReportsServerVariable("SMTPNotifications");
+            ReportsSetServerVariable("SMTPNotifications", "");
+            UI.ReportsSelect("Standard");
+            UI.ReportsWaitForPanel("General");
+            int calls = App.Server.Calls.Length;
+            UI.Menu("Reports", "Refresh");
+            Eventually(() => App.Server.Calls.Length >= calls + 2, "the refresh");
+            string[] windows = UI.Windows();
+            ReportsSetServerVariable("SMTPNotifications", names);
+            Assert.DoesNotContain("Error", windows);
+            UI.Menu("Reports", "Refresh");
+            Eventually(() => UI.ReportsStandardRows().SequenceEqual(ReportsStandardTree), "the report names");
         }
 
         [Fact, Order(509)]

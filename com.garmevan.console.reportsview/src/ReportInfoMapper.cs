@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using CookComputing.XmlRpc;
@@ -132,8 +133,8 @@ namespace com.garmevan.console.reportsview {
 
 		private static void OnLastSent (string[] var, ReportInfo info) {
 			// LastSent is stored as an OLE Automation date, e.g. 2.0 is midnight two days after 30
-			// Dec 1899; Double.Parse uses the current culture.
-			double d = Double.Parse(var[1]);
+			// Dec 1899, written with a '.' whatever the culture.
+			double d = Double.Parse(var[1], CultureInfo.InvariantCulture);
 			info.LastSent = DateTime.FromOADate(d);
 		}
 
@@ -192,7 +193,7 @@ namespace com.garmevan.console.reportsview {
 			builder.Append(',').Append("LastSent").Append('=');
 			// An unsent report writes "LastSent=" with no value, which MapToInfo skips.
 			if (!info.LastSent.Equals(DateTime.MinValue)) {
-				builder.Append(info.LastSent.ToOADate());
+				builder.Append(info.LastSent.ToOADate().ToString(CultureInfo.InvariantCulture));
 			}
 			builder.Append(',').Append("ReportFile").Append('=').Append(
 				(info.Attachment == null || info.Attachment.Equals(string.Empty))

@@ -57,6 +57,9 @@ namespace com.garmevan.console.reportsview
 		
 		private static void OnSmtpNotifications(string var, ReportsNode node)
 		{
+			// An empty value, sent when no reports are configured, names no reports.
+			if (var.Length == 0)
+				return;
 			string[] colArray = regex.Split(var);
 			foreach(string item in colArray)
 			{

@@ -1314,7 +1314,8 @@ namespace com.garmevan.console.reportsview
                                 EnforceRetention,
                                 RetentionDays,
                                 DataCollectIntervalMinutes,
-                                ConnectionString});
+                                ConnectionString,
+                                ReportUri});
                         }
                         catch (XmlRpcFaultException x)
                         {
