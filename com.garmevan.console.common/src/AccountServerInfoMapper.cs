@@ -201,9 +201,9 @@ namespace com.garmevan.console.common
         public static XmlRpcStruct MapToXmlRpcStruct(AccountServerInfo info, string[] keys)
         {
             XmlRpcStruct par = new XmlRpcStruct();
-            string val = null;
             foreach (string key in keys)
             {
+                string val = null;
                 ServerInfoMapping mapping = mappers[key] as ServerInfoMapping;
                 if (mapping != null)
                     mapping(null, info, out val);

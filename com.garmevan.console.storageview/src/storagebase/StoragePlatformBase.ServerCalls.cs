@@ -141,6 +141,7 @@ namespace com.garmevan.console.storagebase
             }
             rootIter = TreeIter.Zero;
             fsRootIter = TreeIter.Zero;
+            otherRootIter = TreeIter.Zero;
             asNodes.Clear();
 
             var ai = AccountServerManager.Instance.ActiveServer;

@@ -69,6 +69,7 @@ namespace com.garmevan.console.mainview.BackgroundTasks
             {
                 try
                 {
+                    _thread.Interrupt();
                     _thread.Join();
                 }
                 catch
@@ -98,8 +99,16 @@ namespace com.garmevan.console.mainview.BackgroundTasks
                 }
                 // The sleep also runs after a failed attempt, so repeated errors are retried
                 // once per interval rather than in a tight loop. It is outside a finally block,
-                // where Mono could not end the thread when the program ends.
-                Thread.Sleep(_interval);
+                // where Mono could not end the thread when the program ends. Dispose interrupts
+                // the sleep, which ends the loop.
+                try
+                {
+                    Thread.Sleep(_interval);
+                }
+                catch (ThreadInterruptedException)
+                {
+                    break;
+                }
             }
         }
     }
