@@ -200,7 +200,7 @@ namespace tests
             UI.Click("Customize columns", "Close");
             UI.WaitForNoWindow("Customize columns");
             Assert.Equal("True", OnDisk());
-            LoginBackAsAdminRemovingAcme();
+            ConnectToTheStandInRemoving("Acme");
         }
 
         [Fact, Order(107)]

@@ -301,20 +301,11 @@ namespace tests
         [Fact, Order(158)]
         public void AccountsClientAnotherPlatformShowsItsOwnGroups()
         {
-            const string Add = "Add Storage Platform";
             using (var second = new PlatformServerProcess())
             {
                 // a group the first platform has not
                 new NSServiceXmlRPC("https://" + second.Address, "admin", "admin").addGroup("Harbour", "HARBOUR-KEY", "");
-                UI.Menu("Connections", "Add Storage Platform...");
-                UI.WaitForWindow(Add);
-                UI.Type(Add, "Platform Address*:", second.Address);
-                UI.Type(Add, "Platform Name:", "Second");
-                UI.Type(Add, "Username*:", "admin");
-                UI.Click(Add, "Save & Connect");
-                string login = UI.WaitForNewWindowAfter(Add);
-                UI.Type(login, "Password:", "admin");
-                UI.Click(login, "Connect");
+                AddPlatformAndLogIn(second.Address, "Second", "admin", "admin");
                 AccountsEventually(() => UI.AccountsNodes().Contains("  Harbour"), "the second platform's groups");
 
                 UI.Menu("Connections", "Stand-in", "Connect");

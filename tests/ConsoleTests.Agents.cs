@@ -212,10 +212,7 @@ namespace tests
             UI.AgentsTick(dialog, "Files larger than", true);
             UI.AgentsTypeBeside(dialog, "Files larger than", "");
             UI.Click(dialog, "OK");
-            UI.WaitForWindow("Error");
-            Assert.Contains("The patching size is invalid.", UI.Labels("Error"));
-            UI.Click("Error", "OK");
-            UI.WaitForNoWindow("Error");
+            ReportsAnswer("Error", "The patching size is invalid.");
             UI.Click(dialog, "Cancel");
             UI.WaitForNoWindow(dialog);
         }

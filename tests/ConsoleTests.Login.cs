@@ -9,30 +9,39 @@ namespace tests
     {
         private const string Connected = "Connected to: Stand-in - Logged on as: admin";
 
-        /// <summary>Adds the platform again as "Acme" for the group administrator of Customers\Acme and connects to it.</summary>
-        private static void LoginAsTheGroupAdminOfAcme()
+        /// <summary>
+        /// Adds a platform with Connections → Add Storage Platform..., Save &amp; Connect, and
+        /// gives the password to the login that opens.
+        /// </summary>
+        private static void AddPlatformAndLogIn(string address, string name, string user, string password)
         {
             const string add = "Add Storage Platform";
             UI.Menu("Connections", "Add Storage Platform...");
             UI.WaitForWindow(add);
-            UI.Type(add, "Platform Address*:", App.Server.Address);
-            UI.Type(add, "Platform Name:", "Acme");
-            UI.Type(add, "Username*:", "acmeadmin");
+            UI.Type(add, "Platform Address*:", address);
+            UI.Type(add, "Platform Name:", name);
+            UI.Type(add, "Username*:", user);
             UI.Click(add, "Save & Connect");
             string login = UI.WaitForNewWindowAfter(add);
-            UI.Type(login, "Password:", "acmeadmin");
+            UI.Type(login, "Password:", password);
             UI.Click(login, "Connect");
-            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Acme - Logged on as: acmeadmin", "the group admin's login");
         }
 
-        /// <summary>Connects to the stand-in as admin again and removes the "Acme" connection.</summary>
-        private static void LoginBackAsAdminRemovingAcme()
+        /// <summary>Connects to the stand-in as admin again and removes a platform added for a test.</summary>
+        private static void ConnectToTheStandInRemoving(string platform)
         {
             UI.Menu("Connections", "Stand-in", "Connect");
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
-            string confirm = UI.Open("Connections", "Acme", "Remove");
+            string confirm = UI.Open("Connections", platform, "Remove");
             UI.Click(confirm, "Yes");
             UI.WaitForNoWindow(confirm);
+        }
+
+        /// <summary>Adds the platform again as "Acme" for the group administrator of Customers\Acme and connects to it.</summary>
+        private static void LoginAsTheGroupAdminOfAcme()
+        {
+            AddPlatformAndLogIn(App.Server.Address, "Acme", "acmeadmin", "acmeadmin");
+            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Acme - Logged on as: acmeadmin", "the group admin's login");
         }
 
         [Fact, Order(0)]
@@ -42,9 +51,7 @@ namespace tests
             UI.WaitForWindow(login);
             UI.Type(login, "Password:", "wrong");
             UI.Click(login, "Connect");
-            UI.WaitForWindow("Error");
-            UI.Click("Error", "OK");
-            UI.WaitForNoWindow("Error");
+            ReportsAnswer("Error", "Unknown Username or Incorrect Password");
 
             // the refused reconnect leaves the console unconnected, so the toolbar connects
             const string connect = "Connect to Stand-in";
@@ -86,28 +93,12 @@ namespace tests
         [Fact, Order(11)]
         public void LoginWithAWrongPasswordIsRefusedWithTheServersMessage()
         {
-            const string add = "Add Storage Platform";
-            UI.Menu("Connections", "Add Storage Platform...");
-            UI.WaitForWindow(add);
-            UI.Type(add, "Platform Address*:", App.Server.Address);
-            UI.Type(add, "Platform Name:", "Typo");
-            UI.Type(add, "Username*:", "admin");
-            UI.Click(add, "Save & Connect");
-            string login = UI.WaitForNewWindowAfter(add);
-            UI.Type(login, "Password:", "wrong");
-            UI.Click(login, "Connect");
-            UI.WaitForWindow("Error");
-            Assert.Contains("Unknown Username or Incorrect Password", UI.Labels("Error"));
-            UI.Click("Error", "OK");
-            UI.WaitForNoWindow("Error");
+            AddPlatformAndLogIn(App.Server.Address, "Typo", "admin", "wrong");
+            ReportsAnswer("Error", "Unknown Username or Incorrect Password");
 
             // the console stays usable: the saved platform connects as before
             Assert.True(string.IsNullOrEmpty(UI.StatusText()));
-            UI.Menu("Connections", "Stand-in", "Connect");
-            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
-            string confirm = UI.Open("Connections", "Typo", "Remove");
-            UI.Click(confirm, "Yes");
-            UI.WaitForNoWindow(confirm);
+            ConnectToTheStandInRemoving("Typo");
         }
 
         [Fact, Order(12)]
@@ -118,16 +109,7 @@ namespace tests
             UI.Click(warning, "OK");
             UI.WaitForNoWindow(warning);
 
-            const string add = "Add Storage Platform";
-            UI.Menu("Connections", "Add Storage Platform...");
-            UI.WaitForWindow(add);
-            UI.Type(add, "Platform Address*:", App.Server.Address);
-            UI.Type(add, "Platform Name:", "Operations");
-            UI.Type(add, "Username*:", "operator");
-            UI.Click(add, "Save & Connect");
-            string login = UI.WaitForNewWindowAfter(add);
-            UI.Type(login, "Password:", "operator");
-            UI.Click(login, "Connect");
+            AddPlatformAndLogIn(App.Server.Address, "Operations", "operator", "operator");
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Operations - Logged on as: operator", "the operator's login");
 
             string current = UI.Open("Tools", "Change Password");
@@ -150,11 +132,7 @@ namespace tests
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Operations - Logged on as: operator", "the operator's login");
             Assert.Contains("operator service.SPLogin OK", App.Server.Calls.Skip(before));
 
-            UI.Menu("Connections", "Stand-in", "Connect");
-            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
-            string confirm = UI.Open("Connections", "Operations", "Remove");
-            UI.Click(confirm, "Yes");
-            UI.WaitForNoWindow(confirm);
+            ConnectToTheStandInRemoving("Operations");
         }
 
         [Fact, Order(13)]

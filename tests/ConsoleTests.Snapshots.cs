@@ -382,7 +382,7 @@ namespace tests
             LoginAsTheGroupAdminOfAcme();
             Assert.False(UI.MainToolItemVisible("Snapshots"));
 
-            LoginBackAsAdminRemovingAcme();
+            ConnectToTheStandInRemoving("Acme");
             Assert.True(UI.MainToolItemVisible("Snapshots"));
         }
     }

@@ -112,30 +112,16 @@ namespace tests
             Assert.Equal(new[] { "acmeadmin", "admin", "operator" }, UI.UserAccessRows());
 
             // on a platform without tenants the one user list's toolbar gives the text fetched with
-            const string add = "Add Storage Platform";
             using (var plain = new PlatformServerProcess(tenants: false))
             {
-                UI.Menu("Connections", "Add Storage Platform...");
-                UI.WaitForWindow(add);
-                UI.Type(add, "Platform Address*:", plain.Address);
-                UI.Type(add, "Platform Name:", "Plain");
-                UI.Type(add, "Username*:", "admin");
-                UI.Click(add, "Save & Connect");
-                string login = UI.WaitForNewWindowAfter(add);
-                UI.Type(login, "Password:", "admin");
-                UI.Click(login, "Connect");
+                AddPlatformAndLogIn(plain.Address, "Plain", "admin", "admin");
                 UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Plain - Logged on as: admin", "the login");
                 UserAccessShow("Access Users");
                 UI.UserAccessFilter("OPER");
                 UserAccessRefresh("Access Users");
                 UI.UserAccessFilter("");
                 Assert.Equal(new[] { "operator" }, UI.UserAccessRows());
-
-                UI.Menu("Connections", "Stand-in", "Connect");
-                UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
-                string confirm = UI.Open("Connections", "Plain", "Remove");
-                UI.Click(confirm, "Yes");
-                UI.WaitForNoWindow(confirm);
+                ConnectToTheStandInRemoving("Plain");
             }
         }
 
@@ -221,26 +207,14 @@ namespace tests
             Assert.Equal("Auditors", UI.UserAccessCell("pat", 4));
 
             // the new user logs in and sees only the role's view
-            const string add = "Add Storage Platform";
-            UI.Menu("Connections", "Add Storage Platform...");
-            UI.WaitForWindow(add);
-            UI.Type(add, "Platform Address*:", App.Server.Address);
-            UI.Type(add, "Platform Name:", "Pat");
-            UI.Type(add, "Username*:", "pat");
-            UI.Click(add, "Save & Connect");
-            string login = UI.WaitForNewWindowAfter(add);
-            UI.Type(login, "Password:", UserAccessPassword);
-            UI.Click(login, "Connect");
+            AddPlatformAndLogIn(App.Server.Address, "Pat", "pat", UserAccessPassword);
             UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == "Connected to: Pat - Logged on as: pat", "pat's login");
             UI.WaitFor(() => ConsoleDriver.UserAccessViewButtonLabelsOnGtk().Length > 0, "pat's views");
             Assert.Equal(new[] { "Storage Management" }, UI.ViewButtons());
             Assert.Contains("pat service.SPLogin OK", App.Server.Calls);
 
             // back to admin; the connection made for pat goes
-            UI.Menu("Connections", "Stand-in", "Connect");
-            UI.WaitFor(() => ConsoleDriver.StatusTextOnGtk() == Connected, "the connected status");
-            string confirm = UI.Open("Connections", "Pat", "Remove");
-            UserAccessClose(confirm, "Yes");
+            ConnectToTheStandInRemoving("Pat");
             UI.WaitFor(() => ConsoleDriver.UserAccessViewButtonLabelsOnGtk().Contains("User Access"), "admin's views");
             // After a login of a user with other views, the view shown at the next login gets its
             // menu only once another view has been shown (a fault of the main window, reported).

@@ -26,7 +26,9 @@ namespace tests
             string seed = Path.Combine(ServerDir, "seed.json");
             if (sessionTimeoutSeconds != null || !tenants)
             {
-                string text = File.ReadAllText(seed).Replace("\"SessionTimeoutSeconds\": 1800", "\"SessionTimeoutSeconds\": " + (sessionTimeoutSeconds ?? 1800));
+                string text = File.ReadAllText(seed);
+                if (sessionTimeoutSeconds != null)
+                    text = text.Replace("\"SessionTimeoutSeconds\": 1800", "\"SessionTimeoutSeconds\": " + sessionTimeoutSeconds);
                 if (!tenants)
                     text = text.Replace("\"AuthTenantUsers\", ", "");
                 seed = Path.Combine(Program.TempFolder(), "seed.json");
