@@ -184,6 +184,7 @@ namespace tests
             Assert.Contains(@"\\nas\share\", AgentsDirect().getFilesystemRoots().Cast<System.Collections.IDictionary>().Select(r => (string)r["name"]));
 
             string volume = UI.AgentsRows(AgentsSelection, AgentsFolders).First(r => r.Trim().StartsWith(@"\\")).Trim();
+            Assert.Equal(@"\\nas\share", volume);
             AgentsOpenFolder("bluebird-web", volume);
             UI.AgentsTreeMenu(AgentsSelection, AgentsFolders);
             UI.AgentsMenu(true, "Remove Network Volume");

@@ -106,8 +106,9 @@ namespace tests
             UI.WaitForNoWindow("Smtp table frame title");
             UI.ReportsWaitForPanel("mail.example");
             Assert.Equal("Host=mail.example,Port=587,Security=TLS,LoginType=NONE,User=,Password=,TestToAddress=", ReportsServerVariable("SMTPsettings"));
+            ReportsSetServerVariable("SMTPsettings", "Host=mail.example,Port=587,Security=TLS,LoginType=NONE,User=ops,Password=pa=ss,TestToAddress=");
 
-            // a new connection reads the settings back from the server, security included
+            // a new connection reads the settings back from the server, security and a password holding '=' included
             UI.Menu("Connections", "Stand-in", "Disconnect");
             UI.WaitFor(() => string.IsNullOrEmpty(ConsoleDriver.StatusTextOnGtk()), "the status to clear");
             UI.Menu("Connections", "Stand-in", "Connect");
@@ -115,6 +116,9 @@ namespace tests
             ReportsShowStandard();
             UI.ReportsWaitForPanel("mail.example");
             Assert.Contains("Use SSL:", UI.ReportsPanel());
+            ReportsSaveMailServer("mail.example", "2587", ssl: true);
+            UI.ReportsWaitForPanel("2587");
+            Assert.Equal("Host=mail.example,Port=2587,Security=TLS,LoginType=NONE,User=ops,Password=pa=ss,TestToAddress=", ReportsServerVariable("SMTPsettings"));
         }
 
         [Fact, Order(503)]
@@ -151,6 +155,11 @@ namespace tests
         {
             ReportsShowStandard();
             const string dialog = "Specific report properties Licence";
+            // a message body holding a comma, set on the server, is saved back whole
+            ReportsSetServerVariable("SmtpLicenceReport", ReportsServerVariable("SmtpLicenceReport").Replace("MailTo=admin@localhost", "MailTo=licences@example.com").Replace(",Body=,", ",\"Body=Thanks, ops\","));
+            UI.Menu("Reports", "Refresh");
+            UI.ReportsSelect("Licence");
+            UI.ReportsWaitForPanel("licences@example.com");
             UI.ReportsActivate("Licence");
             UI.WaitForWindow(dialog);
             UI.ReportsType(dialog, "To", "ops@example.com; boss@example.com");
@@ -163,6 +172,7 @@ namespace tests
             string saved = ReportsServerVariable("SmtpLicenceReport");
             Assert.StartsWith("MailTo=ops@example.com; boss@example.com,\"Subject=Licence report\",", saved);
             Assert.Contains(",SendDay=LastDayOfMonth,", saved);
+            Assert.Contains(",\"Body=Thanks, ops\",", saved);
         }
 
         [Fact, Order(513)]

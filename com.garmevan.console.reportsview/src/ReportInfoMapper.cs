@@ -181,12 +181,12 @@ namespace com.garmevan.console.reportsview {
 		/// <returns></returns>
 		public static XmlRpcStruct MapToXmlRpcStruct (ReportInfo info) {
 			var builder = new StringBuilder(256);
-			// Field order and the quoting of Subject and FilesToAdd must match what MapToInfo's
-			// regex expects; Body and From are unquoted, so a comma in them would split the value
+			// Field order and the quoting of Subject, Body and FilesToAdd must match what
+			// MapToInfo's regex expects; From is unquoted, so a comma in it would split the value
 			// when read back.
 			builder.Append("MailTo").Append('=').Append(info.To);
 			builder.Append(",\"").Append("Subject").Append('=').Append(info.Subject).Append('"');
-			builder.Append(',').Append("Body").Append('=').Append(info.Body);
+			builder.Append(",\"").Append("Body").Append('=').Append(info.Body).Append('"');
 			builder.Append(',').Append("From").Append('=').Append(info.From);
 			builder.Append(',');
 			AppendScheduleInfo(info, builder);

@@ -83,8 +83,8 @@ namespace com.garmevan.console.reportsview
             foreach (string item in colArray)
             {
                 // Trimming removes quotes only at the item's ends, so for TestToAddress="" the
-                // value keeps one quote.
-                string[] info = item.Trim(trimchar).Split(seps);
+                // value keeps one quote. Only the first '=' separates, so a value may hold '='.
+                string[] info = item.Trim(trimchar).Split(seps, 2);
                     string key = info[0];
                     string value = info[1];
                     if (key.Equals(ReportsNodeKeys.Host))

@@ -1809,13 +1809,14 @@ namespace com.garmevan.console.backupagentsview
 					else
 					{
 						// Only UNC paths with a server part are treated as top selection UNC
-						// nodes; the substring result here is not assigned, so path is returned
-						// unchanged in this branch.
+						// nodes; they are shown as \\server\share, and one with nothing after the
+						// share is shown whole.
 						if (path.StartsWith(@"\\") && path.IndexOf('\\', 2) > 0) // UNC top selection node
 						{
 							int endDomainName = path.IndexOf('\\', 2); // 2 first characters in UNC is "\\"
 							int endVolume = path.IndexOf('\\', endDomainName + 1);
-							path.Substring(0, endVolume - 1);
+							if (endVolume > 0)
+								path = path.Substring(0, endVolume);
 						}
 						else
 						{
